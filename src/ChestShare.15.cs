@@ -1,0 +1,591 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection.Emit;
+using System.Threading;
+using BepInEx.Configuration;
+using HarmonyLib;
+using CyriBex.Core;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using UnityEngine;
+
+namespace CyriBex.Inventory
+{
+    public static partial class ChestShare
+    {
+        const string TakeIdentityKey = "mw.inventory.chest-take";
+        static double _nextCompensation;
+        static int _operationsVouched;
+        const string OperationVouchRpc = "MW_ChestOperationVouch.6";
+        static bool _custodyAsked;
+        static double _custodyDue, _custodyNext;
+        const int TakeAllAction=1, StackAction=2;
+        static int _vouched;
+        static bool _live;
+        const double HandingWait = 10;
+        const string HelloRpc="MW_ChestHello.6", EscrowKey="miteren.cyribex.inventory.chest_escrow", AckKey="miteren.cyribex.inventory.chest_acks", UnreadKey="miteren.cyribex.inventory.chest_escrow.unread", PlainKeyPrefix="mw:chest-key:1:";
+        static long _session;
+        static bool _identitiesIndexed, _closing;
+        static double _nextAck, _nextEarlySave;
+        static ZRoutedRpc _routed;
+        static Container _forced, _deferred;
+        public const double Timeout = 2, Grace = .5, RetryInterval = .5, BackoffAfter = 5;
+        public static int Served, Refused, Granted, Returned, Dropped, TimedOut, Bypassed;
+        public static bool ForceRemote;
+        internal static System.Func<long, ChestReply, bool> ReplyTap;
+        internal static System.Func<ChestRequest, int> Fault;
+        internal static System.Action AfterMove, AfterRemove, BeforeSave;
+        internal static double BlindUntil;
+
+        static Setting<bool> _on;
+        static Harmony _harmony;
+        static Store _publishing;
+        [ThreadStatic] static bool _rawRead;
+        [ThreadStatic] static bool _rawWrite;
+        static ChestClosedStore _closed;
+        static long _closedWorld;
+        static bool _closedDirty;
+        static double _nextClosedSave;
+        static bool _sequencingLogged;
+        static ChestGoneStore _gone;
+        static long _goneWorld;
+        static bool _goneDirty;
+        static double _nextGoneSave;
+        static Player _loadedPlayer;
+        static double _nextSession;
+        static bool _protocolReady;
+        static Container _viewed;
+        static Container _fitChest;
+        static bool _fitAsked;
+        static double _nextFit;
+        static SafeInsertion _safeInsertion;
+        const int QueriesAtOnce = 8;
+        static double _nextTrim;
+        static double _nextDataScan;
+        static int _dataSectorCount;
+        static ZNetScene _wardScene;
+        static object _wardRegistry;
+        [ThreadStatic] static string _dropSource;
+        const string PickupKey = "miteren.cyribex.inventory.chest_pickups";
+        [ThreadStatic] static int _pickupReservations;
+        const double ReturnWait = 10;
+        static float _nativeFast;
+        static bool _nativeLoading;
+        static ZDO _nativeGrant;
+        static ChestRetireRules _retired;
+
+        internal static bool ByRequest(Container c)
+        {
+            if (!On())
+                return false;
+            // The server and host never go by request. A client only asks for chests that are
+            // sequenced and owned by the server.
+            if (c == null || c.m_nview == null || !c.m_nview.IsValid() || ZNet.instance == null || ZNet.instance.IsServer())
+                return false;
+            var z = c.m_nview.GetZDO();
+            return z != null && Sequenced(z) && z.GetOwner() == Server;
+        }
+
+        internal static long AccessTake(Container c, ItemDrop.ItemData item, int amount, Vector2i target, Func<ItemDrop.ItemData, int, int> receiver, int purpose, ZDOID station)
+        {
+            if (!On())
+                return 0;
+            if (c == null || item == null || item.m_shared == null)
+                return 0;
+            // The requested amount is clamped to the stack size. Zero or less asks nothing and
+            // returns 0.
+            amount = Mathf.Min(amount, item.m_stack);
+            if (amount <= 0 || !MayRequest(c))
+                return 0;
+            long id;
+            try { id = Send(c, ReqKind.Take, item, amount, target, null, purpose, station); }
+            catch (Exception e) { MwLog.Debug("chest take not asked: " + e.GetType().Name); return 0; }
+            // The receiver is attached only if sending produced a pending entry. An id of 0 means
+            // no request exists.
+            var p = id != 0 ? Pending.Find(id) : null;
+            if (p != null)
+                p.State.Receiver = receiver;
+            return id;
+        }
+
+        internal static long AccessDeposit(Container c, ItemDrop.ItemData item, int amount, Vector3 dropAt, ZDOID station)
+        {
+            if (!On())
+                return 0;
+            var pl = Player.m_localPlayer;
+            if (pl == null || pl.IsDead() || c == null || item == null || item.m_shared == null || item.m_shared.m_questItem || amount <= 0 || amount > item.m_shared.m_maxStackSize || !MayRequest(c))
+                return 0;
+            // The clone keeps the request from changing the player's own item. The pack and unpack
+            // round trip must preserve both the key and the amount, or nothing is sent.
+            var stack = item.Clone();
+            stack.m_stack = amount;
+            stack.m_equipped = false;
+            Outgoing o;
+            try
+            {
+                var copy = Unpack(Pack(stack));
+                if (copy == null || !ChestOperationRules.RoundTrips(Key(stack), amount, Key(copy), copy.m_stack))
+                    return 0;
+                o = Prepare(c, pl, ReqKind.Put, stack, amount, Vector2i.zero, null, 2, station);
+            }
+            catch (Exception e) { MwLog.Debug("chest deposit not asked: " + e.GetType().Name); return 0; }
+            o.State.DropAt = dropAt;
+            o.State.DropSet = true;
+            // The entry is held before transmitting so a reply arriving at once finds its pending
+            // entry.
+            Hold(o);
+            Transmit(c, pl, o);
+            return o.Id;
+        }
+
+        static float PlainReach(ZDO chest, long sender, ChestRequest r, Who who)
+        {
+            if (r.Purpose == 0) return ChestShareRules.PlayerReach(true, ChestRegistry.ServerRange, 0);
+            // -1 rejects a purpose the chest does not allow.
+            if (!ChestShareRules.PurposeAllowed(r.Purpose, chest.GetBool("mw.inventory.crafting", true))) return -1;
+            var purpose = ChestAccess.Of(r.Purpose); var custom = float.NaN;
+            try { if (purpose != null) custom = purpose.Range(); } catch (Exception e) { MwLog.Debug("chest purpose range failed: " + e.GetType().Name); }
+            // Only purposes 2 and 3 involve a station piece.
+            if (r.Purpose != 2 && r.Purpose != 3) return ChestShareRules.PlayerReach(purpose != null, custom, r.Purpose);
+            var piece = ZDOMan.instance == null ? null : ZDOMan.instance.GetZDO(new ZDOID(r.StationUser, r.StationObject));
+            bool vouched = false;
+            try { vouched = piece != null && purpose != null && purpose.Vouches != null && purpose.Vouches(piece); } catch (Exception e) { MwLog.Debug("chest purpose station check failed: " + e.GetType().Name); }
+            var warded = piece != null && WardAt(piece.GetPosition(), r.Sender);
+            // A missing station piece gives infinite distances.
+            if (r.Purpose == 3) return ChestShareRules.StationInputReach(
+                vouched,
+                warded,
+                piece == null ? float.PositiveInfinity : Vector3.Distance(who.Position, piece.GetPosition()),
+                piece == null ? float.PositiveInfinity : Vector3.Distance(piece.GetPosition(), chest.GetPosition()),
+                custom);
+            return ChestShareRules.StationReach(purpose != null, piece != null, piece != null && piece.GetOwner() == sender, vouched, warded, piece == null ? float.PositiveInfinity : Vector3.Distance(piece.GetPosition(), chest.GetPosition()), custom);
+        }
+
+        internal static bool AccessOpen(long id) => id != 0 && Pending.Find(id) != null;
+
+        static int HandAside(ChestPending<PendingState>.Entry e, ItemDrop.ItemData item, int left, bool grant)
+        {
+            var state = e.State; int handed = 0;
+            if (grant && state.Receiver != null)
+            {
+                // The receiver gets a copy sized to the remaining amount. A throwing receiver
+                // counts as nothing handed.
+                var copy = item.Clone(); copy.m_stack = left;
+                int done = 0;
+                try { done = state.Receiver(copy, left); }
+                catch (Exception ex) { MwLog.Warn("chest grant receiver failed: " + ex.GetType().Name); }
+                handed = ChestAccessRules.Taken(done, left);
+                if (handed > 0) { state.Delivered += handed; Granted += handed; }
+            }
+            else if (!grant && state.DropSet)
+                DropCounted(item, left, state.DropAt, n => { handed += n; state.Delivered += n; Returned += n; });
+            return handed;
+        }
+
+        /// <summary>
+        /// Settles a provisional transfer so it happens exactly once. It returns true only when the
+        /// receipt is already compensated or the settlement commits. It returns false whenever the
+        /// stored request and outcome no longer agree with the receipt, leaving the receipt
+        /// untouched for a later attempt.
+        /// </summary>
+        static bool Compensate(Player player, SavedTransfer receipt, ReceiptState state, ChestReceiptRules book = null)
+        {
+            var rules = book ?? Receipts;
+            if (state == ReceiptState.Absent)
+                return false;
+            // Compensation 2 means the receipt was settled before, so repeating the call after a
+            // crash or reload does nothing and reports success.
+            if (state == ReceiptState.Compensated || receipt.Compensation == 2)
+                return true;
+            if (state != ReceiptState.Provisional || player.IsDead())
+                return false;
+            // Re-parses the wire request and the outcome saved in the receipt and checks every
+            // field against the receipt. A receipt whose stored bytes disagree with its own fields
+            // is never acted on.
+            if (!ChestShareRules.TryRequest(receipt.Wire, out var request, true)
+                || request.Id != receipt.Id
+                || request.Kind != (ReqKind)receipt.Kind
+                || request.Amount != receipt.Amount
+                || !ChestAuthorityRules.SameChest(request.ChestUser, request.ChestObject, receipt.ChestUser, receipt.ChestObject)
+                || !ChestShareRules.TryReply(receipt.Outcome, out var reply)
+                || reply.Id != receipt.Id
+                || !ChestShareRules.ValidOutcome(request.Kind, request.Amount, reply))
+                return false;
+            var kind = (ReqKind)receipt.Kind;
+            if (kind != ReqKind.Take && kind != ReqKind.Put)
+                return false;
+            int provisional = kind == ReqKind.Take ? ChestSettle.TakeGrant(reply) : ChestSettle.PutBack(receipt.Amount, reply);
+            // Delivered must lie in 0..provisional. A count outside that range means the
+            // bookkeeping is inconsistent, so nothing is moved.
+            if (receipt.Delivered < 0 || receipt.Delivered > provisional)
+                return false;
+            // A deposit rebuilds the item from the receipt's own copy, while a take rebuilds it
+            // from the server's reply data.
+            var replacement = Unpack(kind == ReqKind.Put ? receipt.Item : reply.Data as byte[]);
+            // A replacement item is needed only if a deposit was partly undelivered or a take
+            // delivered something. For example, put 10 with 10 delivered needs none.
+            bool replacing = kind == ReqKind.Put ? receipt.Amount > receipt.Delivered : receipt.Delivered > 0;
+            if (replacing && (replacement == null || RequestKey(replacement, request) != request.Key))
+                return false;
+            var inventory = player.GetInventory();
+            var matches = CompensationMatches(inventory.m_inventory, replacement, request, receipt);
+            var plan = ChestCompensationRules.Decide(state, kind, receipt.Amount, receipt.Delivered,
+                matches.Sum(i => i.m_stack), !replacing || replacement != null, receipt.Compensation == 2, receipt.Collected);
+            if (!plan.Resolve)
+                return false;
+            // Equipment and custom data are snapshotted here so the catch block can roll the
+            // player back to exactly this state.
+            var previous = new ChestEquipment(player, inventory);
+            var customData = player.m_customData.ToArray();
+            int oldCompensation = receipt.Compensation, oldUnrecoverable = receipt.Unrecoverable, refund = plan.Return;
+            try
+            {
+                // Save the in-flight intent first: a fatal failure during equipment repair must leave an idempotent retry, not an all-clear.
+                receipt.Compensation = 1;
+                rules.Retain(receipt);
+                int remove = plan.Remove;
+                foreach (var stack in matches)
+                {
+                    // Removes plan.Remove across the matching stacks in order. For example,
+                    // removing 15 from stacks of 10 and 8 takes 10, then 5.
+                    int n = Math.Min(remove, stack.m_stack);
+                    ChestEquipment.Remove(player, inventory, stack, n, () => WornExtras.UnequipCompensation(player, stack));
+                    remove -= n;
+                    if (remove == 0)
+                        break;
+                }
+                if (refund > 0)
+                    refund = FillCompensation(inventory, replacement, refund);
+                // Compensation 2 is retained and the character saved before refund custody is
+                // requested. If custody fails, the throw restores the old compensation and
+                // inventory, and the whole step is retried.
+                receipt.Unrecoverable = plan.Unrecoverable;
+                receipt.Compensation = 2;
+                rules.Retain(receipt);
+                SavePending(player);
+                if (refund > 0 && !InventoryPersistence.Keep(player, KeptRules.Source("inventory-chest-compensation", receipt.WorldId), replacement, refund))
+                    throw new InvalidOperationException("chest refund custody unavailable");
+            }
+            catch (Exception e)
+            {
+                previous.Restore();
+                // Custom data is restored by clearing and reinserting the snapshot, so keys added
+                // during the attempt are dropped as well.
+                player.m_customData.Clear();
+                foreach (var entry in customData)
+                    player.m_customData[entry.Key] = entry.Value;
+                receipt.Compensation = oldCompensation;
+                receipt.Unrecoverable = oldUnrecoverable;
+                rules.Retain(receipt);
+                // Equipment setup is rerun after the restore. Its failure is ignored because the
+                // rollback has already happened.
+                try { player.SetupEquipment(); } catch (Exception) {}
+                MwLog.WarnOnce("chest-compensation:" + receipt.Id, "Chest compensation retained: " + e.GetType().Name);
+                return false;
+            }
+            if (receipt.Unrecoverable > 0)
+                MwLog.Warn("Chest take compensation unrecoverable (consumed, crafted or moved): " + receipt.Unrecoverable + " request " + receipt.Id);
+            // The change notice is sent only after a committed settlement. Its failure does not
+            // undo the settlement.
+            try { inventory.Changed(false, false); }
+            catch (Exception e) { MwLog.Warn("Chest compensation notification failed: " + e.GetType().Name); }
+            return true;
+        }
+
+        static string TakeIdentity(long world, long user, uint chest, long player, long id) => ChestReceiptRules.Source(world, user, chest, player) + ":" + ChestReceiptRules.Token(id);
+
+        static void MarkTake(ItemDrop.ItemData item, ChestPending<PendingState>.Entry entry)
+        {
+            // Only unstackable items taken on a client get the identity mark. Stackable items are
+            // matched by equivalence instead.
+            if (entry.Kind != ReqKind.Take || item.m_shared.m_maxStackSize > 1 || ZNet.instance.IsServer())
+                return;
+            var state = entry.State;
+            item.m_customData[TakeIdentityKey] = TakeIdentity(state.WorldId, state.ChestId.UserID, state.ChestId.ID, state.PlayerId, entry.Id);
+        }
+
+        static ItemDrop.ItemData[] CompensationMatches(IEnumerable<ItemDrop.ItemData> items, ItemDrop.ItemData item, ChestRequest request, SavedTransfer receipt)
+        {
+            if (item == null || receipt.Kind != (int)ReqKind.Take || receipt.Delivered == 0)
+                return Array.Empty<ItemDrop.ItemData>();
+            // Unstackable items are matched only by the take identity written at grant time.
+            // Exactly one marked item must exist, so Take(2) makes a duplicate mark match nothing
+            // rather than the wrong item.
+            if (item.m_shared.m_maxStackSize <= 1)
+            {
+                string identity = TakeIdentity(receipt.WorldId, receipt.ChestUser, receipt.ChestObject, receipt.PlayerId, receipt.Id);
+                var marked = items.Where(i => i.m_shared.m_name == item.m_shared.m_name
+                    && i.m_customData.TryGetValue(TakeIdentityKey, out string actual) && actual == identity).Take(2).ToArray();
+                return marked.Length == 1 ? marked : Array.Empty<ItemDrop.ItemData>();
+            }
+            return items.Where(i => CompensationEquivalent(i, item, request)).ToArray();
+        }
+
+        static bool CompensationEquivalent(ItemDrop.ItemData a, ItemDrop.ItemData b, ChestRequest request) => InventoryStackRules.CanMerge(a, b) || CompensationKey(a, request) == CompensationKey(b, request);
+
+        static string CompensationKey(ItemDrop.ItemData item, ChestRequest request)
+        {
+            // Works on a clone so that dropping slot and hand keys and zeroing durability never
+            // alters the real item. A moved, worn or equipped copy still compares equal.
+            var comparable = item.Clone();
+            comparable.m_customData.Remove("mw.inventory.slot");
+            comparable.m_customData.Remove("mw.equipment.hand");
+            comparable.m_customData.Remove("mw.equipment.offhand");
+            comparable.m_durability = 0;
+            return RequestKey(comparable, request);
+        }
+
+        /// <summary>
+        /// Returns the amount that could not be placed. Compatible stacks that are neither equipped
+        /// nor slot-assigned are topped up first, then empty cells are filled row by row. For
+        /// example, a refund of 30 with max stack 20 and an existing stack of 15 adds 5, then
+        /// places 20 and 5 in free cells.
+        /// </summary>
+        static int FillCompensation(global::Inventory inventory, ItemDrop.ItemData item, int refund)
+        {
+            foreach (var stack in inventory.m_inventory.Where(i => InventoryActions.Compatible(item, i) && !i.m_equipped && !Slots.Assigned(i)))
+            {
+                int add = Math.Min(refund, Math.Max(0, stack.m_shared.m_maxStackSize - stack.m_stack));
+                if (add > 0)
+                    InventoryStackRules.PreserveCheatFlag(stack, item);
+                stack.m_stack += add;
+                refund -= add;
+                if (refund == 0)
+                    return 0;
+            }
+            int rows = InventoryActions.PlaceRows(inventory);
+            for (int y = 0; y < rows && refund > 0; y++)
+                for (int x = 0; x < inventory.m_width && refund > 0; x++)
+                    if (!inventory.m_inventory.Any(i => i.m_gridPos.x == x && i.m_gridPos.y == y))
+                    {
+                        var placed = item.Clone();
+                        placed.m_equipped = false;
+                        placed.m_gridPos = new Vector2i(x, y);
+                        // Max(1, ...) places at least one per free cell, so a zero max stack size
+                        // cannot leave the loop stuck at the same refund.
+                        placed.m_stack = Math.Min(refund, Math.Max(1, item.m_shared.m_maxStackSize));
+                        inventory.m_inventory.Add(placed);
+                        refund -= placed.m_stack;
+                    }
+            return refund;
+        }
+
+        /// <summary>
+        /// Returns items held in refund custody to the inventory, at most once per second and only
+        /// on a living client.
+        /// </summary>
+        static void ReturnCompensationCustody(Player player)
+        {
+            if (player == null || ZNet.instance == null || ZNet.instance.IsServer() || player.IsDead() || Now < _nextCompensation)
+                return;
+            _nextCompensation = Now + 1;
+            string source = KeptRules.Source("inventory-chest-compensation", ZNet.instance.GetWorldUID()); var inventory = player.GetInventory();
+            foreach (var k in InventoryPersistence.Kept(player, source))
+            {
+                // Stack sizes, positions and cheat flags are captured first, so a failed
+                // retirement can undo the placement. An item is then never both in the inventory
+                // and still held in custody.
+                var before = ChestSnapshot<ItemDrop.ItemData>.Capture(inventory.m_inventory, i => i.m_stack, i => i.m_gridPos.x, i => i.m_gridPos.y);
+                var flags = inventory.m_inventory.Select(item => (item, item.m_cheated)).ToArray();
+                try
+                {
+                    int unplaced = FillCompensation(inventory, k.Item, k.Item.m_stack), accounted = k.Item.m_stack - unplaced;
+                    // If nothing fits, the entry stays in custody untouched for a later pass.
+                    if (accounted == 0)
+                        continue;
+                    // Only the placed amount is retired. Any remainder stays kept.
+                    if (!InventoryPersistence.Retire(player, source, k.Id, accounted))
+                        throw new InvalidOperationException("chest refund retirement unavailable");
+                }
+                catch (Exception e)
+                {
+                    before.Restore(inventory.m_inventory, (i, stack) => i.m_stack = stack, (i, x, y) => i.m_gridPos = new Vector2i(x, y));
+                    foreach (var (item, cheated) in flags)
+                        item.m_cheated = cheated;
+                    try { inventory.Changed(false, false); }
+                    catch (Exception) { }
+                    MwLog.WarnOnce("chest-refund:" + k.Id, "Chest refund retained: " + e.GetType().Name);
+                    // A failure stops this pass, and the remaining entries wait for the next one.
+                    return;
+                }
+                try { inventory.Changed(false, false); }
+                catch (Exception e) { MwLog.Warn("Chest refund notification failed: " + e.GetType().Name); }
+            }
+        }
+
+        /// <summary>
+        /// The server is always supported. A dedicated server also requires its protocol to be
+        /// ready and the peer to have registered the native ready RPC.
+        /// </summary>
+        static bool Supports(long peer) => peer == Server || (CapablePeers.Contains(peer) && (!ZNet.instance.IsServer() || !ZNet.instance.IsDedicated() || _protocolReady && ZNet.instance.GetPeer(peer)?.m_rpc?.m_functions.ContainsKey(NativeReadyRpc.GetStableHashCode()) == true));
+
+        static byte[] StoredItems(ZDO zdo)
+        {
+            // _rawRead is per thread and restored in finally, so nested or failing reads leave the
+            // outer caller's flag intact.
+            bool reading = _rawRead;
+            _rawRead = true;
+            try { return zdo.GetByteArray(ZDOVars.s_items); }
+            finally { _rawRead = reading; }
+        }
+
+        static long Server => ZNet.instance != null && ZNet.instance.IsServer() ? ZNet.GetUID() : ZRoutedRpc.instance?.GetServerPeerID() ?? 0;
+
+        static long SessionId
+        {
+            get
+            {
+                // The session id is created lazily and only on the server, masked to be
+                // non-negative. Clients keep 0 until it is set elsewhere.
+                if (_session == 0 && ZNet.instance != null && ZNet.instance.IsServer())
+                    _session = BitConverter.ToInt64(Guid.NewGuid().ToByteArray(), 0) & long.MaxValue;
+                return _session;
+            }
+        }
+
+        static bool On()
+        {
+            bool want = Enabled && !_closing;
+            // Acts only on a change of state. _live is updated before Start or Stop, so a throwing
+            // start is not retried on every call.
+            if (want == _live)
+                return want;
+            _live = want;
+            try
+            {
+                if (want)
+                    Start();
+                else
+                {
+                    Stop();
+                    // Custody is asked after a disable but not during shutdown.
+                    if (!_closing)
+                        AskCustody();
+                }
+            }
+            catch (Exception e)
+            {
+                MwLog.Warn("shared chests " + (want ? "start" : "stop") + " failed: " + e.GetType().Name);
+            }
+            return want;
+        }
+
+        static void Track(Container c)
+        {
+            if (c == null || c.m_nview == null || c.m_nview.GetZDO() == null)
+                return;
+            Chests.Add(c);
+            Views[c.m_nview] = c;
+            NativeOnly.Track(c.m_nview, c.m_nview.GetZDO().m_uid);
+            // Fixed excludes tombstones, wagons, containers with a root override, and pieces
+            // without WearNTear.
+            if (c.GetComponent<TombStone>() == null && c.m_wagon == null && c.m_rootObjectOverride == null && (c.GetComponent<Piece>() == null || c.GetComponent<WearNTear>() != null))
+                Fixed.Add(c);
+            BindRpcs(c, true);
+        }
+
+        static void Start()
+        {
+            _custodyAsked = false;
+            _custodyDue = 0;
+            if (ZNet.instance != null && ZNet.instance.IsServer())
+                try { ChestRecoveryFiles.Prune(RecoveryPath, DateTime.UtcNow); }
+                catch (Exception e) { MwLog.Debug("chest evidence not pruned: " + e.GetType().Name); }
+            var loaded = new List<Container>();
+            ChestRegistry.Loaded(loaded);
+            RefreshDataChests(false, true);
+            foreach (var c in loaded)
+                Track(c);
+        }
+
+        static void Stop()
+        {
+            // The server retires sequenced chests and saves closed state before the RPCs are
+            // unbound. Iterating a copy keeps the loop valid if Retire changes Sequencing.
+            if (ZNet.instance != null && ZNet.instance.IsServer())
+            {
+                if (ZDOMan.instance != null)
+                    foreach (var id in Sequencing.ToArray())
+                        Retire(ZDOMan.instance.GetZDO(id));
+                SaveClosed();
+                Revoke();
+            }
+            try { SaveForLocalPlayer(); }
+            catch (Exception e) { MwLog.Warn("chest escrow not written to the character: " + e.GetType().Name); }
+            try { CloseOrphan(); }
+            catch (Exception e) { MwLog.Debug("chest view not closed: " + e.GetType().Name); }
+            foreach (var c in Chests)
+                UnbindRpcs(c);
+            UnbindGone();
+            Forget();
+        }
+
+        static void Forget()
+        {
+            Chests.Clear();
+            Fixed.Clear();
+            Views.Clear();
+            Found.Clear();
+            Sequencing.Clear();
+            Checked.Clear();
+            Asks.Clear();
+            Handing.Clear();
+            LogSequencing(false);
+            _compatibleLogged = true;
+            HelloDue.Clear(); CapablePeers.Clear(); LoggedHellos.Clear(); VouchedPeers.Clear();
+            CapableOwners.Clear(); Sessions.Clear(); Owners.Clear(); Seen.Clear(); Unreadable.Clear(); Destroying.Clear(); Uncertain.Clear(); StoredChests.Clear(); _identitiesIndexed = false; Paced.Clear(); CustodyAnswered.Clear(); DataChests.Clear(); DataAsks.Clear(); _nextDataScan = 0; NativeReturns.Clear(); ReturnAsks.Clear(); _reshareDue = double.PositiveInfinity; _nativeFast = 0; ClearWardPrefabs(); NativeTransfers.Clear(); NativeHeld.Clear(); NativeRests.Clear(); NativeIncomingChests.Clear();
+            _forced = null;
+            _deferred = null;
+            _viewed = null; _fitChest = null; _fitAsked = false; _nextFit = 0;
+            GroundAsked.Clear();
+        }
+
+        /// <summary>
+        /// On the server a chest also has to be in Sequencing, in addition to what its ZDO says.
+        /// </summary>
+        static bool Sequenced(ZDO zdo) => zdo != null && ChestAuthorityRules.Active(zdo.GetBool(SequencedHash), zdo.GetLong(BootHash), SessionId, Enabled) && (ZNet.instance == null || !ZNet.instance.IsServer() || Sequencing.Contains(zdo.m_uid));
+
+        static ZDOID Identity(ZDO zdo)=>zdo!=null?new ZDOID(zdo.GetLong(IdentityUserHash),(uint)zdo.GetInt(IdentityObjectHash)):ZDOID.None;
+        static Container FindChest(ZDOID identity)
+        {
+            if (identity.IsNone()) return null;
+            Func<Container,bool> match=chest=>chest!=null && chest.m_nview!=null && chest.m_nview.IsValid() && Identity(chest.m_nview.GetZDO())==identity;
+            // A cached chest is rechecked before use, and a stale cache entry is dropped.
+            if (Found.TryGetValue(identity,out Container indexed) && match(indexed)) return indexed;
+            indexed = Chests.FirstOrDefault(match);
+            if (indexed!=null) Found[identity]=indexed; else Found.Remove(identity);
+            return indexed;
+        }
+
+        static ZDO FindStoredChest(ZDOID identity)
+        {
+            if (identity.IsNone() || ZDOMan.instance == null)
+                return null;
+            // The identity index is built once until Forget resets it. Without a scene, every ZDO
+            // is indexed.
+            if (!_identitiesIndexed)
+            {
+                var containerPrefabs = ZNetScene.instance == null ? null : new HashSet<int>(ZNetScene.instance.m_namedPrefabs.Where(prefab => prefab.Value != null && prefab.Value.GetComponent<Container>() != null).Select(prefab => prefab.Key));
+                foreach (var zdo in ZDOMan.instance.m_objectsByID.Values)
+                    if (containerPrefabs == null || containerPrefabs.Contains(zdo.GetPrefab()))
+                    {
+                        var storedIdentity = Identity(zdo);
+                        if (!storedIdentity.IsNone())
+                            StoredChests[storedIdentity] = zdo;
+                    }
+                _identitiesIndexed = true;
+            }
+            // A cached ZDO must still carry the identity and still be the live instance in ZDOMan.
+            // Otherwise the entry is removed.
+            if (StoredChests.TryGetValue(identity, out var found) && Identity(found) == identity && ZDOMan.instance.GetZDO(found.m_uid) == found)
+                return found;
+            StoredChests.Remove(identity);
+            return null;
+        }
+
+        static bool Owns(ZDO zdo) => zdo != null && ZNet.instance != null && ChestAuthorityRules.MayWrite(ZNet.instance.IsServer(), zdo.GetOwner(), ZNet.GetUID());
+
+        static string RecoveryPath => System.IO.Path.Combine(BepInEx.Paths.ConfigPath, "cyribex.inventory.chestrecovery." + (ZNet.instance != null ? ZNet.instance.GetWorldUID() : 0));
+    }
+}

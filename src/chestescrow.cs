@@ -1,0 +1,104 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace CyriBex.Inventory
+{
+  /// The saved-state record for an unacknowledged chest request.
+  public sealed class SavedTransfer
+  {
+    public long Id;
+    public long PlayerId;
+    public long WorldId;
+    public long ChestUser;
+    /// Unsigned on the wire (car-039, 061).
+    public uint ChestObject;
+    public int Kind;
+    public int Amount;
+    public int X;
+    public int Y;
+    public int Delivered;
+    public byte[] Wire;
+    public byte[] Item;
+    public byte[] Outcome;
+    [JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
+    public float[] StationDrop;
+    /// <summary>
+    /// JSON members with no field land here and are written back, so newer fields survive a save;
+    /// Split keeps such records unchanged and never resumes them.
+    /// </summary>
+    [JsonExtensionData]
+    internal IDictionary<string, JToken> UnknownFields;
+    /// Units of a Take whose source chest shrank before extraction; server crash fallback only,
+    /// never delivered into an inventory (live-release-093).
+    public int Compensation;
+    /// Units of a Take that were extracted but could no longer be sent; never negated away.
+    public int Unrecoverable;
+    /// Strict fields named in Wire already proved (live-release-118).
+    public int Proof;
+    /// Units credited from accepted drop puts (live-release-130, 141, 144).
+    public int Collected;
+    /// The player and request id of the Put an item-known pickup belongs to (live-release-124).
+    /// Zero with DropPut both unnamed marks a pickup that no Put named.
+    public long DropSender;
+    public long DropPut;
+  }
+
+  /// Pure saved-transfer restoration policy.
+  public static class ChestEscrowRules
+  {
+    /// A saved record whose wire cannot be read has epoch zero.
+    public static long Epoch(SavedTransfer saved)
+    {
+      ChestRequest request;
+      // A missing or unreadable wire gives epoch zero, the same as a real epoch of zero.
+      if (saved == null || !ChestShareRules.TryRequest(saved.Wire, out request, true)) return 0;
+      return request.Epoch;
+    }
+
+    /// Parses the saved-state list used by server and client components.
+    public static List<SavedTransfer> Read(string json)
+    {
+      // Date-like strings stay strings and numbers are read as decimals, not doubles; JSON "null"
+      // gives a null list.
+      return JsonConvert.DeserializeObject<List<SavedTransfer>>(json,
+          new JsonSerializerSettings { DateParseHandling = DateParseHandling.None, FloatParseHandling = FloatParseHandling.Decimal });
+    }
+
+    /// Parceled requests are already open in the player's existing wire table; only unknown
+    /// saved records may be rebuilt there so the original chest identity and item remain intact.
+    public static void Split(IEnumerable<SavedTransfer> saved, long player, Func<long, bool> known,
+        List<KeyValuePair<SavedTransfer, ChestRequest>> resume, List<SavedTransfer> keep)
+    {
+      if (saved == null) return;
+      foreach (var s in saved)
+      {
+        if (s == null || s.PlayerId != player) continue;
+        ChestRequest request;
+        // Resume only records with no unknown members whose wire agrees on Id, Kind and Amount.
+        if ((s.UnknownFields == null || s.UnknownFields.Count == 0) &&
+            ChestShareRules.TryRequest(s.Wire, out request, true) && request.Id == s.Id &&
+            (int)request.Kind == s.Kind && request.Amount == s.Amount)
+        {
+          // An id already open in the wire table is left as it is.
+          if (!known(s.Id)) resume.Add(new KeyValuePair<SavedTransfer, ChestRequest>(s, request));
+        }
+        else if (!known(s.Id) && !keep.Any(k => k.Id == s.Id && k.PlayerId == s.PlayerId)) keep.Add(s);
+      }
+    }
+
+    /// All unknown own records must be encoded (live-release-060).
+    public static List<SavedTransfer> Merge(IEnumerable<SavedTransfer> open, IEnumerable<SavedTransfer> kept, long player)
+    {
+      // Open records come first and win on a repeated id; kept records of other players are
+      // dropped.
+      var list = new List<SavedTransfer>(open);
+      var ids = new HashSet<long>(list.Select(s => s.Id));
+      foreach (var s in kept)
+        if (s.PlayerId == player && ids.Add(s.Id)) list.Add(s);
+      return list;
+    }
+  }
+}
