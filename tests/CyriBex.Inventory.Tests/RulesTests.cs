@@ -1,0 +1,53 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using CyriBex.Inventory;
+using Xunit;
+
+public class RulesTests
+{
+    [Fact]
+    public void DoorOpensOnlyForAKeyDoorInStateZero()
+    {
+        int opened = 0;
+        Assert.True(DoorKeyRules.TryOpen(0, 0, () => { opened++; return true; }));
+        Assert.False(DoorKeyRules.TryOpen(5, 0, () => { opened++; return true; }));
+        Assert.False(DoorKeyRules.TryOpen(0, 1, () => { opened++; return true; }));
+        Assert.Equal(1, opened);
+    }
+
+    [Fact]
+    public void DropSplitKeepsOneFullStackAndBoundsTheRest()
+    {
+        Assert.True(DropRules.Allowed(true, true, true));
+        Assert.False(DropRules.Allowed(true, true, false));
+        Assert.Equal(100, DropRules.SplitUnits(250, 100, 1));
+        Assert.Equal(50, DropRules.SplitLeft(250, 100, 1));
+        Assert.Equal(0, DropRules.SplitUnits(100, 100, 3));
+        Assert.Equal(0, DropRules.SplitUnits(250, 0, 3));
+    }
+
+    [Fact]
+    public void FoodNeedsAFreeStomachSlotUnlessEatenAgain()
+    {
+        var eaten = new List<ConsumeRules.Eaten> { new() { Name = "a" }, new() { Name = "b", Again = true }, new() { Name = "c" } };
+        Assert.False(ConsumeRules.EatNow(eaten, "d", true, 1, true));
+        Assert.True(ConsumeRules.EatNow(eaten, "b", true, 1, true));
+        Assert.False(ConsumeRules.EatNow(eaten, "a", true, 1, true));
+        Assert.True(ConsumeRules.EatNow(null, "d", true, 1, true));
+        Assert.Equal(1, ConsumeRules.NextMead(new[] { new ConsumeRules.Mead { Stack = 1, LevelAllowed = true, Running = true }, new ConsumeRules.Mead { Stack = 1, LevelAllowed = true } }));
+    }
+
+    [Fact]
+    public void PackKeepsItsSlotOrFallsBackToTheFirstWornPack()
+    {
+        var items = new List<string> { "rope", "pack2", "pack1" };
+        Assert.Equal("pack1", PackSlotRules.Restore("pack1", items, i => i.StartsWith("pack"), i => false));
+        Assert.Equal("pack2", PackSlotRules.Restore("gone", items, i => i.StartsWith("pack"), i => true));
+        Assert.Null(PackSlotRules.Restore(null, items, i => i.StartsWith("pack"), i => false));
+        string adopted = null;
+        Assert.False(PackSlotRules.Rewear("pack1", "old", "pack2", i => adopted = i));
+        Assert.True(PackSlotRules.Rewear(null, "old", "old", i => adopted = i));
+        Assert.Equal("old", adopted);
+    }
+}
