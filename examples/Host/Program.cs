@@ -1,0 +1,100 @@
+// The start: plays BepInEx (loads the plug-in by its [BepInPlugin] attribute and drives frames)
+// and the game (a world, a local player and one command a line from standard input).
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using BepInEx;
+using UnityEngine;
+
+static class Program
+{
+    // The stand-in game's item prefabs: name, stack size, unit weight.
+    static readonly (string Name, int Stack, float Weight)[] Prefabs =
+    {
+        ("Wood", 50, 2f), ("Stone", 50, 2f), ("Resin", 100, 0.3f), ("Coins", 999, 0.01f),
+        ("Raspberry", 50, 0.1f), ("AxeStone", 1, 2f), ("ShieldWood", 1, 4f), ("ArmorLeatherChest", 1, 5f),
+    };
+
+    static void Main(string[] args)
+    {
+        Paths.ConfigPath = Path.GetFullPath(args.Length > 0 ? args[0] : Path.Combine("BepInEx", "config"));
+        Directory.CreateDirectory(Paths.ConfigPath);
+
+        var world = new GameObject("_World");
+        ZNet.instance = world.AddComponent<ZNet>();
+        ZNet.instance.m_worldUID = 1;
+        ObjectDB.instance = world.AddComponent<ObjectDB>();
+        foreach (var p in Prefabs)
+        {
+            var prefab = new GameObject(p.Name);
+            var drop = prefab.AddComponent<ItemDrop>();
+            drop.m_itemData.m_shared.m_name = p.Name;
+            drop.m_itemData.m_shared.m_maxStackSize = p.Stack;
+            drop.m_itemData.m_shared.m_weight = p.Weight;
+            drop.m_itemData.m_dropPrefab = prefab;
+            prefab.SetActive(false);
+            ObjectDB.instance.m_items.Add(prefab);
+        }
+        Player.m_localPlayer = new GameObject("Player").AddComponent<Player>();
+
+        LoadPlugins();
+        GameObject.RunFrame(0.02f);
+
+        string line;
+        while ((line = Console.ReadLine()) != null)
+        {
+            var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            if (words.Length == 0) continue;
+            if (words[0] == "quit") break;
+            try { Run(words); }
+            catch (Exception e) { Console.WriteLine("error: " + e.Message); }
+        }
+    }
+
+    // As BepInEx does: every class with [BepInPlugin] in the plug-in's assembly, on its own GameObject.
+    static void LoadPlugins()
+    {
+        var assembly = typeof(CyriBex.Inventory.DropRules).Assembly;
+        var plugins = assembly.GetTypes().Where(t => t.GetCustomAttribute<BepInPlugin>() != null && typeof(BaseUnityPlugin).IsAssignableFrom(t)).ToArray();
+        if (plugins.Length == 0) Console.WriteLine("no plug-in found in " + assembly.GetName().Name);
+        foreach (var type in plugins)
+        {
+            var meta = type.GetCustomAttribute<BepInPlugin>();
+            Console.WriteLine("loading " + meta.Name + " " + meta.Version);
+            new GameObject(meta.GUID).AddComponent(type);
+        }
+    }
+
+    static void Run(string[] w)
+    {
+        switch (w[0])
+        {
+            case "help":
+                Console.WriteLine("help | frames N | give ITEM COUNT | inv | quit");
+                Console.WriteLine("items: " + string.Join(", ", Prefabs.Select(p => p.Name)));
+                break;
+            case "frames":
+                for (int i = 0, n = int.Parse(w[1]); i < n; i++) GameObject.RunFrame(0.02f);
+                Console.WriteLine("time " + Time.time.ToString("0.00"));
+                break;
+            case "give":
+                var prefab = ObjectDB.instance.GetItemPrefab(w.Length > 1 ? w[1] : "");
+                if (prefab == null) { Console.WriteLine("error: no item " + (w.Length > 1 ? w[1] : "")); break; }
+                var item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
+                item.m_stack = w.Length > 2 ? int.Parse(w[2]) : 1;
+                bool all = Player.m_localPlayer.GetInventory().AddItem(item);
+                Console.WriteLine(all ? $"gave {item.m_stack} {item.m_shared.m_name}" : "inventory full: not all of it fit");
+                break;
+            case "inv":
+                var inv = Player.m_localPlayer.GetInventory();
+                foreach (var i in inv.GetAllItems().OrderBy(i => i.m_gridPos.y).ThenBy(i => i.m_gridPos.x))
+                    Console.WriteLine($"{i.m_gridPos} {i.m_shared.m_name} x{i.m_stack} weight {i.GetWeight():0.##}");
+                Console.WriteLine($"total weight {inv.GetTotalWeight():0.##}");
+                break;
+            default:
+                Console.WriteLine("error: unknown command " + w[0] + " (help lists them)");
+                break;
+        }
+    }
+}
