@@ -79,8 +79,9 @@ static class Program
                 Console.WriteLine("time " + Time.time.ToString("0.00"));
                 break;
             case "give":
-                var prefab = ObjectDB.instance.GetItemPrefab(w.Length > 1 ? w[1] : "");
-                if (prefab == null) { Console.WriteLine("error: no item " + (w.Length > 1 ? w[1] : "")); break; }
+                var itemName = w.Length > 1 ? w[1] : "";
+                var prefab = ObjectDB.instance.GetItemPrefab(itemName);
+                if (prefab == null) { Console.WriteLine("error: no item " + itemName); break; }
                 var item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
                 item.m_stack = w.Length > 2 ? int.Parse(w[2]) : 1;
                 bool all = Player.m_localPlayer.GetInventory().AddItem(item);
