@@ -10,10 +10,6 @@ using Object = UnityEngine.Object;
 
 namespace CyriBex.Inventory
 {
-    public enum HeaderIcon { Texts, Skills, Trophies, Achievements }
-
-    public enum HeaderTarget { Native, ColumnTab, HostTab }
-
     /// <summary>
     /// Decides where the inventory header's Texts, Skills, Trophies and Achievements buttons lead and how they are laid out.
     /// </summary>
