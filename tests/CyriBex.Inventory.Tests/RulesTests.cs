@@ -50,4 +50,37 @@ public class RulesTests
         Assert.True(PackSlotRules.Rewear(null, "old", "old", i => adopted = i));
         Assert.Equal("old", adopted);
     }
+    [Fact]
+    public void BaseCarryRoundsToTheStepAndKeepsTheOwnValueAtNative()
+    {
+        Assert.Equal(450f, BaseCarryRules.Limit(437f, 280f));
+        Assert.Equal(1000f, BaseCarryRules.Limit(1180f, 280f));
+        Assert.Equal(100f, BaseCarryRules.Limit(20f, 280f));
+        Assert.Equal(280f, BaseCarryRules.Limit(310f, 280f));
+        Assert.Equal(280f, BaseCarryRules.Limit(float.NaN, 280f));
+    }
+
+    [Fact]
+    public void AutoFoodTakesTheFirstAllowedFoodNotYetEaten()
+    {
+        var slots = new List<AutoFoodRules.Candidate> {
+            new() { Name = "Honey", Stack = 0, Food = true, NativeAllowed = true },
+            new() { Name = "Berries", Stack = 3, Food = true, NativeAllowed = true },
+            new() { Name = "Meat", Stack = 2, Food = true, NativeAllowed = false },
+            new() { Name = "Bread", Stack = 1, Food = true, NativeAllowed = true } };
+        Assert.Equal(3, AutoFoodRules.Choose(new List<string> { "Berries" }, slots));
+        Assert.Equal(-1, AutoFoodRules.Choose(new List<string> { "a", "b", "c" }, slots));
+        Assert.False(AutoFoodRules.CanRun(true, false, true, false));
+    }
+
+    [Fact]
+    public void TidyPicksTheChestHoldingMostAboveTheOwn()
+    {
+        var own = ChestTidyRules.Counts(new[] { new KeyValuePair<string, int>("Wood", 5), new KeyValuePair<string, int>("Wood", -2) });
+        Assert.Equal(5, own["Wood"]);
+        var others = new List<IDictionary<string, int>> { new Dictionary<string, int> { ["Wood"] = 2 }, null,
+            new Dictionary<string, int> { ["Wood"] = 7 }, new Dictionary<string, int> { ["Wood"] = 7 } };
+        Assert.Equal(2, ChestTidyRules.Target("Wood", own, others));
+        Assert.Equal(-1, ChestTidyRules.Target("Stone", own, others));
+    }
 }
