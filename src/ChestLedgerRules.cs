@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using cyribex.core;
+using CyriBex.Core;
 
 namespace CyriBex.Inventory
 {

@@ -1,5 +1,5 @@
 using System;
-using cyribex.core;
+using CyriBex.Core;
 
 namespace CyriBex.Inventory
 {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using cyribex.core;
+using CyriBex.Core;
 
 namespace CyriBex.Inventory
 {

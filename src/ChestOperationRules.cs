@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
-using cyribex.core;
+using CyriBex.Core;
 
 namespace CyriBex.Inventory
 {

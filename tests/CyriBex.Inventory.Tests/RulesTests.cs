@@ -83,4 +83,19 @@ public class RulesTests
         Assert.Equal(2, ChestTidyRules.Target("Wood", own, others));
         Assert.Equal(-1, ChestTidyRules.Target("Stone", own, others));
     }
+    [Fact]
+    public void ChestOperationsTakeOnlyWireKindsAndBoundThePut()
+    {
+        Assert.True(ChestOperationRules.Kind(ReqKind.Put));
+        Assert.False(ChestOperationRules.Kind(ReqKind.Take));
+        Assert.False(ChestOperationRules.Readable(4));
+        Assert.False(ChestOperationRules.Trusted(false, 5));
+        Assert.Equal(5, ChestOperationRules.PutAmount(30, 45, 50, true, true, false, false));
+        Assert.Equal(0, ChestOperationRules.PutAmount(30, 0, 50, false, true, false, true));
+        Assert.Equal(0, ChestOperationRules.PutAmount(30, 60, 50, true, true, false, false));
+        var a = new Dictionary<string, string> { ["b"] = "2", ["a"] = "1" };
+        var b = new SortedDictionary<string, string>(a);
+        Assert.Equal(ChestOperationRules.ItemKey("Wood", 1, 0, 7, null, 3, 1f, a), ChestOperationRules.ItemKey("Wood", 1, 0, 7, "", 3, 1f, b));
+        Assert.NotEqual(ChestOperationRules.ItemKey("Wood", 1, 0, 7, null, 3, 1f, a), ChestOperationRules.ItemKey("Wood", 1, 0, 7, null, 3, 0.5f, a));
+    }
 }
