@@ -98,4 +98,24 @@ public class RulesTests
         Assert.Equal(ChestOperationRules.ItemKey("Wood", 1, 0, 7, null, 3, 1f, a), ChestOperationRules.ItemKey("Wood", 1, 0, 7, "", 3, 1f, b));
         Assert.NotEqual(ChestOperationRules.ItemKey("Wood", 1, 0, 7, null, 3, 1f, a), ChestOperationRules.ItemKey("Wood", 1, 0, 7, null, 3, 0.5f, a));
     }
+    [Fact]
+    public void StackAnswerIsOursOnlyForTheChestWeAskedAndHold()
+    {
+        Assert.Equal(StackAnswer.Game, ChestStackRules.Answer(true, true, 1, true, true));
+        Assert.Equal(StackAnswer.Defer, ChestStackRules.Answer(true, false, 0, true, true, false));
+        Assert.Equal(StackAnswer.Nothing, ChestStackRules.Answer(false, false, 1, true, true));
+        Assert.Equal(StackAnswer.Nothing, ChestStackRules.Answer(true, false, 1, false, true));
+        Assert.Equal(StackAnswer.Stack, ChestStackRules.Answer(true, false, 1, true, true));
+        Assert.Equal(StackAnswer.Defer, ChestStackRules.Answer(true, false, 1, true, true, false));
+        Assert.Equal(0, ChestStackRules.Outstanding(3, 5f, 4f));
+    }
+
+    [Fact]
+    public void SlotModifierSplitBeatsMoveAndDropBeatsSplit()
+    {
+        Assert.Equal(SlotModifier.Split, SlotInputRules.Mouse(true, true));
+        Assert.Equal(SlotModifier.Move, SlotInputRules.Mouse(false, true));
+        Assert.Equal(SlotModifier.Drop, SlotInputRules.Gamepad(true, true));
+        Assert.Equal(SlotModifier.Select, SlotInputRules.Gamepad(false, false));
+    }
 }
