@@ -118,4 +118,20 @@ public class RulesTests
         Assert.Equal(SlotModifier.Drop, SlotInputRules.Gamepad(true, true));
         Assert.Equal(SlotModifier.Select, SlotInputRules.Gamepad(false, false));
     }
+    [Fact]
+    public void NativeChestStaysWhileAViewOrAGrantHoldsIt()
+    {
+        var loads = new ChestNativeLoads<object, int>();
+        object a = new object(), b = new object(), c = new object();
+        loads.Add(1); loads.Track(a, 1); loads.Track(b, 1);
+        loads.Unload(a);
+        Assert.True(loads.Contains(1));
+        loads.Unload(b);
+        Assert.False(loads.Contains(1));
+        Assert.True(loads.RecordGrant(2));
+        Assert.False(loads.RecordGrant(2));
+        loads.Track(c, 2); loads.Unload(c);
+        Assert.True(loads.Contains(2));
+        Assert.Equal(new[] { 30.0, 60.0, 240.0, 300.0 }, new[] { 1, 2, 4, 5 }.Select(ChestAskRules.Rest));
+    }
 }
