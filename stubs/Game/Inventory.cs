@@ -58,5 +58,48 @@ public class Inventory
         return removed;
     }
 
+    // The save format: version 110, the item count as a ushort, then per item its prefab name,
+    // stack, quality, cell, equipped flag and custom data.
+    public void Save(ZPackage pkg)
+    {
+        pkg.Write(110);
+        pkg.Write((ushort)m_inventory.Count);
+        foreach (var item in m_inventory)
+        {
+            pkg.Write(item.m_dropPrefab != null ? item.m_dropPrefab.name : item.m_shared.m_name);
+            pkg.Write(item.m_stack);
+            pkg.Write(item.m_quality);
+            pkg.Write(item.m_gridPos.x);
+            pkg.Write(item.m_gridPos.y);
+            pkg.Write(item.m_equipped);
+            pkg.Write(item.m_customData.Count);
+            foreach (var kv in item.m_customData) { pkg.Write(kv.Key); pkg.Write(kv.Value); }
+        }
+    }
+
+    // Replaces the items with those saved; items whose prefab ObjectDB does not know are dropped.
+    public void Load(ZPackage pkg)
+    {
+        pkg.ReadInt();
+        int count = pkg.ReadUShort();
+        m_inventory.Clear();
+        for (int i = 0; i < count; i++)
+        {
+            string prefab = pkg.ReadString();
+            int stack = pkg.ReadInt(), quality = pkg.ReadInt(), x = pkg.ReadInt(), y = pkg.ReadInt();
+            bool equipped = pkg.ReadBool();
+            var custom = new Dictionary<string, string>();
+            for (int n = pkg.ReadInt(); n > 0; n--) custom[pkg.ReadString()] = pkg.ReadString();
+            var drop = ObjectDB.instance?.GetItemPrefab(prefab)?.GetComponent<ItemDrop>();
+            if (drop == null) continue;
+            var item = drop.m_itemData.Clone();
+            item.m_dropPrefab = drop.gameObject;
+            item.m_stack = stack; item.m_quality = quality; item.m_gridPos = new Vector2i(x, y);
+            item.m_equipped = equipped; item.m_customData = custom;
+            m_inventory.Add(item);
+        }
+        Changed();
+    }
+
     public void Changed() => m_onChanged?.Invoke();
 }

@@ -1,0 +1,122 @@
+// Stands in for the game's networked object data: ZDO (values keyed by a stable hash of their
+// name, with owner and revision counters), ZDOMan (this peer's session and every ZDO by id),
+// ZNetView (the component that ties a GameObject to its ZDO) and the ZDOVars value names.
+using System.Collections.Generic;
+using UnityEngine;
+
+public class ZDO
+{
+    public ZDOID m_uid;
+    readonly Dictionary<int, object> m_values = new Dictionary<int, object>();
+    readonly int m_prefab;
+    readonly Vector3 m_position;
+    long m_owner;
+
+    internal ZDO(ZDOID uid, Vector3 position, int prefab) { m_uid = uid; m_position = position; m_prefab = prefab; }
+
+    // DataRevision counts value changes, OwnerRevision owner changes.
+    public uint DataRevision { get; private set; }
+    public ushort OwnerRevision { get; private set; }
+
+    public void IncreaseDataRevision() => DataRevision++;
+
+    public long GetOwner() => m_owner;
+    public bool HasOwner() => m_owner != 0L;
+    public bool IsOwner() => m_owner != 0L && m_owner == ZDOMan.GetSessionID();
+
+    public void SetOwner(long uid)
+    {
+        if (m_owner == uid) return;
+        m_owner = uid;
+        OwnerRevision++;
+    }
+
+    public Vector3 GetPosition() => m_position;
+    public int GetPrefab() => m_prefab;
+
+    T Get<T>(int hash, T defaultValue) => m_values.TryGetValue(hash, out var v) && v is T t ? t : defaultValue;
+
+    void SetValue(int hash, object value)
+    {
+        if (m_values.TryGetValue(hash, out var old) && Equals(old, value)) return;
+        m_values[hash] = value;
+        IncreaseDataRevision();
+    }
+
+    public int GetInt(int hash, int defaultValue = 0) => Get(hash, defaultValue);
+    public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
+    public long GetLong(int hash, long defaultValue = 0L) => Get(hash, defaultValue);
+    public long GetLong(string name, long defaultValue = 0L) => GetLong(name.GetStableHashCode(), defaultValue);
+    public float GetFloat(int hash, float defaultValue = 0f) => Get(hash, defaultValue);
+    public float GetFloat(string name, float defaultValue = 0f) => GetFloat(name.GetStableHashCode(), defaultValue);
+    public string GetString(int hash, string defaultValue = "") => Get(hash, defaultValue);
+    public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
+    public byte[] GetByteArray(int hash, byte[] defaultValue = null) => Get(hash, defaultValue);
+    public byte[] GetByteArray(string name, byte[] defaultValue = null) => GetByteArray(name.GetStableHashCode(), defaultValue);
+
+    // A bool is kept as the int 1 or 0, so GetInt reads it too.
+    public bool GetBool(int hash, bool defaultValue = false) => GetInt(hash, defaultValue ? 1 : 0) != 0;
+    public bool GetBool(string name, bool defaultValue = false) => GetBool(name.GetStableHashCode(), defaultValue);
+
+    public void Set(int hash, int value) => SetValue(hash, value);
+    public void Set(int hash, long value) => SetValue(hash, value);
+    public void Set(int hash, float value) => SetValue(hash, value);
+    public void Set(int hash, bool value) => SetValue(hash, value ? 1 : 0);
+    public void Set(int hash, string value) => SetValue(hash, value);
+    public void Set(int hash, byte[] value) => SetValue(hash, value);
+    public void Set(string name, int value) => Set(name.GetStableHashCode(), value);
+    public void Set(string name, long value) => Set(name.GetStableHashCode(), value);
+    public void Set(string name, float value) => Set(name.GetStableHashCode(), value);
+    public void Set(string name, bool value) => Set(name.GetStableHashCode(), value);
+    public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
+    public void Set(string name, byte[] value) => Set(name.GetStableHashCode(), value);
+}
+
+public class ZDOMan
+{
+    public static ZDOMan instance;
+    readonly long m_sessionID;
+    uint m_nextUid = 1;
+    readonly Dictionary<ZDOID, ZDO> m_objectsByID = new Dictionary<ZDOID, ZDO>();
+
+    public ZDOMan(long sessionID) { m_sessionID = sessionID; instance = this; }
+
+    public static long GetSessionID() => instance?.m_sessionID ?? 0L;
+
+    public ZDO GetZDO(ZDOID id) => id.IsNone() ? null : m_objectsByID.GetValueOrDefault(id);
+
+    // A new ZDO made and owned by this peer.
+    internal ZDO CreateNewZDO(Vector3 position, int prefab)
+    {
+        var zdo = new ZDO(new ZDOID(m_sessionID, m_nextUid++), position, prefab);
+        zdo.SetOwner(m_sessionID);
+        m_objectsByID.Add(zdo.m_uid, zdo);
+        return zdo;
+    }
+}
+
+public class ZNetView : MonoBehaviour
+{
+    ZDO m_zdo;
+
+    // Without a ZDOMan (no network up) the view has no ZDO and is not valid, as in the game.
+    void Awake() => m_zdo = ZDOMan.instance?.CreateNewZDO(transform.position, name.GetStableHashCode());
+
+    public ZDO GetZDO() => m_zdo;
+    public bool IsValid() => m_zdo != null;
+    public bool IsOwner() => m_zdo != null && m_zdo.IsOwner();
+}
+
+public static class ZDOVars
+{
+    public static readonly int s_items = "items".GetStableHashCode();
+    public static readonly int s_inUse = "InUse".GetStableHashCode();
+    public static readonly int s_creator = "creator".GetStableHashCode();
+    public static readonly int s_owner = "owner".GetStableHashCode();
+    public static readonly int s_playerID = "playerID".GetStableHashCode();
+    public static readonly int s_dead = "dead".GetStableHashCode();
+    public static readonly int s_enabled = "enabled".GetStableHashCode();
+    public static readonly int s_permitted = "permitted".GetStableHashCode();
+    public static readonly int s_snow = "snow".GetStableHashCode();
+    public static readonly int s_state = "state".GetStableHashCode();
+}
