@@ -17,7 +17,7 @@ public class Container : MonoBehaviour
     public bool m_inUse;
     public uint m_lastRevision = uint.MaxValue;
 
-    void Awake()
+    public void Awake()
     {
         m_nview = GetComponent<ZNetView>();
         m_inventory = new Inventory(m_name, m_width, m_height);
@@ -30,17 +30,19 @@ public class Container : MonoBehaviour
     public Inventory GetInventory() => m_inventory;
     public bool IsInUse() => m_inUse;
     public bool IsOwner() => m_nview.IsOwner();
+    public string GetHoverName() => m_name;
+    public string GetHoverText() => m_inventory.GetAllItems().Count == 0 ? m_name + " (empty)" : m_name;
 
     // Public chests open for everyone, private ones for their creator only.
     public bool CheckAccess(long playerID)
         => m_privacy == PrivacySetting.Public || m_nview.GetZDO().GetLong(ZDOVars.s_creator, 0L) == playerID;
 
-    void CheckForChanges()
+    public void CheckForChanges()
     {
         if (m_nview != null && m_nview.IsValid() && m_nview.GetZDO().DataRevision != m_lastRevision) Load();
     }
 
-    void OnContainerChanged()
+    public void OnContainerChanged()
     {
         if (m_loading || !IsOwner()) return;
         Save();
@@ -55,15 +57,17 @@ public class Container : MonoBehaviour
         m_lastRevision = zdo.DataRevision;
     }
 
-    public void Load()
+    // True when the items were read again from the ZDO.
+    public bool Load()
     {
         var zdo = m_nview.GetZDO();
-        if (zdo.DataRevision == m_lastRevision) return;
+        if (zdo.DataRevision == m_lastRevision) return false;
         m_lastRevision = zdo.DataRevision;
         byte[] items = zdo.GetByteArray(ZDOVars.s_items);
-        if (items == null) return;
+        if (items == null) return false;
         m_loading = true;
-        m_inventory.Load(new ZPackage(items));
-        m_loading = false;
+        try { m_inventory.Load(new ZPackage(items)); }
+        finally { m_loading = false; }
+        return true;
     }
 }

@@ -16,10 +16,23 @@ public class Player : Humanoid
 public class ZNet : MonoBehaviour
 {
     public static ZNet instance;
+    public static bool IsSinglePlayer = true;
     public long m_worldUID;
+    public bool m_isServer = true, m_isDedicated;
 
     // Brings up this peer's ZDOMan with a random session id, so ZNetViews made later get ZDOs.
     void Awake() => new ZDOMan(System.Random.Shared.NextInt64(1, long.MaxValue));
 
     public long GetWorldUID() => m_worldUID;
+    public static long GetUID() => ZDOMan.GetSessionID();
+    public bool IsServer() => m_isServer;
+    public bool IsDedicated() => m_isDedicated;
+
+    // Leaving the world takes the network down: no ZDOMan any more.
+    public void Shutdown() => ZDOMan.instance = null;
+
+    public void OnDestroy()
+    {
+        if (instance == this) instance = null;
+    }
 }

@@ -27,9 +27,11 @@ public class ZDO
     public void SetOwner(long uid)
     {
         if (m_owner == uid) return;
-        m_owner = uid;
+        SetOwnerInternal(uid);
         OwnerRevision++;
     }
+
+    public void SetOwnerInternal(long uid) => m_owner = uid;
 
     public Vector3 GetPosition() => m_position;
     public int GetPrefab() => m_prefab;
@@ -54,6 +56,12 @@ public class ZDO
     public byte[] GetByteArray(int hash, byte[] defaultValue = null) => Get(hash, defaultValue);
     public byte[] GetByteArray(string name, byte[] defaultValue = null) => GetByteArray(name.GetStableHashCode(), defaultValue);
 
+    public bool GetByteArray(int hash, out byte[] value)
+    {
+        value = Get<byte[]>(hash, null);
+        return value != null;
+    }
+
     // A bool is kept as the int 1 or 0, so GetInt reads it too.
     public bool GetBool(int hash, bool defaultValue = false) => GetInt(hash, defaultValue ? 1 : 0) != 0;
     public bool GetBool(string name, bool defaultValue = false) => GetBool(name.GetStableHashCode(), defaultValue);
@@ -63,7 +71,7 @@ public class ZDO
     public void Set(int hash, float value) => SetValue(hash, value);
     public void Set(int hash, bool value) => SetValue(hash, value ? 1 : 0);
     public void Set(int hash, string value) => SetValue(hash, value);
-    public void Set(int hash, byte[] value) => SetValue(hash, value);
+    public void Set(int hash, byte[] bytes) => SetValue(hash, bytes);
     public void Set(string name, int value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, long value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, float value) => Set(name.GetStableHashCode(), value);
@@ -97,10 +105,24 @@ public class ZDOMan
 
 public class ZNetView : MonoBehaviour
 {
+    // Set while making objects that must stay offline (previews): their views get no ZDO.
+    public static bool m_forceDisableInit;
     ZDO m_zdo;
 
     // Without a ZDOMan (no network up) the view has no ZDO and is not valid, as in the game.
-    void Awake() => m_zdo = ZDOMan.instance?.CreateNewZDO(transform.position, name.GetStableHashCode());
+    void Awake()
+    {
+        if (!m_forceDisableInit) m_zdo = ZDOMan.instance?.CreateNewZDO(transform.position, name.GetStableHashCode());
+    }
+
+    // The ZDO stays with ZDOMan; this view just lets go of it.
+    public void OnDestroy() => ResetZDO();
+    public void ResetZDO() => m_zdo = null;
+
+    public void ClaimOwnership()
+    {
+        if (m_zdo != null && !m_zdo.IsOwner()) m_zdo.SetOwner(ZDOMan.GetSessionID());
+    }
 
     public ZDO GetZDO() => m_zdo;
     public bool IsValid() => m_zdo != null;
