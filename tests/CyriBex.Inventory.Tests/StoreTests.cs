@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using CyriBex.Inventory;
@@ -83,5 +84,20 @@ public class StoreTests
             Assert.False(File.Exists(path + ".tmp"));
         }
         finally { Directory.Delete(dir, true); }
+    }
+    [Fact]
+    public void ChestSaveHeadRoundTripsForItsWorldAndAsksARestartOnANewGeneration()
+    {
+        var head = new ChestSaveHead { FileId = Guid.NewGuid(), Session = 5, Generation = 2, Loaded = 1, Committed = 3 };
+        var read = ChestSaveHead.Read(new ZPackage(head.Write(7).GetArray()), 7);
+        Assert.Equal((head.FileId, 5L, 2L, 1u, 3u), (read.FileId, read.Session, read.Generation, read.Loaded, read.Committed));
+        Assert.Null(ChestSaveHead.Read(new ZPackage(head.Write(7).GetArray()), 8));
+        var character = new Dictionary<string, string>();
+        var restarts = new List<bool>();
+        head.Observe(character, 7, restarts.Add);
+        head.Observe(character, 7, restarts.Add);
+        head.Generation = 3;
+        head.Observe(character, 7, restarts.Add);
+        Assert.Equal(new[] { false, false, true }, restarts);
     }
 }
