@@ -22,7 +22,10 @@ public class Container : MonoBehaviour
         m_nview = GetComponent<ZNetView>();
         m_inventory = new Inventory(m_name, m_width, m_height);
         m_inventory.m_onChanged = OnContainerChanged;
-        if (m_nview != null && m_nview.IsValid()) Load();
+        if (m_nview == null || !m_nview.IsValid()) return;
+        m_nview.Register<long>("RPC_RequestStack", RPC_RequestStack);
+        m_nview.Register<bool>("RPC_StackResponse", RPC_StackResponse);
+        Load();
     }
 
     void Update() => CheckForChanges();
@@ -36,6 +39,19 @@ public class Container : MonoBehaviour
     // Public chests open for everyone, private ones for their creator only.
     public bool CheckAccess(long playerID)
         => m_privacy == PrivacySetting.Public || m_nview.GetZDO().GetLong(ZDOVars.s_creator, 0L) == playerID;
+
+    // The owner grants stacking when the chest is free and the player may open it.
+    public void RPC_RequestStack(long uid, long playerID)
+    {
+        if (!m_nview.IsOwner()) return;
+        m_nview.InvokeRPC(uid, "RPC_StackResponse", !IsInUse() && CheckAccess(playerID));
+    }
+
+    // Granted: the local player's piles top up the matching stacks in the chest.
+    public void RPC_StackResponse(long uid, bool granted)
+    {
+        if (granted && Player.m_localPlayer != null) m_inventory.StackAll(Player.m_localPlayer.GetInventory(), true);
+    }
 
     public void CheckForChanges()
     {

@@ -58,6 +58,23 @@ public class Inventory
         return removed;
     }
 
+    // Moves unequipped items of fromInventory onto stacks of the same item and quality here, as far
+    // as they have room; returns how many items moved.
+    public int StackAll(Inventory fromInventory, bool message)
+    {
+        int moved = 0;
+        foreach (var item in fromInventory.m_inventory.Where(i => !i.m_equipped).ToList())
+            foreach (var s in m_inventory.Where(i => i.m_shared.m_name == item.m_shared.m_name && i.m_quality == item.m_quality))
+            {
+                int n = Math.Min(item.m_stack, s.m_shared.m_maxStackSize - s.m_stack);
+                if (n <= 0) continue;
+                s.m_stack += n; item.m_stack -= n; moved += n;
+                if (item.m_stack == 0) { fromInventory.m_inventory.Remove(item); break; }
+            }
+        if (moved > 0) { fromInventory.Changed(); Changed(); }
+        return moved;
+    }
+
     // The save format: version 110, the item count as a ushort, then per item its prefab name,
     // stack, quality, cell, equipped flag and custom data.
     public void Save(ZPackage pkg)

@@ -1,6 +1,7 @@
 // Stands in for the game's networked object data: ZDO (values keyed by a stable hash of their
 // name, with owner and revision counters), ZDOMan (this peer's session and every ZDO by id),
-// ZNetView (the component that ties a GameObject to its ZDO) and the ZDOVars value names.
+// ZNetView (the component that ties a GameObject to its ZDO and delivers its RPCs) and the ZDOVars value names.
+using System;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -118,6 +119,25 @@ public class ZNetView : MonoBehaviour
     // The ZDO stays with ZDOMan; this view just lets go of it.
     public void OnDestroy() => ResetZDO();
     public void ResetZDO() => m_zdo = null;
+
+    // RPC handlers by the stable hash of their name; each takes the sender and the arguments.
+    public Dictionary<int, Action<long, object[]>> m_functions = new Dictionary<int, Action<long, object[]>>();
+
+    public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = (sender, args) => f(sender, (T)args[0]);
+
+    // Without a target the call goes to the ZDO's owner.
+    public void InvokeRPC(string method, params object[] parameters) => InvokeRPC(m_zdo?.GetOwner() ?? 0L, method, parameters);
+
+    // This world has one peer: a call reaches its handler only when it targets this peer (or 0,
+    // everybody). Packages go as copies read from the start, as if sent over the wire.
+    public void InvokeRPC(long targetID, string method, params object[] parameters)
+    {
+        long self = ZDOMan.GetSessionID();
+        if (m_zdo == null || targetID != 0L && targetID != self) return;
+        if (!m_functions.TryGetValue(method.GetStableHashCode(), out var f)) return;
+        var args = Array.ConvertAll(parameters, a => a is ZPackage p ? new ZPackage(p.GetArray()) : a);
+        f(self, args);
+    }
 
     public void ClaimOwnership()
     {
