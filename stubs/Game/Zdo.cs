@@ -1,6 +1,7 @@
 // Stands in for the game's networked object data: ZDO (values keyed by a stable hash of their
 // name, with owner and revision counters), ZDOMan (this peer's session and every ZDO by id),
-// ZNetView (the component that ties a GameObject to its ZDO and delivers its RPCs) and the ZDOVars value names.
+// ZNetView (the component that ties a GameObject to its ZDO and delivers its RPCs) and the
+// ZDOVars value names.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -93,6 +94,10 @@ public class ZDOMan
     public static long GetSessionID() => instance?.m_sessionID ?? 0L;
 
     public ZDO GetZDO(ZDOID id) => id.IsNone() ? null : m_objectsByID.GetValueOrDefault(id);
+
+    // Sends a ZDO to a peer at once. This world has one peer, which already holds every ZDO, so
+    // there is no one to send to.
+    public void ForceSendZDO(long peerID, ZDOID id) { }
 
     // A new ZDO made and owned by this peer.
     internal ZDO CreateNewZDO(Vector3 position, int prefab)
