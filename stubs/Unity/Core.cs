@@ -20,6 +20,10 @@ namespace UnityEngine
 
         public static void DontDestroyOnLoad(Object obj) { }
 
+        // Components of type T on active objects.
+        public static T[] FindObjectsOfType<T>() where T : Component =>
+            GameObject.All.ToArray().Where(g => g.activeSelf).SelectMany(g => g.Components).OfType<T>().ToArray();
+
         public static implicit operator bool(Object obj) => obj is not null && !obj.destroyed;
     }
 
