@@ -49,3 +49,10 @@ public class ObjectDB : MonoBehaviour
 
     public GameObject GetItemPrefab(string name) => m_items.Find(p => p.name == name);
 }
+
+// A fish lying on land can be picked up; one in the water swims.
+public class Fish : MonoBehaviour
+{
+    public bool m_outOfWater;
+    public bool IsOutOfWater() => m_outOfWater;
+}

@@ -6,11 +6,17 @@ public class Humanoid : MonoBehaviour
 {
     protected Inventory m_inventory = new Inventory("Inventory", 8, 4);
     public Inventory GetInventory() => m_inventory;
+    public float m_health = 25f;
+    public bool IsDead() => m_health <= 0f;
 }
 
 public class Player : Humanoid
 {
     public static Player m_localPlayer;
+    public long m_playerID = System.Random.Shared.NextInt64(1, long.MaxValue);
+    public bool m_teleporting;
+    public long GetPlayerID() => m_playerID;
+    public bool IsTeleporting() => m_teleporting;
 }
 
 public class ZNet : MonoBehaviour

@@ -32,6 +32,7 @@ namespace UnityEngine
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject?.transform;
         public T GetComponent<T>() where T : class => gameObject?.GetComponent<T>();
+        public bool TryGetComponent<T>(out T component) where T : class => (component = GetComponent<T>()) != null;
     }
 
     public class Behaviour : Component

@@ -134,4 +134,19 @@ public class RulesTests
         Assert.True(loads.Contains(2));
         Assert.Equal(new[] { 30.0, 60.0, 240.0, 300.0 }, new[] { 1, 2, 4, 5 }.Select(ChestAskRules.Rest));
     }
+    [Fact]
+    public void PickupTakesByWeightStopsAtTheCarrierAndLeavesSwimmingFish()
+    {
+        Assert.True(PickupRules.CanTake(true, false, 280f, 15f, 300f));
+        Assert.False(PickupRules.CanTake(true, false, 290f, 15f, 300f));
+        Assert.Equal(1f, PickupRules.Step(1f, 0.1f));
+        Assert.Equal(40f, PickupRules.Glide(60f));
+        Assert.Equal(PickupRules.Speed, PickupRules.Glide(float.NaN));
+        var drop = new UnityEngine.GameObject("fish").AddComponent<ItemDrop>();
+        Assert.False(PickupRules.SwimmingFish(drop));
+        var fish = drop.gameObject.AddComponent<Fish>();
+        Assert.True(PickupRules.SwimmingFish(drop));
+        fish.m_outOfWater = true;
+        Assert.False(PickupRules.SwimmingFish(drop));
+    }
 }
