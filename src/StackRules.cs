@@ -22,6 +22,8 @@ namespace CyriBex.Inventory {
     public static float Weight(float original, int maximum, int factor) { return maximum > 1 ? original / factor : original; }
   }
 
+  public struct StackRow { public string Item; public int Stack; }
+
   public static class StackTableRules {
     public const string Module = "inventory", Name = "stacks";
     public const int MaxName = 64, MaxStack = 9999, MaxRows = 1024;
