@@ -40,7 +40,7 @@ namespace CyriBex.Core
         readonly BulkTableBounds _bounds;
 
         public string Path { get; }
-        public IReadOnlyList<T> Rows { get; private set; } = Array.Empty<T>();
+        public IReadOnlyList<T> Rows { get; private set; }
         public event Action Changed;
 
         internal BulkTable(string path, BulkRowReader<T> read, BulkTableBounds bounds)

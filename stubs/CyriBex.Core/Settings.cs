@@ -83,8 +83,9 @@ namespace CyriBex.Core
 
         internal static T Add<T>(string page, string key, T row)
         {
-            _rows[page + "." + key] = row;
-            Ledger.Add("setting " + page + "." + key, delegate { _rows.Remove(page + "." + key); });
+            string path = page + "." + key;
+            _rows[path] = row;
+            Ledger.Add("setting " + path, delegate { _rows.Remove(path); });
             return row;
         }
     }
