@@ -3,6 +3,15 @@ namespace CyriBex.Inventory
     /// <summary>
     /// None is zero, so default(GearSlot) is None.
     /// </summary>
+    /// <summary>Where a utility item goes: the native slot, a swap with it, an extra slot, or nowhere.</summary>
+    public enum Wear
+    {
+        Native,
+        Swap,
+        Extra,
+        Refuse
+    }
+
     public enum GearSlot
     {
         None,

@@ -149,4 +149,19 @@ public class RulesTests
         fish.m_outOfWater = true;
         Assert.False(PickupRules.SwimmingFish(drop));
     }
+
+    [Fact]
+    public void StackTableRefusesCoinsAndKeysAndOverridesOnlyStackingItems()
+    {
+        Assert.False(StackTableRules.Read(new Dictionary<string, object> { ["item"] = " Coins ", ["stack"] = 50L }, out _, out var coin));
+        Assert.Equal("coins keep their own limit", coin);
+        Assert.False(StackTableRules.Read(new Dictionary<string, object> { ["item"] = "CryptKey", ["stack"] = 50L }, out _, out _));
+        Assert.False(StackTableRules.Read(new Dictionary<string, object> { ["item"] = "Wood", ["stack"] = 10000L }, out _, out _));
+        Assert.True(StackTableRules.Read(new Dictionary<string, object> { ["item"] = " Wood ", ["stack"] = 300L }, out var row, out _));
+        Assert.Equal("Wood", row.Item);
+        Assert.Equal(1, StackTableRules.Maximum(1, 3, 20));
+        Assert.Equal(20, StackTableRules.Maximum(50, 3, 20));
+        Assert.Equal(65535, StackRules.Maximum(40000, 2));
+        Assert.Equal(2, StackRules.Factor(float.NaN));
+    }
 }
