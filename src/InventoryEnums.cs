@@ -3,6 +3,14 @@ namespace CyriBex.Inventory
     /// <summary>
     /// None is zero, so default(GearSlot) is None.
     /// </summary>
+    /// <summary>Where a chest label edit goes: through the open panel, straight to the chest, or nowhere.</summary>
+    public enum LabelRoute
+    {
+        Panel,
+        Direct,
+        Refused
+    }
+
     /// <summary>Where a utility item goes: the native slot, a swap with it, an extra slot, or nowhere.</summary>
     public enum Wear
     {
