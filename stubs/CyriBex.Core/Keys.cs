@@ -1,6 +1,7 @@
 // Stands in for the core plug-in's key actions: an action is registered under an id with a default
 // binding such as "Ctrl+Q", a settings row may rebind it, and Press runs the action whose binding
-// was pressed (the host calls it where the game would read the keyboard).
+// was pressed (the host calls it where the game would read the keyboard). Hold tells which
+// bindings the host keeps held down.
 using System;
 using System.Collections.Generic;
 
@@ -15,6 +16,13 @@ namespace CyriBex.Core
         }
 
         static readonly Dictionary<string, Entry> _actions = new Dictionary<string, Entry>();
+        static readonly HashSet<string> _held = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+
+        // Fires when an action's binding changes.
+        public static event Action BindingsChanged;
+
+        // True while a settings row waits for a key to bind; nothing rebinds by capture here.
+        public static bool Capturing { get; internal set; }
 
         public static void Register(string id, string binding, Action pressed)
         {
@@ -22,11 +30,38 @@ namespace CyriBex.Core
             Ledger.Add("key " + id, delegate { _actions.Remove(id); });
         }
 
+        // Registers an action that several modules may share: a later registration adds its handler.
+        public static void RegisterShared(string id, string binding, Action pressed)
+        {
+            if (!_actions.TryGetValue(id, out var entry)) { Register(id, binding, pressed); return; }
+            entry.Pressed += pressed;
+            Ledger.Add("key " + id, delegate { entry.Pressed -= pressed; });
+        }
+
         internal static string Default(string id) => _actions.TryGetValue(id, out var entry) ? entry.Default : "";
 
         internal static void Bind(string id, string binding)
         {
-            if (_actions.TryGetValue(id, out var entry)) entry.Binding = binding;
+            if (!_actions.TryGetValue(id, out var entry) || entry.Binding == binding) return;
+            entry.Binding = binding;
+            BindingsChanged?.Invoke();
+        }
+
+        // The binding an action is bound to as shown to the player, or "" when it has none.
+        public static string BindingText(string id) => _actions.TryGetValue(id, out var entry) ? entry.Binding ?? "" : "";
+
+        // Whether the action's binding is held down; an action without a binding answers unbound.
+        public static bool Held(string id, bool unbound)
+        {
+            if (!_actions.TryGetValue(id, out var entry) || string.IsNullOrEmpty(entry.Binding)) return unbound;
+            return _held.Contains(entry.Binding);
+        }
+
+        // The host holds a binding down or lets it go.
+        public static void Hold(string binding, bool down)
+        {
+            if (down) _held.Add(binding);
+            else _held.Remove(binding);
         }
 
         // Runs every action bound to the binding; false when none is.

@@ -13,6 +13,9 @@ namespace CyriBex.Core
 
         public static void Add(string name, Action undo) => _entries.Add(new KeyValuePair<string, Action>(name, undo));
 
+        // Undo for state built while the game runs (caches, per-player data); undone as Add's are.
+        public static void AddRuntime(string name, Action undo) => Add(name, undo);
+
         // Runs every undo action, newest first, and empties the ledger; one failing action does not stop the rest.
         public static void Undo()
         {

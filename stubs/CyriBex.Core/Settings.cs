@@ -3,17 +3,39 @@
 // follow here, so every row holds its local value.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using BepInEx.Configuration;
 
 namespace CyriBex.Core
 {
+    // Who decides a row's value in multiplayer; with no server here each only labels the row.
     public enum SettingPolicy
     {
         Local,
         Synced,
+        AdminFallback,
+        ServerSync,
+        SharedBySpace,
+        ClientLocal,
+        LocalOnly,
+        Required,
+        Server,
+        EffectOnEveryoneInServerMode,
+        HostSync,
+        ServerOnly,
+        SharedWhenHosting,
+        Personal,
     }
 
-    public class Setting<T>
+    // A bound row of any type: its value as text, and whether the settings page shows it.
+    public abstract class SettingRow
+    {
+        internal Func<bool> Shown;
+        public abstract string Text { get; }
+        public bool Visible => Shown == null || Shown();
+    }
+
+    public class Setting<T> : SettingRow
     {
         readonly ConfigEntry<T> _entry;
 
@@ -30,12 +52,16 @@ namespace CyriBex.Core
             get => _entry.Value;
             set => _entry.Value = value;
         }
+
+        public override string Text => _entry.GetSerializedValue();
     }
 
     // A row that binds a key action (registered with Keys) to the binding kept in the config file.
     public sealed class KeySetting : Setting<string>
     {
         public string Action { get; }
+        // The row of the key grid the page shows this binding in, or null.
+        internal string GridRow;
 
         internal KeySetting(ConfigEntry<string> entry, string action) : base(entry)
         {
@@ -43,6 +69,15 @@ namespace CyriBex.Core
             Keys.Bind(action, entry.Value);
             Changed += delegate { Keys.Bind(action, Value); };
         }
+    }
+
+    // Keeps a choice row to one of its options; anything else falls back to the default.
+    sealed class OneOf : AcceptableValueBase
+    {
+        readonly string[] _options;
+        readonly string _fallback;
+        public OneOf(string[] options, string fallback) { _options = options; _fallback = fallback; }
+        public override object Clamp(object value) => _options.Contains(value as string) ? value : _fallback;
     }
 
     public sealed class SettingsPage
@@ -65,21 +100,63 @@ namespace CyriBex.Core
             return Settings.Add(_id, key, new Setting<float>(entry));
         }
 
-        public KeySetting Key(string key, string action, string label, bool advanced)
+        public Setting<bool> Toggle(string key, string label, bool value, SettingPolicy policy = default, bool advanced = false)
+        {
+            var entry = _config.Bind(Title, key, value, new ConfigDescription(label));
+            return Settings.Add(_id, key, new Setting<bool>(entry));
+        }
+
+        public Setting<bool> Toggle(string key, string label, bool value, bool advanced, SettingPolicy policy = default, bool restart = false) =>
+            Toggle(key, label, value, policy, advanced);
+
+        public Setting<string> Choice(string key, string label, string value, string[] options, SettingPolicy policy = default, bool advanced = false)
+        {
+            var entry = _config.Bind(Title, key, value, new ConfigDescription(label + " (" + string.Join(", ", options) + ")", new OneOf(options, value)));
+            return Settings.Add(_id, key, new Setting<string>(entry));
+        }
+
+        public KeySetting Key(string key, string action, string label, bool advanced = false)
         {
             var entry = _config.Bind(Title, key, Keys.Default(action), new ConfigDescription(label));
             return Settings.Add(_id, key, new KeySetting(entry, action));
         }
+
+        // Shows the row only while the parent row is shown and, by default, on; or while the
+        // condition holds for the parent's value as text.
+        public void Depends(SettingRow row, object parent, Func<string, bool> when = null)
+        {
+            if (row == null || parent is not SettingRow above) return;
+            row.Shown = () => above.Visible && (when != null ? when(above.Text) : !string.Equals(above.Text, "false", StringComparison.OrdinalIgnoreCase));
+        }
+
+        public void KeyGrid(KeySetting row, string gridRow) => row.GridRow = gridRow;
     }
 
     public static class Settings
     {
         static readonly Dictionary<string, object> _rows = new Dictionary<string, object>();
+        static readonly Dictionary<ConfigFile, HashSet<string>> _sections = new Dictionary<ConfigFile, HashSet<string>>();
 
-        public static SettingsPage Page(ConfigFile config, string id, string title) => new SettingsPage(config, id, title);
+        // Whether this player may change admin rows; with no server here the local player may.
+        public static bool CanAdmin { get; set; } = true;
+
+        public static SettingsPage Page(ConfigFile config, string id, string title)
+        {
+            if (!_sections.TryGetValue(config, out var titles)) _sections[config] = titles = new HashSet<string>();
+            titles.Add(title);
+            return new SettingsPage(config, id, title);
+        }
 
         // The row bound under "page.key", or null.
         public static object Find(string path) => _rows.TryGetValue(path, out var row) ? row : null;
+
+        // Removes keys that earlier versions wrote from every page section of the config file.
+        public static void DropRetired(ConfigFile config, params string[] keys)
+        {
+            if (!_sections.TryGetValue(config, out var titles)) return;
+            foreach (var title in titles)
+                foreach (var key in keys) config.Remove(new ConfigDefinition(title, key));
+        }
 
         internal static T Add<T>(string page, string key, T row)
         {
