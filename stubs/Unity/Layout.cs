@@ -95,7 +95,7 @@ namespace UnityEngine
     public class CanvasGroup : Behaviour
     {
         public float alpha = 1f;
-        public bool blocksRaycasts = true, interactable = true;
+        public bool blocksRaycasts = true;
     }
 
     public static class Screen

@@ -14,11 +14,6 @@ namespace UnityEngine.UI
 
     public class MaskableGraphic : Graphic { }
 
-    public class Text : MaskableGraphic
-    {
-        public string text;
-    }
-
     public class Image : MaskableGraphic
     {
         public enum Type { Simple, Sliced, Tiled, Filled }
@@ -40,14 +35,24 @@ namespace UnityEngine.UI
         public virtual bool IsInteractable() => interactable;
     }
 
+    public class Button : Selectable { }
+    public class Scrollbar : Selectable { }
+
     public class ScrollRect : UIBehaviour
     {
         public RectTransform content, viewport;
         public bool horizontal = true, vertical = true;
-        public Vector2 velocity;
 
-        public void StopMovement() => velocity = Vector2.zero;
-        public virtual void OnScroll(PointerEventData data) { }
+        // Content here never glides, so there is no motion to stop.
+        public void StopMovement() { }
+
+        // The wheel moves the content along the enabled axes (wheel up moves it down).
+        public virtual void OnScroll(PointerEventData data)
+        {
+            if (content == null) return;
+            var d = data.scrollDelta;
+            content.anchoredPosition += new Vector2(horizontal ? d.x : 0f, vertical ? -d.y : 0f);
+        }
     }
 
     public class LayoutElement : UIBehaviour
@@ -84,6 +89,6 @@ namespace UnityEngine.UI
     {
         public enum FitMode { Unconstrained, MinSize, PreferredSize }
 
-        public FitMode horizontalFit, verticalFit;
+        public FitMode verticalFit;
     }
 }
