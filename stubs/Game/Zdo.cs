@@ -128,7 +128,13 @@ public class ZNetView : MonoBehaviour
     // RPC handlers by the stable hash of their name; each takes the sender and the arguments.
     public Dictionary<int, Action<long, object[]>> m_functions = new Dictionary<int, Action<long, object[]>>();
 
-    public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = (sender, args) => f(sender, (T)args[0]);
+    readonly Dictionary<int, Type[]> m_routed = new Dictionary<int, Type[]>();
+
+    public void Register<T>(string name, Action<long, T> f)
+    {
+        m_functions[name.GetStableHashCode()] = (sender, args) => f(sender, (T)args[0]);
+        m_routed[name.GetStableHashCode()] = new[] { typeof(T) };
+    }
 
     // Without a target the call goes to the ZDO's owner.
     public void InvokeRPC(string method, params object[] parameters) => InvokeRPC(m_zdo?.GetOwner() ?? 0L, method, parameters);
@@ -142,6 +148,13 @@ public class ZNetView : MonoBehaviour
         if (!m_functions.TryGetValue(method.GetStableHashCode(), out var f)) return;
         var args = Array.ConvertAll(parameters, a => a is ZPackage p ? new ZPackage(p.GetArray()) : a);
         f(self, args);
+    }
+
+    // A routed call aimed at this object: its arguments are read in the handler's parameter types.
+    public void HandleRoutedRPC(ZRoutedRpc.RoutedRPCData data)
+    {
+        if (m_routed.TryGetValue(data.m_methodHash, out var types) && m_functions.TryGetValue(data.m_methodHash, out var f))
+            f(data.m_senderPeerID, Array.ConvertAll(types, t => ZRoutedRpc.Read(data.m_parameters, t)));
     }
 
     public void ClaimOwnership()

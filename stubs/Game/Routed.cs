@@ -1,0 +1,128 @@
+// Stands in for the game's routed network: ZRoutedRpc (calls by method name to a peer or to
+// everybody, delivered here in-process to the handlers registered on this machine), the peer
+// and connection types ZNetPeer and ZRpc, ZNetScene (prefabs by name and the live object of a
+// ZDO) and the sector coordinate Vector2s.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+public class ZRpc { }
+
+public class ZNetPeer
+{
+    public ZRpc m_rpc = new ZRpc();
+    public long m_uid;
+    public string m_playerName = "";
+    public bool IsReady() => m_rpc != null;
+}
+
+public struct Vector2s
+{
+    public short x, y;
+    public Vector2s(int x, int y) { this.x = (short)x; this.y = (short)y; }
+}
+
+public class ZRoutedRpc
+{
+    public static ZRoutedRpc instance;
+    public static readonly long Everybody = 0L;
+
+    public class RoutedRPCData
+    {
+        public long m_msgID, m_senderPeerID, m_targetPeerID;
+        public ZDOID m_targetZDO;
+        public int m_methodHash;
+        public ZPackage m_parameters = new ZPackage();
+    }
+
+    readonly Dictionary<int, Action<long, ZPackage>> m_functions = new Dictionary<int, Action<long, ZPackage>>();
+    long m_nextMsgID = 1;
+
+    public ZRoutedRpc() => instance = this;
+
+    public long GetServerPeerID() => ZDOMan.GetSessionID();
+
+    public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = (s, p) => f(s);
+    public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = (s, p) => f(s, (T)Read(p, typeof(T)));
+    public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name.GetStableHashCode()] = (s, p) => f(s, (T)Read(p, typeof(T)), (U)Read(p, typeof(U)));
+
+    public void InvokeRoutedRPC(string methodName, params object[] parameters) => InvokeRoutedRPC(GetServerPeerID(), methodName, parameters);
+    public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters) => InvokeRoutedRPC(targetPeerID, ZDOID.None, methodName, parameters);
+
+    // The call goes out as a package and comes back in through RPC_RoutedRPC, as from the wire.
+    public void InvokeRoutedRPC(long targetPeerID, ZDOID targetZDO, string methodName, params object[] parameters)
+    {
+        var data = new RoutedRPCData { m_msgID = m_nextMsgID++, m_senderPeerID = ZDOMan.GetSessionID(), m_targetPeerID = targetPeerID, m_targetZDO = targetZDO, m_methodHash = methodName.GetStableHashCode() };
+        foreach (var p in parameters) Write(data.m_parameters, p);
+        var pkg = new ZPackage();
+        pkg.Write(data.m_msgID); pkg.Write(data.m_senderPeerID); pkg.Write(data.m_targetPeerID); pkg.Write(data.m_targetZDO); pkg.Write(data.m_methodHash); pkg.Write(data.m_parameters);
+        RPC_RoutedRPC(null, pkg);
+    }
+
+    // A call reaches this machine when it targets this peer or everybody.
+    public void RPC_RoutedRPC(ZRpc rpc, ZPackage pkg)
+    {
+        var data = new RoutedRPCData { m_msgID = pkg.ReadLong(), m_senderPeerID = pkg.ReadLong(), m_targetPeerID = pkg.ReadLong(), m_targetZDO = pkg.ReadZDOID(), m_methodHash = pkg.ReadInt(), m_parameters = pkg.ReadPackage() };
+        if (data.m_targetPeerID == Everybody || data.m_targetPeerID == ZDOMan.GetSessionID()) HandleRoutedRPC(data);
+    }
+
+    // Calls on an object go to its ZNetView, others to the handler registered by name.
+    public void HandleRoutedRPC(RoutedRPCData data)
+    {
+        if (!data.m_targetZDO.IsNone())
+        {
+            var go = ZNetScene.instance?.FindInstance(data.m_targetZDO);
+            go?.GetComponent<ZNetView>()?.HandleRoutedRPC(data);
+        }
+        else if (m_functions.TryGetValue(data.m_methodHash, out var f)) f(data.m_senderPeerID, data.m_parameters);
+    }
+
+    public static void Write(ZPackage pkg, object value)
+    {
+        switch (value)
+        {
+            case bool v: pkg.Write(v); break;
+            case int v: pkg.Write(v); break;
+            case uint v: pkg.Write(v); break;
+            case long v: pkg.Write(v); break;
+            case float v: pkg.Write(v); break;
+            case string v: pkg.Write(v); break;
+            case ZDOID v: pkg.Write(v); break;
+            case ZPackage v: pkg.Write(v); break;
+            case byte[] v: pkg.Write(v); break;
+            default: throw new ArgumentException("cannot send " + value?.GetType());
+        }
+    }
+
+    public static object Read(ZPackage pkg, Type t) =>
+        t == typeof(bool) ? pkg.ReadBool() : t == typeof(int) ? pkg.ReadInt() : t == typeof(uint) ? pkg.ReadUInt()
+        : t == typeof(long) ? pkg.ReadLong() : t == typeof(float) ? pkg.ReadSingle() : t == typeof(string) ? pkg.ReadString()
+        : t == typeof(ZDOID) ? pkg.ReadZDOID() : t == typeof(ZPackage) ? pkg.ReadPackage() : t == typeof(byte[]) ? pkg.ReadByteArray()
+        : throw new ArgumentException("cannot read " + t);
+}
+
+public class ZNetScene : MonoBehaviour
+{
+    public static ZNetScene instance;
+    public List<GameObject> m_prefabs = new List<GameObject>();
+    public Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
+
+    public void Awake()
+    {
+        instance = this;
+        foreach (var p in m_prefabs) m_namedPrefabs[p.name.GetStableHashCode()] = p;
+    }
+
+    public GameObject GetPrefab(string name) => GetPrefab(name.GetStableHashCode());
+    public GameObject GetPrefab(int hash) => m_namedPrefabs.GetValueOrDefault(hash);
+
+    // The live object whose view holds the ZDO with this id.
+    public GameObject FindInstance(ZDOID id)
+    {
+        foreach (var v in FindObjectsOfType<ZNetView>())
+            if (v.GetZDO() != null && v.GetZDO().m_uid == id) return v.gameObject;
+        return null;
+    }
+
+    public void Destroy(GameObject go) => UnityEngine.Object.Destroy(go);
+}
