@@ -51,6 +51,45 @@ public class Inventory
         return left == 0;
     }
 
+    public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
+
+    // Moves amount of item from fromInventory into cell (x, y): onto a stack of the same item,
+    // into a free cell, or swapping with what lies there when the whole stack moves.
+    public bool MoveItemToThis(Inventory fromInventory, ItemDrop.ItemData item, int amount, int x, int y)
+    {
+        if (x < 0 || y < 0 || x >= m_width || y >= m_height || amount <= 0) return false;
+        amount = Math.Min(amount, item.m_stack);
+        var there = GetItemAt(x, y);
+        if (there == item) return true;
+        bool same = there != null && there.m_shared.m_name == item.m_shared.m_name && there.m_quality == item.m_quality;
+        if (there != null && !same && amount != item.m_stack) return false;
+        if (same)
+        {
+            amount = Math.Min(amount, there.m_shared.m_maxStackSize - there.m_stack);
+            if (amount <= 0) return false;
+            there.m_stack += amount;
+            item.m_stack -= amount;
+            if (item.m_stack == 0) fromInventory.m_inventory.Remove(item);
+        }
+        else if (amount == item.m_stack)
+        {
+            fromInventory.m_inventory.Remove(item);
+            if (there != null) { m_inventory.Remove(there); there.m_gridPos = item.m_gridPos; fromInventory.m_inventory.Add(there); }
+            item.m_gridPos = new Vector2i(x, y);
+            m_inventory.Add(item);
+        }
+        else
+        {
+            var part = item.Clone();
+            part.m_stack = amount; part.m_gridPos = new Vector2i(x, y);
+            m_inventory.Add(part);
+            item.m_stack -= amount;
+        }
+        fromInventory.Changed();
+        if (fromInventory != this) Changed();
+        return true;
+    }
+
     public bool RemoveItem(ItemDrop.ItemData item)
     {
         bool removed = m_inventory.Remove(item);
