@@ -51,6 +51,42 @@ public class Inventory
         return left == 0;
     }
 
+    // Puts item into a given cell: onto a matching stack there, or into the cell when free.
+    public bool AddItem(ItemDrop.ItemData item, Vector2i pos) => AddItem(item, item.m_stack, pos.x, pos.y);
+
+    public bool AddItem(ItemDrop.ItemData item, int amount, int x, int y)
+    {
+        var there = GetItemAt(x, y);
+        if (there == null)
+        {
+            if (x < 0 || y < 0 || x >= m_width || y >= m_height) return false;
+            var part = item.Clone();
+            part.m_stack = Math.Min(amount, item.m_shared.m_maxStackSize); part.m_gridPos = new Vector2i(x, y);
+            m_inventory.Add(part);
+        }
+        else if (there.m_shared.m_name != item.m_shared.m_name || there.m_quality != item.m_quality || there.m_stack + amount > there.m_shared.m_maxStackSize) return false;
+        else there.m_stack += amount;
+        Changed();
+        return true;
+    }
+
+    // Room for stack of item (all of it when stack is -1): free space on matching stacks and in
+    // empty cells.
+    public bool CanAddItem(ItemDrop.ItemData item, int stack = -1)
+    {
+        if (stack <= 0) stack = item.m_stack;
+        int room = GetEmptySlots() * item.m_shared.m_maxStackSize;
+        foreach (var s in m_inventory)
+            if (s.m_shared.m_name == item.m_shared.m_name && s.m_quality == item.m_quality) room += Math.Max(0, s.m_shared.m_maxStackSize - s.m_stack);
+        return room >= stack;
+    }
+
+    public int GetEmptySlots() => m_width * m_height - m_inventory.Count;
+    public bool HaveEmptySlot() => GetEmptySlots() > 0;
+
+    public float m_totalWeight;
+    public void UpdateTotalWeight() => m_totalWeight = GetTotalWeight();
+
     public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
 
     // Moves amount of item from fromInventory into cell (x, y): onto a stack of the same item,

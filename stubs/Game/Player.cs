@@ -1,5 +1,6 @@
 // Stands in for the game's player and network pieces the host needs: the local Player with its
 // Inventory, and ZNet with the world's id and this peer's ZDOMan.
+using System.Collections.Generic;
 using UnityEngine;
 
 public class Humanoid : MonoBehaviour
@@ -32,6 +33,13 @@ public class ZNet : MonoBehaviour
     public long GetWorldUID() => m_worldUID;
     public static long GetUID() => ZDOMan.GetSessionID();
     public bool IsServer() => m_isServer;
+
+    // This world runs alone: no other peers are connected.
+    public List<ZNetPeer> m_peers = new List<ZNetPeer>();
+    public List<ZNetPeer> GetPeers() => m_peers;
+    public ZNetPeer GetPeer(long uid) => m_peers.Find(p => p.m_uid == uid);
+    public ZNetPeer GetServerPeer() => m_isServer ? null : m_peers.Count > 0 ? m_peers[0] : null;
+    public ZRpc GetServerRPC() => GetServerPeer()?.m_rpc;
     public bool IsDedicated() => m_isDedicated;
 
     // Leaving the world takes the network down: no ZDOMan any more.
