@@ -19,6 +19,10 @@ public class Inventory
     public ItemDrop.ItemData GetItemAt(int x, int y) => m_inventory.Find(i => i.m_gridPos.x == x && i.m_gridPos.y == y);
     public float GetTotalWeight() => m_inventory.Sum(i => i.GetWeight());
 
+    // Stacks of the same item and quality combine.
+    static bool Same(ItemDrop.ItemData a, ItemDrop.ItemData b) => a.m_shared.m_name == b.m_shared.m_name && a.m_quality == b.m_quality;
+    bool Inside(int x, int y) => x >= 0 && y >= 0 && x < m_width && y < m_height;
+
     public Vector2i FindEmptySlot(bool topFirst)
     {
         for (int y = topFirst ? 0 : m_height - 1; topFirst ? y < m_height : y >= 0; y += topFirst ? 1 : -1)
@@ -32,7 +36,7 @@ public class Inventory
     public bool AddItem(ItemDrop.ItemData item)
     {
         int left = item.m_stack;
-        foreach (var s in m_inventory.Where(i => i.m_shared.m_name == item.m_shared.m_name && i.m_quality == item.m_quality))
+        foreach (var s in m_inventory.Where(i => Same(i, item)))
         {
             int n = Math.Min(left, s.m_shared.m_maxStackSize - s.m_stack);
             if (n > 0) { s.m_stack += n; left -= n; }
@@ -59,12 +63,12 @@ public class Inventory
         var there = GetItemAt(x, y);
         if (there == null)
         {
-            if (x < 0 || y < 0 || x >= m_width || y >= m_height) return false;
+            if (!Inside(x, y)) return false;
             var part = item.Clone();
             part.m_stack = Math.Min(amount, item.m_shared.m_maxStackSize); part.m_gridPos = new Vector2i(x, y);
             m_inventory.Add(part);
         }
-        else if (there.m_shared.m_name != item.m_shared.m_name || there.m_quality != item.m_quality || there.m_stack + amount > there.m_shared.m_maxStackSize) return false;
+        else if (!Same(there, item) || there.m_stack + amount > there.m_shared.m_maxStackSize) return false;
         else there.m_stack += amount;
         Changed();
         return true;
@@ -77,7 +81,7 @@ public class Inventory
         if (stack <= 0) stack = item.m_stack;
         int room = GetEmptySlots() * item.m_shared.m_maxStackSize;
         foreach (var s in m_inventory)
-            if (s.m_shared.m_name == item.m_shared.m_name && s.m_quality == item.m_quality) room += Math.Max(0, s.m_shared.m_maxStackSize - s.m_stack);
+            if (Same(s, item)) room += Math.Max(0, s.m_shared.m_maxStackSize - s.m_stack);
         return room >= stack;
     }
 
@@ -93,11 +97,11 @@ public class Inventory
     // into a free cell, or swapping with what lies there when the whole stack moves.
     public bool MoveItemToThis(Inventory fromInventory, ItemDrop.ItemData item, int amount, int x, int y)
     {
-        if (x < 0 || y < 0 || x >= m_width || y >= m_height || amount <= 0) return false;
+        if (!Inside(x, y) || amount <= 0) return false;
         amount = Math.Min(amount, item.m_stack);
         var there = GetItemAt(x, y);
         if (there == item) return true;
-        bool same = there != null && there.m_shared.m_name == item.m_shared.m_name && there.m_quality == item.m_quality;
+        bool same = there != null && Same(there, item);
         if (there != null && !same && amount != item.m_stack) return false;
         if (same)
         {
@@ -139,7 +143,7 @@ public class Inventory
     {
         int moved = 0;
         foreach (var item in fromInventory.m_inventory.Where(i => !i.m_equipped).ToList())
-            foreach (var s in m_inventory.Where(i => i.m_shared.m_name == item.m_shared.m_name && i.m_quality == item.m_quality))
+            foreach (var s in m_inventory.Where(i => Same(i, item)))
             {
                 int n = Math.Min(item.m_stack, s.m_shared.m_maxStackSize - s.m_stack);
                 if (n <= 0) continue;
