@@ -1,8 +1,5 @@
 namespace CyriBex.Inventory
 {
-    /// <summary>
-    /// None is zero, so default(GearSlot) is None.
-    /// </summary>
     /// <summary>Where a chest label edit goes: through the open panel, straight to the chest, or nowhere.</summary>
     public enum LabelRoute
     {
@@ -20,6 +17,63 @@ namespace CyriBex.Inventory
         Refuse
     }
 
+    /// <summary>
+    /// The kind of a dedicated slot. The gear kinds come first, numbered 8 or below (SlotRules.Gear);
+    /// each kind is one bit of an item's Kinds mask (SlotRules.Bit).
+    /// </summary>
+    public enum SlotKind
+    {
+        Head,
+        Chest,
+        Legs,
+        Cape,
+        Utility,
+        Trinket,
+        MainHand,
+        OffHand,
+        Backpack,
+        Food,
+        Mead,
+        Ammo,
+        Coin,
+        Key,
+        Shoulder,
+        Cloak,
+        Pack,
+        ExtraBag,
+        ExtraPack
+    }
+
+    /// <summary>What pressing a dedicated slot does (SlotRegistry.Action).</summary>
+    public enum SlotAction
+    {
+        Equip,
+        SelectAmmo,
+        Use,
+        Store
+    }
+
+    /// <summary>What a drop on a dedicated slot does (SlotRules.Drop).</summary>
+    public enum SlotDrop
+    {
+        Refuse,
+        Mark,
+        Split,
+        Merge,
+        Swap
+    }
+
+    /// <summary>How a slot move ended (SlotMovement.Finish).</summary>
+    public enum SlotMoveOutcome
+    {
+        Complete,
+        Partial,
+        Rejected
+    }
+
+    /// <summary>
+    /// None is zero, so default(GearSlot) is None.
+    /// </summary>
     public enum GearSlot
     {
         None,
