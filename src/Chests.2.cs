@@ -101,6 +101,7 @@ namespace CyriBex.Inventory
         public long Id;
         public ReqKind Kind;
         public int Amount;
+        public int Purpose;
         public bool Late, Closed;
         public object Data;
         public long Sender;
@@ -167,7 +168,7 @@ namespace CyriBex.Inventory
             // resource deduction; otherwise a peer using the remove path would bypass operation authority.
             var operations = store as IChestOperations;
             if (r.OperationVersion != 0 && (operations == null || !operations.CanApply(r))) return Refuse(r);
-            result = new ChestReply{ Id = r.Id, Kind = r.Kind, Sender = r.Sender, Deadline = r.Deadline };
+            result = new ChestReply{ Id = r.Id, Kind = r.Kind, Purpose = r.Purpose, Sender = r.Sender, Deadline = r.Deadline };
             var commit = r.Amount > 0 ? store as IChestCommit : null;
             if (commit != null)
             {

@@ -74,17 +74,9 @@ namespace CyriBex.Inventory
 
     public interface IChestStore
     {
-        int RowCount { get; }
-        int CellCount { get; }
-        IReadOnlyList<string> SourceOrder { get; }
-        int[] SizingStages { get; }
-        InventoryItem Get(CellId cell);
-        IReadOnlyList<ChestSizeRow> SizeRows { get; }
-        int AttachmentRows { get; }
-        int AttachmentWidth { get; }
-        bool SourceReady { get; }
-        bool ClearAttachedBlocked();
-        void CompleteAttachedBlocked();
+        int Size(ChestRequest r);
+        int Remove(ChestRequest r, out object data);
+        int Add(ChestRequest r);
     }
 
     /// <summary>
