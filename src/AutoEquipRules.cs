@@ -18,7 +18,7 @@ public static class AutoEquipRules {
     }
 
     public static bool UtilitySlotFree(bool nativeFree, int wornBeside, int count)
-        => UtilityRules.Equip(nativeFree, wornBeside, count) is Wear.Normal or Wear.Extra;
+        => UtilityRules.Equip(nativeFree, wornBeside, count) is Wear.Native or Wear.Extra;
 
     /// <summary>
     /// None means the type has no gear slot, so such items are never equipped.

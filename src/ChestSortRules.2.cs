@@ -24,7 +24,7 @@ namespace CyriBex.Inventory
 
         /// <summary>Tidies a local storage chest when its view closes; a remote owner tidies from its own close.</summary>
         public static bool TidyOnClose(ContainerKind kind, bool remoteView, bool canEdit) =>
-            kind == ContainerKind.Storage && !remoteView && canEdit;
+            kind == ContainerKind.Chest && !remoteView && canEdit;
 
         /// <summary>Category, then the name.</summary>
         public static IEnumerable<T> Order<T>(IEnumerable<T> items, Func<T, int> type, Func<T, string> name) =>

@@ -276,12 +276,12 @@ namespace CyriBex.Inventory
 
         private static bool Eligible(Container chest, Player player)
         {
-            // Besides validity and the reply check, only Generic and Personal container kinds
+            // Besides validity and the reply check, only Chest and Personal container kinds
             // pass.
             if (!Valid(chest) || Replies.ContainsKey(chest)) return false;
             ContainerKind kind = ChestPanel.Kind(chest);
             return ChestCycleRules.Eligible(
-                kind == ContainerKind.Generic || kind == ContainerKind.Personal,
+                kind == ContainerKind.Chest || kind == ContainerKind.Personal,
                 Access(chest), Ward(chest), ContainerAccess.InUse(chest),
                 ChestShare.ByRequest(chest), (chest.transform.position - player.transform.position).
                     sqrMagnitude, ChestRegistry.Range);
