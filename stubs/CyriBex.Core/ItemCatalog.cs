@@ -5,7 +5,7 @@ using System;
 using System.Collections.Generic;
 // The game stand-in keeps SharedData beside ItemData; where it nests it in ItemData, this names
 // ItemDrop.ItemData.SharedData instead.
-using SharedData = ItemDrop.SharedData;
+using SharedData = ItemDrop.ItemData.SharedData;
 
 namespace CyriBex.Core
 {

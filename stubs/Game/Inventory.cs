@@ -8,7 +8,7 @@ public class Inventory
 {
     readonly string m_name;
     readonly int m_width, m_height;
-    readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
+    public List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
     public Action m_onChanged;
 
     public Inventory(string name, int w, int h) { m_name = name; m_width = w; m_height = h; }
@@ -129,6 +129,39 @@ public class Inventory
         if (fromInventory != this) Changed();
         return true;
     }
+
+    // Moves every item of fromInventory here: into its own cell when free, else anywhere it fits.
+    public void MoveAll(Inventory fromInventory)
+    {
+        foreach (var item in fromInventory.m_inventory.ToList())
+        {
+            if (AddItem(item, item.m_stack, item.m_gridPos.x, item.m_gridPos.y)) { fromInventory.m_inventory.Remove(item); continue; }
+            if (CanAddItem(item) && AddItem(item)) fromInventory.m_inventory.Remove(item);
+        }
+        fromInventory.Changed();
+        Changed();
+    }
+
+    // Items lying in the hotbar row.
+    public void GetBoundItems(List<ItemDrop.ItemData> bound)
+    {
+        bound.Clear();
+        bound.AddRange(m_inventory.Where(i => i.m_gridPos.y == 0));
+    }
+
+    public List<ItemDrop.ItemData> GetHotbar() => m_inventory.Where(i => i.m_gridPos.y == 0).ToList();
+
+    public bool IsTeleportable() => m_inventory.All(i => i.m_shared.m_teleportable);
+
+    // The first stack of the ammo type (or of the named prefab when given).
+    public ItemDrop.ItemData GetAmmoItem(string ammoName, string matchPrefabName = null)
+        => m_inventory.Where(i => (i.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Ammo || i.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable || i.m_shared.m_itemType == ItemDrop.ItemData.ItemType.AmmoNonEquipable)
+                && i.m_shared.m_ammoType == ammoName && (matchPrefabName == null || i.m_dropPrefab != null && i.m_dropPrefab.name == matchPrefabName))
+            .OrderBy(i => i.m_gridPos.y).ThenBy(i => i.m_gridPos.x).FirstOrDefault();
+
+    // A stack of the named item and quality that still has room.
+    public ItemDrop.ItemData FindFreeStackItem(string name, int quality, float worldLevel)
+        => m_inventory.Find(i => i.m_shared.m_name == name && i.m_quality == quality && i.m_worldLevel == (int)worldLevel && i.m_stack < i.m_shared.m_maxStackSize);
 
     public bool RemoveItem(ItemDrop.ItemData item)
     {

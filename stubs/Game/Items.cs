@@ -10,23 +10,37 @@ public struct Vector2i
     public override string ToString() => $"({x}, {y})";
 }
 
+// A dropped item in the world: it keeps its ItemData in its ZDO (stack, quality, custom data).
 public class ItemDrop : MonoBehaviour
 {
+    public static readonly List<ItemDrop> s_instances = new List<ItemDrop>();
     public ItemData m_itemData = new ItemData();
-
-    public class SharedData
-    {
-        public string m_name = "";
-        public int m_maxStackSize = 1;
-        public float m_weight = 1f;
-    }
+    public ZNetView m_nview;
 
     public class ItemData
     {
+        public enum ItemType { None, Material, Consumable, OneHandedWeapon, Bow, Shield, Helmet, Chest, Ammo, Customization, Legs, Hands, Trophy, TwoHandedWeapon, Torch, Misc, Shoulder, Utility, Tool, Attach_Atgeir, Fish, TwoHandedWeaponLeft, AmmoNonEquipable, Trinket }
+
+        public class SharedData
+        {
+            public string m_name = "";
+            public ItemType m_itemType = ItemType.Material;
+            public int m_maxStackSize = 1, m_maxQuality = 1, m_variants;
+            public float m_weight = 1f, m_food, m_movementModifier, m_eitrRegenModifier;
+            public bool m_questItem, m_useDurability, m_teleportable = true;
+            public string m_setName = "", m_dlc = "", m_ammoType = "";
+            public StatusEffect m_equipStatusEffect, m_setStatusEffect, m_consumeStatusEffect;
+            public EffectList m_equipEffect = new EffectList(), m_unequipEffect = new EffectList();
+        }
+
         public SharedData m_shared = new SharedData();
         public int m_stack = 1;
         public int m_quality = 1;
-        public bool m_equipped;
+        public int m_variant, m_worldLevel;
+        public float m_durability = 100f;
+        public bool m_equipped, m_cheated;
+        public long m_crafterID;
+        public string m_crafterName = "";
         public Vector2i m_gridPos;
         public GameObject m_dropPrefab;
         public Dictionary<string, string> m_customData = new Dictionary<string, string>();
@@ -39,13 +53,85 @@ public class ItemDrop : MonoBehaviour
         }
 
         public float GetWeight() => m_shared.m_weight * m_stack;
+        public bool IsTwoHanded() => m_shared.m_itemType == ItemType.TwoHandedWeapon || m_shared.m_itemType == ItemType.TwoHandedWeaponLeft || m_shared.m_itemType == ItemType.Bow;
     }
+
+    public void Awake()
+    {
+        s_instances.Add(this);
+        m_nview = GetComponent<ZNetView>();
+        if (m_nview != null && m_nview.IsValid()) Load();
+    }
+
+    public void OnDestroy() => s_instances.Remove(this);
+
+    public void SetStack(int stack)
+    {
+        m_itemData.m_stack = Mathf.Clamp(stack, 1, m_itemData.m_shared.m_maxStackSize);
+        Save();
+    }
+
+    public void Save()
+    {
+        if (m_nview != null && m_nview.IsValid() && m_nview.IsOwner()) SaveToZDO(m_itemData, m_nview.GetZDO());
+    }
+
+    public void Load()
+    {
+        var zdo = m_nview.GetZDO();
+        if (zdo.GetInt("stack", 0) > 0) LoadFromZDO(m_itemData, zdo);
+    }
+
+    public static void SaveToZDO(ItemData itemData, ZDO zdo)
+    {
+        zdo.Set("stack", itemData.m_stack);
+        zdo.Set("quality", itemData.m_quality);
+        zdo.Set("variant", itemData.m_variant);
+        zdo.Set("dataCount", itemData.m_customData.Count);
+        int i = 0;
+        foreach (var kv in itemData.m_customData) { zdo.Set("data_" + i, kv.Key); zdo.Set("data__" + i++, kv.Value); }
+    }
+
+    public static void LoadFromZDO(ItemData itemData, ZDO zdo)
+    {
+        itemData.m_stack = zdo.GetInt("stack", itemData.m_stack);
+        itemData.m_quality = zdo.GetInt("quality", 1);
+        itemData.m_variant = zdo.GetInt("variant", 0);
+        itemData.m_customData.Clear();
+        for (int i = 0, n = zdo.GetInt("dataCount", 0); i < n; i++) itemData.m_customData[zdo.GetString("data_" + i)] = zdo.GetString("data__" + i);
+    }
+
+    // Makes a drop of amount of item at position from the item's prefab.
+    public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)
+    {
+        var go = item.m_dropPrefab != null ? Instantiate(item.m_dropPrefab, position, rotation, null) : new GameObject("item");
+        var drop = go.GetComponent<ItemDrop>() ?? go.AddComponent<ItemDrop>();
+        drop.m_itemData = item.Clone();
+        if (amount > 0) drop.m_itemData.m_stack = amount;
+        drop.Save();
+        return drop;
+    }
+}
+
+// The game's list of effects played on equip and unequip; here nothing is shown.
+public class EffectList
+{
+    public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1, ZDOID? triggerID = null)
+        => new GameObject[0];
 }
 
 public class ObjectDB : MonoBehaviour
 {
     public static ObjectDB instance;
     public List<GameObject> m_items = new List<GameObject>();
+
+    public void Awake() => instance = this;
+
+    // Takes over the items of another database (the game copies the main menu's into the world's).
+    public void CopyOtherDB(ObjectDB other)
+    {
+        m_items = new List<GameObject>(other.m_items);
+    }
 
     public GameObject GetItemPrefab(string name) => m_items.Find(p => p.name == name);
 }

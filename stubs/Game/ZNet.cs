@@ -1,24 +1,6 @@
-// Stands in for the game's player and network pieces the host needs: the local Player with its
-// Inventory, and ZNet with the world's id and this peer's ZDOMan.
+// Stands in for the game's network host: ZNet with the world's id and this peer's ZDOMan.
 using System.Collections.Generic;
 using UnityEngine;
-
-public class Humanoid : MonoBehaviour
-{
-    protected Inventory m_inventory = new Inventory("Inventory", 8, 4);
-    public Inventory GetInventory() => m_inventory;
-    public float m_health = 25f;
-    public bool IsDead() => m_health <= 0f;
-}
-
-public class Player : Humanoid
-{
-    public static Player m_localPlayer;
-    public long m_playerID = System.Random.Shared.NextInt64(1, long.MaxValue);
-    public bool m_teleporting;
-    public long GetPlayerID() => m_playerID;
-    public bool IsTeleporting() => m_teleporting;
-}
 
 public class ZNet : MonoBehaviour
 {
