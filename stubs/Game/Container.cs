@@ -1,6 +1,9 @@
 // Stands in for the game's chest: a Container keeps an Inventory whose items it saves into its
 // ZDO (as bytes under ZDOVars.s_items) when they change, and loads them back when the ZDO's data
-// revision moves on.
+// revision moves on. Opening and taking all go as a request to the ZDO's owner, who grants it
+// when the chest is free and the player may open it.
+using System;
+using System.Collections.Generic;
 using UnityEngine;
 
 public class Container : MonoBehaviour
@@ -16,6 +19,12 @@ public class Container : MonoBehaviour
     public bool m_loading;
     public bool m_inUse;
     public uint m_lastRevision = uint.MaxValue;
+    public float m_lastTakeAllTime;
+    public Action m_onTakeAllSuccess;
+    public Vagon m_wagon;
+    public ZNetView m_rootObjectOverride;
+    public GameObject m_destroyedLootPrefab;
+    public DropTable m_defaultItems = new DropTable();
 
     public void Awake()
     {
@@ -25,6 +34,11 @@ public class Container : MonoBehaviour
         if (m_nview == null || !m_nview.IsValid()) return;
         m_nview.Register<long>("RPC_RequestStack", RPC_RequestStack);
         m_nview.Register<bool>("RPC_StackResponse", RPC_StackResponse);
+        m_nview.Register<long>("RequestOpen", RPC_RequestOpen);
+        m_nview.Register<bool>("OpenRespons", RPC_OpenResponse);
+        m_nview.Register<long>("RequestTakeAll", RPC_RequestTakeAll);
+        m_nview.Register<bool>("TakeAllRespons", RPC_TakeAllResponse);
+        UpdateRows();
         Load();
     }
 
@@ -32,6 +46,73 @@ public class Container : MonoBehaviour
 
     public Inventory GetInventory() => m_inventory;
     public bool IsInUse() => m_inUse;
+    public void SetInUse(bool inUse) => m_inUse = inUse;
+
+    // The grid grows to the rows the chest's size asks for, keeping what lies in it.
+    public void UpdateRows()
+    {
+        if (m_inventory.GetHeight() == m_height && m_inventory.GetWidth() == m_width) return;
+        var old = m_inventory;
+        m_inventory = new Inventory(m_name, m_width, m_height) { m_onChanged = OnContainerChanged };
+        m_inventory.m_inventory.AddRange(old.m_inventory);
+    }
+
+    // A player opens the chest by asking its owner.
+    public bool Interact(Humanoid character, bool hold, bool alt)
+    {
+        if (hold || !(character is Player player)) return false;
+        m_nview.InvokeRPC("RequestOpen", player.GetPlayerID());
+        return true;
+    }
+
+    public void RPC_RequestOpen(long uid, long playerID)
+    {
+        if (!m_nview.IsOwner()) return;
+        bool granted = !IsInUse() && CheckAccess(playerID);
+        m_nview.InvokeRPC(uid, "OpenRespons", granted);
+    }
+
+    public void RPC_OpenResponse(long uid, bool granted)
+    {
+        if (Player.m_localPlayer != null && granted) InventoryGui.instance?.Show(this);
+    }
+
+    public void TakeAll()
+    {
+        if (Player.m_localPlayer == null) return;
+        m_nview.InvokeRPC("RequestTakeAll", Player.m_localPlayer.GetPlayerID());
+    }
+
+    public void RPC_RequestTakeAll(long uid, long playerID)
+    {
+        if (!m_nview.IsOwner()) return;
+        bool granted = !IsInUse() && CheckAccess(playerID);
+        if (granted) m_lastTakeAllTime = Time.time > 0f ? Time.time : 1f;
+        m_nview.InvokeRPC(uid, "TakeAllRespons", granted);
+    }
+
+    // Granted: every item moves into the local player's inventory, as far as it fits.
+    public void RPC_TakeAllResponse(long uid, bool granted)
+    {
+        if (!granted || Player.m_localPlayer == null) return;
+        Player.m_localPlayer.GetInventory().MoveAll(m_inventory);
+        m_onTakeAllSuccess?.Invoke();
+    }
+
+    public void StackAll()
+    {
+        if (Player.m_localPlayer == null) return;
+        m_nview.InvokeRPC("RPC_RequestStack", Player.m_localPlayer.GetPlayerID());
+    }
+
+    // A broken chest spills its items on the ground.
+    public void OnDestroyed()
+    {
+        if (!m_nview.IsOwner()) return;
+        foreach (var item in m_inventory.GetAllItems().ToArray()) ItemDrop.DropItem(item, item.m_stack, transform.position, Quaternion.identity);
+        m_inventory.m_inventory.Clear();
+        m_inventory.Changed();
+    }
     public bool IsOwner() => m_nview.IsOwner();
     public string GetHoverName() => m_name;
     public string GetHoverText() => m_inventory.GetAllItems().Count == 0 ? m_name + " (empty)" : m_name;
@@ -86,4 +167,17 @@ public class Container : MonoBehaviour
         finally { m_loading = false; }
         return true;
     }
+}
+
+// The items a container is filled with when first made.
+public class DropTable
+{
+    public class DropData { public GameObject m_item; public int m_stackMin = 1, m_stackMax = 1; }
+    public List<DropData> m_drops = new List<DropData>();
+}
+
+// A cart: a container on wheels.
+public class Vagon : MonoBehaviour
+{
+    public Container m_container;
 }
