@@ -65,6 +65,7 @@ namespace UnityEngine.UI
     public abstract class LayoutGroup : UIBehaviour
     {
         public TextAnchor childAlignment;
+        public RectOffset padding = new RectOffset(0, 0, 0, 0);
     }
 
     public abstract class HorizontalOrVerticalLayoutGroup : LayoutGroup
