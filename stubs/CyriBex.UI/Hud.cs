@@ -211,3 +211,37 @@ namespace CyriBex.UI
         public static bool IsOpen { get; internal set; }
     }
 }
+
+namespace CyriBex.UI
+{
+    // The windows on screen that other windows keep clear of, and the floor they stay above;
+    // Changed fires when the set or the floor changes.
+    public static class ScreenWindows
+    {
+        static readonly List<RectTransform> Windows = new List<RectTransform>();
+        static float _floor = float.NaN;
+        public static event Action Changed;
+
+        public static void Add(RectTransform window)
+        {
+            if (window == null || Windows.Contains(window)) return;
+            Windows.Add(window);
+            Invalidate();
+        }
+
+        public static void Remove(RectTransform window)
+        {
+            if (Windows.Remove(window)) Invalidate();
+        }
+
+        // NaN takes the floor away.
+        public static void SetFloor(float y)
+        {
+            if (y.Equals(_floor)) return;
+            _floor = y;
+            Invalidate();
+        }
+
+        public static void Invalidate() => Changed?.Invoke();
+    }
+}

@@ -158,6 +158,9 @@ namespace CyriBex.UI
         public int Quality { get => _qualityValue; set { _qualityValue = value; _quality.text = value > 0 ? value.ToString() : ""; } }
         public float Durability { get => _durabilityValue; set { _durabilityValue = value; _durability.enabled = value >= 0f && value < 1f; } }
 
+        // The caption in place of the count (e.g. a summed count of several stacks).
+        public string Number { get => _count.text; set => _count.text = value ?? ""; }
+
         // Whether the slot shows an item.
         public bool Drawn => Icon != null;
 
@@ -435,6 +438,8 @@ namespace CyriBex.UI
         public static ICollection<string> Offered() => Hosted.ToArray();
 
         public void Open(string id) => Opened = Hosted.Contains(id) ? id : null;
-        public bool Active => Opened != null;
+
+        // The id of the open tab, or null.
+        public string Active => Opened;
     }
 }

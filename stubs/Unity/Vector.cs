@@ -1,5 +1,6 @@
 // Stands in for UnityEngine's value types and math helpers: plain structs with the members the plug-in calls.
 using System;
+using System.Linq;
 
 namespace UnityEngine
 {
@@ -129,6 +130,10 @@ namespace UnityEngine
         public static Color black => new Color(0f, 0f, 0f);
         public static Color white => new Color(1f, 1f, 1f);
         public static Color clear => new Color(0f, 0f, 0f, 0f);
+        public static bool operator ==(Color a, Color b) => a.r == b.r && a.g == b.g && a.b == b.b && a.a == b.a;
+        public static bool operator !=(Color a, Color b) => !(a == b);
+        public override bool Equals(object o) => o is Color c && c == this;
+        public override int GetHashCode() => HashCode.Combine(r, g, b, a);
     }
 
     public static class ColorUtility
@@ -151,6 +156,7 @@ namespace UnityEngine
         public static float Max(float a, float b) => Math.Max(a, b);
         public static int Max(int a, int b) => Math.Max(a, b);
         public static float Min(float a, float b) => Math.Min(a, b);
+        public static float Min(params float[] values) => values.Min();
         public static int Min(int a, int b) => Math.Min(a, b);
         public static float Abs(float f) => Math.Abs(f);
         public static int Abs(int i) => Math.Abs(i);
