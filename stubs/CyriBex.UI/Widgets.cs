@@ -138,7 +138,7 @@ namespace CyriBex.UI
         TextMeshProUGUI _count, _quality, _emptyLabel;
         Image _durability;
         int _countValue, _qualityValue;
-        float _durabilityValue = -1f;
+        float? _durabilityValue;
 
         internal void Build(SlotSize size)
         {
@@ -156,7 +156,7 @@ namespace CyriBex.UI
         public Sprite Icon { get => _icon.sprite; set { _icon.sprite = value; _icon.enabled = value != null; } }
         public int Count { get => _countValue; set { _countValue = value; _count.text = value > 1 ? value.ToString() : ""; } }
         public int Quality { get => _qualityValue; set { _qualityValue = value; _quality.text = value > 0 ? value.ToString() : ""; } }
-        public float Durability { get => _durabilityValue; set { _durabilityValue = value; _durability.enabled = value >= 0f && value < 1f; } }
+        public float? Durability { get => _durabilityValue; set { _durabilityValue = value; _durability.enabled = value < 1f; } }
 
         // The caption in place of the count (e.g. a summed count of several stacks).
         public string Number { get => _count.text; set => _count.text = value ?? ""; }
@@ -176,7 +176,7 @@ namespace CyriBex.UI
             Icon = null;
             Count = 0;
             Quality = 0;
-            Durability = -1f;
+            Durability = null;
             Chosen = Worn = Dimmed = false;
             TipItem = null;
         }

@@ -61,7 +61,7 @@ namespace UnityEngine
         public T GetComponent<T>() where T : class => gameObject?.GetComponent<T>();
         public bool TryGetComponent<T>(out T component) where T : class => (component = GetComponent<T>()) != null;
         public T GetComponentInParent<T>() where T : class => gameObject?.GetComponentInParent<T>();
-        public T GetComponentInChildren<T>() where T : class => gameObject?.GetComponentInChildren<T>();
+        public T GetComponentInChildren<T>(bool includeInactive = false) where T : class => gameObject?.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) where T : class => gameObject?.GetComponentsInChildren<T>(includeInactive);
     }
 
@@ -239,7 +239,7 @@ namespace UnityEngine
             return null;
         }
 
-        public T GetComponentInChildren<T>() where T : class => GetComponentsInChildren<T>().FirstOrDefault();
+        public T GetComponentInChildren<T>(bool includeInactive = false) where T : class => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
 
         // Components of this object and its descendants, depth first.
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) where T : class
