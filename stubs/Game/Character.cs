@@ -219,6 +219,9 @@ public class Humanoid : Character
 
     public int GetSetCount(string setName) => Worn().Count(i => i.m_shared.m_setName == setName);
 
+    public HitData.DamageModifiers m_damageModifiers;
+    public HitData.DamageModifiers GetDamageModifiers(WeakSpot weakspot = null) => m_damageModifiers;
+
     public float GetEquipmentWeight() => Worn().Sum(i => i.m_shared.m_weight);
 }
 
@@ -293,4 +296,16 @@ public class TombStone : MonoBehaviour
     public string m_ownerName = "";
     public long m_ownerID;
     public void Setup(string ownerName, long ownerUID) { m_ownerName = ownerName; m_ownerID = ownerUID; }
+}
+
+public class WeakSpot : MonoBehaviour { }
+
+public class HitData
+{
+    public enum DamageModifier { Normal, Resistant, Weak, Immune, Ignore, VeryResistant, VeryWeak, SlightlyResistant, SlightlyWeak }
+
+    public struct DamageModifiers
+    {
+        public DamageModifier m_blunt, m_slash, m_pierce, m_fire, m_frost, m_lightning, m_poison, m_spirit;
+    }
 }

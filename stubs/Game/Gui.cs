@@ -1,9 +1,91 @@
 // Stands in for the game's inventory screen: InventoryGui (shown or hidden, the open chest, the
 // item being dragged) and InventoryGrid (one inventory laid out as cells; a click picks up or
-// drops the dragged item). No drawing: the state is held plainly.
+// drops the dragged item), crafting with Recipe at a CraftingStation, the hotbar HotkeyBar, the
+// trader StoreGui, and the small UI helpers UITooltip, UIInputHandler, UIGroupHandler and
+// ScrollRectEnsureVisible. No drawing: the state is held plainly.
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using TMPro;
 using UnityEngine;
+using UnityEngine.UI;
+
+// What an item costs to make and where.
+public class Recipe : UnityEngine.Object
+{
+    public ItemDrop m_item;
+    public int m_amount = 1;
+    public CraftingStation m_craftingStation;
+    public List<(ItemDrop item, int amount)> m_resources = new List<(ItemDrop, int)>();
+}
+
+public class CraftingStation : MonoBehaviour
+{
+    public string m_name = "";
+}
+
+public class UITooltip : MonoBehaviour
+{
+    public static UITooltip m_current;
+    public string m_text = "", m_topic = "";
+    public void OnHoverStart(GameObject go) => m_current = this;
+}
+
+public class UIInputHandler : MonoBehaviour
+{
+    public Action<UIInputHandler> m_onLeftClick, m_onRightClick;
+}
+
+// A group of selectable UI that the gamepad moves between; one is active at a time.
+public class UIGroupHandler : MonoBehaviour
+{
+    public bool IsActive { get; set; }
+}
+
+public class ScrollRectEnsureVisible : MonoBehaviour
+{
+    public RectTransform m_target;
+    public void CenterOnItem(RectTransform target) => m_target = target;
+}
+
+// The bar of the first inventory row's items under the screen.
+public class HotkeyBar : MonoBehaviour
+{
+    public class ElementData { public ItemDrop.ItemData m_item; public GameObject m_go; }
+    public List<ElementData> m_elements = new List<ElementData>();
+    public List<ItemDrop.ItemData> m_items = new List<ItemDrop.ItemData>();
+
+    void Update() { if (Player.m_localPlayer != null) UpdateIcons(Player.m_localPlayer); }
+
+    public void UpdateIcons(Player player)
+    {
+        m_items.Clear();
+        player.GetInventory().GetBoundItems(m_items);
+        while (m_elements.Count < player.GetInventory().GetWidth()) m_elements.Add(new ElementData { m_go = new GameObject("hotkey") });
+        for (int i = 0; i < m_elements.Count; i++) m_elements[i].m_item = m_items.Find(it => it.m_gridPos.x == i);
+    }
+}
+
+// A trader: selling gives coins for the chosen item.
+public class StoreGui : MonoBehaviour
+{
+    public static StoreGui instance;
+    public ItemDrop.ItemData m_selectedItem;
+    public ItemDrop m_coinPrefab;
+    public int m_price = 1;
+    void Awake() => instance = this;
+    public static bool IsVisible() => instance != null && instance.m_visible;
+    public bool m_visible;
+
+    public void SellItem()
+    {
+        var player = Player.m_localPlayer;
+        if (m_selectedItem == null || player == null || !player.GetInventory().ContainsItem(m_selectedItem)) return;
+        player.GetInventory().RemoveItem(m_selectedItem);
+        if (m_coinPrefab != null) { var coins = m_coinPrefab.m_itemData.Clone(); coins.m_stack = m_price; player.GetInventory().AddItem(coins); }
+        m_selectedItem = null;
+    }
+}
 
 public class InventoryElement : MonoBehaviour
 {
@@ -17,6 +99,15 @@ public class InventoryGrid : MonoBehaviour
 
     public Inventory m_inventory;
     public List<InventoryElement> m_elements = new List<InventoryElement>();
+    public GameObject m_elementPrefab;
+    public float m_elementSpace = 70f;
+    public int m_width = 4;
+    public RectTransform m_gridRoot, m_tooltipAnchor;
+    public Scrollbar m_scrollbar;
+    public ScrollRectEnsureVisible m_ensureVisible;
+    public UIGroupHandler m_uiGroup;
+    public Vector2i m_selected;
+    public bool m_hasTouchSelected;
     public Action<InventoryGrid, ItemDrop.ItemData, Vector2i, Modifier> m_onSelected;
     public Action<InventoryGrid, ItemDrop.ItemData, Vector2i> m_onRightClick;
 
@@ -41,6 +132,34 @@ public class InventoryGrid : MonoBehaviour
         }
     }
 
+    public void ResetView() { m_selected = new Vector2i(0, 0); }
+
+    public InventoryElement GetElement(int x, int y, int width) => x >= 0 && y >= 0 && x < width && y * width + x < m_elements.Count ? m_elements[y * width + x] : null;
+    public InventoryElement GetGamepadSelectedElement() => m_uiGroup != null && !m_uiGroup.IsActive ? null : GetElement(m_selected.x, m_selected.y, m_inventory.GetWidth());
+    public ItemDrop.ItemData GetGamepadSelectedItem() => m_uiGroup != null && !m_uiGroup.IsActive ? null : m_inventory.GetItemAt(m_selected.x, m_selected.y);
+    public InventoryElement m_hovered;
+    public InventoryElement GetHoveredElement() => m_hovered;
+
+    // The gamepad moves the selection one cell within the grid; Use picks the cell.
+    public void UpdateGamepad()
+    {
+        if (m_uiGroup != null && !m_uiGroup.IsActive || m_inventory == null) return;
+        int w = m_inventory.GetWidth(), h = m_inventory.GetHeight();
+        if (ZInput.GetButtonDown("JoyDPadRight")) m_selected.x = Math.Min(w - 1, m_selected.x + 1);
+        if (ZInput.GetButtonDown("JoyDPadLeft")) m_selected.x = Math.Max(0, m_selected.x - 1);
+        if (ZInput.GetButtonDown("JoyDPadDown")) m_selected.y = Math.Min(h - 1, m_selected.y + 1);
+        if (ZInput.GetButtonDown("JoyDPadUp")) m_selected.y = Math.Max(0, m_selected.y - 1);
+        if (ZInput.GetButtonDown("JoyButtonA")) m_onSelected?.Invoke(this, GetGamepadSelectedItem(), m_selected, Modifier.Select);
+    }
+
+    public void OnLeftClick(UIInputHandler clickHandler)
+    {
+        var element = clickHandler.GetComponent<InventoryElement>();
+        if (element == null) return;
+        var mod = ZInput.GetKey(KeyCode.LeftShift) ? Modifier.Split : ZInput.GetKey(KeyCode.LeftControl) ? Modifier.Move : Modifier.Select;
+        m_onSelected?.Invoke(this, m_inventory.GetItemAt(element.m_pos.x, element.m_pos.y), element.m_pos, mod);
+    }
+
     public bool DropItem(Inventory fromInventory, ItemDrop.ItemData item, int amount, Vector2i pos)
         => m_inventory.MoveItemToThis(fromInventory, item, amount, pos.x, pos.y);
 }
@@ -55,6 +174,81 @@ public class InventoryGui : MonoBehaviour
     public Inventory m_dragInventory;
     public int m_dragAmount = 1;
     public GameObject m_dragGo;
+    public Animator m_animator;
+    public TMP_Text m_armor, m_containerName, m_containerWeight;
+    public Button m_craftButton, m_takeAllButton, m_stackAllButton, m_dropButton;
+    public RectTransform m_crafting;
+    public GameObject m_infoPanel;
+    public EffectList m_moveItemEffects = new EffectList();
+    public float m_autoCloseDistance = 4f;
+    public bool m_showDropFocus, m_multiCrafting;
+    public int m_multiCraftAmount = 1, m_craftBonusAmount;
+    public Recipe m_craftRecipe;
+    public ItemDrop.ItemData m_craftUpgradeItem, m_splitItem;
+    public UIGroupHandler m_activeGroup;
+
+    public struct RecipeDataPair
+    {
+        public Recipe Recipe { get; set; }
+        public ItemDrop.ItemData ItemData { get; set; }
+    }
+    public RecipeDataPair m_selectedRecipe;
+
+    public void SetActiveGroup(UIGroupHandler group, bool playSound)
+    {
+        if (m_activeGroup != null) m_activeGroup.IsActive = false;
+        m_activeGroup = group;
+        if (group != null) group.IsActive = true;
+    }
+
+    public void OnTakeAll()
+    {
+        if (m_currentContainer == null) return;
+        SetupDragItem(null, null, 1);
+        m_currentContainer.TakeAll();
+    }
+
+    // Right-clicking an item uses it (eat, equip).
+    public void OnRightClickItem(InventoryGrid grid, ItemDrop.ItemData item, Vector2i pos)
+    {
+        if (item != null && Player.m_localPlayer != null) Player.m_localPlayer.UseItem(grid.GetInventory(), item, true);
+    }
+
+    public void HideSplitDialog() => m_splitItem = null;
+
+    // The chosen recipe: craftable when the player carries its resources and has room.
+    public void UpdateRecipe(Player player, float dt)
+    {
+        m_craftRecipe = m_selectedRecipe.Recipe;
+        if (m_craftButton != null) m_craftButton.interactable = m_craftRecipe != null && HaveRequirements(player, m_craftRecipe) && player.GetInventory().HaveEmptySlot();
+    }
+
+    static bool HaveRequirements(Player player, Recipe recipe)
+        => recipe.m_resources.All(r => player.GetInventory().GetAllItems().Where(i => i.m_shared.m_name == r.item.m_itemData.m_shared.m_name).Sum(i => i.m_stack) >= r.amount);
+
+    // Takes the resources and gives the made item.
+    public void DoCrafting(Player player)
+    {
+        var recipe = m_craftRecipe;
+        if (recipe == null || recipe.m_item == null || !HaveRequirements(player, recipe)) return;
+        var inv = player.GetInventory();
+        foreach (var (item, amount) in recipe.m_resources)
+        {
+            int left = amount;
+            foreach (var have in inv.GetAllItems().Where(i => i.m_shared.m_name == item.m_itemData.m_shared.m_name).ToList())
+            {
+                int n = Math.Min(left, have.m_stack);
+                have.m_stack -= n; left -= n;
+                if (have.m_stack == 0) inv.RemoveItem(have);
+                if (left == 0) break;
+            }
+        }
+        var made = recipe.m_item.m_itemData.Clone();
+        made.m_dropPrefab = recipe.m_item.gameObject;
+        made.m_stack = recipe.m_amount + m_craftBonusAmount;
+        made.m_crafterID = player.GetPlayerID(); made.m_crafterName = player.GetPlayerName();
+        inv.AddItem(made);
+    }
 
     public static bool IsVisible() => instance != null && instance.m_visible;
 

@@ -170,7 +170,6 @@ public static class ZInput
 public class Menu { public static bool s_visible; public static bool IsVisible() => s_visible; }
 public class TextInput { public static bool s_visible; public static bool IsVisible() => s_visible; }
 public class Minimap { public static bool s_open; public static bool IsOpen() => s_open; }
-public class StoreGui : MonoBehaviour { public static bool s_visible; public static bool IsVisible() => s_visible; }
 public class FejdStartup : MonoBehaviour { public static FejdStartup instance; void Awake() => instance = this; }
 
 public class Chat : MonoBehaviour

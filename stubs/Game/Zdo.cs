@@ -95,6 +95,60 @@ public class ZDOMan
 
     public ZDO GetZDO(ZDOID id) => id.IsNone() ? null : m_objectsByID.GetValueOrDefault(id);
 
+    public float m_releaseZDOTimer;
+    public List<ZDOID> m_destroySendList = new List<ZDOID>();
+    public List<ZNetPeer> m_peers = new List<ZNetPeer>();
+    public List<ZDO> m_portalObjects = new List<ZDO>();
+
+    public void Update(float dt) => ReleaseZDOS(dt);
+
+    // Every two seconds this peer takes the ownerless ZDOs near its player and lets go of far ones.
+    public void ReleaseZDOS(float dt)
+    {
+        m_releaseZDOTimer += dt;
+        if (m_releaseZDOTimer < 2f) return;
+        m_releaseZDOTimer = 0f;
+        if (Player.m_localPlayer != null) ReleaseNearbyZDOS(Player.m_localPlayer.transform.position, m_sessionID);
+    }
+
+    public void ReleaseNearbyZDOS(Vector3 refPosition, long uid)
+    {
+        var zone = ZoneSystem.GetZone(refPosition);
+        foreach (var zdo in m_objectsByID.Values)
+        {
+            var at = ZoneSystem.GetZone(zdo.GetPosition());
+            bool near = Math.Abs(at.x - zone.x) <= 1 && Math.Abs(at.y - zone.y) <= 1;
+            if (near) { if (!zdo.HasOwner()) zdo.SetOwner(uid); }
+            else if (zdo.GetOwner() == uid) zdo.SetOwner(0L);
+        }
+    }
+
+    // A ZDO destroyed elsewhere: it goes, and so does its live object.
+    public void HandleDestroyedZDO(ZDOID uid)
+    {
+        if (!m_objectsByID.Remove(uid)) return;
+        var go = ZNetScene.instance?.FindInstance(uid);
+        if (go != null) UnityEngine.Object.Destroy(go);
+    }
+
+    public void AddPeer(ZNetPeer netPeer) => m_peers.Add(netPeer);
+
+    public void AddIfPortal(ZDO zdo)
+    {
+        if (zdo.GetPrefab() == "portal_wood".GetStableHashCode() && !m_portalObjects.Contains(zdo)) m_portalObjects.Add(zdo);
+    }
+
+    // ZDO records from a peer: the count, then per record its id and owner; known ZDOs take the owner.
+    public void RPC_ZDOData(ZRpc rpc, ZPackage pkg)
+    {
+        for (int n = pkg.ReadInt(); n > 0; n--)
+        {
+            var zdo = GetZDO(pkg.ReadZDOID());
+            long owner = pkg.ReadLong();
+            if (zdo != null) { zdo.SetOwnerInternal(owner); AddIfPortal(zdo); }
+        }
+    }
+
     // Sends a ZDO to a peer at once. This world has one peer, which already holds every ZDO, so
     // there is no one to send to.
     public void ForceSendZDO(long peerID, ZDOID id) { }
