@@ -90,7 +90,7 @@ public class StoreGui : MonoBehaviour
 public class InventoryElement : MonoBehaviour
 {
     public Vector2i m_pos;
-    public bool m_used;
+    public bool m_used, m_noteleport;
 }
 
 public class InventoryGrid : MonoBehaviour
@@ -119,16 +119,19 @@ public class InventoryGrid : MonoBehaviour
         UpdateGui(player, dragItem);
     }
 
-    // One element per cell, marked used where an item lies.
+    // One element per cell, marked used where an item lies and where it may not pass a portal.
     public void UpdateGui(Player player, ItemDrop.ItemData dragItem)
     {
         int w = m_inventory.GetWidth(), h = m_inventory.GetHeight();
         while (m_elements.Count < w * h) m_elements.Add(new GameObject("element").AddComponent<InventoryElement>());
         if (m_elements.Count > w * h) m_elements.RemoveRange(w * h, m_elements.Count - w * h);
+        bool teleportAll = ZoneSystem.instance != null && ZoneSystem.instance.GetGlobalKey(GlobalKeys.TeleportAll);
         for (int i = 0; i < m_elements.Count; i++)
         {
+            var item = m_inventory.GetItemAt(i % w, i / w);
             m_elements[i].m_pos = new Vector2i(i % w, i / w);
-            m_elements[i].m_used = m_inventory.GetItemAt(i % w, i / w) != null;
+            m_elements[i].m_used = item != null;
+            m_elements[i].m_noteleport = item != null && !item.m_shared.m_teleportable && !teleportAll;
         }
     }
 

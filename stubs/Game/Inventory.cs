@@ -151,7 +151,12 @@ public class Inventory
 
     public List<ItemDrop.ItemData> GetHotbar() => m_inventory.Where(i => i.m_gridPos.y == 0).ToList();
 
-    public bool IsTeleportable() => m_inventory.All(i => i.m_shared.m_teleportable);
+    // With the world's teleport-all key set everything may go through a portal.
+    public bool IsTeleportable()
+    {
+        if (ZoneSystem.instance != null && ZoneSystem.instance.GetGlobalKey(GlobalKeys.TeleportAll)) return true;
+        return m_inventory.All(i => i.m_shared.m_teleportable);
+    }
 
     // The first stack of the ammo type (or of the named prefab when given).
     public ItemDrop.ItemData GetAmmoItem(string ammoName, string matchPrefabName = null)

@@ -53,6 +53,19 @@ public class ItemDrop : MonoBehaviour
         }
 
         public float GetWeight() => m_shared.m_weight * m_stack;
+        // The hover text: name, stack, weight, and a portal warning unless teleport-all is set.
+        public static string GetTooltip(ItemData item, int qualityLevel, bool crafting, float worldLevel, int stackOverride = -1, bool showName = true)
+        {
+            var text = new System.Text.StringBuilder();
+            if (showName) text.AppendLine(item.m_shared.m_name);
+            text.AppendLine("Quality: " + qualityLevel);
+            text.AppendLine("Stack: " + (stackOverride >= 0 ? stackOverride : item.m_stack) + "/" + item.m_shared.m_maxStackSize);
+            text.AppendLine("Weight: " + item.GetWeight());
+            bool teleportAll = ZoneSystem.instance != null && ZoneSystem.instance.GetGlobalKey(GlobalKeys.TeleportAll);
+            if (!item.m_shared.m_teleportable && !teleportAll) text.AppendLine("Not teleportable");
+            return text.ToString();
+        }
+
         public bool IsTwoHanded() => m_shared.m_itemType == ItemType.TwoHandedWeapon || m_shared.m_itemType == ItemType.TwoHandedWeaponLeft || m_shared.m_itemType == ItemType.Bow;
     }
 
