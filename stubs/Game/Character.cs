@@ -25,6 +25,12 @@ public class Character : MonoBehaviour
 
     public static List<Character> GetAllCharacters() => s_characters;
     public bool IsDead() => m_health <= 0f;
+    public bool m_swimming, m_inAttack, m_inDodge, m_attached, m_onGround = true;
+    public bool IsSwimming() => m_swimming;
+    public bool InAttack() => m_inAttack;
+    public bool InDodge() => m_inDodge;
+    public bool IsAttached() => m_attached;
+    public bool IsOnGround() => m_onGround;
     public SEMan GetSEMan() => m_seman ??= new SEMan(this);
     public ZDOID GetZDOID() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None;
 }
@@ -235,6 +241,16 @@ public class Player : Humanoid
     public bool IsTeleporting() => m_teleporting;
 
     public void SetLocalPlayer() => m_localPlayer = this;
+
+    public float m_maxCarryWeight = 300f;
+    public float GetMaxCarryWeight() => m_maxCarryWeight;
+
+    // Named marks kept with the player, some with a value.
+    public Dictionary<string, string> m_uniques = new Dictionary<string, string>();
+    public bool HaveUniqueKey(string name) => m_uniques.ContainsKey(name);
+    public void AddUniqueKey(string name) => m_uniques.TryAdd(name, "");
+    public void AddUniqueKeyValue(string key, string value) => m_uniques[key] = value;
+    public bool TryGetUniqueKeyValue(string key, out string value) => m_uniques.TryGetValue(key, out value);
 
     public override void OnDestroy()
     {
