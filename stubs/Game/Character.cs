@@ -25,6 +25,12 @@ public class Character : MonoBehaviour
 
     public static List<Character> GetAllCharacters() => s_characters;
     public bool IsDead() => m_health <= 0f;
+    public bool m_swimming, m_inAttack, m_inDodge, m_attached, m_onGround = true;
+    public bool IsSwimming() => m_swimming;
+    public bool InAttack() => m_inAttack;
+    public bool InDodge() => m_inDodge;
+    public bool IsAttached() => m_attached;
+    public bool IsOnGround() => m_onGround;
     public SEMan GetSEMan() => m_seman ??= new SEMan(this);
     public ZDOID GetZDOID() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None;
 }
@@ -219,6 +225,9 @@ public class Humanoid : Character
 
     public int GetSetCount(string setName) => Worn().Count(i => i.m_shared.m_setName == setName);
 
+    public HitData.DamageModifiers m_damageModifiers;
+    public HitData.DamageModifiers GetDamageModifiers(WeakSpot weakspot = null) => m_damageModifiers;
+
     public float GetEquipmentWeight() => Worn().Sum(i => i.m_shared.m_weight);
 }
 
@@ -232,6 +241,16 @@ public class Player : Humanoid
     public bool IsTeleporting() => m_teleporting;
 
     public void SetLocalPlayer() => m_localPlayer = this;
+
+    public float m_maxCarryWeight = 300f;
+    public float GetMaxCarryWeight() => m_maxCarryWeight;
+
+    // Named marks kept with the player, some with a value.
+    public Dictionary<string, string> m_uniques = new Dictionary<string, string>();
+    public bool HaveUniqueKey(string name) => m_uniques.ContainsKey(name);
+    public void AddUniqueKey(string name) => m_uniques.TryAdd(name, "");
+    public void AddUniqueKeyValue(string key, string value) => m_uniques[key] = value;
+    public bool TryGetUniqueKeyValue(string key, out string value) => m_uniques.TryGetValue(key, out value);
 
     public override void OnDestroy()
     {
@@ -293,4 +312,16 @@ public class TombStone : MonoBehaviour
     public string m_ownerName = "";
     public long m_ownerID;
     public void Setup(string ownerName, long ownerUID) { m_ownerName = ownerName; m_ownerID = ownerUID; }
+}
+
+public class WeakSpot : MonoBehaviour { }
+
+public class HitData
+{
+    public enum DamageModifier { Normal, Resistant, Weak, Immune, Ignore, VeryResistant, VeryWeak, SlightlyResistant, SlightlyWeak }
+
+    public struct DamageModifiers
+    {
+        public DamageModifier m_blunt, m_slash, m_pierce, m_fire, m_frost, m_lightning, m_poison, m_spirit;
+    }
 }
