@@ -175,8 +175,9 @@ namespace CyriBex.UI
         {
             var mark = Make<KitSlotLock>(cell, "CyriBex.SlotLock");
             if (icon != null && icon.parent == cell) mark.transform.SetSiblingIndex(icon.GetSiblingIndex() + 1);
-            Make<Image>(mark.transform, "Glyph").sprite = Glyphs.Get("lock");
-            mark.Show(false);
+            mark.Glyph = Make<Image>(mark.transform, "Glyph");
+            mark.Glyph.sprite = Glyphs.Get("lock");
+            mark.Show(false, false);
             return mark;
         }
     }

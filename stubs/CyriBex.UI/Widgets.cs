@@ -424,9 +424,16 @@ namespace CyriBex.UI
         }
     }
 
+    // A lock glyph on a cell: solid when locked, faint while hovered in lock mode, hidden otherwise.
     public class KitSlotLock : UIBehaviour
     {
-        public void Show(bool locked) => gameObject.SetActive(locked);
+        internal Image Glyph;
+
+        public void Show(bool locked, bool hover)
+        {
+            gameObject.SetActive(locked || hover);
+            Glyph.color = Theme.Soft(Theme.Text, locked ? 1f : 0.4f);
+        }
     }
 
     // The crafting panel's strip of tabs other plug-ins host; Open shows the tab with that id.
