@@ -221,7 +221,7 @@ namespace CyriBex.UI
     public class KitMeter : UIBehaviour
     {
         public float TrackWidth = 100f, MaxWidth = 200f;
-        public float Fraction { get; private set; }
+        float Fraction;
         Image _fill;
         TextMeshProUGUI _caption;
 
