@@ -42,13 +42,13 @@ static class Program
         GameObject.RunFrame(0.02f);
 
         string line;
-        while ((line = Console.ReadLine()) != null)
+        while ((line = System.Console.ReadLine()) != null)
         {
             var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
             if (words.Length == 0) continue;
             if (words[0] == "quit") break;
             try { Run(words); }
-            catch (Exception e) { Console.WriteLine("error: " + e.Message); }
+            catch (Exception e) { System.Console.WriteLine("error: " + e.Message); }
         }
     }
 
@@ -57,11 +57,11 @@ static class Program
     {
         var assembly = typeof(CyriBex.Inventory.DropRules).Assembly;
         var plugins = assembly.GetTypes().Where(t => t.GetCustomAttribute<BepInPlugin>() != null && typeof(BaseUnityPlugin).IsAssignableFrom(t)).ToArray();
-        if (plugins.Length == 0) Console.WriteLine("no plug-in found in " + assembly.GetName().Name);
+        if (plugins.Length == 0) System.Console.WriteLine("no plug-in found in " + assembly.GetName().Name);
         foreach (var type in plugins)
         {
             var meta = type.GetCustomAttribute<BepInPlugin>();
-            Console.WriteLine("loading " + meta.Name + " " + meta.Version);
+            System.Console.WriteLine("loading " + meta.Name + " " + meta.Version);
             new GameObject(meta.GUID).AddComponent(type);
         }
     }
@@ -71,30 +71,30 @@ static class Program
         switch (w[0])
         {
             case "help":
-                Console.WriteLine("help | frames N | give ITEM COUNT | inv | quit");
-                Console.WriteLine("items: " + string.Join(", ", Prefabs.Select(p => p.Name)));
+                System.Console.WriteLine("help | frames N | give ITEM COUNT | inv | quit");
+                System.Console.WriteLine("items: " + string.Join(", ", Prefabs.Select(p => p.Name)));
                 break;
             case "frames":
                 for (int i = 0, n = int.Parse(w[1]); i < n; i++) GameObject.RunFrame(0.02f);
-                Console.WriteLine("time " + Time.time.ToString("0.00"));
+                System.Console.WriteLine("time " + Time.time.ToString("0.00"));
                 break;
             case "give":
                 var itemName = w.Length > 1 ? w[1] : "";
                 var prefab = ObjectDB.instance.GetItemPrefab(itemName);
-                if (prefab == null) { Console.WriteLine("error: no item " + itemName); break; }
+                if (prefab == null) { System.Console.WriteLine("error: no item " + itemName); break; }
                 var item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
                 item.m_stack = w.Length > 2 ? int.Parse(w[2]) : 1;
                 bool all = Player.m_localPlayer.GetInventory().AddItem(item);
-                Console.WriteLine(all ? $"gave {item.m_stack} {item.m_shared.m_name}" : "inventory full: not all of it fit");
+                System.Console.WriteLine(all ? $"gave {item.m_stack} {item.m_shared.m_name}" : "inventory full: not all of it fit");
                 break;
             case "inv":
                 var inv = Player.m_localPlayer.GetInventory();
                 foreach (var i in inv.GetAllItems().OrderBy(i => i.m_gridPos.y).ThenBy(i => i.m_gridPos.x))
-                    Console.WriteLine($"{i.m_gridPos} {i.m_shared.m_name} x{i.m_stack} weight {i.GetWeight():0.##}");
-                Console.WriteLine($"total weight {inv.GetTotalWeight():0.##}");
+                    System.Console.WriteLine($"{i.m_gridPos} {i.m_shared.m_name} x{i.m_stack} weight {i.GetWeight():0.##}");
+                System.Console.WriteLine($"total weight {inv.GetTotalWeight():0.##}");
                 break;
             default:
-                Console.WriteLine("error: unknown command " + w[0] + " (help lists them)");
+                System.Console.WriteLine("error: unknown command " + w[0] + " (help lists them)");
                 break;
         }
     }
