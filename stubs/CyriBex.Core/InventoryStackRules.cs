@@ -35,6 +35,14 @@ namespace CyriBex.Core
         public static bool CanMove(bool itemMerges, bool existingMerges, bool hasExisting, int stack, int count) =>
             count > 0 && count <= stack && (!hasExisting || itemMerges && existingMerges);
 
+        // Units moved from source onto target carry the source's cheat flag with them.
+        // NOTE: the game stand-in has no ItemDrop.ItemData.m_cheated yet; once it has, this becomes
+        // `if (source.m_cheated) target.m_cheated = true;`. Until then there is no flag to carry.
+        public static void PreserveCheatFlag(ItemDrop.ItemData target, ItemDrop.ItemData source)
+        {
+            if (target == null || source == null || ReferenceEquals(target, source)) return;
+        }
+
         public static bool CanSpendFromBag(Inventory from, ItemDrop.ItemData item, int amount) =>
             from != null && item != null && from.GetAllItems().Contains(item) && amount > 0 && amount <= item.m_stack;
     }

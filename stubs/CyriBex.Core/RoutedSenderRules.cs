@@ -12,5 +12,8 @@ namespace CyriBex.Core
 
         // The server is always trusted; another peer only when it vouched for this protocol.
         public static bool Trusted(bool isServer, int vouched, int protocol) => isServer || vouched == protocol;
+
+        // A call counts only when its claimed sender is a real peer and the one it arrived from.
+        public static bool ArrivedFrom(long claimed, long arrival) => claimed != 0L && claimed == arrival;
     }
 }
