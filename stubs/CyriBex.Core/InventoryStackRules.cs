@@ -36,11 +36,10 @@ namespace CyriBex.Core
             count > 0 && count <= stack && (!hasExisting || itemMerges && existingMerges);
 
         // Units moved from source onto target carry the source's cheat flag with them.
-        // NOTE: the game stand-in has no ItemDrop.ItemData.m_cheated yet; once it has, this becomes
-        // `if (source.m_cheated) target.m_cheated = true;`. Until then there is no flag to carry.
         public static void PreserveCheatFlag(ItemDrop.ItemData target, ItemDrop.ItemData source)
         {
             if (target == null || source == null || ReferenceEquals(target, source)) return;
+            if (source.m_cheated) target.m_cheated = true;
         }
 
         public static bool CanSpendFromBag(Inventory from, ItemDrop.ItemData item, int amount) =>
