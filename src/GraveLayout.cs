@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using Inventory = global::Inventory;
 
 namespace CyriBex.Inventory
 {

@@ -6,46 +6,6 @@ using Newtonsoft.Json.Linq;
 
 namespace CyriBex.Inventory
 {
-  /// The saved-state record for an unacknowledged chest request.
-  public sealed class SavedTransfer
-  {
-    public long Id;
-    public long PlayerId;
-    public long WorldId;
-    public long ChestUser;
-    /// Unsigned on the wire (car-039, 061).
-    public uint ChestObject;
-    public int Kind;
-    public int Amount;
-    public int X;
-    public int Y;
-    public int Delivered;
-    public byte[] Wire;
-    public byte[] Item;
-    public byte[] Outcome;
-    [JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
-    public float[] StationDrop;
-    /// <summary>
-    /// JSON members with no field land here and are written back, so newer fields survive a save;
-    /// Split keeps such records unchanged and never resumes them.
-    /// </summary>
-    [JsonExtensionData]
-    internal IDictionary<string, JToken> UnknownFields;
-    /// Units of a Take whose source chest shrank before extraction; server crash fallback only,
-    /// never delivered into an inventory (live-release-093).
-    public int Compensation;
-    /// Units of a Take that were extracted but could no longer be sent; never negated away.
-    public int Unrecoverable;
-    /// Strict fields named in Wire already proved (live-release-118).
-    public int Proof;
-    /// Units credited from accepted drop puts (live-release-130, 141, 144).
-    public int Collected;
-    /// The player and request id of the Put an item-known pickup belongs to (live-release-124).
-    /// Zero with DropPut both unnamed marks a pickup that no Put named.
-    public long DropSender;
-    public long DropPut;
-  }
-
   /// Pure saved-transfer restoration policy.
   public static class ChestEscrowRules
   {
