@@ -24,7 +24,7 @@ namespace CyriBex.Core
                 var entry = _entries[i];
                 _entries.RemoveAt(i);
                 try { entry.Value(); }
-                catch (Exception e) { Console.WriteLine("[Error] undo " + entry.Key + ": " + e.Message); }
+                catch (Exception e) { System.Console.WriteLine("[Error] undo " + entry.Key + ": " + e.Message); }
             }
         }
     }

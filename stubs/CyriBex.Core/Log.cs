@@ -24,7 +24,7 @@ namespace CyriBex.Core
             if (_warned.Add(key)) Warn(message);
         }
 
-        static void Write(string level, string message) => Console.WriteLine("[" + level + "] " + message);
+        static void Write(string level, string message) => System.Console.WriteLine("[" + level + "] " + message);
 
         internal static void Forget() => _warned.Clear();
     }

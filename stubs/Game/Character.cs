@@ -33,12 +33,26 @@ public class Character : MonoBehaviour
     public bool IsOnGround() => m_onGround;
     public SEMan GetSEMan() => m_seman ??= new SEMan(this);
     public ZDOID GetZDOID() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None;
+    public virtual bool IsPlayer() => false;
+
+    // A message on screen for the local player only.
+    public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool localize = true)
+    {
+        if (this == Player.m_localPlayer && MessageHud.instance != null)
+            MessageHud.instance.m_messages.Add((type, localize ? Localization.instance.Localize(msg) : msg, amount));
+    }
 }
 
 public class StatusEffect : UnityEngine.Object
 {
-    public string m_category = "";
+    public string m_name = "", m_category = "";
     public int NameHash() => name.GetStableHashCode();
+}
+
+// An effect that changes the character's numbers while it runs.
+public class SE_Stats : StatusEffect
+{
+    public float m_addMaxCarryWeight;
 }
 
 // The effects running on a character, by name hash.
@@ -57,17 +71,48 @@ public class SEMan
 
     public bool RemoveStatusEffect(int nameHash, bool quiet = false) => m_statusEffects.RemoveAll(s => s.NameHash() == nameHash) > 0;
     public bool HaveStatusEffect(int nameHash) => m_statusEffects.Any(s => s.NameHash() == nameHash);
+    public List<StatusEffect> GetStatusEffects() => m_statusEffects;
     public bool HaveStatusEffectCategory(string cat) => cat.Length > 0 && m_statusEffects.Any(s => s.m_category == cat);
 }
 
+// What the body shows: the model, colours and, per slot, the worn item's prefab name hash (with
+// variant and quality where the slot has them).
 public class VisEquipment : MonoBehaviour
 {
     public bool m_isPlayer;
+    public int m_modelIndex;
+    public Vector3 m_skinColor = Vector3.one, m_hairColor = Vector3.one;
+    public int m_leftItem, m_leftItemVariant, m_leftItemQuality, m_rightItem, m_rightItemQuality;
+    public int m_leftBackItem, m_leftBackItemVariant, m_leftBackItemQuality, m_rightBackItem, m_rightBackItemQuality;
+    public int m_chestItem, m_legItem, m_helmetItem, m_shoulderItem, m_shoulderItemVariant, m_shoulderItemQuality;
+    public int m_beardItem, m_hairItem, m_utilityItem;
+    public string m_trinketItem = "";
+    public int m_visualsUpdated;
+
+    public int GetModelIndex() => m_modelIndex;
+    public void SetModel(int index) => m_modelIndex = index;
+    public void SetSkinColor(Vector3 color) => m_skinColor = color;
+    public void SetHairColor(Vector3 color) => m_hairColor = color;
+    public void SetLeftItem(int hash, int variant, int quality) { m_leftItem = hash; m_leftItemVariant = variant; m_leftItemQuality = quality; }
+    public void SetRightItem(int hash, int quality) { m_rightItem = hash; m_rightItemQuality = quality; }
+    public void SetLeftBackItem(int hash, int variant, int quality) { m_leftBackItem = hash; m_leftBackItemVariant = variant; m_leftBackItemQuality = quality; }
+    public void SetRightBackItem(int hash, int quality) { m_rightBackItem = hash; m_rightBackItemQuality = quality; }
+    public void SetChestItem(int hash) => m_chestItem = hash;
+    public void SetLegItem(int hash) => m_legItem = hash;
+    public void SetHelmetItem(int hash) => m_helmetItem = hash;
+    public void SetShoulderItem(int hash, int variant, int quality) { m_shoulderItem = hash; m_shoulderItemVariant = variant; m_shoulderItemQuality = quality; }
+    public void SetBeardItem(int hash) => m_beardItem = hash;
+    public void SetHairItem(int hash) => m_hairItem = hash;
+    public void SetUtilityItem(int hash) => m_utilityItem = hash;
+    public void SetTrinketItem(string name) => m_trinketItem = name;
+
+    // Nothing is drawn; the count of updates stands for the rebuilt body.
+    public void UpdateVisuals() => m_visualsUpdated++;
 }
 
 public class Humanoid : Character
 {
-    protected Inventory m_inventory = new Inventory("Inventory", 8, 4);
+    protected Inventory m_inventory = new Inventory("Inventory", null, 8, 4);
     public ItemDrop.ItemData m_rightItem, m_leftItem, m_chestItem, m_legItem, m_ammoItem, m_helmetItem, m_shoulderItem, m_utilityItem, m_trinketItem;
     public ItemDrop.ItemData m_hiddenRightItem, m_hiddenLeftItem;
     public HashSet<StatusEffect> m_equipmentStatusEffects = new HashSet<StatusEffect>();
@@ -174,6 +219,8 @@ public class Humanoid : Character
 
     public bool ConsumeItem(Inventory inventory, ItemDrop.ItemData item, bool checkWorldLevel = false)
     {
+        bool food = item.m_shared.m_food > 0f || item.m_shared.m_foodStamina > 0f || item.m_shared.m_foodEitr > 0f;
+        if (food && this is Player player && !player.EatFood(item)) return false;
         if (item.m_shared.m_consumeStatusEffect) GetSEMan().AddStatusEffect(item.m_shared.m_consumeStatusEffect, true);
         if (--item.m_stack <= 0) inventory.RemoveItem(item); else inventory.Changed();
         return true;
@@ -204,7 +251,25 @@ public class Humanoid : Character
 
     public void UpdateEquipment(float dt) => DropInvalidItems();
 
-    public void SetupEquipment() => UpdateEquipmentStatusEffects();
+    // The body shows what is worn, and the equipment effects follow it.
+    public void SetupEquipment()
+    {
+        if (m_visEquipment != null)
+        {
+            static int H(ItemDrop.ItemData i) => i?.m_dropPrefab != null ? i.m_dropPrefab.name.GetStableHashCode() : 0;
+            m_visEquipment.SetLeftItem(H(m_leftItem), m_leftItem?.m_variant ?? 0, m_leftItem?.m_quality ?? 0);
+            m_visEquipment.SetRightItem(H(m_rightItem), m_rightItem?.m_quality ?? 0);
+            m_visEquipment.SetLeftBackItem(H(m_hiddenLeftItem), m_hiddenLeftItem?.m_variant ?? 0, m_hiddenLeftItem?.m_quality ?? 0);
+            m_visEquipment.SetRightBackItem(H(m_hiddenRightItem), m_hiddenRightItem?.m_quality ?? 0);
+            m_visEquipment.SetChestItem(H(m_chestItem));
+            m_visEquipment.SetLegItem(H(m_legItem));
+            m_visEquipment.SetHelmetItem(H(m_helmetItem));
+            m_visEquipment.SetShoulderItem(H(m_shoulderItem), m_shoulderItem?.m_variant ?? 0, m_shoulderItem?.m_quality ?? 0);
+            m_visEquipment.SetUtilityItem(H(m_utilityItem));
+            m_visEquipment.SetTrinketItem(m_trinketItem?.m_dropPrefab != null ? m_trinketItem.m_dropPrefab.name : "");
+        }
+        UpdateEquipmentStatusEffects();
+    }
 
     // The running equipment effects follow what is worn: each item's own and the set bonuses.
     public void UpdateEquipmentStatusEffects()
@@ -234,6 +299,76 @@ public class Humanoid : Character
 public class Player : Humanoid
 {
     public static Player m_localPlayer;
+    public static readonly List<Player> s_players = new List<Player>();
+    public static bool m_enableAutoPickup = true;
+    public Dictionary<string, string> m_customData = new Dictionary<string, string>();
+    public float m_baseHP = 25f, m_baseStamina = 50f, m_comfortLevel, m_maxInteractDistance = 5f, m_autoPickupRange = 2f;
+    public Transform m_eye;
+    public GameObject m_hovering;
+    public CraftingStation m_currentStation;
+    public List<ItemDrop.ItemData> m_equipQueue = new List<ItemDrop.ItemData>();
+    public bool m_spawned;
+
+    public override void Awake()
+    {
+        base.Awake();
+        s_players.Add(this);
+        m_visEquipment = GetComponent<VisEquipment>();
+    }
+
+    public override bool IsPlayer() => true;
+    public GameObject GetHoverObject() => m_hovering;
+    public int GetComfortLevel() => (int)m_comfortLevel;
+    public float GetBodyArmor() => new[] { m_chestItem, m_legItem, m_helmetItem, m_shoulderItem }.Where(i => i != null).Sum(i => i.m_shared.m_armor);
+    public void RemoveEquipAction(ItemDrop.ItemData item) => m_equipQueue.Remove(item);
+    public void TriggerEquipEffect(ItemDrop.ItemData item) => item.m_shared.m_equipEffect.Create(transform.position, transform.rotation);
+    public void SetCraftingStation(CraftingStation station) => m_currentStation = station;
+    public void OnSpawned() => m_spawned = true;
+
+    // The carry limit with every running effect's extra.
+    public void UpdateModifiers() => m_maxCarryWeightBonus = GetSEMan().GetStatusEffects().OfType<SE_Stats>().Sum(s => s.m_addMaxCarryWeight);
+    public float m_maxCarryWeightBonus;
+
+    // The inventory gets rows rows, keeping the items that still lie inside.
+    public void SetInventorySize(int rows)
+    {
+        if (m_inventory.GetHeight() != rows) m_inventory.SetHeight(rows);
+    }
+
+    // Puts on again the items saved as worn.
+    public void EquipInventoryItems()
+    {
+        foreach (var item in m_inventory.GetAllItems().Where(i => i.m_equipped).ToList()) { item.m_equipped = false; EquipItem(item, false); }
+    }
+
+    // Drops near the player with auto pickup on move into the inventory.
+    public void AutoPickup(float dt)
+    {
+        if (!m_enableAutoPickup) return;
+        foreach (var drop in ItemDrop.s_instances.ToArray())
+            if (drop && drop.m_autoPickup && drop.CanPickup() && Vector3.Distance(drop.transform.position, transform.position) <= m_autoPickupRange) Pickup(drop.gameObject);
+    }
+
+    public class Food
+    {
+        public ItemDrop.ItemData m_item;
+        public float m_time, m_health, m_stamina, m_eitr;
+        // A food may be eaten again once half its time has run out.
+        public bool CanEatAgain() => m_time < m_item.m_shared.m_foodBurnTime / 2f;
+    }
+
+    public List<Food> m_foods = new List<Food>();
+    public List<Food> GetFoods() => m_foods;
+
+    // Up to three foods: one already eaten is refreshed when it may be eaten again.
+    public bool EatFood(ItemDrop.ItemData item)
+    {
+        var eaten = m_foods.Find(f => f.m_item.m_shared.m_name == item.m_shared.m_name);
+        if (eaten != null) { if (!eaten.CanEatAgain()) return false; eaten.m_time = item.m_shared.m_foodBurnTime; return true; }
+        if (m_foods.Count >= 3) return false;
+        m_foods.Add(new Food { m_item = item, m_time = item.m_shared.m_foodBurnTime, m_health = item.m_shared.m_food, m_stamina = item.m_shared.m_foodStamina, m_eitr = item.m_shared.m_foodEitr });
+        return true;
+    }
     public long m_playerID = System.Random.Shared.NextInt64(1, long.MaxValue);
     public bool m_teleporting;
     public GameObject m_tombstone;
@@ -243,7 +378,7 @@ public class Player : Humanoid
     public void SetLocalPlayer() => m_localPlayer = this;
 
     public float m_maxCarryWeight = 300f;
-    public float GetMaxCarryWeight() => m_maxCarryWeight;
+    public float GetMaxCarryWeight() => m_maxCarryWeight + m_maxCarryWeightBonus;
 
     // Named marks kept with the player, some with a value.
     public Dictionary<string, string> m_uniques = new Dictionary<string, string>();
@@ -255,6 +390,7 @@ public class Player : Humanoid
     public override void OnDestroy()
     {
         base.OnDestroy();
+        s_players.Remove(this);
         if (m_localPlayer == this) m_localPlayer = null;
     }
 
@@ -278,7 +414,7 @@ public class Player : Humanoid
     {
         m_playerID = pkg.ReadLong();
         m_inventory.Load(pkg);
-        foreach (var item in m_inventory.GetAllItems().Where(i => i.m_equipped).ToList()) { item.m_equipped = false; EquipItem(item, false); }
+        EquipInventoryItems();
     }
 
     public void OnDeath()
@@ -296,7 +432,7 @@ public class Player : Humanoid
         go.transform.position = transform.position;
         go.AddComponent<ZNetView>();
         var container = go.AddComponent<Container>();
-        container.m_inventory = new Inventory("Grave", m_inventory.GetWidth(), m_inventory.GetHeight()) { m_onChanged = container.OnContainerChanged };
+        container.m_inventory = new Inventory("Grave", null, m_inventory.GetWidth(), m_inventory.GetHeight()) { m_onChanged = container.OnContainerChanged };
         container.GetInventory().MoveAll(m_inventory);
         go.AddComponent<TombStone>().Setup(GetPlayerName(), m_playerID);
         m_tombstone = go;
@@ -309,8 +445,11 @@ public class Player : Humanoid
 // A dead player's grave: a container that remembers whose it is.
 public class TombStone : MonoBehaviour
 {
-    public string m_ownerName = "";
+    public string m_text = "$piece_tombstone", m_ownerName = "";
     public long m_ownerID;
+    public ZNetView m_nview;
+    void Awake() => m_nview = GetComponent<ZNetView>();
+    public string GetOwnerName() => m_ownerName;
     public void Setup(string ownerName, long ownerUID) { m_ownerName = ownerName; m_ownerID = ownerUID; }
 }
 

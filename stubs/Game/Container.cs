@@ -29,7 +29,7 @@ public class Container : MonoBehaviour
     public void Awake()
     {
         m_nview = GetComponent<ZNetView>();
-        m_inventory = new Inventory(m_name, m_width, m_height);
+        m_inventory = new Inventory(m_name, null, m_width, m_height);
         m_inventory.m_onChanged = OnContainerChanged;
         if (m_nview == null || !m_nview.IsValid()) return;
         m_nview.Register<long>("RPC_RequestStack", RPC_RequestStack);
@@ -53,7 +53,7 @@ public class Container : MonoBehaviour
     {
         if (m_inventory.GetHeight() == m_height && m_inventory.GetWidth() == m_width) return;
         var old = m_inventory;
-        m_inventory = new Inventory(m_name, m_width, m_height) { m_onChanged = OnContainerChanged };
+        m_inventory = new Inventory(m_name, null, m_width, m_height) { m_onChanged = OnContainerChanged };
         m_inventory.m_inventory.AddRange(old.m_inventory);
     }
 

@@ -7,11 +7,20 @@ using System.Linq;
 public class Inventory
 {
     readonly string m_name;
-    readonly int m_width, m_height;
+    public int m_width, m_height;
     public List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
     public Action m_onChanged;
+    public UnityEngine.Sprite m_bkg;
 
-    public Inventory(string name, int w, int h) { m_name = name; m_width = w; m_height = h; }
+    public Inventory(string name, UnityEngine.Sprite bkg, int w, int h) { m_name = name; m_bkg = bkg; m_width = w; m_height = h; }
+
+    public int NrOfItems() => m_inventory.Count;
+    public void SetHeight(int height) { m_height = height; Changed(); }
+    public List<ItemDrop.ItemData> GetEquippedItems() => m_inventory.Where(i => i.m_equipped).ToList();
+
+    // How many of the named item lie here (of that quality unless quality is -1).
+    public int CountItems(string name, int quality = -1, bool matchWorldLevel = true)
+        => m_inventory.Where(i => i.m_shared.m_name == name && (quality < 0 || i.m_quality == quality) && (!matchWorldLevel || i.m_worldLevel >= Game.m_worldLevel)).Sum(i => i.m_stack);
 
     public int GetWidth() => m_width;
     public int GetHeight() => m_height;
@@ -58,7 +67,36 @@ public class Inventory
     // Puts item into a given cell: onto a matching stack there, or into the cell when free.
     public bool AddItem(ItemDrop.ItemData item, Vector2i pos) => AddItem(item, item.m_stack, pos.x, pos.y);
 
-    public bool AddItem(ItemDrop.ItemData item, int amount, int x, int y)
+    // A new item made from the named prefab, put at position or, when that is taken, anywhere; when
+    // it does not fit it is dropped at the local player's feet if dropIfFullInv, else lost.
+    public ItemDrop.ItemData AddItem(string name, int stack, int quality, int variant, long crafterID, string crafterName, Vector2i position, bool cheated = false, bool pickedUp = false, bool dropIfFullInv = false)
+    {
+        var drop = ObjectDB.instance?.GetItemPrefab(name)?.GetComponent<ItemDrop>();
+        if (drop == null) return null;
+        var item = drop.m_itemData.Clone();
+        item.m_dropPrefab = drop.gameObject;
+        item.m_stack = Math.Min(stack, item.m_shared.m_maxStackSize);
+        item.m_quality = quality; item.m_variant = variant; item.m_crafterID = crafterID; item.m_crafterName = crafterName;
+        item.m_cheated = cheated; item.m_pickedUp = pickedUp;
+        if (position.x >= 0 && AddItem(item, item.m_stack, position.x, position.y)) return GetItemAt(position.x, position.y);
+        var cell = FindEmptySlot(true);
+        if (cell.x >= 0 && AddItem(item, item.m_stack, cell.x, cell.y)) return GetItemAt(cell.x, cell.y);
+        if (dropIfFullInv && Player.m_localPlayer != null) ItemDrop.DropItem(item, item.m_stack, Player.m_localPlayer.transform.position, UnityEngine.Quaternion.identity);
+        return null;
+    }
+
+    // amount of the prefab's item, added as AddItem(ItemData) adds.
+    public bool AddItem(UnityEngine.GameObject prefab, int amount)
+    {
+        var drop = prefab.GetComponent<ItemDrop>();
+        if (drop == null) return false;
+        var item = drop.m_itemData.Clone();
+        item.m_dropPrefab = prefab; item.m_stack = amount;
+        return AddItem(item);
+    }
+
+    // Puts amount of item into cell (x, y); with changed false the change is not announced.
+    public bool AddItem(ItemDrop.ItemData item, int amount, int x, int y, bool changed = true)
     {
         var there = GetItemAt(x, y);
         if (there == null)
@@ -70,7 +108,7 @@ public class Inventory
         }
         else if (!Same(there, item) || there.m_stack + amount > there.m_shared.m_maxStackSize) return false;
         else there.m_stack += amount;
-        Changed();
+        if (changed) Changed();
         return true;
     }
 
@@ -168,6 +206,16 @@ public class Inventory
     public ItemDrop.ItemData FindFreeStackItem(string name, int quality, float worldLevel)
         => m_inventory.Find(i => i.m_shared.m_name == name && i.m_quality == quality && i.m_worldLevel == (int)worldLevel && i.m_stack < i.m_shared.m_maxStackSize);
 
+    // Takes amount off the item's stack, and the item away when none is left.
+    public bool RemoveItem(ItemDrop.ItemData item, int amount)
+    {
+        if (!m_inventory.Contains(item) || amount <= 0) return false;
+        item.m_stack -= Math.Min(amount, item.m_stack);
+        if (item.m_stack == 0) m_inventory.Remove(item);
+        Changed();
+        return true;
+    }
+
     public bool RemoveItem(ItemDrop.ItemData item)
     {
         bool removed = m_inventory.Remove(item);
@@ -235,5 +283,11 @@ public class Inventory
         Changed();
     }
 
-    public void Changed() => m_onChanged?.Invoke();
+    // Announces a change to the inventory's owner; updateWeight also recounts the total weight
+    // (resized only says whether the grid changed size; nothing here depends on it).
+    public void Changed(bool updateWeight = true, bool resized = false)
+    {
+        if (updateWeight) UpdateTotalWeight();
+        m_onChanged?.Invoke();
+    }
 }

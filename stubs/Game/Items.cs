@@ -16,6 +16,17 @@ public class ItemDrop : MonoBehaviour
     public static readonly List<ItemDrop> s_instances = new List<ItemDrop>();
     public ItemData m_itemData = new ItemData();
     public ZNetView m_nview;
+    public bool m_autoPickup = true, m_inTar;
+    public float m_spawnTime;
+
+    // A drop this peer owns may be picked up; others are asked for first.
+    public bool CanPickup() => m_nview == null || !m_nview.IsValid() || m_nview.IsOwner();
+    public void RequestOwn() { if (m_nview != null && m_nview.IsValid() && !m_nview.IsOwner()) m_nview.ClaimOwnership(); }
+    public bool IsPiece() => GetComponent<Piece>() != null;
+    public bool InTar() => m_inTar;
+
+    // A drop the player let go of waits a moment before auto pickup takes it again.
+    public void OnPlayerDrop() => m_spawnTime = Time.time + 1f;
 
     public class ItemData
     {
@@ -26,7 +37,7 @@ public class ItemDrop : MonoBehaviour
             public string m_name = "";
             public ItemType m_itemType = ItemType.Material;
             public int m_maxStackSize = 1, m_maxQuality = 1, m_variants;
-            public float m_weight = 1f, m_food, m_movementModifier, m_eitrRegenModifier;
+            public float m_weight = 1f, m_food, m_foodStamina, m_foodEitr, m_foodBurnTime = 1200f, m_armor, m_blockPower, m_maxDurability = 100f, m_movementModifier, m_eitrRegenModifier;
             public bool m_questItem, m_useDurability, m_teleportable = true;
             public string m_setName = "", m_dlc = "", m_ammoType = "";
             public StatusEffect m_equipStatusEffect, m_setStatusEffect, m_consumeStatusEffect;
@@ -38,7 +49,7 @@ public class ItemDrop : MonoBehaviour
         public int m_quality = 1;
         public int m_variant, m_worldLevel;
         public float m_durability = 100f;
-        public bool m_equipped, m_cheated;
+        public bool m_equipped, m_cheated, m_pickedUp;
         public long m_crafterID;
         public string m_crafterName = "";
         public Vector2i m_gridPos;
@@ -52,7 +63,11 @@ public class ItemDrop : MonoBehaviour
             return copy;
         }
 
-        public float GetWeight() => m_shared.m_weight * m_stack;
+        // The weight of stack items (of the whole stack when -1).
+        public float GetWeight(int stack = -1) => m_shared.m_weight * (stack < 0 ? m_stack : stack);
+        public float GetMaxDurability() => m_shared.m_maxDurability;
+        public float GetDurabilityPercentage() => GetMaxDurability() > 0f ? Mathf.Clamp(m_durability / GetMaxDurability(), 0f, 1f) : 1f;
+        public float GetBaseBlockPower() => m_shared.m_blockPower;
         // The hover text: name, stack, weight, and a portal warning unless teleport-all is set.
         public static string GetTooltip(ItemData item, int qualityLevel, bool crafting, float worldLevel, int stackOverride = -1, bool showName = true)
         {
@@ -72,6 +87,7 @@ public class ItemDrop : MonoBehaviour
     public void Awake()
     {
         s_instances.Add(this);
+        m_spawnTime = Time.time;
         m_nview = GetComponent<ZNetView>();
         if (m_nview != null && m_nview.IsValid()) Load();
     }

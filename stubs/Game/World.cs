@@ -182,7 +182,6 @@ public class Chat : MonoBehaviour
 
 public class Hud : MonoBehaviour
 {
-    public enum MessageType { TopLeft, Center }
     public static Hud instance;
     public bool m_pieceSelection, m_radial;
     void Awake() => instance = this;

@@ -183,6 +183,7 @@ namespace UnityEngine
         readonly List<Component> _components = new List<Component>();
 
         public Transform transform { get; private set; }
+        public GameObject gameObject => this;
         public bool activeSelf { get; private set; } = true;
         public bool activeInHierarchy => activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public int layer;

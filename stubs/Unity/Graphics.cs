@@ -68,7 +68,7 @@ namespace UnityEngine
                 for (int x = 0; x < (int)source.width && destX + x < width; x++)
                     _pixels[(destY + y) * width + destX + x] = default;
         }
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
+        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
     }
 
     public class RenderTexture : Texture
@@ -104,6 +104,13 @@ namespace UnityEngine
         public bool receiveShadows = true;
     }
 
+    // Levels of detail of a model; the forced level is kept (-1: by distance).
+    public class LODGroup : Component
+    {
+        public int forcedLOD = -1;
+        public void ForceLOD(int index) => forcedLOD = index;
+    }
+
     public class Animator : Behaviour
     {
         public AnimatorUpdateMode updateMode;
@@ -111,6 +118,7 @@ namespace UnityEngine
         readonly Dictionary<string, bool> _bools = new Dictionary<string, bool>();
 
         public void SetBool(string name, bool value) => _bools[name] = value;
+        public bool GetBool(string name) => _bools.TryGetValue(name, out var value) && value;
         public void Update(float deltaTime) { }
     }
 

@@ -75,6 +75,8 @@ namespace UnityEngine
         public Quaternion(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
         public static Quaternion identity => new Quaternion(0f, 0f, 0f, 1f);
 
+        public static Quaternion Euler(float x, float y, float z) => Euler(new Vector3(x, y, z));
+
         // Degrees about z, then x, then y, as Unity applies them.
         public static Quaternion Euler(Vector3 e)
         {
