@@ -28,6 +28,16 @@ public class UITooltip : MonoBehaviour
 {
     public static UITooltip m_current;
     public string m_text = "", m_topic = "";
+    public RectTransform m_anchor;
+    public Vector2 m_fixedPosition;
+    public GameObject m_tooltipPrefab;
+    public Selectable m_selectable;
+
+    public void Set(string topic, string text, RectTransform anchor = null, Vector2 fixedPosition = default)
+    {
+        m_topic = topic; m_text = text; m_anchor = anchor; m_fixedPosition = fixedPosition;
+    }
+
     public void OnHoverStart(GameObject go) => m_current = this;
 }
 
@@ -87,10 +97,16 @@ public class StoreGui : MonoBehaviour
     }
 }
 
+// One cell of a grid: its icon, stack count text and tooltip.
 public class InventoryElement : MonoBehaviour
 {
     public Vector2i m_pos;
     public bool m_used, m_noteleport;
+    public Image m_icon;
+    public TMP_Text m_amount;
+    public UITooltip m_tooltip;
+    public Vector2i Position => m_pos;
+    public RectTransform GetElementRectTransform() => transform as RectTransform;
 }
 
 public class InventoryGrid : MonoBehaviour
@@ -113,6 +129,18 @@ public class InventoryGrid : MonoBehaviour
 
     public Inventory GetInventory() => m_inventory;
 
+    // The cell of the element that go is (or is in); (-1, -1) for none.
+    public Vector2i GetButtonPos(GameObject go)
+    {
+        var element = go != null ? go.GetComponentInParent<InventoryElement>() : null;
+        return element != null && m_elements.Contains(element) ? element.m_pos : new Vector2i(-1, -1);
+    }
+
+    public Vector2i GetElementPos(InventoryElement element) => element != null ? element.m_pos : new Vector2i(-1, -1);
+
+    public void CreateItemTooltip(ItemDrop.ItemData item, UITooltip tooltip)
+        => tooltip.Set(item.m_shared.m_name, ItemDrop.ItemData.GetTooltip(item, item.m_quality, false, item.m_worldLevel), m_tooltipAnchor);
+
     public void UpdateInventory(Inventory inventory, Player player, ItemDrop.ItemData dragItem)
     {
         m_inventory = inventory;
@@ -123,7 +151,7 @@ public class InventoryGrid : MonoBehaviour
     public void UpdateGui(Player player, ItemDrop.ItemData dragItem)
     {
         int w = m_inventory.GetWidth(), h = m_inventory.GetHeight();
-        while (m_elements.Count < w * h) m_elements.Add(new GameObject("element").AddComponent<InventoryElement>());
+        while (m_elements.Count < w * h) m_elements.Add(NewElement());
         if (m_elements.Count > w * h) m_elements.RemoveRange(w * h, m_elements.Count - w * h);
         bool teleportAll = ZoneSystem.instance != null && ZoneSystem.instance.GetGlobalKey(GlobalKeys.TeleportAll);
         for (int i = 0; i < m_elements.Count; i++)
@@ -132,7 +160,23 @@ public class InventoryGrid : MonoBehaviour
             m_elements[i].m_pos = new Vector2i(i % w, i / w);
             m_elements[i].m_used = item != null;
             m_elements[i].m_noteleport = item != null && !item.m_shared.m_teleportable && !teleportAll;
+            m_elements[i].m_icon.enabled = item != null;
+            m_elements[i].m_amount.text = item != null && item.m_shared.m_maxStackSize > 1 ? item.m_stack + "/" + item.m_shared.m_maxStackSize : "";
         }
+    }
+
+    // A cell under the grid root with its icon, count text and tooltip.
+    InventoryElement NewElement()
+    {
+        var go = new GameObject("element", typeof(RectTransform));
+        go.transform.SetParent(m_gridRoot != null ? m_gridRoot : transform, false);
+        var element = go.AddComponent<InventoryElement>();
+        element.m_icon = new GameObject("icon", typeof(Image)).GetComponent<Image>();
+        element.m_icon.transform.SetParent(go.transform, false);
+        element.m_amount = new GameObject("amount", typeof(TextMeshProUGUI)).GetComponent<TMP_Text>();
+        element.m_amount.transform.SetParent(go.transform, false);
+        element.m_tooltip = go.AddComponent<UITooltip>();
+        return element;
     }
 
     public void ResetView() { m_selected = new Vector2i(0, 0); }
@@ -178,7 +222,10 @@ public class InventoryGui : MonoBehaviour
     public int m_dragAmount = 1;
     public GameObject m_dragGo;
     public Animator m_animator;
-    public TMP_Text m_armor, m_containerName, m_containerWeight;
+    public TMP_Text m_armor, m_weight, m_containerName, m_containerWeight;
+    public RectTransform m_player, m_container;
+    public InventoryGrid ContainerGrid => m_containerGrid;
+    public string m_openedPage;
     public Button m_craftButton, m_takeAllButton, m_stackAllButton, m_dropButton;
     public RectTransform m_crafting;
     public GameObject m_infoPanel;
@@ -219,6 +266,20 @@ public class InventoryGui : MonoBehaviour
 
     public void HideSplitDialog() => m_splitItem = null;
 
+    // The dragged item let go outside the grids is dropped into the world.
+    public void OnDropOutside()
+    {
+        if (m_dragItem != null && Player.m_localPlayer != null && m_dragInventory != null && m_dragInventory.ContainsItem(m_dragItem))
+            Player.m_localPlayer.DropItem(m_dragInventory, m_dragItem, m_dragAmount);
+        SetupDragItem(null, null, 1);
+    }
+
+    // The header buttons open the other pages of the inventory screen.
+    public void OnOpenTexts() => m_openedPage = "texts";
+    public void OnOpenSkills() => m_openedPage = "skills";
+    public void OnOpenTrophies() => m_openedPage = "trophies";
+    public void OnOpenAchievements() => m_openedPage = "achievements";
+
     // The chosen recipe: craftable when the player carries its resources and has room.
     public void UpdateRecipe(Player player, float dt)
     {
@@ -258,8 +319,24 @@ public class InventoryGui : MonoBehaviour
     public void Awake()
     {
         instance = this;
-        m_playerGrid = new GameObject("PlayerGrid").AddComponent<InventoryGrid>();
-        m_containerGrid = new GameObject("ContainerGrid").AddComponent<InventoryGrid>();
+        // The player's and the chest's panels, each holding its grid.
+        RectTransform Panel(string name)
+        {
+            var panel = (RectTransform)new GameObject(name, typeof(RectTransform)).transform;
+            panel.SetParent(transform, false);
+            return panel;
+        }
+        InventoryGrid Grid(string name, RectTransform panel)
+        {
+            var grid = new GameObject(name, typeof(RectTransform)).AddComponent<InventoryGrid>();
+            grid.transform.SetParent(panel, false);
+            grid.m_gridRoot = (RectTransform)grid.transform;
+            return grid;
+        }
+        m_player = Panel("Player");
+        m_container = Panel("Container");
+        m_playerGrid = Grid("PlayerGrid", m_player);
+        m_containerGrid = Grid("ContainerGrid", m_container);
         m_playerGrid.m_onSelected = m_containerGrid.m_onSelected = OnSelectedItem;
     }
 
