@@ -77,10 +77,10 @@ public class Container : MonoBehaviour
         if (Player.m_localPlayer != null && granted) InventoryGui.instance?.Show(this);
     }
 
-    public void TakeAll()
+    public void TakeAll(Humanoid character)
     {
-        if (Player.m_localPlayer == null) return;
-        m_nview.InvokeRPC("RequestTakeAll", Player.m_localPlayer.GetPlayerID());
+        if (!(character is Player player)) return;
+        m_nview.InvokeRPC("RequestTakeAll", player.GetPlayerID());
     }
 
     public void RPC_RequestTakeAll(long uid, long playerID)
@@ -114,6 +114,8 @@ public class Container : MonoBehaviour
         m_inventory.Changed();
     }
     public bool IsOwner() => m_nview.IsOwner();
+    public float m_hoverOffset;
+    public float GetHoverOffset() => m_hoverOffset;
     public string GetHoverName() => m_name;
     public string GetHoverText() => m_inventory.GetAllItems().Count == 0 ? m_name + " (empty)" : m_name;
 

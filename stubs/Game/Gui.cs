@@ -255,7 +255,7 @@ public class InventoryGui : MonoBehaviour
     {
         if (m_currentContainer == null) return;
         SetupDragItem(null, null, 1);
-        m_currentContainer.TakeAll();
+        m_currentContainer.TakeAll(Player.m_localPlayer);
     }
 
     // Right-clicking an item uses it (eat, equip).

@@ -6,14 +6,44 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public class ZRpc { }
+// A connection to one peer. Calls go to the handlers registered on the other end (m_remote),
+// in-process, their arguments written to a package and read back as from the wire.
+public class ZRpc
+{
+    public ZRpc m_remote;
+    public bool m_connected = true;
+    public Dictionary<int, Action<ZRpc, ZPackage>> m_functions = new Dictionary<int, Action<ZRpc, ZPackage>>();
+
+    public bool IsConnected() => m_connected;
+
+    public void Register(string name, Action<ZRpc> f) => m_functions[name.GetStableHashCode()] = (r, p) => f(r);
+    public void Register<T>(string name, Action<ZRpc, T> f) => m_functions[name.GetStableHashCode()] = (r, p) => f(r, Arg<T>(p));
+    public void Register<T, U>(string name, Action<ZRpc, T, U> f) => m_functions[name.GetStableHashCode()] = (r, p) => f(r, Arg<T>(p), Arg<U>(p));
+    public void Register<T, U, V>(string name, Action<ZRpc, T, U, V> f) => m_functions[name.GetStableHashCode()] = (r, p) => f(r, Arg<T>(p), Arg<U>(p), Arg<V>(p));
+    public void Register<T, U, V, W>(string name, Action<ZRpc, T, U, V, W> f) => m_functions[name.GetStableHashCode()] = (r, p) => f(r, Arg<T>(p), Arg<U>(p), Arg<V>(p), Arg<W>(p));
+    public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
+
+    static T Arg<T>(ZPackage p) => (T)ZRoutedRpc.Read(p, typeof(T));
+
+    public void Invoke(string method, params object[] parameters)
+    {
+        var to = m_remote ?? this;
+        if (!m_connected || !to.m_functions.TryGetValue(method.GetStableHashCode(), out var f)) return;
+        var pkg = new ZPackage();
+        foreach (var p in parameters) ZRoutedRpc.Write(pkg, p);
+        f(to, new ZPackage(pkg.GetArray()));
+    }
+}
 
 public class ZNetPeer
 {
     public ZRpc m_rpc = new ZRpc();
     public long m_uid;
     public string m_playerName = "";
+    public ZDOID m_characterID;
+    public Vector3 m_refPos;
     public bool IsReady() => m_rpc != null;
+    public Vector3 GetRefPos() => m_refPos;
 }
 
 public struct Vector2s

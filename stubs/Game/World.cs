@@ -20,15 +20,17 @@ public class PrivateArea : MonoBehaviour
     void Awake() { m_allAreas.Add(this); m_piece = GetComponent<Piece>(); m_nview = GetComponent<ZNetView>(); }
     void OnDestroy() => m_allAreas.Remove(this);
 
-    bool Permits(long playerID) => m_piece != null && m_piece.GetCreator() == playerID
-        || m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetLong(ZDOVars.s_permitted, 0L) == playerID;
+    bool Permits(long playerID) => m_piece != null && m_piece.GetCreator() == playerID || IsPermitted(playerID);
+    public bool IsPermitted(long playerID) => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetLong(ZDOVars.s_permitted, 0L) == playerID;
+    public bool IsEnabled() => m_enabled;
+    public bool IsInside(Vector3 point, float radius) => Utils.DistanceXZ(transform.position, point) < m_radius + radius;
 
     // False when an enabled ward covering point keeps the local player out.
     public static bool CheckAccess(Vector3 point, float radius = 0f, bool flash = true, bool wardCheck = false)
     {
         long me = Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerID() : 0L;
         foreach (var area in m_allAreas)
-            if (area && area.m_enabled && Utils.DistanceXZ(area.transform.position, point) < area.m_radius + radius && !area.Permits(me)) return false;
+            if (area && area.IsEnabled() && area.IsInside(point, radius) && !area.Permits(me)) return false;
         return true;
     }
 }
@@ -98,8 +100,8 @@ public class ZoneSystem : MonoBehaviour
 
     void Awake() => instance = this;
 
-    public static Vector2i GetZone(Vector3 point)
-        => new Vector2i((int)System.MathF.Floor((point.x + 32f) / 64f), (int)System.MathF.Floor((point.z + 32f) / 64f));
+    public static Vector2s GetZone(Vector3 point)
+        => new Vector2s((int)System.MathF.Floor((point.x + 32f) / 64f), (int)System.MathF.Floor((point.z + 32f) / 64f));
 
     public bool ZonesWithinRadius(Vector2s a, Vector2s b, int radius, bool classic)
         => System.Math.Abs(a.x - b.x) <= radius && System.Math.Abs(a.y - b.y) <= radius;

@@ -97,7 +97,9 @@ public class ZDOMan
 
     public float m_releaseZDOTimer;
     public List<ZDOID> m_destroySendList = new List<ZDOID>();
-    public List<ZNetPeer> m_peers = new List<ZNetPeer>();
+    // A peer this ZDOMan sends data to.
+    public class ZDOPeer { public ZNetPeer m_peer; }
+    public List<ZDOPeer> m_peers = new List<ZDOPeer>();
     public List<ZDO> m_portalObjects = new List<ZDO>();
 
     public void Update(float dt) => ReleaseZDOS(dt);
@@ -131,7 +133,17 @@ public class ZDOMan
         if (go != null) UnityEngine.Object.Destroy(go);
     }
 
-    public void AddPeer(ZNetPeer netPeer) => m_peers.Add(netPeer);
+    public void AddPeer(ZNetPeer netPeer) => m_peers.Add(new ZDOPeer { m_peer = netPeer });
+
+    // Whether point lies in the zones around the peer's position (this peer's player for itself).
+    public bool IsInPeerActiveArea(Vector3 point, long uid)
+    {
+        var peer = ZNet.instance?.GetPeer(uid);
+        Vector3 at = peer != null ? peer.GetRefPos() : uid == m_sessionID && Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : point;
+        if (peer == null && uid != m_sessionID) return false;
+        Vector2s a = ZoneSystem.GetZone(point), b = ZoneSystem.GetZone(at);
+        return Math.Abs(a.x - b.x) <= 1 && Math.Abs(a.y - b.y) <= 1;
+    }
 
     public void AddIfPortal(ZDO zdo)
     {
@@ -152,6 +164,7 @@ public class ZDOMan
     // Sends a ZDO to a peer at once. This world has one peer, which already holds every ZDO, so
     // there is no one to send to.
     public void ForceSendZDO(long peerID, ZDOID id) { }
+    public void ForceSendZDO(ZDOID id) { }
 
     // A new ZDO made and owned by this peer.
     internal ZDO CreateNewZDO(Vector3 position, int prefab)
