@@ -4,10 +4,11 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using Inventory = global::Inventory;
 
 namespace CyriBex.Inventory
 {
+    using Inventory = global::Inventory;
+
     /// <summary>Records a dead owner's inventory position and worn state on each item left in the grave.</summary>
     public static class GraveLayout
     {
