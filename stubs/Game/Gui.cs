@@ -228,7 +228,7 @@ public class InventoryGui : MonoBehaviour
     public string m_openedPage;
     public Button m_craftButton, m_takeAllButton, m_stackAllButton, m_dropButton;
     public RectTransform m_crafting;
-    public GameObject m_infoPanel;
+    public Transform m_infoPanel;
     public EffectList m_moveItemEffects = new EffectList();
     public float m_autoCloseDistance = 4f;
     public bool m_showDropFocus, m_multiCrafting;
@@ -335,6 +335,7 @@ public class InventoryGui : MonoBehaviour
         }
         m_player = Panel("Player");
         m_container = Panel("Container");
+        m_infoPanel = Panel("Info");
         m_playerGrid = Grid("PlayerGrid", m_player);
         m_containerGrid = Grid("ContainerGrid", m_container);
         m_playerGrid.m_onSelected = m_containerGrid.m_onSelected = OnSelectedItem;

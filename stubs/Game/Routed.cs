@@ -154,5 +154,7 @@ public class ZNetScene : MonoBehaviour
         return null;
     }
 
+    public GameObject FindInstance(ZDO zdo) => zdo != null ? FindInstance(zdo.m_uid) : null;
+
     public void Destroy(GameObject go) => UnityEngine.Object.Destroy(go);
 }
