@@ -321,6 +321,25 @@ public class Player : Humanoid
     public int GetComfortLevel() => (int)m_comfortLevel;
     public float GetBodyArmor() => new[] { m_chestItem, m_legItem, m_helmetItem, m_shoulderItem }.Where(i => i != null).Sum(i => i.m_shared.m_armor);
     public void RemoveEquipAction(ItemDrop.ItemData item) => m_equipQueue.Remove(item);
+    public bool IsEquipActionQueued(ItemDrop.ItemData item) => m_equipQueue.Contains(item);
+    public bool m_inCutscene;
+    public bool InCutscene() => m_inCutscene;
+
+    // A food may be eaten when there is room for it or it is one already eaten that may be again.
+    public bool CanEat(ItemDrop.ItemData item, bool showMessages)
+    {
+        var eaten = m_foods.Find(f => f.m_item.m_shared.m_name == item.m_shared.m_name);
+        bool can = eaten != null ? eaten.CanEatAgain() : m_foods.Count < 3;
+        if (!can && showMessages) Message(MessageHud.MessageType.Center, "$msg_nomore");
+        return can;
+    }
+
+    // Food must be edible now; other consumables always may be used.
+    public bool CanConsumeItem(ItemDrop.ItemData item, bool checkWorldLevel = false)
+    {
+        bool food = item.m_shared.m_food > 0f || item.m_shared.m_foodStamina > 0f || item.m_shared.m_foodEitr > 0f;
+        return item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable && (!food || CanEat(item, true));
+    }
     public void TriggerEquipEffect(ItemDrop.ItemData item) => item.m_shared.m_equipEffect.Create(transform.position, transform.rotation);
     public void SetCraftingStation(CraftingStation station) => m_currentStation = station;
     public void OnSpawned() => m_spawned = true;
@@ -433,7 +452,7 @@ public class Player : Humanoid
         go.AddComponent<ZNetView>();
         var container = go.AddComponent<Container>();
         container.m_inventory = new Inventory("Grave", null, m_inventory.GetWidth(), m_inventory.GetHeight()) { m_onChanged = container.OnContainerChanged };
-        container.GetInventory().MoveAll(m_inventory);
+        container.GetInventory().MoveInventoryToGrave(m_inventory);
         go.AddComponent<TombStone>().Setup(GetPlayerName(), m_playerID);
         m_tombstone = go;
     }

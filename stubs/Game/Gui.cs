@@ -61,7 +61,8 @@ public class ScrollRectEnsureVisible : MonoBehaviour
 // The bar of the first inventory row's items under the screen.
 public class HotkeyBar : MonoBehaviour
 {
-    public class ElementData { public ItemDrop.ItemData m_item; public GameObject m_go; }
+    // One slot: its item, icon, and the marks for worn and waiting to be put on.
+    public class ElementData { public ItemDrop.ItemData m_item; public GameObject m_go, m_equiped, m_queued; public Image m_icon; }
     public List<ElementData> m_elements = new List<ElementData>();
     public List<ItemDrop.ItemData> m_items = new List<ItemDrop.ItemData>();
 
@@ -71,8 +72,21 @@ public class HotkeyBar : MonoBehaviour
     {
         m_items.Clear();
         player.GetInventory().GetBoundItems(m_items);
-        while (m_elements.Count < player.GetInventory().GetWidth()) m_elements.Add(new ElementData { m_go = new GameObject("hotkey") });
-        for (int i = 0; i < m_elements.Count; i++) m_elements[i].m_item = m_items.Find(it => it.m_gridPos.x == i);
+        while (m_elements.Count < player.GetInventory().GetWidth())
+        {
+            var go = new GameObject("hotkey");
+            var e = new ElementData { m_go = go, m_equiped = new GameObject("equiped"), m_queued = new GameObject("queued"), m_icon = new GameObject("icon", typeof(Image)).GetComponent<Image>() };
+            e.m_equiped.transform.SetParent(go.transform); e.m_queued.transform.SetParent(go.transform); e.m_icon.transform.SetParent(go.transform);
+            m_elements.Add(e);
+        }
+        for (int i = 0; i < m_elements.Count; i++)
+        {
+            var e = m_elements[i];
+            e.m_item = m_items.Find(it => it.m_gridPos.x == i);
+            e.m_icon.enabled = e.m_item != null;
+            e.m_equiped.SetActive(e.m_item != null && e.m_item.m_equipped);
+            e.m_queued.SetActive(e.m_item != null && player.IsEquipActionQueued(e.m_item));
+        }
     }
 }
 
@@ -86,12 +100,14 @@ public class StoreGui : MonoBehaviour
     void Awake() => instance = this;
     public static bool IsVisible() => instance != null && instance.m_visible;
     public bool m_visible;
+    public ItemDrop.ItemData GetSellableItem() => m_selectedItem;
 
     public void SellItem()
     {
         var player = Player.m_localPlayer;
-        if (m_selectedItem == null || player == null || !player.GetInventory().ContainsItem(m_selectedItem)) return;
-        player.GetInventory().RemoveItem(m_selectedItem);
+        var item = GetSellableItem();
+        if (item == null || player == null || !player.GetInventory().ContainsItem(item)) return;
+        player.GetInventory().RemoveItem(item);
         if (m_coinPrefab != null) { var coins = m_coinPrefab.m_itemData.Clone(); coins.m_stack = m_price; player.GetInventory().AddItem(coins); }
         m_selectedItem = null;
     }

@@ -180,6 +180,18 @@ public class Inventory
         Changed();
     }
 
+    // A dead player's items move into this grave, each to its own cell; worn ones stay behind.
+    public void MoveInventoryToGrave(Inventory original)
+    {
+        m_inventory.Clear();
+        m_width = original.m_width; m_height = original.m_height;
+        foreach (var item in original.m_inventory)
+            if (!item.m_equipped) m_inventory.Add(item);
+        original.m_inventory.RemoveAll(i => !i.m_equipped);
+        original.Changed();
+        Changed();
+    }
+
     // Items lying in the hotbar row.
     public void GetBoundItems(List<ItemDrop.ItemData> bound)
     {
