@@ -74,6 +74,25 @@ namespace CyriBex.Inventory
         static bool _nativeLoading;
         static ZDO _nativeGrant;
         static ChestRetireRules _retired;
+        // Declared by no part before: the refusal gate, the world save record and the retired
+        // record's background write, typed from how the parts use them.
+        static Container _gateChest;
+        static int _gatePurpose;
+        static ChestGateStage _gateStage;
+        const string RestoreProtocol = "chest-restore", RestoreGenerationRpc = "MW_ChestRestoreGeneration.3";
+        static ChestRestoreWait _restoreWait;
+        static ZRpc _restoreServer, _reconcileServer;
+        static ChestSaveHead _restoreHead;
+        static Player _restoreCheckedPlayer;
+        static double _nextRestoreQuery, _nextReceiptQuery;
+        static long _shortfallPlayer;
+        static System.Threading.Tasks.Task<byte[]> _retireRetry;
+        static byte[] _retireWritePending;
+        static float _nextRetireWrite;
+        // The largest receipt package, in bytes, and the batch limit handed to WorldSaveReceipts.
+        const int ChestReceiptBatches = 1024 * 1024;
+        // The worn slot a take aims at, when its caller names one; null looks it up at the target cell.
+        [ThreadStatic] internal static string WearSlot;
 
         internal static bool ByRequest(Container c)
         {

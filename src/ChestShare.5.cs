@@ -846,7 +846,7 @@ namespace CyriBex.Inventory
                 List<ChestReply> ledger;
                 if (!ChestGoneRules.TryDecode(pkg.ReadByteArray(), player.GetPlayerID(), out ledger))
                 { MwLog.Debug("chest gone packet ignored"); return; }
-                SettleGone(chest, sender, ledger);
+                SettleGone(chest, sender, ledger, false);
             }
             catch (Exception ex)
             { MwLog.Debug("chest gone packet failed: " + ex.GetType().Name); }
