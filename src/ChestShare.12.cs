@@ -289,6 +289,58 @@ namespace CyriBex.Inventory {
     private static readonly HashSet<string> ReconcileReceipts = new HashSet<string>(StringComparer.Ordinal);
     private static readonly ChestRollbackRules.Answers ReconcileAnswers = new ChestRollbackRules.Answers();
 
+    // The direct add and take guard. On a client, a chest the server owns (sequenced or with the
+    // native mark) or one being handed over is only a copy, so ChestAddGuardRules refuses direct
+    // adds and takes; record reads and the safe insertion path are exempt. Each refusal toasts at
+    // most every MessageGap seconds and is logged once.
+    private static double _takeTold = double.NegativeInfinity;
+    /// <summary>
+    /// True when the inventory belongs to a tracked chest whose contents this game only
+    /// mirrors.
+    /// </summary>
+    private static bool ViewOnly(global::Inventory inventory)
+    {
+      if (inventory == null || ZNet.instance == null) return false;
+      Container chest = Chests.FirstOrDefault(c => c != null && c.m_inventory == inventory);
+      if (chest == null || chest.m_nview == null || !chest.m_nview.IsValid()) return false;
+      ZDO zdo = chest.m_nview.GetZDO();
+      return ChestAddGuardRules.ViewOnly(On(), ZNet.instance.IsServer(), Handing.ContainsKey(chest),
+        zdo.GetOwner() == Server, Sequenced(zdo), zdo.GetLong(NativeHash) != 0);
+    }
+    private static bool RefusesAdd(global::Inventory inventory)
+    {
+      if (!ChestAddGuardRules.Refuses(ViewOnly(inventory), RecordLoads.Contains(inventory), InsertingSafely)) return false;
+      Tell(ref _addTold, "chest-add-refused", true);
+      return true;
+    }
+    private static bool RefusesTake(global::Inventory inventory)
+    {
+      if (!ChestAddGuardRules.Refuses(ViewOnly(inventory), false, InsertingSafely)) return false;
+      Tell(ref _takeTold, "chest-take-refused", false);
+      return true;
+    }
+    private static void Tell(ref double told, string key, bool add)
+    {
+      string caller = ChestAddGuardRules.Caller(new System.Diagnostics.StackTrace().GetFrames()?
+        .Select(f => f.GetMethod()?.DeclaringType?.Assembly.GetName().Name).Where(n => n != null));
+      MwLog.WarnOnce(key, add ? ChestAddGuardRules.Line(caller) : ChestAddGuardRules.TakeLine(caller));
+      if (!ChestAddGuardRules.Due(Now, told)) return;
+      told = Now;
+      ChestPanel.Toast(add ? ChestAddGuardRules.Words() : ChestAddGuardRules.TakeWords());
+    }
+    /// <summary>
+    /// The Load finalizers end the record read here, whether Load finished or threw.
+    /// </summary>
+    private static void RecordRead(global::Inventory inventory, bool recorded)
+    {
+      if (recorded) RecordLoads.Remove(inventory);
+    }
+    private static void ForgetAddGuard()
+    {
+      RecordLoads.Clear();
+      _addTold = _takeTold = double.NegativeInfinity;
+    }
+
     /// <summary>
     /// Four AddItem overloads share one guard. When RefusesAdd holds, the original is skipped and
     /// the add reports failure. Priority 950 is above Harmony's First level of 800, so this usually

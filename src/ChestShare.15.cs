@@ -158,6 +158,34 @@ namespace CyriBex.Inventory
             return o.Id;
         }
 
+        /// <summary>
+        /// Puts amount of a copy of item back into the chest for a station, as a StationReturn put.
+        /// Units the chest refuses come back to the bag, as for any put. Returns the request id, or
+        /// 0 when nothing was asked.
+        /// </summary>
+        internal static long AccessReturn(Container c, ItemDrop.ItemData item, int amount, ZDOID station)
+        {
+            if (!On()) return 0;
+            var pl = Player.m_localPlayer;
+            if (pl == null || pl.IsDead() || c == null || item == null || item.m_shared == null || item.m_shared.m_questItem ||
+                amount <= 0 || amount > item.m_shared.m_maxStackSize || !MayRequest(c, ChestShareRules.StationReturn))
+                return 0;
+            var stack = item.Clone();
+            stack.m_stack = amount;
+            stack.m_equipped = false;
+            Outgoing o;
+            try
+            {
+                var copy = Unpack(Pack(stack));
+                if (copy == null || !ChestOperationRules.RoundTrips(Key(stack), amount, Key(copy), copy.m_stack)) return 0;
+                o = Prepare(c, pl, ReqKind.Put, stack, amount, Vector2i.zero, null, ChestShareRules.StationReturn, station);
+            }
+            catch (Exception e) { MwLog.Debug("chest return not asked: " + e.GetType().Name); return 0; }
+            Hold(o);
+            Transmit(c, pl, o);
+            return o.Id;
+        }
+
         static float PlainReach(ZDO chest, long sender, ChestRequest r, Who who)
         {
             if (r.Purpose == 0) return ChestShareRules.PlayerReach(true, ChestRegistry.ServerRange, 0);
