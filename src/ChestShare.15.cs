@@ -74,6 +74,25 @@ namespace CyriBex.Inventory
         static bool _nativeLoading;
         static ZDO _nativeGrant;
         static ChestRetireRules _retired;
+        // Declared by no part before: the refusal gate, the world save record and the retired
+        // record's background write, typed from how the parts use them.
+        static Container _gateChest;
+        static int _gatePurpose;
+        static ChestGateStage _gateStage;
+        const string RestoreProtocol = "chest-restore", RestoreGenerationRpc = "MW_ChestRestoreGeneration.3";
+        static ChestRestoreWait _restoreWait;
+        static ZRpc _restoreServer, _reconcileServer;
+        static ChestSaveHead _restoreHead;
+        static Player _restoreCheckedPlayer;
+        static double _nextRestoreQuery, _nextReceiptQuery;
+        static long _shortfallPlayer;
+        static System.Threading.Tasks.Task<byte[]> _retireRetry;
+        static byte[] _retireWritePending;
+        static float _nextRetireWrite;
+        // The largest receipt package, in bytes, and the batch limit handed to WorldSaveReceipts.
+        const int ChestReceiptBatches = 1024 * 1024;
+        // The worn slot a take aims at, when its caller names one; null looks it up at the target cell.
+        [ThreadStatic] internal static string WearSlot;
 
         internal static bool ByRequest(Container c)
         {
@@ -134,6 +153,34 @@ namespace CyriBex.Inventory
             o.State.DropSet = true;
             // The entry is held before transmitting so a reply arriving at once finds its pending
             // entry.
+            Hold(o);
+            Transmit(c, pl, o);
+            return o.Id;
+        }
+
+        /// <summary>
+        /// Puts amount of a copy of item back into the chest for a station, as a StationReturn put.
+        /// Units the chest refuses come back to the bag, as for any put. Returns the request id, or
+        /// 0 when nothing was asked.
+        /// </summary>
+        internal static long AccessReturn(Container c, ItemDrop.ItemData item, int amount, ZDOID station)
+        {
+            if (!On()) return 0;
+            var pl = Player.m_localPlayer;
+            if (pl == null || pl.IsDead() || c == null || item == null || item.m_shared == null || item.m_shared.m_questItem ||
+                amount <= 0 || amount > item.m_shared.m_maxStackSize || !MayRequest(c, ChestShareRules.StationReturn))
+                return 0;
+            var stack = item.Clone();
+            stack.m_stack = amount;
+            stack.m_equipped = false;
+            Outgoing o;
+            try
+            {
+                var copy = Unpack(Pack(stack));
+                if (copy == null || !ChestOperationRules.RoundTrips(Key(stack), amount, Key(copy), copy.m_stack)) return 0;
+                o = Prepare(c, pl, ReqKind.Put, stack, amount, Vector2i.zero, null, ChestShareRules.StationReturn, station);
+            }
+            catch (Exception e) { MwLog.Debug("chest return not asked: " + e.GetType().Name); return 0; }
             Hold(o);
             Transmit(c, pl, o);
             return o.Id;
@@ -304,288 +351,5 @@ namespace CyriBex.Inventory
             var state = entry.State;
             item.m_customData[TakeIdentityKey] = TakeIdentity(state.WorldId, state.ChestId.UserID, state.ChestId.ID, state.PlayerId, entry.Id);
         }
-
-        static ItemDrop.ItemData[] CompensationMatches(IEnumerable<ItemDrop.ItemData> items, ItemDrop.ItemData item, ChestRequest request, SavedTransfer receipt)
-        {
-            if (item == null || receipt.Kind != (int)ReqKind.Take || receipt.Delivered == 0)
-                return Array.Empty<ItemDrop.ItemData>();
-            // Unstackable items are matched only by the take identity written at grant time.
-            // Exactly one marked item must exist, so Take(2) makes a duplicate mark match nothing
-            // rather than the wrong item.
-            if (item.m_shared.m_maxStackSize <= 1)
-            {
-                string identity = TakeIdentity(receipt.WorldId, receipt.ChestUser, receipt.ChestObject, receipt.PlayerId, receipt.Id);
-                var marked = items.Where(i => i.m_shared.m_name == item.m_shared.m_name
-                    && i.m_customData.TryGetValue(TakeIdentityKey, out string actual) && actual == identity).Take(2).ToArray();
-                return marked.Length == 1 ? marked : Array.Empty<ItemDrop.ItemData>();
-            }
-            return items.Where(i => CompensationEquivalent(i, item, request)).ToArray();
-        }
-
-        static bool CompensationEquivalent(ItemDrop.ItemData a, ItemDrop.ItemData b, ChestRequest request) => InventoryStackRules.CanMerge(a, b) || CompensationKey(a, request) == CompensationKey(b, request);
-
-        static string CompensationKey(ItemDrop.ItemData item, ChestRequest request)
-        {
-            // Works on a clone so that dropping slot and hand keys and zeroing durability never
-            // alters the real item. A moved, worn or equipped copy still compares equal.
-            var comparable = item.Clone();
-            comparable.m_customData.Remove("mw.inventory.slot");
-            comparable.m_customData.Remove("mw.equipment.hand");
-            comparable.m_customData.Remove("mw.equipment.offhand");
-            comparable.m_durability = 0;
-            return RequestKey(comparable, request);
-        }
-
-        /// <summary>
-        /// Returns the amount that could not be placed. Compatible stacks that are neither equipped
-        /// nor slot-assigned are topped up first, then empty cells are filled row by row. For
-        /// example, a refund of 30 with max stack 20 and an existing stack of 15 adds 5, then
-        /// places 20 and 5 in free cells.
-        /// </summary>
-        static int FillCompensation(global::Inventory inventory, ItemDrop.ItemData item, int refund)
-        {
-            foreach (var stack in inventory.m_inventory.Where(i => InventoryActions.Compatible(item, i) && !i.m_equipped && !Slots.Assigned(i)))
-            {
-                int add = Math.Min(refund, Math.Max(0, stack.m_shared.m_maxStackSize - stack.m_stack));
-                if (add > 0)
-                    InventoryStackRules.PreserveCheatFlag(stack, item);
-                stack.m_stack += add;
-                refund -= add;
-                if (refund == 0)
-                    return 0;
-            }
-            int rows = InventoryActions.PlaceRows(inventory);
-            for (int y = 0; y < rows && refund > 0; y++)
-                for (int x = 0; x < inventory.m_width && refund > 0; x++)
-                    if (!inventory.m_inventory.Any(i => i.m_gridPos.x == x && i.m_gridPos.y == y))
-                    {
-                        var placed = item.Clone();
-                        placed.m_equipped = false;
-                        placed.m_gridPos = new Vector2i(x, y);
-                        // Max(1, ...) places at least one per free cell, so a zero max stack size
-                        // cannot leave the loop stuck at the same refund.
-                        placed.m_stack = Math.Min(refund, Math.Max(1, item.m_shared.m_maxStackSize));
-                        inventory.m_inventory.Add(placed);
-                        refund -= placed.m_stack;
-                    }
-            return refund;
-        }
-
-        /// <summary>
-        /// Returns items held in refund custody to the inventory, at most once per second and only
-        /// on a living client.
-        /// </summary>
-        static void ReturnCompensationCustody(Player player)
-        {
-            if (player == null || ZNet.instance == null || ZNet.instance.IsServer() || player.IsDead() || Now < _nextCompensation)
-                return;
-            _nextCompensation = Now + 1;
-            string source = KeptRules.Source("inventory-chest-compensation", ZNet.instance.GetWorldUID()); var inventory = player.GetInventory();
-            foreach (var k in InventoryPersistence.Kept(player, source))
-            {
-                // Stack sizes, positions and cheat flags are captured first, so a failed
-                // retirement can undo the placement. An item is then never both in the inventory
-                // and still held in custody.
-                var before = ChestSnapshot<ItemDrop.ItemData>.Capture(inventory.m_inventory, i => i.m_stack, i => i.m_gridPos.x, i => i.m_gridPos.y);
-                var flags = inventory.m_inventory.Select(item => (item, item.m_cheated)).ToArray();
-                try
-                {
-                    int unplaced = FillCompensation(inventory, k.Item, k.Item.m_stack), accounted = k.Item.m_stack - unplaced;
-                    // If nothing fits, the entry stays in custody untouched for a later pass.
-                    if (accounted == 0)
-                        continue;
-                    // Only the placed amount is retired. Any remainder stays kept.
-                    if (!InventoryPersistence.Retire(player, source, k.Id, accounted))
-                        throw new InvalidOperationException("chest refund retirement unavailable");
-                }
-                catch (Exception e)
-                {
-                    before.Restore(inventory.m_inventory, (i, stack) => i.m_stack = stack, (i, x, y) => i.m_gridPos = new Vector2i(x, y));
-                    foreach (var (item, cheated) in flags)
-                        item.m_cheated = cheated;
-                    try { inventory.Changed(false, false); }
-                    catch (Exception) { }
-                    MwLog.WarnOnce("chest-refund:" + k.Id, "Chest refund retained: " + e.GetType().Name);
-                    // A failure stops this pass, and the remaining entries wait for the next one.
-                    return;
-                }
-                try { inventory.Changed(false, false); }
-                catch (Exception e) { MwLog.Warn("Chest refund notification failed: " + e.GetType().Name); }
-            }
-        }
-
-        /// <summary>
-        /// The server is always supported. A dedicated server also requires its protocol to be
-        /// ready and the peer to have registered the native ready RPC.
-        /// </summary>
-        static bool Supports(long peer) => peer == Server || (CapablePeers.Contains(peer) && (!ZNet.instance.IsServer() || !ZNet.instance.IsDedicated() || _protocolReady && ZNet.instance.GetPeer(peer)?.m_rpc?.m_functions.ContainsKey(NativeReadyRpc.GetStableHashCode()) == true));
-
-        static byte[] StoredItems(ZDO zdo)
-        {
-            // _rawRead is per thread and restored in finally, so nested or failing reads leave the
-            // outer caller's flag intact.
-            bool reading = _rawRead;
-            _rawRead = true;
-            try { return zdo.GetByteArray(ZDOVars.s_items); }
-            finally { _rawRead = reading; }
-        }
-
-        static long Server => ZNet.instance != null && ZNet.instance.IsServer() ? ZNet.GetUID() : ZRoutedRpc.instance?.GetServerPeerID() ?? 0;
-
-        static long SessionId
-        {
-            get
-            {
-                // The session id is created lazily and only on the server, masked to be
-                // non-negative. Clients keep 0 until it is set elsewhere.
-                if (_session == 0 && ZNet.instance != null && ZNet.instance.IsServer())
-                    _session = BitConverter.ToInt64(Guid.NewGuid().ToByteArray(), 0) & long.MaxValue;
-                return _session;
-            }
-        }
-
-        static bool On()
-        {
-            bool want = Enabled && !_closing;
-            // Acts only on a change of state. _live is updated before Start or Stop, so a throwing
-            // start is not retried on every call.
-            if (want == _live)
-                return want;
-            _live = want;
-            try
-            {
-                if (want)
-                    Start();
-                else
-                {
-                    Stop();
-                    // Custody is asked after a disable but not during shutdown.
-                    if (!_closing)
-                        AskCustody();
-                }
-            }
-            catch (Exception e)
-            {
-                MwLog.Warn("shared chests " + (want ? "start" : "stop") + " failed: " + e.GetType().Name);
-            }
-            return want;
-        }
-
-        static void Track(Container c)
-        {
-            if (c == null || c.m_nview == null || c.m_nview.GetZDO() == null)
-                return;
-            Chests.Add(c);
-            Views[c.m_nview] = c;
-            NativeOnly.Track(c.m_nview, c.m_nview.GetZDO().m_uid);
-            // Fixed excludes tombstones, wagons, containers with a root override, and pieces
-            // without WearNTear.
-            if (c.GetComponent<TombStone>() == null && c.m_wagon == null && c.m_rootObjectOverride == null && (c.GetComponent<Piece>() == null || c.GetComponent<WearNTear>() != null))
-                Fixed.Add(c);
-            BindRpcs(c, true);
-        }
-
-        static void Start()
-        {
-            _custodyAsked = false;
-            _custodyDue = 0;
-            if (ZNet.instance != null && ZNet.instance.IsServer())
-                try { ChestRecoveryFiles.Prune(RecoveryPath, DateTime.UtcNow); }
-                catch (Exception e) { MwLog.Debug("chest evidence not pruned: " + e.GetType().Name); }
-            var loaded = new List<Container>();
-            ChestRegistry.Loaded(loaded);
-            RefreshDataChests(false, true);
-            foreach (var c in loaded)
-                Track(c);
-        }
-
-        static void Stop()
-        {
-            // The server retires sequenced chests and saves closed state before the RPCs are
-            // unbound. Iterating a copy keeps the loop valid if Retire changes Sequencing.
-            if (ZNet.instance != null && ZNet.instance.IsServer())
-            {
-                if (ZDOMan.instance != null)
-                    foreach (var id in Sequencing.ToArray())
-                        Retire(ZDOMan.instance.GetZDO(id));
-                SaveClosed();
-                Revoke();
-            }
-            try { SaveForLocalPlayer(); }
-            catch (Exception e) { MwLog.Warn("chest escrow not written to the character: " + e.GetType().Name); }
-            try { CloseOrphan(); }
-            catch (Exception e) { MwLog.Debug("chest view not closed: " + e.GetType().Name); }
-            foreach (var c in Chests)
-                UnbindRpcs(c);
-            UnbindGone();
-            Forget();
-        }
-
-        static void Forget()
-        {
-            Chests.Clear();
-            Fixed.Clear();
-            Views.Clear();
-            Found.Clear();
-            Sequencing.Clear();
-            Checked.Clear();
-            Asks.Clear();
-            Handing.Clear();
-            LogSequencing(false);
-            _compatibleLogged = true;
-            HelloDue.Clear(); CapablePeers.Clear(); LoggedHellos.Clear(); VouchedPeers.Clear();
-            CapableOwners.Clear(); Sessions.Clear(); Owners.Clear(); Seen.Clear(); Unreadable.Clear(); Destroying.Clear(); Uncertain.Clear(); StoredChests.Clear(); _identitiesIndexed = false; Paced.Clear(); CustodyAnswered.Clear(); DataChests.Clear(); DataAsks.Clear(); _nextDataScan = 0; NativeReturns.Clear(); ReturnAsks.Clear(); _reshareDue = double.PositiveInfinity; _nativeFast = 0; ClearWardPrefabs(); NativeTransfers.Clear(); NativeHeld.Clear(); NativeRests.Clear(); NativeIncomingChests.Clear();
-            _forced = null;
-            _deferred = null;
-            _viewed = null; _fitChest = null; _fitAsked = false; _nextFit = 0;
-            GroundAsked.Clear();
-        }
-
-        /// <summary>
-        /// On the server a chest also has to be in Sequencing, in addition to what its ZDO says.
-        /// </summary>
-        static bool Sequenced(ZDO zdo) => zdo != null && ChestAuthorityRules.Active(zdo.GetBool(SequencedHash), zdo.GetLong(BootHash), SessionId, Enabled) && (ZNet.instance == null || !ZNet.instance.IsServer() || Sequencing.Contains(zdo.m_uid));
-
-        static ZDOID Identity(ZDO zdo)=>zdo!=null?new ZDOID(zdo.GetLong(IdentityUserHash),(uint)zdo.GetInt(IdentityObjectHash)):ZDOID.None;
-        static Container FindChest(ZDOID identity)
-        {
-            if (identity.IsNone()) return null;
-            Func<Container,bool> match=chest=>chest!=null && chest.m_nview!=null && chest.m_nview.IsValid() && Identity(chest.m_nview.GetZDO())==identity;
-            // A cached chest is rechecked before use, and a stale cache entry is dropped.
-            if (Found.TryGetValue(identity,out Container indexed) && match(indexed)) return indexed;
-            indexed = Chests.FirstOrDefault(match);
-            if (indexed!=null) Found[identity]=indexed; else Found.Remove(identity);
-            return indexed;
-        }
-
-        static ZDO FindStoredChest(ZDOID identity)
-        {
-            if (identity.IsNone() || ZDOMan.instance == null)
-                return null;
-            // The identity index is built once until Forget resets it. Without a scene, every ZDO
-            // is indexed.
-            if (!_identitiesIndexed)
-            {
-                var containerPrefabs = ZNetScene.instance == null ? null : new HashSet<int>(ZNetScene.instance.m_namedPrefabs.Where(prefab => prefab.Value != null && prefab.Value.GetComponent<Container>() != null).Select(prefab => prefab.Key));
-                foreach (var zdo in ZDOMan.instance.m_objectsByID.Values)
-                    if (containerPrefabs == null || containerPrefabs.Contains(zdo.GetPrefab()))
-                    {
-                        var storedIdentity = Identity(zdo);
-                        if (!storedIdentity.IsNone())
-                            StoredChests[storedIdentity] = zdo;
-                    }
-                _identitiesIndexed = true;
-            }
-            // A cached ZDO must still carry the identity and still be the live instance in ZDOMan.
-            // Otherwise the entry is removed.
-            if (StoredChests.TryGetValue(identity, out var found) && Identity(found) == identity && ZDOMan.instance.GetZDO(found.m_uid) == found)
-                return found;
-            StoredChests.Remove(identity);
-            return null;
-        }
-
-        static bool Owns(ZDO zdo) => zdo != null && ZNet.instance != null && ChestAuthorityRules.MayWrite(ZNet.instance.IsServer(), zdo.GetOwner(), ZNet.GetUID());
-
-        static string RecoveryPath => System.IO.Path.Combine(BepInEx.Paths.ConfigPath, "cyribex.inventory.chestrecovery." + (ZNet.instance != null ? ZNet.instance.GetWorldUID() : 0));
     }
 }
