@@ -441,7 +441,7 @@ namespace CyriBex.Inventory
             ScaleInventory(inventory);
             if (merge)
             {
-                InventoryActions.Merge(inventory);
+                InventoryActions.Merge(inventory, true);
             }
             inventory.UpdateTotalWeight();
         }

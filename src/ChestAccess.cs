@@ -107,7 +107,7 @@ namespace CyriBex.Inventory
             bool purposeRange = purpose == Station || purpose == 3;
             // Readiness is checked only for chests the server does not sequence; a sequenced chest
             // goes straight on to the distance test.
-            if (!shared && !ChestReadiness.Inspect(chest, purposeRange, purpose == Crafting)) return None;
+            if (!shared && !ChestReadiness.Inspect(chest, purposeRange || purpose == Crafting)) return None;
             var local = Player.m_localPlayer;
             // Distance matters only for requests. A missing or dead local player gives infinity,
             // which keeps a sequenced chest out of reach.

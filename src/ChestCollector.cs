@@ -67,7 +67,7 @@ static class ChestCollector
             // other chest may only ask, and only when the player is in
             // range and it was not refused with nothing changed since.
             if (!ChestPreferences.Collects(c) || !Eligible(c, player)) continue;
-            if (ChestAccess.Mode(c) == ChestSetting.Gather)
+            if (ChestAccess.Mode(c) == ChestAccess.Direct)
                 Collecting.Add(c);
             else if (ChestAccess.CanAsk(c)
                      && !ContainerAccess.RefusedUnchanged(c)

@@ -845,7 +845,7 @@ namespace CyriBex.Inventory
             {
                 if (!InventoryActions.Movable(slot, playerDestination) || !InventoryActions.Compatible(item, slot)) continue;
                 int n = InventoryActionRules.MergeAmount(item.m_stack, slot.m_stack,
-                    destination == null ? slot.m_shared.m_maxStackSize : InventoryActions.StackLimit(destination, slot));
+                    destination == null ? slot.m_shared.m_maxStackSize : InventoryActions.StackLimit(destination, slot), true);
                 if (n > 0)
                 {
                     if (remote)
@@ -971,7 +971,7 @@ namespace CyriBex.Inventory
                 Vector2i pos = slot.m_gridPos;
                 // The unsigned cast also rejects a negative x.
                 if ((uint)pos.x >= (uint)plan.GetWidth() || pos.y >= plan.GetHeight() || !InventoryActions.Movable(slot, true) || !InventoryActions.Compatible(item, slot)) continue;
-                int set = InventoryActionRules.MergeAmount(pending, slot.m_stack, slot.m_shared.m_maxStackSize);
+                int set = InventoryActionRules.MergeAmount(pending, slot.m_stack, slot.m_shared.m_maxStackSize, true);
                 slot.m_stack += set;
                 pending -= set;
                 if (pending == 0) return item.m_stack;

@@ -291,7 +291,7 @@ internal static class ChestSize
             !ChestFitRules.Oversized(inventory.GetWidth(), inventory.GetHeight(), requested.x, requested.y)) return false;
         var items = inventory.GetAllItems();
         var plan = ChestFitRules.Fit(items.Select(Cell).ToList(),
-            i => InventoryActions.Movable(items[i]), requested.x, requested.y);
+            i => InventoryActions.Movable(items[i], false), requested.x, requested.y);
         foreach (var move in plan.Moves) items[move.Key].m_gridPos = new Vector2i(move.Value.X, move.Value.Y);
         // Resize is evaluated first so it always runs; swapping the operands would let the
         // short-circuit skip it.
@@ -362,7 +362,7 @@ internal static class ChestSize
         var inventory = container.m_inventory;
         bool changed = FitInside(zdo, container, inventory);
         var remaining = inventory.GetAllItems().Where(i =>
-            (i.m_gridPos.x >= requested.x || i.m_gridPos.y >= requested.y) && InventoryActions.Movable(i)).OrderBy(i => i.m_gridPos.y).ThenBy(i => i.m_gridPos.x).ToList();
+            (i.m_gridPos.x >= requested.x || i.m_gridPos.y >= requested.y) && InventoryActions.Movable(i, false)).OrderBy(i => i.m_gridPos.y).ThenBy(i => i.m_gridPos.x).ToList();
         bool loading = container.m_loading;
         // Restored in the finally even if a drop throws.
         container.m_loading = true;

@@ -125,4 +125,13 @@ namespace CyriBex.Inventory
         HostTab,
         ColumnTab
     }
+
+    /// <summary>
+    /// The kind of a saved transfer (SavedTransfer.Kind, written as an int): 0 a take from a chest
+    /// into the bag (a give to the player), 1 a put into a chest.
+    /// </summary>
+    public static class TransferKind
+    {
+        public const int ChestTake = 0, Give = ChestTake, ChestPut = 1;
+    }
 }
