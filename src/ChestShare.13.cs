@@ -217,7 +217,7 @@ namespace CyriBex.Inventory
                 Vector2i requested = default(Vector2i);
                 if (automatic)
                 {
-                    bool held = ChestSize.Requested(_zdo, _data != null ? _data.Prefab : (UnityEngine.MonoBehaviour)_c, out requested);
+                    bool held = ChestSize.Requested(_zdo, _data != null ? _data.Prefab : _c, out requested);
                     if (!ChestFitRules.Stands(r.LockStamp, ChestSize.Settled, held, requested.x, requested.y)) return false;
                 }
                 if (ChestOperationRules.Edit(r.Kind)) return _data != null || _c.GetComponent<TombStone>() == null;
@@ -232,7 +232,7 @@ namespace CyriBex.Inventory
                     // example, a requested size of 5 by 4 holding 18 items with x below 5 and y
                     // below 4 gives 20 − 18 = 2.
                     if (automatic && !ChestFitRules.StillOverflow(r.X, r.Y, requested.x, requested.y, requested.x * requested.y - inv.GetAllItems().Count(v => v.m_gridPos.x < requested.x && v.m_gridPos.y < requested.y))) return false;
-                    if (!InventoryActions.Movable(i)) return false;
+                    if (!InventoryActions.Movable(i, false)) return false;
                     // The item in the cell must still match the key the client saw, so a swapped
                     // item is refused.
                     if (OperationKey(i) != r.Key) return false;
@@ -252,7 +252,7 @@ namespace CyriBex.Inventory
                     i != null ? i.m_shared.m_maxStackSize : item.m_shared.m_maxStackSize,
                     i != null,
                     i != null && InventoryActions.Compatible(item, i),
-                    i != null && !InventoryActions.Movable(i),
+                    i != null && !InventoryActions.Movable(i, false),
                     r.FillOnly);
                 if (ChestTrashRules.Return(r)) return ChestTrashRules.Exact(r.Amount, amount);
                 return amount > 0;
@@ -277,7 +277,7 @@ namespace CyriBex.Inventory
                 {
                     // Only the peer that owns the ZDO resizes; anyone else reports 0 moved.
                     if (!Owns(_zdo)) return 0;
-                    if (ChestSize.FitInside(_zdo, _data != null ? _data.Prefab : (UnityEngine.MonoBehaviour)_c, _inventory)) Moved = 1;
+                    if (ChestSize.FitInside(_zdo, _data != null ? _data.Prefab : _c, _inventory)) Moved = 1;
                     if (_data == null) { _c.m_width = _inventory.GetWidth(); _c.m_height = _inventory.GetHeight(); }
                 }
                 return Moved;

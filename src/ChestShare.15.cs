@@ -106,7 +106,8 @@ namespace CyriBex.Inventory
             return z != null && Sequenced(z) && z.GetOwner() == Server;
         }
 
-        internal static long AccessTake(Container c, ItemDrop.ItemData item, int amount, Vector2i target, Func<ItemDrop.ItemData, int, int> receiver, int purpose, ZDOID station)
+        internal static long AccessTake(Container c, ItemDrop.ItemData item, int amount, Vector2i target, Func<ItemDrop.ItemData, int, int> receiver, int purpose, ZDOID station,
+            Func<ItemDrop.ItemData, Action, int> press, Action<ItemDrop.ItemData, ItemDrop.ItemData, int, int> landed, Func<bool> returnToChest)
         {
             if (!On())
                 return 0;
@@ -120,11 +121,16 @@ namespace CyriBex.Inventory
             long id;
             try { id = Send(c, ReqKind.Take, item, amount, target, null, purpose, station); }
             catch (Exception e) { MwLog.Debug("chest take not asked: " + e.GetType().Name); return 0; }
-            // The receiver is attached only if sending produced a pending entry. An id of 0 means
+            // The receivers are attached only if sending produced a pending entry. An id of 0 means
             // no request exists.
             var p = id != 0 ? Pending.Find(id) : null;
             if (p != null)
+            {
                 p.State.Receiver = receiver;
+                p.State.PressReceiver = press;
+                p.State.PaymentLanded = landed;
+                p.State.ReturnPayment = returnToChest;
+            }
             return id;
         }
 

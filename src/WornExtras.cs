@@ -557,7 +557,7 @@ namespace CyriBex.Inventory
                 Wear where;
                 // The pack can go only where no pack is worn yet or the new pack's rows fit, as
                 // reported by Backpack.Fits.
-                if (pack_) where = UtilityRules.EquipPack(Slots.Active, took_off == null || Backpack.Fits(p, Backpack.RowsOf(item)), true, 0, Count);
+                if (pack_) where = UtilityRules.EquipPack(Slots.Active, took_off == null || Backpack.Fits(p, Backpack.RowsOf(item), took_off), true, 0, Count);
                 else
                 {
                     (Wear Wear, ItemDrop.ItemData Displaced, bool explicitSecondSlot) routed = UtilityRules.Route<ItemDrop.ItemData>(
@@ -568,7 +568,7 @@ namespace CyriBex.Inventory
                     explicitSecond = routed.explicitSecondSlot;
                     // A swap is refused when the displaced utility is blocked from coming off by
                     // Backpack.Blocked.
-                    if (where == Wear.Swap && Backpack.Blocked(p, routed.Displaced)) where = Wear.Refuse;
+                    if (where == Wear.Swap && Backpack.Blocked(p, routed.Displaced, false)) where = Wear.Refuse;
                     // The displaced item is only kept when the new item goes to an extra slot;
                     // otherwise the game handles its own slot.
                     if (where == Wear.Extra) displaced = routed.Displaced;
@@ -673,7 +673,7 @@ namespace CyriBex.Inventory
                 Player p = (Player)__instance;
                 try
                 {
-                    if (!Busy && Backpack.Blocked(p, item))
+                    if (!Busy && Backpack.Blocked(p, item, false))
                     {
                         if (!Backpack.Quiet) Backpack.Full(p);
                         Backpack.ClearDrag();
