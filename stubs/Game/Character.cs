@@ -1,8 +1,9 @@
 // Stands in for the game's living beings: Character (every one alive in s_characters), Humanoid
 // (inventory, hands and armour slots: equipping sets the slot field, unequipping clears it,
 // picking up moves a drop into the inventory), Player (the local one; saves and loads its
-// inventory to a ZPackage; on death leaves a TombStone holding its items), the status-effect
-// manager SEMan with StatusEffect, and VisEquipment (what the body shows; nothing drawn).
+// inventory to a ZPackage; eats up to three foods; on death leaves a TombStone holding its
+// items), Skills, the status-effect manager SEMan with StatusEffect and SE_Stats, and
+// VisEquipment (what the body shows, as prefab name hashes; nothing drawn).
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
@@ -317,11 +318,29 @@ public class Player : Humanoid
     }
 
     public override bool IsPlayer() => true;
+    public static List<Player> GetAllPlayers() => s_players;
+    public ItemDrop.ItemData RightItem => m_rightItem;
+    public ItemDrop.ItemData LeftItem => m_leftItem;
+    public Vector3 GetEyePoint() => m_eye != null ? m_eye.position : transform.position;
+    public Skills m_skills;
+    public Skills GetSkills() => m_skills != null ? m_skills : m_skills = GetComponent<Skills>();
+    public float GetSkillFactor(Skills.SkillType skill) => GetSkills() != null ? m_skills.GetSkillFactor(skill) : 0f;
+
+    // The base values plus what the foods eaten give.
+    public float GetMaxHealth() => m_baseHP + m_foods.Sum(f => f.m_health);
+    public float GetMaxStamina() => m_baseStamina + m_foods.Sum(f => f.m_stamina);
+    public float GetMaxEitr() => m_foods.Sum(f => f.m_eitr);
+    public float GetEquipmentMovementModifier() => new[] { m_rightItem, m_leftItem, m_chestItem, m_legItem, m_helmetItem, m_shoulderItem, m_utilityItem, m_trinketItem }.Where(i => i != null).Sum(i => i.m_shared.m_movementModifier);
+
+    // What blocks: the shield in the left hand, else the weapon in the right.
+    public ItemDrop.ItemData GetCurrentBlocker() => m_leftItem != null && m_leftItem.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Shield ? m_leftItem : m_rightItem;
     public GameObject GetHoverObject() => m_hovering;
     public int GetComfortLevel() => (int)m_comfortLevel;
     public float GetBodyArmor() => new[] { m_chestItem, m_legItem, m_helmetItem, m_shoulderItem }.Where(i => i != null).Sum(i => i.m_shared.m_armor);
     public void RemoveEquipAction(ItemDrop.ItemData item) => m_equipQueue.Remove(item);
     public bool IsEquipActionQueued(ItemDrop.ItemData item) => m_equipQueue.Contains(item);
+    // Keys reach the player only while no text field or menu has them.
+    public bool TakeInput() => !(Chat.instance != null && Chat.instance.HasFocus()) && !Console.IsVisible() && !Menu.IsVisible() && !TextInput.IsVisible() && !Minimap.IsOpen();
     public bool m_inCutscene;
     public bool InCutscene() => m_inCutscene;
 
@@ -459,6 +478,26 @@ public class Player : Humanoid
 
     public string m_playerName = "Player";
     public string GetPlayerName() => m_playerName;
+}
+
+// The player's skills, each with a level from 0 to 100.
+public class Skills : MonoBehaviour
+{
+    public enum SkillType { None, Blocking }
+
+    public class SkillDef { public SkillType m_skill; public Sprite m_icon; }
+
+    public class Skill
+    {
+        public SkillDef m_info;
+        public float m_level, m_accumulator;
+        // The way to the next level, from 0 to 1.
+        public float GetLevelPercentage() => m_level >= 100f ? 0f : Mathf.Clamp(m_accumulator / (m_level + 1f), 0f, 1f);
+    }
+
+    public List<Skill> m_skills = new List<Skill>();
+    public List<Skill> GetSkillList() => m_skills;
+    public float GetSkillFactor(SkillType type) => (m_skills.Find(s => s.m_info.m_skill == type)?.m_level ?? 0f) / 100f;
 }
 
 // A dead player's grave: a container that remembers whose it is.

@@ -2,7 +2,7 @@
 // item being dragged) and InventoryGrid (one inventory laid out as cells; a click picks up or
 // drops the dragged item), crafting with Recipe at a CraftingStation, the hotbar HotkeyBar, the
 // trader StoreGui, and the small UI helpers UITooltip, UIInputHandler, UIGroupHandler and
-// ScrollRectEnsureVisible. No drawing: the state is held plainly.
+// ScrollRectEnsureVisible, and the merchant Trader. No drawing: the state is held plainly.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -22,6 +22,7 @@ public class Recipe : UnityEngine.Object
 public class CraftingStation : MonoBehaviour
 {
     public string m_name = "";
+    public Skills.SkillType m_craftingSkill;
 }
 
 public class UITooltip : MonoBehaviour
@@ -114,6 +115,13 @@ public class StoreGui : MonoBehaviour
 }
 
 // One cell of a grid: its icon, stack count text and tooltip.
+// A merchant and the offers he makes; an offer with an increment key raises that named limit.
+public class Trader : MonoBehaviour
+{
+    public class TradeItem { public string m_name = "", m_buyKey = "", m_incrementKey = ""; public int m_incrementAmount; }
+    public List<TradeItem> m_items = new List<TradeItem>();
+}
+
 public class InventoryElement : MonoBehaviour
 {
     public Vector2i m_pos;
@@ -139,7 +147,8 @@ public class InventoryGrid : MonoBehaviour
     public ScrollRectEnsureVisible m_ensureVisible;
     public UIGroupHandler m_uiGroup;
     public Vector2i m_selected;
-    public bool m_hasTouchSelected;
+    public bool m_hasTouchSelected, m_showDropFocus;
+    public int GridWidth => m_inventory != null ? m_inventory.GetWidth() : m_width;
     public Action<InventoryGrid, ItemDrop.ItemData, Vector2i, Modifier> m_onSelected;
     public Action<InventoryGrid, ItemDrop.ItemData, Vector2i> m_onRightClick;
 

@@ -68,6 +68,9 @@ public class ItemDrop : MonoBehaviour
         public float GetMaxDurability() => m_shared.m_maxDurability;
         public float GetDurabilityPercentage() => GetMaxDurability() > 0f ? Mathf.Clamp(m_durability / GetMaxDurability(), 0f, 1f) : 1f;
         public float GetBaseBlockPower() => m_shared.m_blockPower;
+        // The block power grows with the blocking skill, up to double at full skill.
+        public float GetBlockPower(float skillFactor) => m_shared.m_blockPower * (1f + skillFactor);
+        public float GetArmor() => m_shared.m_armor;
         // The hover text: name, stack, weight, and a portal warning unless teleport-all is set.
         public static string GetTooltip(ItemData item, int qualityLevel, bool crafting, float worldLevel, int stackOverride = -1, bool showName = true)
         {

@@ -1,6 +1,6 @@
 // Stands in for the game's routed network: ZRoutedRpc (calls by method name to a peer or to
 // everybody, delivered here in-process to the handlers registered on this machine), the peer
-// and connection types ZNetPeer and ZRpc, ZNetScene (prefabs by name and the live object of a
+// ZNetPeer and its connection ZRpc (calls handed in-process to the other end's handlers), ZNetScene (prefabs by name and the live object of a
 // ZDO) and the sector coordinate Vector2s.
 using System;
 using System.Collections.Generic;
@@ -65,7 +65,10 @@ public class ZRoutedRpc
         public ZPackage m_parameters = new ZPackage();
     }
 
-    readonly Dictionary<int, Action<long, ZPackage>> m_functions = new Dictionary<int, Action<long, ZPackage>>();
+    public readonly Dictionary<int, Action<long, ZPackage>> m_functions = new Dictionary<int, Action<long, ZPackage>>();
+
+    // This peer's id, the sender of its calls.
+    public long m_id => ZDOMan.GetSessionID();
     long m_nextMsgID = 1;
 
     public ZRoutedRpc() => instance = this;

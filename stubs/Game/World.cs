@@ -115,6 +115,7 @@ public class Game : MonoBehaviour
     public static Game instance;
     public static int m_worldLevel;
     public PlayerProfile m_playerProfile = new PlayerProfile();
+    public GameObject m_playerPrefab;
 
     void Awake() => instance = this;
     public PlayerProfile GetPlayerProfile() => m_playerProfile;
@@ -186,7 +187,18 @@ public class Hud : MonoBehaviour
 {
     public static Hud instance;
     public bool m_pieceSelection, m_radial;
+    public GameObject m_rootObject;
+    public TMPro.TMP_Text m_hoverName;
     void Awake() => instance = this;
+
+    // The crosshair's hover text names what the player looks at.
+    public void UpdateCrosshair(Player player, float bowDrawPercentage)
+    {
+        if (m_hoverName == null) return;
+        var hover = player != null ? player.GetHoverObject() : null;
+        var chest = hover != null ? hover.GetComponentInParent<Container>() : null;
+        m_hoverName.text = chest != null ? chest.GetHoverText() : "";
+    }
     public static bool IsPieceSelectionVisible() => instance != null && instance.m_pieceSelection;
     public static bool InRadial() => instance != null && instance.m_radial;
 }

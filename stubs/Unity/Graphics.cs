@@ -1,5 +1,5 @@
 // Stands in for UnityEngine's rendering and physics pieces the model preview and sprites touch:
-// cameras, lights, textures, sprites, renderers, animators, colliders and bodies that keep what is
+// cameras, lights, textures, sprites, renderers, LOD groups, animators, colliders and bodies that keep what is
 // set on them. Camera.Render draws nothing.
 using System;
 using System.Collections.Generic;
