@@ -250,7 +250,15 @@ public class Humanoid : Character
         if (!onlyRightHand) { m_hiddenLeftItem = null; if (left != null) EquipItem(left, false); }
     }
 
-    public void UpdateEquipment(float dt) => DropInvalidItems();
+    // Items in hands that left the inventory are let go; worn items that drain lose durability.
+    public void UpdateEquipment(float dt)
+    {
+        DropInvalidItems();
+        foreach (var item in Worn().Where(i => i.m_shared.m_useDurability && i.m_shared.m_durabilityDrain > 0f).ToList()) DrainEquipedItemDurability(item, dt);
+    }
+
+    public void DrainEquipedItemDurability(ItemDrop.ItemData item, float dt)
+        => item.m_durability = Mathf.Max(0f, item.m_durability - item.m_shared.m_durabilityDrain * dt);
 
     // The body shows what is worn, and the equipment effects follow it.
     public void SetupEquipment()
@@ -270,6 +278,7 @@ public class Humanoid : Character
             m_visEquipment.SetTrinketItem(m_trinketItem?.m_dropPrefab != null ? m_trinketItem.m_dropPrefab.name : "");
         }
         UpdateEquipmentStatusEffects();
+        if (this is Player player) player.UpdateModifiers();
     }
 
     // The running equipment effects follow what is worn: each item's own and the set bonuses.
@@ -330,7 +339,7 @@ public class Player : Humanoid
     public float GetMaxHealth() => m_baseHP + m_foods.Sum(f => f.m_health);
     public float GetMaxStamina() => m_baseStamina + m_foods.Sum(f => f.m_stamina);
     public float GetMaxEitr() => m_foods.Sum(f => f.m_eitr);
-    public float GetEquipmentMovementModifier() => new[] { m_rightItem, m_leftItem, m_chestItem, m_legItem, m_helmetItem, m_shoulderItem, m_utilityItem, m_trinketItem }.Where(i => i != null).Sum(i => i.m_shared.m_movementModifier);
+    public float GetEquipmentMovementModifier() => m_equipmentModifierValues[0];
 
     // What blocks: the shield in the left hand, else the weapon in the right.
     public ItemDrop.ItemData GetCurrentBlocker() => m_leftItem != null && m_leftItem.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Shield ? m_leftItem : m_rightItem;
@@ -363,8 +372,19 @@ public class Player : Humanoid
     public void SetCraftingStation(CraftingStation station) => m_currentStation = station;
     public void OnSpawned() => m_spawned = true;
 
-    // The carry limit with every running effect's extra.
-    public void UpdateModifiers() => m_maxCarryWeightBonus = GetSEMan().GetStatusEffects().OfType<SE_Stats>().Sum(s => s.m_addMaxCarryWeight);
+    // The item fields whose values the worn items add up, and their sums.
+    public static readonly System.Reflection.FieldInfo[] s_equipmentModifierSourceFields =
+        { typeof(ItemDrop.ItemData.SharedData).GetField(nameof(ItemDrop.ItemData.SharedData.m_movementModifier)), typeof(ItemDrop.ItemData.SharedData).GetField(nameof(ItemDrop.ItemData.SharedData.m_eitrRegenModifier)) };
+    public float[] m_equipmentModifierValues = new float[s_equipmentModifierSourceFields.Length];
+
+    // The worn items' modifier sums, and the carry limit with every running effect's extra.
+    public void UpdateModifiers()
+    {
+        var worn = new[] { m_rightItem, m_leftItem, m_chestItem, m_legItem, m_helmetItem, m_shoulderItem, m_utilityItem, m_trinketItem }.Where(i => i != null).ToList();
+        for (int i = 0; i < m_equipmentModifierValues.Length; i++)
+            m_equipmentModifierValues[i] = worn.Sum(item => (float)s_equipmentModifierSourceFields[i].GetValue(item.m_shared));
+        m_maxCarryWeightBonus = GetSEMan().GetStatusEffects().OfType<SE_Stats>().Sum(s => s.m_addMaxCarryWeight);
+    }
     public float m_maxCarryWeightBonus;
 
     // The inventory gets rows rows, keeping the items that still lie inside.

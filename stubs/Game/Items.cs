@@ -7,6 +7,10 @@ public struct Vector2i
 {
     public int x, y;
     public Vector2i(int x, int y) { this.x = x; this.y = y; }
+    public static bool operator ==(Vector2i a, Vector2i b) => a.x == b.x && a.y == b.y;
+    public static bool operator !=(Vector2i a, Vector2i b) => !(a == b);
+    public override bool Equals(object o) => o is Vector2i v && v == this;
+    public override int GetHashCode() => System.HashCode.Combine(x, y);
     public override string ToString() => $"({x}, {y})";
 }
 
@@ -37,7 +41,7 @@ public class ItemDrop : MonoBehaviour
             public string m_name = "";
             public ItemType m_itemType = ItemType.Material;
             public int m_maxStackSize = 1, m_maxQuality = 1, m_variants;
-            public float m_weight = 1f, m_food, m_foodStamina, m_foodEitr, m_foodBurnTime = 1200f, m_armor, m_blockPower, m_maxDurability = 100f, m_movementModifier, m_eitrRegenModifier;
+            public float m_weight = 1f, m_food, m_foodStamina, m_foodEitr, m_foodBurnTime = 1200f, m_armor, m_blockPower, m_maxDurability = 100f, m_durabilityDrain, m_movementModifier, m_eitrRegenModifier;
             public bool m_questItem, m_useDurability, m_teleportable = true;
             public string m_setName = "", m_dlc = "", m_ammoType = "";
             public StatusEffect m_equipStatusEffect, m_setStatusEffect, m_consumeStatusEffect;

@@ -51,7 +51,7 @@ public class Door : MonoBehaviour
     public ZNetView m_nview;
     public bool m_checkGuardStone = true;
     public ItemDrop m_keyItem;
-    public Vector3 m_hoverOffset;
+    public float m_hoverOffset;
 
     void Awake()
     {
