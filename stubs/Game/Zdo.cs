@@ -133,6 +133,17 @@ public class ZDOMan
         if (go != null) UnityEngine.Object.Destroy(go);
     }
 
+    // The ZDOs lying in a zone, each zone visited once per search.
+    public void FindObjects(Vector2s sector, List<ZDO> objects, HashSet<ZoneSystem.SectorIndex> visited)
+    {
+        if (!visited.Add(new ZoneSystem.SectorIndex(sector.x, sector.y))) return;
+        foreach (var zdo in m_objectsByID.Values)
+        {
+            var at = ZoneSystem.GetZone(zdo.GetPosition());
+            if (at.x == sector.x && at.y == sector.y) objects.Add(zdo);
+        }
+    }
+
     public void AddPeer(ZNetPeer netPeer) => m_peers.Add(new ZDOPeer { m_peer = netPeer });
 
     // Whether point lies in the zones around the peer's position (this peer's player for itself).
