@@ -370,6 +370,21 @@ public class Player : Humanoid
     }
     public void TriggerEquipEffect(ItemDrop.ItemData item) => item.m_shared.m_equipEffect.Create(transform.position, transform.rotation);
     public void SetCraftingStation(CraftingStation station) => m_currentStation = station;
+    public CraftingStation GetCurrentCraftingStation() => m_currentStation;
+
+    // The first of the recipe's resources the inventory holds enough of, with the amount it takes.
+    public ItemDrop.ItemData GetFirstRequiredItem(Inventory inventory, Recipe recipe, int qualityLevel, out int amount, out int extraAmount, int craftMultiplier = 1)
+    {
+        extraAmount = 0;
+        foreach (var (item, need) in recipe.m_resources)
+        {
+            amount = need * craftMultiplier;
+            var have = inventory.GetAllItems().Find(i => i.m_shared.m_name == item.m_itemData.m_shared.m_name);
+            if (have != null && inventory.CountItems(have.m_shared.m_name, -1, false) >= amount) return have;
+        }
+        amount = 0;
+        return null;
+    }
     public void OnSpawned() => m_spawned = true;
 
     // The item fields whose values the worn items add up, and their sums.

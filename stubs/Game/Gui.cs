@@ -16,7 +16,20 @@ public class Recipe : UnityEngine.Object
     public ItemDrop m_item;
     public int m_amount = 1;
     public CraftingStation m_craftingStation;
+    // With this set, any one of the resources is enough.
+    public bool m_requireOnlyOneIngredient;
     public List<(ItemDrop item, int amount)> m_resources = new List<(ItemDrop, int)>();
+
+    // How many items a craft makes; need is the resources it takes, and with only one ingredient
+    // required, the first one the local player holds enough of comes back as singleReqItem.
+    public int GetAmount(int quality, out int need, out ItemDrop.ItemData singleReqItem, int craftMultiplier = 1)
+    {
+        singleReqItem = null;
+        need = m_resources.Sum(r => r.amount) * craftMultiplier;
+        if (m_requireOnlyOneIngredient && Player.m_localPlayer != null)
+            singleReqItem = Player.m_localPlayer.GetFirstRequiredItem(Player.m_localPlayer.GetInventory(), this, quality, out need, out _, craftMultiplier);
+        return m_amount * craftMultiplier;
+    }
 }
 
 public class CraftingStation : MonoBehaviour
@@ -312,8 +325,11 @@ public class InventoryGui : MonoBehaviour
         if (m_craftButton != null) m_craftButton.interactable = m_craftRecipe != null && HaveRequirements(player, m_craftRecipe) && player.GetInventory().HaveEmptySlot();
     }
 
+    static bool Have(Player player, (ItemDrop item, int amount) r)
+        => player.GetInventory().GetAllItems().Where(i => i.m_shared.m_name == r.item.m_itemData.m_shared.m_name).Sum(i => i.m_stack) >= r.amount;
+
     static bool HaveRequirements(Player player, Recipe recipe)
-        => recipe.m_resources.All(r => player.GetInventory().GetAllItems().Where(i => i.m_shared.m_name == r.item.m_itemData.m_shared.m_name).Sum(i => i.m_stack) >= r.amount);
+        => recipe.m_requireOnlyOneIngredient ? recipe.m_resources.Any(r => Have(player, r)) : recipe.m_resources.All(r => Have(player, r));
 
     // Takes the resources and gives the made item.
     public void DoCrafting(Player player)
@@ -321,7 +337,7 @@ public class InventoryGui : MonoBehaviour
         var recipe = m_craftRecipe;
         if (recipe == null || recipe.m_item == null || !HaveRequirements(player, recipe)) return;
         var inv = player.GetInventory();
-        foreach (var (item, amount) in recipe.m_resources)
+        foreach (var (item, amount) in recipe.m_requireOnlyOneIngredient ? recipe.m_resources.Where(r => Have(player, r)).Take(1) : recipe.m_resources)
         {
             int left = amount;
             foreach (var have in inv.GetAllItems().Where(i => i.m_shared.m_name == item.m_itemData.m_shared.m_name).ToList())

@@ -71,7 +71,12 @@ public class ZRoutedRpc
     public long m_id => ZDOMan.GetSessionID();
     long m_nextMsgID = 1;
 
-    public ZRoutedRpc() => instance = this;
+    public bool m_server;
+    public ZRoutedRpc()
+    {
+        instance = this;
+        m_server = ZNet.instance == null || ZNet.instance.IsServer();
+    }
 
     public long GetServerPeerID() => ZDOMan.GetSessionID();
 

@@ -1,7 +1,8 @@
 // Stands in for the game's world pieces around the chests: wards (PrivateArea), build pieces
 // (Piece, WearNTear), doors, ships, the zone grid (ZoneSystem with its global keys), the game
 // session (Game with the player profile and stats), the input reader ZInput, the open-window
-// checks (Menu, TextInput, Chat, Minimap, Hud, StoreGui, FejdStartup) and Utils.
+// checks (Menu, TextInput, Chat, Minimap, Hud, StoreGui, FejdStartup), the save counter
+// SaveSystem, the add-on list DLCMan and Utils.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -151,7 +152,31 @@ public class PlayerProfile
         if (m_playerData != null) player.Load(new ZPackage(m_playerData));
     }
 
-    public bool Save() => m_saved = m_playerData != null;
+    // Saving writes the player data to the profile's file (kept here as bytes).
+    public byte[] m_savedData;
+    public bool Save()
+    {
+        if (m_playerData == null) return m_saved = false;
+        m_savedData = (byte[])m_playerData.Clone();
+        return m_saved = true;
+    }
+
+    public ZPackage LoadPlayerDataFromDisk() => m_savedData != null ? new ZPackage(m_savedData) : null;
+}
+
+// The world's saves, counted.
+public static class SaveSystem
+{
+    public static uint s_saveNumber;
+    public static uint GetSaveNumber() => s_saveNumber;
+}
+
+// The add-ons installed with the game.
+public class DLCMan
+{
+    public static readonly DLCMan instance = new DLCMan();
+    public readonly HashSet<string> m_installed = new HashSet<string>();
+    public bool IsDLCInstalled(string name) => m_installed.Contains(name);
 }
 
 // The host's input: keys and buttons held or pressed this frame.

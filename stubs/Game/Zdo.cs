@@ -191,11 +191,14 @@ public class ZNetView : MonoBehaviour
 {
     // Set while making objects that must stay offline (previews): their views get no ZDO.
     public static bool m_forceDisableInit;
+    // A ghost view belongs to an object shown only here (a preview); it is not networked.
+    public bool m_ghost;
     ZDO m_zdo;
 
     // Without a ZDOMan (no network up) the view has no ZDO and is not valid, as in the game.
     void Awake()
     {
+        m_ghost = m_forceDisableInit;
         if (!m_forceDisableInit) m_zdo = ZDOMan.instance?.CreateNewZDO(transform.position, name.GetStableHashCode());
     }
 
