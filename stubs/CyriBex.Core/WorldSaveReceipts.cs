@@ -64,10 +64,11 @@ namespace CyriBex.Core
             }
         }
 
-        // A save commit: each reader prepares its deliveries for the attempt, they go on record, and
-        // the reader hears they are committed.
-        public static void Commit(uint attempt)
+        // A world save: it takes the next save number, each reader prepares its deliveries for that
+        // attempt, they go on record, and the reader hears they are committed.
+        public static void Commit()
         {
+            uint attempt = SaveSystem.Next();
             foreach (var reader in _readers.ToArray())
             {
                 var deliveries = reader.Preparing?.Invoke(attempt)?.ToArray() ?? Array.Empty<GraveCommitRules.Delivery>();
