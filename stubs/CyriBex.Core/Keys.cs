@@ -1,18 +1,27 @@
 // Stands in for the core plug-in's key actions: an action is registered under an id with a default
 // binding such as "Ctrl+Q", a settings row may rebind it, and Press runs the action whose binding
 // was pressed (the host calls it where the game would read the keyboard). Hold tells which
-// bindings the host keeps held down.
+// bindings the host keeps held down. A key scoped to the inventory or its panels acts only while it is open.
 using System;
 using System.Collections.Generic;
 
 namespace CyriBex.Core
 {
+    // Where a key acts: anywhere, or only while the inventory (with its panels) is open.
+    public enum KeyScope
+    {
+        Global,
+        Inventory,
+        Panels,
+    }
+
     public static class Keys
     {
         sealed class Entry
         {
             public string Default, Binding;
             public Action Pressed;
+            public KeyScope Scope;
         }
 
         static readonly Dictionary<string, Entry> _actions = new Dictionary<string, Entry>();
@@ -24,9 +33,9 @@ namespace CyriBex.Core
         // True while a settings row waits for a key to bind; nothing rebinds by capture here.
         public static bool Capturing { get; internal set; }
 
-        public static void Register(string id, string binding, Action pressed)
+        public static void Register(string id, string binding, Action pressed, KeyScope scope = KeyScope.Global)
         {
-            _actions[id] = new Entry { Default = binding, Binding = binding, Pressed = pressed };
+            _actions[id] = new Entry { Default = binding, Binding = binding, Pressed = pressed, Scope = scope };
             Ledger.Add("key " + id, delegate { _actions.Remove(id); });
         }
 
@@ -71,6 +80,7 @@ namespace CyriBex.Core
             foreach (var entry in new List<Entry>(_actions.Values))
             {
                 if (!string.Equals(entry.Binding, binding, StringComparison.OrdinalIgnoreCase) || entry.Pressed == null) continue;
+                if (entry.Scope != KeyScope.Global && !InventoryGui.IsVisible()) continue;
                 any = true;
                 entry.Pressed();
             }

@@ -20,4 +20,17 @@ namespace CyriBex.Core
         // A text made from game data (a label, a name), read as T reads a key.
         public static string Derived(string key, string fallback) => T(key, fallback);
     }
+
+    public static class LangRules
+    {
+        // A label as a key part: lower case letters and digits, other runs as one '_'.
+        public static string Slug(string label)
+        {
+            var slug = new System.Text.StringBuilder();
+            foreach (char c in label ?? "")
+                if (char.IsLetterOrDigit(c)) slug.Append(char.ToLowerInvariant(c));
+                else if (slug.Length > 0 && slug[slug.Length - 1] != '_') slug.Append('_');
+            return slug.ToString().TrimEnd('_');
+        }
+    }
 }
