@@ -1,8 +1,9 @@
 // Stands in for the game's living beings: Character (every one alive in s_characters), Humanoid
 // (inventory, hands and armour slots: equipping sets the slot field, unequipping clears it,
 // picking up moves a drop into the inventory), Player (the local one; saves and loads its
-// inventory to a ZPackage; on death leaves a TombStone holding its items), the status-effect
-// manager SEMan with StatusEffect, and VisEquipment (what the body shows; nothing drawn).
+// inventory to a ZPackage; eats up to three foods; on death leaves a TombStone holding its
+// items), Skills, the status-effect manager SEMan with StatusEffect and SE_Stats, and
+// VisEquipment (what the body shows, as prefab name hashes; nothing drawn).
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
@@ -249,7 +250,15 @@ public class Humanoid : Character
         if (!onlyRightHand) { m_hiddenLeftItem = null; if (left != null) EquipItem(left, false); }
     }
 
-    public void UpdateEquipment(float dt) => DropInvalidItems();
+    // Items in hands that left the inventory are let go; worn items that drain lose durability.
+    public void UpdateEquipment(float dt)
+    {
+        DropInvalidItems();
+        foreach (var item in Worn().Where(i => i.m_shared.m_useDurability && i.m_shared.m_durabilityDrain > 0f).ToList()) DrainEquipedItemDurability(item, dt);
+    }
+
+    public void DrainEquipedItemDurability(ItemDrop.ItemData item, float dt)
+        => item.m_durability = Mathf.Max(0f, item.m_durability - item.m_shared.m_durabilityDrain * dt);
 
     // The body shows what is worn, and the equipment effects follow it.
     public void SetupEquipment()
@@ -269,6 +278,7 @@ public class Humanoid : Character
             m_visEquipment.SetTrinketItem(m_trinketItem?.m_dropPrefab != null ? m_trinketItem.m_dropPrefab.name : "");
         }
         UpdateEquipmentStatusEffects();
+        if (this is Player player) player.UpdateModifiers();
     }
 
     // The running equipment effects follow what is worn: each item's own and the set bonuses.
@@ -317,11 +327,29 @@ public class Player : Humanoid
     }
 
     public override bool IsPlayer() => true;
+    public static List<Player> GetAllPlayers() => s_players;
+    public ItemDrop.ItemData RightItem => m_rightItem;
+    public ItemDrop.ItemData LeftItem => m_leftItem;
+    public Vector3 GetEyePoint() => m_eye != null ? m_eye.position : transform.position;
+    public Skills m_skills;
+    public Skills GetSkills() => m_skills != null ? m_skills : m_skills = GetComponent<Skills>();
+    public float GetSkillFactor(Skills.SkillType skill) => GetSkills() != null ? m_skills.GetSkillFactor(skill) : 0f;
+
+    // The base values plus what the foods eaten give.
+    public float GetMaxHealth() => m_baseHP + m_foods.Sum(f => f.m_health);
+    public float GetMaxStamina() => m_baseStamina + m_foods.Sum(f => f.m_stamina);
+    public float GetMaxEitr() => m_foods.Sum(f => f.m_eitr);
+    public float GetEquipmentMovementModifier() => m_equipmentModifierValues[0];
+
+    // What blocks: the shield in the left hand, else the weapon in the right.
+    public ItemDrop.ItemData GetCurrentBlocker() => m_leftItem != null && m_leftItem.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Shield ? m_leftItem : m_rightItem;
     public GameObject GetHoverObject() => m_hovering;
     public int GetComfortLevel() => (int)m_comfortLevel;
     public float GetBodyArmor() => new[] { m_chestItem, m_legItem, m_helmetItem, m_shoulderItem }.Where(i => i != null).Sum(i => i.m_shared.m_armor);
     public void RemoveEquipAction(ItemDrop.ItemData item) => m_equipQueue.Remove(item);
     public bool IsEquipActionQueued(ItemDrop.ItemData item) => m_equipQueue.Contains(item);
+    // Keys reach the player only while no text field or menu has them.
+    public bool TakeInput() => !(Chat.instance != null && Chat.instance.HasFocus()) && !Console.IsVisible() && !Menu.IsVisible() && !TextInput.IsVisible() && !Minimap.IsOpen();
     public bool m_inCutscene;
     public bool InCutscene() => m_inCutscene;
 
@@ -342,10 +370,36 @@ public class Player : Humanoid
     }
     public void TriggerEquipEffect(ItemDrop.ItemData item) => item.m_shared.m_equipEffect.Create(transform.position, transform.rotation);
     public void SetCraftingStation(CraftingStation station) => m_currentStation = station;
+    public CraftingStation GetCurrentCraftingStation() => m_currentStation;
+
+    // The first of the recipe's resources the inventory holds enough of, with the amount it takes.
+    public ItemDrop.ItemData GetFirstRequiredItem(Inventory inventory, Recipe recipe, int qualityLevel, out int amount, out int extraAmount, int craftMultiplier = 1)
+    {
+        extraAmount = 0;
+        foreach (var (item, need) in recipe.m_resources)
+        {
+            amount = need * craftMultiplier;
+            var have = inventory.GetAllItems().Find(i => i.m_shared.m_name == item.m_itemData.m_shared.m_name);
+            if (have != null && inventory.CountItems(have.m_shared.m_name, -1, false) >= amount) return have;
+        }
+        amount = 0;
+        return null;
+    }
     public void OnSpawned() => m_spawned = true;
 
-    // The carry limit with every running effect's extra.
-    public void UpdateModifiers() => m_maxCarryWeightBonus = GetSEMan().GetStatusEffects().OfType<SE_Stats>().Sum(s => s.m_addMaxCarryWeight);
+    // The item fields whose values the worn items add up, and their sums.
+    public static readonly System.Reflection.FieldInfo[] s_equipmentModifierSourceFields =
+        { typeof(ItemDrop.ItemData.SharedData).GetField(nameof(ItemDrop.ItemData.SharedData.m_movementModifier)), typeof(ItemDrop.ItemData.SharedData).GetField(nameof(ItemDrop.ItemData.SharedData.m_eitrRegenModifier)) };
+    public float[] m_equipmentModifierValues = new float[s_equipmentModifierSourceFields.Length];
+
+    // The worn items' modifier sums, and the carry limit with every running effect's extra.
+    public void UpdateModifiers()
+    {
+        var worn = new[] { m_rightItem, m_leftItem, m_chestItem, m_legItem, m_helmetItem, m_shoulderItem, m_utilityItem, m_trinketItem }.Where(i => i != null).ToList();
+        for (int i = 0; i < m_equipmentModifierValues.Length; i++)
+            m_equipmentModifierValues[i] = worn.Sum(item => (float)s_equipmentModifierSourceFields[i].GetValue(item.m_shared));
+        m_maxCarryWeightBonus = GetSEMan().GetStatusEffects().OfType<SE_Stats>().Sum(s => s.m_addMaxCarryWeight);
+    }
     public float m_maxCarryWeightBonus;
 
     // The inventory gets rows rows, keeping the items that still lie inside.
@@ -459,6 +513,26 @@ public class Player : Humanoid
 
     public string m_playerName = "Player";
     public string GetPlayerName() => m_playerName;
+}
+
+// The player's skills, each with a level from 0 to 100.
+public class Skills : MonoBehaviour
+{
+    public enum SkillType { None, Blocking }
+
+    public class SkillDef { public SkillType m_skill; public Sprite m_icon; }
+
+    public class Skill
+    {
+        public SkillDef m_info;
+        public float m_level, m_accumulator;
+        // The way to the next level, from 0 to 1.
+        public float GetLevelPercentage() => m_level >= 100f ? 0f : Mathf.Clamp(m_accumulator / (m_level + 1f), 0f, 1f);
+    }
+
+    public List<Skill> m_skills = new List<Skill>();
+    public List<Skill> GetSkillList() => m_skills;
+    public float GetSkillFactor(SkillType type) => (m_skills.Find(s => s.m_info.m_skill == type)?.m_level ?? 0f) / 100f;
 }
 
 // A dead player's grave: a container that remembers whose it is.

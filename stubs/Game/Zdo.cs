@@ -133,6 +133,17 @@ public class ZDOMan
         if (go != null) UnityEngine.Object.Destroy(go);
     }
 
+    // The ZDOs lying in a zone, each zone visited once per search.
+    public void FindObjects(Vector2s sector, List<ZDO> objects, HashSet<ZoneSystem.SectorIndex> visited)
+    {
+        if (!visited.Add(new ZoneSystem.SectorIndex(sector.x, sector.y))) return;
+        foreach (var zdo in m_objectsByID.Values)
+        {
+            var at = ZoneSystem.GetZone(zdo.GetPosition());
+            if (at.x == sector.x && at.y == sector.y) objects.Add(zdo);
+        }
+    }
+
     public void AddPeer(ZNetPeer netPeer) => m_peers.Add(new ZDOPeer { m_peer = netPeer });
 
     // Whether point lies in the zones around the peer's position (this peer's player for itself).
@@ -180,11 +191,14 @@ public class ZNetView : MonoBehaviour
 {
     // Set while making objects that must stay offline (previews): their views get no ZDO.
     public static bool m_forceDisableInit;
+    // A ghost view belongs to an object shown only here (a preview); it is not networked.
+    public bool m_ghost;
     ZDO m_zdo;
 
     // Without a ZDOMan (no network up) the view has no ZDO and is not valid, as in the game.
     void Awake()
     {
+        m_ghost = m_forceDisableInit;
         if (!m_forceDisableInit) m_zdo = ZDOMan.instance?.CreateNewZDO(transform.position, name.GetStableHashCode());
     }
 
