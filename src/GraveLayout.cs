@@ -75,7 +75,7 @@ namespace CyriBex.Inventory
             }
             GraveRegion region = banded && item.m_gridPos.y >= bagRows ? GraveRegion.Dedicated
                 : item.m_gridPos.y >= baseRows ? GraveRegion.PackRows
-                : item.m_gridPos.y == 0 ? GraveRegion.ActionBar : GraveRegion.NativeTop;
+                : item.m_gridPos.y == 0 ? GraveRegion.ActionBar : GraveRegion.Bag;
             // Rows are stored relative to their region. With baseRows 4, bagRows 6 and banding,
             // row 7 is kept as Dedicated row 1.
             int y = item.m_gridPos.y - (region == GraveRegion.Dedicated ? bagRows

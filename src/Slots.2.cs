@@ -853,17 +853,6 @@ namespace CyriBex.Inventory
             return SlotDragRules.SourceAllowed(Banded(from), item.m_gridPos.x, item.m_gridPos.y, slot >= 0, slot >= 0 && SlotRules.All[slot].Kind == SlotKind.Backpack && Backpack.Is(item));
         }
 
-        // A refused source click must not leave a visible drag behind.
-        internal static bool RefuseActionBarDrag(Player player, InventoryGui gui, string slot = null)
-        {
-            var dragged = gui.m_dragItem;
-            if (dragged == null
-                || SlotDragRules.SourceAllowed(gui.m_dragInventory == player.GetInventory(), dragged.m_gridPos.x, dragged.m_gridPos.y, true, SlotRules.Canonical(slot) == "PACK" && Backpack.Is(dragged)))
-                return false;
-            gui.SetupDragItem(null, null, 0);
-            return true;
-        }
-
         public static bool MergeFromContainer(Inventory player, Inventory from, ItemDrop.ItemData item, int amount, ItemDrop.ItemData target) => MergeFromContainer(player, from, item, amount, target, (x, y, take) => player.MoveItemToThis(from, item, take, x, y), () => player.Changed(false, false));
 
         /// <summary>

@@ -1582,6 +1582,16 @@ public static class Slots
         gui.SetupDragItem(item: null, inventory: null, amount: 0);
         return true;
     }
+    // A refused source click must not leave a visible drag behind.
+    internal static bool RefuseActionBarDrag(Player player, InventoryGui gui, string slot = null)
+    {
+        var dragged = gui.m_dragItem;
+        if (dragged == null
+            || SlotDragRules.SourceAllowed(gui.m_dragInventory == player.GetInventory(), dragged.m_gridPos.x, dragged.m_gridPos.y, true, SlotRules.Canonical(slot) == "PACK" && Backpack.Is(dragged)))
+            return false;
+        gui.SetupDragItem(null, null, 0);
+        return true;
+    }
     /// <summary>
     /// Refusal message from the last Refused check on this thread. TellRefusal shows it once and
     /// clears it; CanPlace and Wears clear it before they check.
