@@ -28,6 +28,15 @@ public class Localization
     static Localization s_instance;
     public static Localization instance => s_instance ??= new Localization();
     public readonly Dictionary<string, string> m_translations = new Dictionary<string, string>();
+    public static event System.Action OnLanguageChange;
+
+    // A new language: its words replace the old ones and listeners are told.
+    public void SetLanguage(Dictionary<string, string> words)
+    {
+        m_translations.Clear();
+        foreach (var kv in words) m_translations[kv.Key] = kv.Value;
+        OnLanguageChange?.Invoke();
+    }
 
     public string Localize(string text)
         => text == null ? null : Regex.Replace(text, @"\$(\w+)", m => m_translations.TryGetValue(m.Groups[1].Value, out var word) ? word : m.Value);
