@@ -232,10 +232,10 @@ public class ZNetView : MonoBehaviour
     }
 
     // A routed call aimed at this object: its arguments are read in the handler's parameter types.
-    public void HandleRoutedRPC(ZRoutedRpc.RoutedRPCData data)
+    public void HandleRoutedRPC(ZRoutedRpc.RoutedRPCData rpcData)
     {
-        if (m_routed.TryGetValue(data.m_methodHash, out var types) && m_functions.TryGetValue(data.m_methodHash, out var f))
-            f(data.m_senderPeerID, Array.ConvertAll(types, t => ZRoutedRpc.Read(data.m_parameters, t)));
+        if (m_routed.TryGetValue(rpcData.m_methodHash, out var types) && m_functions.TryGetValue(rpcData.m_methodHash, out var f))
+            f(rpcData.m_senderPeerID, Array.ConvertAll(types, t => ZRoutedRpc.Read(rpcData.m_parameters, t)));
     }
 
     public void ClaimOwnership()
