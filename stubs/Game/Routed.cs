@@ -83,6 +83,7 @@ public class ZRoutedRpc
     public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = (s, p) => f(s);
     public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = (s, p) => f(s, (T)Read(p, typeof(T)));
     public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name.GetStableHashCode()] = (s, p) => f(s, (T)Read(p, typeof(T)), (U)Read(p, typeof(U)));
+    public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions[name.GetStableHashCode()] = (s, p) => f(s, (T)Read(p, typeof(T)), (U)Read(p, typeof(U)), (V)Read(p, typeof(V)));
 
     public void InvokeRoutedRPC(string methodName, params object[] parameters) => InvokeRoutedRPC(GetServerPeerID(), methodName, parameters);
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters) => InvokeRoutedRPC(targetPeerID, ZDOID.None, methodName, parameters);
@@ -124,6 +125,7 @@ public class ZRoutedRpc
             case uint v: pkg.Write(v); break;
             case long v: pkg.Write(v); break;
             case float v: pkg.Write(v); break;
+            case double v: pkg.Write(v); break;
             case string v: pkg.Write(v); break;
             case ZDOID v: pkg.Write(v); break;
             case ZPackage v: pkg.Write(v); break;
@@ -134,7 +136,7 @@ public class ZRoutedRpc
 
     public static object Read(ZPackage pkg, Type t) =>
         t == typeof(bool) ? pkg.ReadBool() : t == typeof(int) ? pkg.ReadInt() : t == typeof(uint) ? pkg.ReadUInt()
-        : t == typeof(long) ? pkg.ReadLong() : t == typeof(float) ? pkg.ReadSingle() : t == typeof(string) ? pkg.ReadString()
+        : t == typeof(long) ? pkg.ReadLong() : t == typeof(float) ? pkg.ReadSingle() : t == typeof(double) ? pkg.ReadDouble() : t == typeof(string) ? pkg.ReadString()
         : t == typeof(ZDOID) ? pkg.ReadZDOID() : t == typeof(ZPackage) ? pkg.ReadPackage() : t == typeof(byte[]) ? pkg.ReadByteArray()
         : throw new ArgumentException("cannot read " + t);
 }
