@@ -105,6 +105,14 @@ namespace BepInEx.Configuration
 
         public IEnumerable<ConfigEntryBase> Entries => _entries.Values;
 
+        public ConfigEntryBase this[string section, string key] => _entries[new ConfigDefinition(section, key)];
+
+        public bool TryGetEntry<T>(string section, string key, out ConfigEntry<T> entry)
+        {
+            entry = _entries.TryGetValue(new ConfigDefinition(section, key), out var known) ? known as ConfigEntry<T> : null;
+            return entry != null;
+        }
+
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
         {
             var definition = new ConfigDefinition(section, key);
