@@ -1,6 +1,6 @@
 // Stands in for the core plug-in's settings: a page per module whose rows are bound to entries in
-// the module's BepInEx config file, found again by "page.key". Synced policies have no server to
-// follow here, so every row holds its local value.
+// the module's BepInEx config file, found again by "page.key". No server sends values here: every
+// row holds its local value, and a row under a server policy counts as server-decided on a client.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -31,6 +31,11 @@ namespace CyriBex.Core
     public abstract class SettingRow
     {
         internal Func<bool> Shown;
+        internal SettingPolicy Policy;
+
+        // Whether the server decides this row now: a row under a server policy on a client.
+        public bool ServerInEffect => Policy is not (SettingPolicy.Local or SettingPolicy.ClientLocal or SettingPolicy.LocalOnly or SettingPolicy.Personal)
+            && ZNet.instance != null && !ZNet.instance.IsServer();
         public abstract string Text { get; }
         public bool Visible => Shown == null || Shown();
     }
@@ -97,13 +102,13 @@ namespace CyriBex.Core
         public Setting<float> Slider(string key, string label, float value, float min, float max, float step, SettingPolicy policy = default, bool advanced = false)
         {
             var entry = _config.Bind(Title, key, value, new ConfigDescription(label, new AcceptableValueRange<float>(min, max)));
-            return Settings.Add(_id, key, new Setting<float>(entry));
+            return Settings.Add(_id, key, new Setting<float>(entry) { Policy = policy });
         }
 
         public Setting<bool> Toggle(string key, string label, bool value, SettingPolicy policy = default, bool advanced = false)
         {
             var entry = _config.Bind(Title, key, value, new ConfigDescription(label));
-            return Settings.Add(_id, key, new Setting<bool>(entry));
+            return Settings.Add(_id, key, new Setting<bool>(entry) { Policy = policy });
         }
 
         public Setting<bool> Toggle(string key, string label, bool value, bool advanced, SettingPolicy policy = default, bool restart = false) =>
@@ -112,7 +117,7 @@ namespace CyriBex.Core
         public Setting<string> Choice(string key, string label, string value, string[] options, SettingPolicy policy = default, bool advanced = false)
         {
             var entry = _config.Bind(Title, key, value, new ConfigDescription(label + " (" + string.Join(", ", options) + ")", new OneOf(options, value)));
-            return Settings.Add(_id, key, new Setting<string>(entry));
+            return Settings.Add(_id, key, new Setting<string>(entry) { Policy = policy });
         }
 
         public KeySetting Key(string key, string action, string label, bool advanced = false)
