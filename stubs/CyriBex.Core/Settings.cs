@@ -59,6 +59,19 @@ namespace CyriBex.Core
         }
 
         public override string Text => _entry.GetSerializedValue();
+
+        // Whether the row holds the server's value: here only on the server itself (or with no
+        // network), as no server sends values to a client.
+        public bool ServerHasValue => ZNet.instance == null || ZNet.instance.IsServer();
+
+        // Sets the local value unless the server decides the row now.
+        public bool TrySetLocal(T value, out string error)
+        {
+            error = ServerInEffect ? Lang.T("core.settings.server", "set by the server") : null;
+            if (error != null) return false;
+            Value = value;
+            return true;
+        }
     }
 
     // A row that binds a key action (registered with Keys) to the binding kept in the config file.
