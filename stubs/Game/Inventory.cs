@@ -133,6 +133,15 @@ public class Inventory
 
     // Moves amount of item from fromInventory into cell (x, y): onto a stack of the same item,
     // into a free cell, or swapping with what lies there when the whole stack moves.
+    // Moves the whole item into the first free cell.
+    public void MoveItemToThis(Inventory fromInventory, ItemDrop.ItemData item)
+    {
+        if (!HaveEmptySlot() || !fromInventory.m_inventory.Remove(item)) return;
+        item.m_gridPos = FindEmptySlot(true);
+        m_inventory.Add(item);
+        Changed(); fromInventory.Changed();
+    }
+
     public bool MoveItemToThis(Inventory fromInventory, ItemDrop.ItemData item, int amount, int x, int y)
     {
         if (!Inside(x, y) || amount <= 0) return false;
@@ -258,38 +267,26 @@ public class Inventory
     {
         pkg.Write(110);
         pkg.Write((ushort)m_inventory.Count);
-        foreach (var item in m_inventory)
-        {
-            pkg.Write(item.m_dropPrefab != null ? item.m_dropPrefab.name : item.m_shared.m_name);
-            pkg.Write(item.m_stack);
-            pkg.Write(item.m_quality);
-            pkg.Write(item.m_gridPos.x);
-            pkg.Write(item.m_gridPos.y);
-            pkg.Write(item.m_equipped);
-            pkg.Write(item.m_customData.Count);
-            foreach (var kv in item.m_customData) { pkg.Write(kv.Key); pkg.Write(kv.Value); }
-        }
+        foreach (var item in m_inventory) item.Save(pkg);
     }
 
     // Replaces the items with those saved; items whose prefab ObjectDB does not know are dropped.
     public void Load(ZPackage pkg)
     {
-        pkg.ReadInt();
+        int version = pkg.ReadInt();
         int count = pkg.ReadUShort();
         m_inventory.Clear();
         for (int i = 0; i < count; i++)
         {
-            string prefab = pkg.ReadString();
-            int stack = pkg.ReadInt(), quality = pkg.ReadInt(), x = pkg.ReadInt(), y = pkg.ReadInt();
-            bool equipped = pkg.ReadBool();
-            var custom = new Dictionary<string, string>();
-            for (int n = pkg.ReadInt(); n > 0; n--) custom[pkg.ReadString()] = pkg.ReadString();
+            var (prefab, saved) = ItemDrop.ItemData.Load(pkg, (Version.Item)version);
             var drop = ObjectDB.instance?.GetItemPrefab(prefab)?.GetComponent<ItemDrop>();
             if (drop == null) continue;
             var item = drop.m_itemData.Clone();
             item.m_dropPrefab = drop.gameObject;
-            item.m_stack = stack; item.m_quality = quality; item.m_gridPos = new Vector2i(x, y);
-            item.m_equipped = equipped; item.m_customData = custom;
+            item.m_stack = saved.m_stack; item.m_durability = saved.m_durability; item.m_quality = saved.m_quality;
+            item.m_variant = saved.m_variant; item.m_gridPos = saved.m_gridPos; item.m_equipped = saved.m_equipped;
+            item.m_pickedUp = saved.m_pickedUp; item.m_crafterID = saved.m_crafterID; item.m_crafterName = saved.m_crafterName;
+            item.m_worldLevel = saved.m_worldLevel; item.m_customData = saved.m_customData;
             m_inventory.Add(item);
         }
         Changed();

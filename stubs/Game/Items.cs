@@ -67,6 +67,32 @@ public class ItemDrop : MonoBehaviour
             return copy;
         }
 
+        // Whether other is the same kind of item (prefab and quality), whatever the stack.
+        public bool IsSameType(ItemData other) => other != null && m_shared.m_name == other.m_shared.m_name && m_quality == other.m_quality;
+
+        // One item record of a saved inventory: prefab name, counts, cell, wear and custom data.
+        public void Save(ZPackage pkg)
+        {
+            pkg.Write(m_dropPrefab != null ? m_dropPrefab.name : m_shared.m_name);
+            pkg.Write(m_stack); pkg.Write(m_durability); pkg.Write(m_quality); pkg.Write(m_variant);
+            pkg.Write(m_gridPos.x); pkg.Write(m_gridPos.y); pkg.Write(m_equipped); pkg.Write(m_pickedUp);
+            pkg.Write(m_crafterID); pkg.Write(m_crafterName); pkg.Write(m_worldLevel);
+            pkg.Write(m_customData.Count);
+            foreach (var kv in m_customData) { pkg.Write(kv.Key); pkg.Write(kv.Value); }
+        }
+
+        // Reads one record written by Save: the prefab name and the item's own values (no shared data).
+        public static (string, ItemData) Load(ZPackage pkg, Version.Item version)
+        {
+            var item = new ItemData();
+            string prefab = pkg.ReadString();
+            item.m_stack = pkg.ReadInt(); item.m_durability = pkg.ReadSingle(); item.m_quality = pkg.ReadInt(); item.m_variant = pkg.ReadInt();
+            item.m_gridPos = new Vector2i(pkg.ReadInt(), pkg.ReadInt()); item.m_equipped = pkg.ReadBool(); item.m_pickedUp = pkg.ReadBool();
+            item.m_crafterID = pkg.ReadLong(); item.m_crafterName = pkg.ReadString(); item.m_worldLevel = pkg.ReadInt();
+            for (int n = pkg.ReadInt(); n > 0; n--) item.m_customData[pkg.ReadString()] = pkg.ReadString();
+            return (prefab, item);
+        }
+
         // The weight of stack items (of the whole stack when -1).
         public float GetWeight(int stack = -1) => m_shared.m_weight * (stack < 0 ? m_stack : stack);
         public float GetMaxDurability() => m_shared.m_maxDurability;

@@ -235,3 +235,16 @@ public static class Utils
     public static string GetPrefabName(string name) { int i = name.IndexOf('('); return (i >= 0 ? name.Substring(0, i) : name).Trim(); }
     public static float DistanceXZ(Vector3 v0, Vector3 v1) { float x = v1.x - v0.x, z = v1.z - v0.z; return System.MathF.Sqrt(x * x + z * z); }
 }
+
+// The game's camera; the plug-in reads its facing.
+public class GameCamera : MonoBehaviour
+{
+    public static GameCamera instance;
+    void Awake() => instance = this;
+}
+
+// The game's save format versions; inventories are written at Item version 110.
+public static class Version
+{
+    public enum Item { Current = 110 }
+}
