@@ -105,7 +105,7 @@ namespace CyriBex.Inventory
                                    Func<int> bagRows, Func<ItemDrop.ItemData, int, int, bool> admits,
                                    Func<ItemDrop.ItemData, int, int, int> maximum,
                                    Action<ItemDrop.ItemData, Record> equip,
-                                   Action<ItemDrop.ItemData> nativeTake)
+                                   Action<ItemDrop.ItemData> nativeTake, bool equipping)
         {
             var items = grave.GetAllItems().Select(item => new { Item = item, Layout = Read(item, owner) })
                 .ToArray();
@@ -118,7 +118,7 @@ namespace CyriBex.Inventory
                 // on every use.
                 foreach (var entry in items.Where(e => e.Layout?.Worn == "PACK")
                            .Where(e => Move(e.Item, e.Layout, fallback: true)))
-                    equip(entry.Item, entry.Layout);
+                    if (equipping) equip(entry.Item, entry.Layout);
                 // Exact cells only, so items may reclaim their own cells before any fallback
                 // placement takes them.
                 foreach (var entry in items.Where(e => e.Layout != null && e.Layout.Worn != "PACK"))
@@ -127,7 +127,7 @@ namespace CyriBex.Inventory
                 // cell.
                 foreach (var entry in items.Where(e => e.Layout != null))
                     Move(entry.Item, entry.Layout, fallback: true);
-                foreach (var entry in items.Where(e => e.Layout != null && e.Layout.Worn != "PACK" && moved.Contains(e.Item))
+                foreach (var entry in items.Where(e => equipping && e.Layout != null && e.Layout.Worn != "PACK" && moved.Contains(e.Item))
                            .OrderBy(e => GraveRecoveryRules.Order(e.Layout.Worn)))
                     equip(entry.Item, entry.Layout);
                 // Items without a record are taken the native way.

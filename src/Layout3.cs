@@ -889,8 +889,7 @@ namespace CyriBex.Inventory
             Player player = Player.m_localPlayer;
             if (player == null) return;
             // The preview is kept up every frame, ahead of the 0.2-second throttle below.
-            ModelPreview.Ensure(EquipmentPanel.Model,
-                _gui.m_currentContainer != null && ChestShare.IsRemoteView(_gui.m_currentContainer));
+            ModelPreview.Ensure(EquipmentPanel.Model);
             if (Time.unscaledTime < _next) return;
             _next = Time.unscaledTime + 0.2f;
             global::Inventory inv = player.GetInventory();
