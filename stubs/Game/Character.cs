@@ -26,7 +26,9 @@ public class Character : MonoBehaviour
 
     public static List<Character> GetAllCharacters() => s_characters;
     public bool IsDead() => m_health <= 0f;
-    public bool m_swimming, m_inAttack, m_inDodge, m_attached, m_onGround = true;
+    public bool m_swimming, m_inAttack, m_inDodge, m_attached, m_onGround = true, m_targeted, m_sensed;
+    public bool IsTargeted() => m_targeted;
+    public bool IsSensed() => m_sensed;
     public bool IsSwimming() => m_swimming;
     public bool InAttack() => m_inAttack;
     public bool InDodge() => m_inDodge;

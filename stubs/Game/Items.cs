@@ -7,6 +7,7 @@ public struct Vector2i
 {
     public int x, y;
     public Vector2i(int x, int y) { this.x = x; this.y = y; }
+    public static Vector2i zero => new Vector2i(0, 0);
     public static bool operator ==(Vector2i a, Vector2i b) => a.x == b.x && a.y == b.y;
     public static bool operator !=(Vector2i a, Vector2i b) => !(a == b);
     public override bool Equals(object o) => o is Vector2i v && v == this;

@@ -9,7 +9,7 @@ public class ZPackage
 {
     readonly MemoryStream m_stream = new MemoryStream();
     readonly BinaryWriter m_writer;
-    readonly BinaryReader m_reader;
+    public readonly BinaryReader m_reader;
 
     public ZPackage()
     {

@@ -63,6 +63,18 @@ public class ZRoutedRpc
         public ZDOID m_targetZDO;
         public int m_methodHash;
         public ZPackage m_parameters = new ZPackage();
+
+        public void Serialize(ZPackage pkg)
+        {
+            pkg.Write(m_msgID); pkg.Write(m_senderPeerID); pkg.Write(m_targetPeerID);
+            pkg.Write(m_targetZDO); pkg.Write(m_methodHash); pkg.Write(m_parameters);
+        }
+
+        public void Deserialize(ZPackage pkg)
+        {
+            m_msgID = pkg.ReadLong(); m_senderPeerID = pkg.ReadLong(); m_targetPeerID = pkg.ReadLong();
+            m_targetZDO = pkg.ReadZDOID(); m_methodHash = pkg.ReadInt(); m_parameters = pkg.ReadPackage();
+        }
     }
 
     public readonly Dictionary<int, Action<long, ZPackage>> m_functions = new Dictionary<int, Action<long, ZPackage>>();
@@ -164,7 +176,7 @@ public class ZNetScene : MonoBehaviour
         return null;
     }
 
-    public GameObject FindInstance(ZDO zdo) => zdo != null ? FindInstance(zdo.m_uid) : null;
+    public ZNetView FindInstance(ZDO zdo) => zdo != null ? FindInstance(zdo.m_uid)?.GetComponent<ZNetView>() : null;
 
     public void Destroy(GameObject go) => UnityEngine.Object.Destroy(go);
 }

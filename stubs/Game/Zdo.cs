@@ -87,7 +87,7 @@ public class ZDOMan
     public static ZDOMan instance;
     readonly long m_sessionID;
     uint m_nextUid = 1;
-    readonly Dictionary<ZDOID, ZDO> m_objectsByID = new Dictionary<ZDOID, ZDO>();
+    public readonly Dictionary<ZDOID, ZDO> m_objectsByID = new Dictionary<ZDOID, ZDO>();
 
     public ZDOMan(long sessionID) { m_sessionID = sessionID; instance = this; }
 
