@@ -158,6 +158,9 @@ namespace CyriBex.Core
         // Whether this player may change admin rows; with no server here the local player may.
         public static bool CanAdmin { get; set; } = true;
 
+        // The settings screen's component while one is shown; the host shows none, so it stays null.
+        public static UnityEngine.MonoBehaviour instance;
+
         public static SettingsPage Page(ConfigFile config, string id, string title)
         {
             if (!_sections.TryGetValue(config, out var titles)) _sections[config] = titles = new HashSet<string>();
