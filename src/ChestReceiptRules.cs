@@ -180,6 +180,19 @@ public sealed class ChestReceiptRules
             ids.Contains(Token(r.Id)));
     }
 
+    /// <summary>
+    /// Removes the player's receipts for the world that ChestEscrowRules.BeforeRestore selects
+    /// (all of them, or those of other generations) and returns copies of the removed ones.
+    /// </summary>
+    public IEnumerable<SavedTransfer> CloseBeforeRestore(long world, long player, long generation,
+        bool all)
+    {
+        SavedTransfer[] closed = _items.Where(r => ChestEscrowRules.BeforeRestore(r, world,
+            player, generation, all)).ToArray();
+        _items.RemoveAll(closed.Contains);
+        return closed.Select(Copy).ToArray();
+    }
+
     public void Clear() { _items.Clear(); }
 
     /// <summary>

@@ -10,19 +10,21 @@ public sealed class ChestReconciliationRules
 
     /// <summary>
     /// Only Picked and AcceptedOnly are re-evaluated. The order matters: an unreadable live ledger
-    /// is Unknown before applied is checked, and a non-live one takes the retired state.
+    /// is Unknown before applied is checked, and a non-live one takes the retired state. A live
+    /// ledger that lost the request's epoch gives Unknown, unless the chest loaded in this boot
+    /// already covered that earlier epoch (coversEarlier), which corroborates its ledger.
     /// </summary>
     public ReceiptState Reconcile(string source, string token,
         ReceiptState loaded, bool live, bool readable, bool applied,
         ReceiptState retired = ReceiptState.AcceptedOnly,
-        long lostThrough = 0, long requestEpoch = 0)
+        long lostThrough = 0, long requestEpoch = 0, bool coversEarlier = false)
     {
         if (loaded != ReceiptState.Picked &&
             loaded != ReceiptState.AcceptedOnly) return loaded;
         if (live && !readable) return ReceiptState.Unknown;
         if (applied) return ReceiptState.Applied;
         if (!live) return retired;
-        if (!ChestAuthorityRules.LedgerCovers(requestEpoch, lostThrough))
+        if (!ChestAuthorityRules.LedgerCovers(requestEpoch, lostThrough) && !coversEarlier)
             return ReceiptState.Unknown;
         // The fence key joins source and token with ':'.
         string key = source + ":" + token;

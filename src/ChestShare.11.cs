@@ -241,8 +241,8 @@ public static partial class ChestShare {
         long[] epochs, ZDOID identity, ZDO live) {
       string claim = ChestReceiptRules.Source(world, identity.UserID, identity.ID, 0);
       var states = LoadedReceipts.Query(claim, source, tokens);
-      bool unreadable = false;
-      var ledger = live == null ? null : ReadLedger(live, out unreadable);
+      bool readable = false;
+      var ledger = live == null ? null : ReadLedger(live, out readable);
       // Only replies sent by the asking owner count as applied, so another player's identical
       // token id does not confirm this owner's transfer.
       var applied = new HashSet<string>((ledger?.Applied ?? System.Linq.Enumerable.Empty<ChestReply>()).Where(r => r.Sender == owner).Select(r => ChestReceiptRules.Token(r.Id)), System.StringComparer.Ordinal);
@@ -256,7 +256,7 @@ public static partial class ChestShare {
         ReceiptState retired = live != null ? ReceiptState.Unknown :
           RetiredStore().Query(identity.UserID, identity.ID, owner, long.Parse(tokens[i], System.Globalization.CultureInfo.InvariantCulture), epoch);
         states[i] = Reconciliation.Reconcile(source, tokens[i], states[i], live != null,
-          unreadable, applied.Contains(tokens[i]), retired, lost, epoch,
+          readable, applied.Contains(tokens[i]), retired, lost, epoch,
           LoadedReceipts.CoversEarlierEpoch(claim, epoch, boot));
       }
       return states;

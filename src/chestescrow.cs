@@ -18,6 +18,21 @@ namespace CyriBex.Inventory
       return request.Epoch;
     }
 
+    /// Whether a saved record is closed before a restore: the owner's record for the world, and
+    /// either every generation is restored or the record is of another generation.
+    public static bool BeforeRestore(SavedTransfer saved, long world, long owner, long generation, bool all)
+      => saved != null && saved.WorldId == world && saved.PlayerId == owner && (all || saved.Generation != generation);
+
+    /// Whether a transfer holds units owed to the bag: its outcome credits more than was delivered
+    /// (a Put the units coming back, a Take the units granted), and the rest waits for bag room:
+    /// an ordered delivery never drops its rest, another waits once it found the bag full.
+    public static bool WaitingForBag(ReqKind kind, int amount, ChestReply outcome, int delivered, bool ordered, bool waitToasted)
+    {
+      if (outcome == null || (kind != ReqKind.Put && kind != ReqKind.Take)) return false;
+      int credit = kind == ReqKind.Put ? ChestSettle.PutBack(amount, outcome) : ChestSettle.TakeGrant(outcome);
+      return ChestOperationRules.Remaining(credit, delivered) > 0 && (ordered || waitToasted);
+    }
+
     /// Parses the saved-state list used by server and client components.
     public static List<SavedTransfer> Read(string json)
     {
