@@ -73,6 +73,16 @@ namespace CyriBex.Inventory {
       return packet.Length <= 1048512 ? packet : null;
     }
 
+    /// This player's rows of the record store and of the closed book, the record's first; a book
+    /// row is added only for an id not already present. A null list counts as empty.
+    public static List<ChestReply> Merge(IEnumerable<ChestReply> record, IEnumerable<ChestReply> book, long sender) {
+      List<ChestReply> merged = ForSender((record ?? Enumerable.Empty<ChestReply>()).Where(r => r != null), sender);
+      HashSet<long> ids = new HashSet<long>(merged.Select(r => r.Id));
+      foreach (ChestReply r in ForSender((book ?? Enumerable.Empty<ChestReply>()).Where(r => r != null), sender))
+        if (ids.Add(r.Id)) merged.Add(r);
+      return merged;
+    }
+
     public static List<ChestReply> ForSender(IEnumerable<ChestReply> ledger, long sender) {
       return ledger.Where(r => r.Sender == sender).ToList();
     }

@@ -210,12 +210,15 @@ public sealed class ChestReceiptRules
 
     public static System.Collections.Generic.IEnumerable<
         GraveCommitRules.Delivery> Snapshot(long world, long user,
-        uint chest, byte[] stored, byte[] apart)
+        uint chest, byte[] stored, byte[] apart, byte[] trailer = null)
     {
         if (user == 0 || chest == 0)
             return System.Array.Empty<GraveCommitRules.Delivery>();
-        // The ledger carried in the stored bytes takes priority over apart. A marker with a bad
-        // length yields no deliveries, and only bytes without a marker fall back to apart.
+        // The ledger carried in the stored bytes takes priority over apart, and apart over the
+        // ledger in the saved trailer. A marker with a bad length yields no deliveries, and only
+        // bytes without a marker fall back to apart or the trailer.
+        if (apart == null && ChestPublicationRules.Split(trailer, out byte[] _,
+                out byte[] saved)) apart = saved;
         apart = ChestPublicationRules.Split(stored, out byte[] _, out
                 byte[] retained) && retained == null ? null :
             retained ?? apart;
