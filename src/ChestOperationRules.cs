@@ -68,6 +68,13 @@ namespace CyriBex.Inventory
             return Math.Max(0, Math.Min(amount, maximum - count));
         }
 
+        /// the rows a free-cell or bag-only insert scans: a player's bag rows 1 to rows - 1 first
+        /// and its action-bar row 0 last, so a free bag cell wins over the bar; another
+        /// inventory's rows 0 to rows - 1.
+        public static IEnumerable<int> FreeCellRows(int rows, bool player)
+            => player ? Enumerable.Range(1, Math.Max(0, rows - 1)).Concat(rows > 0 ? new[] { 0 } : Array.Empty<int>())
+                : Enumerable.Range(0, Math.Max(0, rows));
+
         /// a stable identity for a slot's contents, hashed from its fields with the metadata in
         /// ordinal key order.
         public static string ItemKey(string name, int quality, int variant, long crafter, string crafterName,

@@ -677,15 +677,15 @@ namespace CyriBex.Inventory
                 e.State.RetryCount = 0;
                 e.State.ServerIncomplete = false;
             }
-            // silent records that no outcome existed before Check; if Check then chooses delivery,
-            // the pending state is saved first.
+            // silent records that no outcome existed before Check; if Check then resolves the entry
+            // (its outcome is there to deliver), the pending state is saved first.
             bool silent = e.Outcome == null;
             ChestStep step = Pending.Check(e, e.State.PlayerId, zdo != null ? Shown(zdo) : null, Now);
-            if (silent && step == ChestStep.Deliver) SavePending(p);
+            if (silent && step == ChestStep.Resolved) SavePending(p);
             Deliver(e.Id);
             // A finished delivery removes the entry, and nothing more is scheduled.
             if (Pending.Find(e.Id) == null) return;
-            if (step == ChestStep.Deliver)
+            if (step == ChestStep.Resolved)
             {
                 // An unfinished delivery is retried in 5 s, unless the press wait has already set
                 // its own 0.2 s poll.

@@ -122,6 +122,9 @@ namespace CyriBex.Inventory
     public sealed class ChestOwner
     {
         public ChestOwner(int memory = 128) { _memory = memory; }
+        /// A shared chest's owner: unbounded memory, at most 96 outcomes per sender, 192 in all
+        /// and 256 KiB of payload.
+        public static ChestOwner Shared() => new ChestOwner(int.MaxValue) { MaxPerSender = 96, MaxEntries = 192, MaxBytes = 256 * 1024 };
 
         public int MaxPerSender = int.MaxValue;
         public int MaxEntries = int.MaxValue, MaxBytes = int.MaxValue;
