@@ -531,10 +531,10 @@ namespace CyriBex.Inventory
             ChestFitRules.Ask ask = ChestFitRules.Next(inv.GetWidth(), inv.GetHeight(),
                 want.x, want.y, ground.Count,
                 want.x * want.y - (items.Count - ground.Count), _fitAsked);
-            if (ask == ChestFitRules.Ask.Satisfied)
+            if (ask == ChestFitRules.Ask.Nothing)
             {
-                // A satisfied size with items still outside keeps the chest selected for later
-                // ticks.
+                // Nothing to ask (the chest fits, or its fit was asked and no take is due); items
+                // still outside keep the chest selected for later ticks.
                 if (ground.Count == 0) _fitChest = null;
                 return;
             }

@@ -212,10 +212,10 @@ namespace CyriBex.Inventory
                     var request = Pending.Find(entry.Id);
                     // Skips reply entries whose id is no longer pending.
                     if (request == null) continue;
-                    // A compensation with a positive amount must carry item bytes that unpack. Its
-                    // key, computed with the stored request, must also equal the recorded item
-                    // key; otherwise the entry stays pending.
-                    if (entry.Kind == ChestReply.KindCompensation && entry.Amount > 0)
+                    // An item reply (a take's) with a positive amount must carry item bytes that
+                    // unpack. Its key, computed with the stored request, must also equal the
+                    // recorded item key; otherwise the entry stays pending.
+                    if (entry.Kind == ChestReplyKind.Item && entry.Amount > 0)
                     {
                         var returned = Unpack(entry.Data as byte[]);
                         ChestRequest storedRequest;

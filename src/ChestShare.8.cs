@@ -84,7 +84,7 @@ namespace CyriBex.Inventory
                 // A failed return check pins the chest to native handling and drops any pending
                 // ask and expected return, so later calls stop at the NativeOnly check.
                 ChestNativeRules.ReturnCheck check = CheckReturn(zdo);
-                if (check != ChestNativeRules.ReturnCheck.Available)
+                if (check != ChestNativeRules.ReturnCheck.Accept)
                 {
                     NativeOnly.Add(zdo.m_uid); DataAsks.Remove(zdo.m_uid); NativeReturns.Remove(zdo.m_uid);
                     MwLog.Warn("chest " + zdo.m_uid + " stays the game's own: " + ChestNativeRules.Reason(check));
