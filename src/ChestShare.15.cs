@@ -217,9 +217,25 @@ namespace CyriBex.Inventory
 
         internal static bool AccessOpen(long id) => id != 0 && Pending.Find(id) != null;
 
-        static int HandAside(ChestPending<PendingState>.Entry e, ItemDrop.ItemData item, int left, bool grant)
+        /// <summary>
+        /// Hands units to the caller's receiver instead of the bag and returns how many it took. A
+        /// press (service) offers its one unit to the press receiver with the pressing action,
+        /// which records the unit as delivered once; a negative answer from the receiver means the
+        /// station is not ready, and -1 is returned so the entry is asked again. A unit the press
+        /// leaves unreported stays for HandBack.
+        /// </summary>
+        static int HandAside(Player p, ChestPending<PendingState>.Entry e, ItemDrop.ItemData item, int left, bool grant, bool service)
         {
             var state = e.State; int handed = 0;
+            if (grant && service && state.PressReceiver != null)
+            {
+                var copy = item.Clone(); copy.m_stack = left;
+                int before = state.Delivered, answer = 0;
+                try { answer = state.PressReceiver(copy, () => { if (ChestAccessRules.RecordPressStored(ref state.Delivered)) Granted++; }); }
+                catch (Exception ex) { MwLog.Warn("chest press receiver failed: " + ex.GetType().Name); }
+                if (answer < 0 && state.Delivered == before) return -1;
+                return state.Delivered - before;
+            }
             if (grant && state.Receiver != null)
             {
                 // The receiver gets a copy sized to the remaining amount. A throwing receiver
@@ -234,6 +250,30 @@ namespace CyriBex.Inventory
             else if (!grant && state.DropSet)
                 DropCounted(item, left, state.DropAt, n => { handed += n; state.Delivered += n; Returned += n; });
             return handed;
+        }
+
+        /// <summary>
+        /// Puts the unreported rest of a take back into its chest as a put of its own, through
+        /// ChestAccessRules.HandBack: the put is prepared, held, counted as delivered on the take,
+        /// then sent. A take for a station goes back as a StationReturn with its station, any other
+        /// under its own purpose. Returns the units handed back, or 0.
+        /// </summary>
+        static int HandBack(Player p, ChestPending<PendingState>.Entry e, ChestRequest request, ItemDrop.ItemData item, int left, bool noPaymentRoom)
+        {
+            var c = e.State.Chest;
+            if (p == null || c == null || c.m_nview == null || !c.m_nview.IsValid() || Identity(c.m_nview.GetZDO()) != e.State.ChestId) return 0;
+            var station = new ZDOID(request.StationUser, request.StationObject);
+            int purpose = station == ZDOID.None ? request.Purpose : ChestShareRules.StationReturn;
+            return ChestAccessRules.HandBack(e.Kind, request.Purpose, left,
+                n =>
+                {
+                    var stack = item.Clone(); stack.m_equipped = false;
+                    try { return Prepare(c, p, ReqKind.Put, stack, n, Vector2i.zero, null, purpose, station); }
+                    catch (Exception ex) { MwLog.Debug("chest hand-back not asked: " + ex.GetType().Name); return null; }
+                },
+                o => { Hold(o); return true; },
+                n => e.State.Delivered += n,
+                o => Transmit(c, p, o), noPaymentRoom);
         }
 
         /// <summary>
