@@ -369,14 +369,41 @@ public static partial class ChestShare {
     }
 
     /// <summary>
-    /// Known answers other than Missing and Unknown become plain inverses. Missing and Unknown
-    /// answers go through NamedInverse, together with whether the answer is final.
+    /// Missing and Unknown answers become plain inverses with no item key. Every other answer goes
+    /// through NamedInverse, together with whether the answer is final, so that the rollback can
+    /// pair its moves by item (only Done and NotDone moves are planned, and only NotDone is final).
     /// </summary>
     static ChestRollbackRules.Inverse RollbackInverse(SavedTransfer receipt) {
       var state = ReconcileAnswers.State(receipt);
-      if (state != ReceiptState.Missing && state != ReceiptState.Unknown)
+      if (state == ReceiptState.Missing || state == ReceiptState.Unknown)
         return new ChestRollbackRules.Inverse(receipt, state, null, null, false, false, 0);
       return NamedInverse(Player.m_localPlayer, receipt, state, ReconcileAnswers.Final(receipt));
+    }
+
+    /// <summary>
+    /// Names a receipt's move from its stored request and item. Content is the item's
+    /// compensation key without the take mark, so worn, fresh and marked copies match. An
+    /// unstackable unit is a single move: a take's Own is its take identity, a put's the take
+    /// identity its unit still carries, or "" (Link then falls back to Content); Held says the
+    /// player still holds the unit the take marked. A stackable move is named by its key alone.
+    /// When is the request's deadline, so moves order by when they were sent. A receipt whose
+    /// request or item cannot be read gets no key.
+    /// </summary>
+    static ChestRollbackRules.Inverse NamedInverse(Player player, SavedTransfer receipt, ReceiptState state, bool final) {
+      var item = receipt.Item == null ? null : Unpack(receipt.Item);
+      if (item == null || !ChestShareRules.TryRequest(receipt.Wire, out ChestRequest request, true))
+        return new ChestRollbackRules.Inverse(receipt, state, null, null, false, final, 0);
+      var plain = item.Clone();
+      plain.m_customData.Remove(TakeIdentityKey);
+      string content = CompensationKey(plain, request);
+      if (item.m_shared.m_maxStackSize > 1)
+        return new ChestRollbackRules.Inverse(receipt, state, content, null, false, final, request.Deadline);
+      string identity = TakeIdentity(receipt.WorldId, receipt.ChestUser, receipt.ChestObject, receipt.PlayerId, receipt.Id);
+      bool take = ChestRollbackRules.IsTake(receipt);
+      string own = take ? identity : item.m_customData.TryGetValue(TakeIdentityKey, out string from) ? from : "";
+      bool held = take && player != null && player.GetInventory().GetAllItems().Any(i =>
+        i.m_customData.TryGetValue(TakeIdentityKey, out string mark) && mark == identity);
+      return new ChestRollbackRules.Inverse(receipt, state, own, content, held, final, request.Deadline);
     }
 
     // The restored transfer state and the corrections it requests belong in one save
