@@ -64,7 +64,7 @@ namespace CyriBex.Inventory
             {
                 ZDO zdo = ZDOMan.instance?.GetZDO(incoming.Id);
                 if (!NativeMatches(incoming, zdo)) continue;
-                GameObject view = ZNetScene.instance?.FindInstance(zdo);
+                ZNetView view = ZNetScene.instance?.FindInstance(zdo)?.GetComponent<ZNetView>();
                 Container chest = view != null ? view.GetComponent<Container>() : null;
                 if (chest == null) continue;
                 // ReferenceEquals tests whether View was ever bound, ignoring Unity's overloaded
