@@ -107,7 +107,7 @@ namespace CyriBex.Inventory
                 var source = new ZPackage(bytes);
                 int version = source.ReadInt();
                 if (version != 110 || source.ReadUShort() != 1) return null;
-                var header = ItemDrop.ItemData.Load(source, version);
+                var header = ItemDrop.ItemData.Load(source, (Version.Item)version);
                 var prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(header.Item1) : null;
                 var drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
                 if (source.GetPos() != source.Size() || drop == null || header.Item2.m_stack <= 0
