@@ -13,7 +13,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using HarmonyLib;
-using Meadows;
 using CyriBex.Core;
 using CyriBex.UI;
 using UnityEngine;
