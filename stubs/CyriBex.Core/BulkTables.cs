@@ -1,6 +1,9 @@
 // Stands in for the core plug-in's bulk tables: a module's table is a JSON array of objects in
 // <config>/cyribex/<module>/<name>.json, each object read into a row by the module's reader.
 // Rows that the reader refuses are skipped with a warning; a file past its bounds is not read.
+// Register also takes a reader as a plain method group: its row type is then taken where the
+// result is assigned to a BulkTable<T>. No table travels between peers here: the rows are the
+// server's only where this peer is the server.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -41,6 +44,7 @@ namespace CyriBex.Core
 
         public string Path { get; }
         public IReadOnlyList<T> Rows { get; private set; }
+        public bool FromServer => ZNet.instance == null || ZNet.instance.IsServer();
         public event Action Changed;
 
         internal BulkTable(string path, BulkRowReader<T> read, BulkTableBounds bounds)
@@ -80,7 +84,13 @@ namespace CyriBex.Core
         }
 
         public void Dispose() => BulkTables.Forget(this);
+
+        public static implicit operator BulkTable<T>(BulkTableRequest request) =>
+            BulkTables.Register(request.Module, request.Name, request.Read.Method.CreateDelegate<BulkRowReader<T>>(request.Read.Target), request.Bounds);
     }
+
+    // A table asked for with a reader whose row type is not yet named.
+    public sealed record BulkTableRequest(string Module, string Name, Delegate Read, BulkTableBounds Bounds);
 
     public static class BulkTables
     {
@@ -93,6 +103,9 @@ namespace CyriBex.Core
             _tables.Add(table);
             return table;
         }
+
+        public static BulkTableRequest Register(string module, string name, Delegate read, BulkTableBounds bounds) =>
+            new BulkTableRequest(module, name, read, bounds);
 
         // Reads every registered table again (the host's "reload" command).
         public static void ReloadAll()

@@ -1,7 +1,6 @@
 // Stands in for the core plug-in's food and mead countdowns on the HUD: the foods a player has
 // running (name, item, the share of its strength left) as entries, how the HUD's food cells map to
 // them, the label each shows (urgent when little is left), and whether a mead's effect runs.
-// FoodCountdown.Read needs the game's Player.GetFoods, which the game stand-in has not yet.
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
@@ -70,6 +69,16 @@ namespace CyriBex.Core
         public FoodCountdownRules.State State { get; }
 
         public FoodCountdown(FoodCountdownRules.State state) => State = state;
+
+        // The player's running foods, in the order eaten, each with the share of its time left.
+        public static FoodCountdown Read(Player player) =>
+            new FoodCountdown(new FoodCountdownRules.State(player == null ? Enumerable.Empty<FoodCountdownRules.Entry>() : player.GetFoods().Select(f => new FoodCountdownRules.Entry
+            {
+                Name = f.m_item.m_shared.m_name,
+                Active = true,
+                Left = f.m_item.m_shared.m_foodBurnTime > 0f ? System.Math.Clamp(f.m_time / f.m_item.m_shared.m_foodBurnTime, 0f, 1f) : 0f,
+                Item = f.m_item
+            })));
 
         public ItemDrop.ItemData Item(int entry) => entry >= 0 && entry < State.Entries.Count ? State.Entries[entry].Item : null;
 

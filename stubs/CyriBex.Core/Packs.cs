@@ -1,5 +1,6 @@
 // Stands in for the core plug-in's backpacks: the pack items it knows (prefab name and the
-// inventory rows each adds), whether packs are available (bound to a module's setting), the
+// inventory rows each adds; no src file names a pack prefab, so the list starts empty and the host
+// registers the packs its world has), whether packs are available (bound to a module's setting), the
 // rules for rows and for turning packs off, and the worn pack each player shows (kept in its ZDO).
 using System.Collections.Generic;
 using System.Linq;
@@ -15,7 +16,15 @@ namespace CyriBex.Core
             public Pack(string prefab, int rows) { Prefab = prefab; Rows = rows; }
         }
 
-        public static readonly IReadOnlyList<Pack> All = new[] { new Pack("CyriBexBackpack", 2) };
+        static readonly List<Pack> _all = new List<Pack>();
+        public static IReadOnlyList<Pack> All => _all;
+
+        // A pack item the host's world has: its prefab and the rows it adds (registered again: new rows).
+        public static void Register(string prefab, int rows)
+        {
+            _all.RemoveAll(p => p.Prefab == prefab);
+            _all.Add(new Pack(prefab, rows));
+        }
 
         public static bool Is(string prefab) => prefab != null && All.Any(p => p.Prefab == prefab);
 

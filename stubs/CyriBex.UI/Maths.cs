@@ -1,5 +1,5 @@
 // Stands in for the core plug-in's UI arithmetic (CyriBex.UI): slot sizes, what a slot shows,
-// panel widths and gaps, stat tones, HUD shortcut captions and the scroll-to-reveal rules.
+// button and panel widths and gaps, stat tones, HUD shortcut captions and the scroll-to-reveal rules.
 using System;
 using CyriBex.Core;
 
@@ -21,6 +21,17 @@ namespace CyriBex.UI
         // Content that misses a search is faded.
         public static float ContentAlpha(bool miss) => miss ? 0.25f : 1f;
         public static float SearchAlpha(bool miss) => ContentAlpha(miss);
+    }
+
+    public enum ButtonSize { Small }
+
+    public static class ButtonMath
+    {
+        const float SmallPadding = 8f, SmallGlyph = 14f, GlyphGap = 4f;
+
+        // A button's width: its label (and glyph) with padding on both sides, half of it when compact.
+        public static float Width(ButtonSize size, bool glyph, float labelWidth, bool compact) =>
+            (compact ? 1f : 2f) * SmallPadding + Math.Max(0f, labelWidth) + (glyph ? SmallGlyph + (labelWidth > 0f ? GlyphGap : 0f) : 0f);
     }
 
     public static class PanelMath
