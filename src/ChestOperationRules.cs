@@ -39,6 +39,9 @@ namespace CyriBex.Inventory
         public static bool Kind(ReqKind kind) => kind == ReqKind.Check || kind == ReqKind.Put
             || kind == ReqKind.Sort || kind == ReqKind.Label || kind == ReqKind.Crafting || kind == ReqKind.Fit;
 
+        /// a put made by dragging onto a chest cell; what the cell does not hold goes elsewhere.
+        public static bool DragPut(ChestRequest r) => r.Kind == ReqKind.Put && r.LockStamp == "drag";
+
         /// the kinds that edit a container.
         public static bool Edit(ReqKind kind) => kind == ReqKind.Sort || kind == ReqKind.Label || kind == ReqKind.Crafting || kind == ReqKind.Fit;
 

@@ -20,7 +20,7 @@ namespace CyriBex.Inventory
 {
     [BepInPlugin(Guid, DisplayName, "1.5.1")]
     [BepInDependency("miteren.cyribex.core", BepInDependency.DependencyFlags.HardDependency)]
-    public class InventoryPlugin : BaseUnityPlugin
+    public partial class InventoryPlugin : BaseUnityPlugin
     {
         public const string Guid = "miteren.cyribex.inventory";
         public const string DisplayName = "Cyribex: Inventory";
