@@ -369,13 +369,12 @@ public static partial class ChestShare {
     }
 
     /// <summary>
-    /// Missing and Unknown answers become plain inverses with no item key. Every other answer goes
-    /// through NamedInverse, together with whether the answer is final, so that the rollback can
-    /// pair its moves by item (only Done and NotDone moves are planned, and only NotDone is final).
+    /// Known answers other than Missing and Unknown become plain inverses. Missing and Unknown
+    /// answers go through NamedInverse, together with whether the answer is final.
     /// </summary>
     static ChestRollbackRules.Inverse RollbackInverse(SavedTransfer receipt) {
       var state = ReconcileAnswers.State(receipt);
-      if (state == ReceiptState.Missing || state == ReceiptState.Unknown)
+      if (state != ReceiptState.Missing && state != ReceiptState.Unknown)
         return new ChestRollbackRules.Inverse(receipt, state, null, null, false, false, 0);
       return NamedInverse(Player.m_localPlayer, receipt, state, ReconcileAnswers.Final(receipt));
     }
