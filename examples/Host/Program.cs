@@ -9,6 +9,8 @@ using UnityEngine;
 
 static class Program
 {
+    static readonly System.Collections.Generic.List<BaseUnityPlugin> Loaded = new System.Collections.Generic.List<BaseUnityPlugin>();
+
     // The stand-in game's item prefabs: name, stack size, unit weight.
     static readonly (string Name, int Stack, float Weight)[] Prefabs =
     {
@@ -62,7 +64,7 @@ static class Program
         {
             var meta = type.GetCustomAttribute<BepInPlugin>();
             System.Console.WriteLine("loading " + meta.Name + " " + meta.Version);
-            new GameObject(meta.GUID).AddComponent(type);
+            Loaded.Add((BaseUnityPlugin)new GameObject(meta.GUID).AddComponent(type));
         }
     }
 
@@ -71,7 +73,7 @@ static class Program
         switch (w[0])
         {
             case "help":
-                System.Console.WriteLine("help | frames N | give ITEM COUNT | inv | quit");
+                System.Console.WriteLine("help | frames N | give ITEM COUNT | inv | settings | set KEY VALUE | quit");
                 System.Console.WriteLine("items: " + string.Join(", ", Prefabs.Select(p => p.Name)));
                 break;
             case "frames":
@@ -90,8 +92,19 @@ static class Program
             case "inv":
                 var inv = Player.m_localPlayer.GetInventory();
                 foreach (var i in inv.GetAllItems().OrderBy(i => i.m_gridPos.y).ThenBy(i => i.m_gridPos.x))
-                    System.Console.WriteLine($"{i.m_gridPos} {i.m_shared.m_name} x{i.m_stack} weight {i.GetWeight():0.##}");
+                    System.Console.WriteLine($"{i.m_gridPos} {i.m_shared.m_name} x{i.m_stack}/{i.m_shared.m_maxStackSize} weight {i.GetWeight():0.##}");
                 System.Console.WriteLine($"total weight {inv.GetTotalWeight():0.##}");
+                break;
+            case "settings":
+                foreach (var plugin in Loaded)
+                    foreach (var entry in plugin.Config.Entries.OrderBy(e => e.Definition.Section).ThenBy(e => e.Definition.Key))
+                        System.Console.WriteLine($"{entry.Definition.Section}.{entry.Definition.Key} = {entry.GetSerializedValue()}");
+                break;
+            case "set":
+                var found = Loaded.SelectMany(p => p.Config.Entries).FirstOrDefault(e => e.Definition.Key == (w.Length > 1 ? w[1] : "") || e.Definition.ToString() == w[1]);
+                if (found == null || w.Length < 3) { System.Console.WriteLine("error: no setting " + (w.Length > 1 ? w[1] : "")); break; }
+                found.SetSerializedValue(string.Join(" ", w.Skip(2)));
+                System.Console.WriteLine($"{found.Definition} = {found.GetSerializedValue()}");
                 break;
             default:
                 System.Console.WriteLine("error: unknown command " + w[0] + " (help lists them)");
