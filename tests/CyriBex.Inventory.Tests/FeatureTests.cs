@@ -1,0 +1,57 @@
+using System;
+using System.IO;
+using BepInEx;
+using BepInEx.Configuration;
+using CyriBex.Core;
+using CyriBex.Inventory;
+using UnityEngine;
+using Xunit;
+
+// The plug-in's features started as InventoryPlugin.Init starts them, on one settings page, against
+// the stand-in game; each test undoes its feature through the ledger.
+public class FeatureTests
+{
+    static SettingsPage Page()
+    {
+        Paths.ConfigPath = Path.Combine(Path.GetTempPath(), "cyribex-tests-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Paths.ConfigPath);
+        return Settings.Page(new ConfigFile(Path.Combine(Paths.ConfigPath, "inventory.cfg"), false), "inventory", "Inventory");
+    }
+
+    static ItemDrop Prefab(string name, int stack, float weight)
+    {
+        var go = new GameObject(name);
+        var drop = go.AddComponent<ItemDrop>();
+        drop.m_itemData.m_shared.m_name = name;
+        drop.m_itemData.m_shared.m_maxStackSize = stack;
+        drop.m_itemData.m_shared.m_weight = weight;
+        drop.m_itemData.m_dropPrefab = go;
+        ObjectDB.instance.m_items.Add(go);
+        return drop;
+    }
+
+    [Fact]
+    public void BiggerStacksScaleByTheFactorPinCoinsAndComeBackOnTeardown()
+    {
+        ObjectDB.instance = new GameObject("db").AddComponent<ObjectDB>();
+        var wood = Prefab("Wood", 50, 2f);
+        var coins = Prefab("Coins", 999, 0.01f);
+        BiggerStacks.Init(Page());
+        try
+        {
+            var bag = new Inventory("bag", null, 8, 4);
+            var item = wood.m_itemData.Clone();
+            item.m_stack = 90;
+            Assert.True(bag.AddItem(item));
+            Assert.Equal(100, item.m_shared.m_maxStackSize);
+            Assert.Equal(90, bag.GetItemAt(0, 0).m_stack);
+            Assert.Equal(90f, bag.GetTotalWeight(), 3);
+            var purse = coins.m_itemData.Clone();
+            Assert.True(bag.AddItem(purse));
+            Assert.Equal(999, purse.m_shared.m_maxStackSize);
+        }
+        finally { Ledger.Undo(); }
+        Assert.Equal(50, wood.m_itemData.m_shared.m_maxStackSize);
+        Assert.Equal(2f, wood.m_itemData.m_shared.m_weight);
+    }
+}
