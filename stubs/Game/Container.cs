@@ -34,10 +34,10 @@ public class Container : MonoBehaviour
         if (m_nview == null || !m_nview.IsValid()) return;
         m_nview.Register<long>("RPC_RequestStack", RPC_RequestStack);
         m_nview.Register<bool>("RPC_StackResponse", RPC_StackResponse);
-        m_nview.Register<long>("RequestOpen", RPC_RequestOpen);
-        m_nview.Register<bool>("OpenRespons", RPC_OpenResponse);
-        m_nview.Register<long>("RequestTakeAll", RPC_RequestTakeAll);
-        m_nview.Register<bool>("TakeAllRespons", RPC_TakeAllResponse);
+        m_nview.Register<long>("RPC_RequestOpen", RPC_RequestOpen);
+        m_nview.Register<bool>("RPC_OpenResponse", RPC_OpenResponse);
+        m_nview.Register<long>("RPC_RequestTakeAll", RPC_RequestTakeAll);
+        m_nview.Register<bool>("RPC_TakeAllResponse", RPC_TakeAllResponse);
         UpdateRows();
         Load();
     }
@@ -61,7 +61,7 @@ public class Container : MonoBehaviour
     public bool Interact(Humanoid character, bool hold, bool alt)
     {
         if (hold || !(character is Player player)) return false;
-        m_nview.InvokeRPC("RequestOpen", player.GetPlayerID());
+        m_nview.InvokeRPC("RPC_RequestOpen", player.GetPlayerID());
         return true;
     }
 
@@ -69,7 +69,7 @@ public class Container : MonoBehaviour
     {
         if (!m_nview.IsOwner()) return;
         bool granted = !IsInUse() && CheckAccess(playerID);
-        m_nview.InvokeRPC(uid, "OpenRespons", granted);
+        m_nview.InvokeRPC(uid, "RPC_OpenResponse", granted);
     }
 
     public void RPC_OpenResponse(long uid, bool granted)
@@ -80,7 +80,7 @@ public class Container : MonoBehaviour
     public void TakeAll(Humanoid character)
     {
         if (!(character is Player player)) return;
-        m_nview.InvokeRPC("RequestTakeAll", player.GetPlayerID());
+        m_nview.InvokeRPC("RPC_RequestTakeAll", player.GetPlayerID());
     }
 
     public void RPC_RequestTakeAll(long uid, long playerID)
@@ -88,7 +88,7 @@ public class Container : MonoBehaviour
         if (!m_nview.IsOwner()) return;
         bool granted = !IsInUse() && CheckAccess(playerID);
         if (granted) m_lastTakeAllTime = Time.time > 0f ? Time.time : 1f;
-        m_nview.InvokeRPC(uid, "TakeAllRespons", granted);
+        m_nview.InvokeRPC(uid, "RPC_TakeAllResponse", granted);
     }
 
     // Granted: every item moves into the local player's inventory, as far as it fits.
