@@ -10,6 +10,7 @@ using UnityEngine;
 static class Program
 {
     static readonly System.Collections.Generic.List<BaseUnityPlugin> Loaded = new System.Collections.Generic.List<BaseUnityPlugin>();
+    static readonly System.Collections.Generic.List<Container> Chests = new System.Collections.Generic.List<Container>();
 
     // The stand-in game's item prefabs: name, stack size, unit weight.
     static readonly (string Name, int Stack, float Weight)[] Prefabs =
@@ -27,6 +28,11 @@ static class Program
         ZNet.instance = world.AddComponent<ZNet>();
         ZNet.instance.m_worldUID = 1;
         ObjectDB.instance = world.AddComponent<ObjectDB>();
+        new ZDOMan(1);
+        new ZRoutedRpc();
+        world.AddComponent<ZNetScene>();
+        world.AddComponent<Game>();
+        new GameObject("InventoryGui").AddComponent<InventoryGui>();
         foreach (var p in Prefabs)
         {
             var prefab = new GameObject(p.Name);
@@ -39,6 +45,7 @@ static class Program
             ObjectDB.instance.m_items.Add(prefab);
         }
         Player.m_localPlayer = new GameObject("Player").AddComponent<Player>();
+        Game.instance.m_playerProfile.m_playerID = Player.m_localPlayer.GetPlayerID();
 
         LoadPlugins();
         GameObject.RunFrame(0.02f);
@@ -73,7 +80,7 @@ static class Program
         switch (w[0])
         {
             case "help":
-                System.Console.WriteLine("help | frames N | give ITEM COUNT | inv | settings | set KEY VALUE | quit");
+                System.Console.WriteLine("help | frames N | give ITEM COUNT | inv | settings | set KEY VALUE | chest | open N | close | chestinv N | put N ITEM COUNT | key BINDING | quit");
                 System.Console.WriteLine("items: " + string.Join(", ", Prefabs.Select(p => p.Name)));
                 break;
             case "frames":
@@ -105,6 +112,44 @@ static class Program
                 if (found == null || w.Length < 3) { System.Console.WriteLine("error: no setting " + (w.Length > 1 ? w[1] : "")); break; }
                 found.SetSerializedValue(string.Join(" ", w.Skip(2)));
                 System.Console.WriteLine($"{found.Definition} = {found.GetSerializedValue()}");
+                break;
+            case "chest":
+                var go = new GameObject("piece_chest_wood");
+                go.transform.position = new Vector3(2f * (Chests.Count + 1), 0f, 0f);
+                go.AddComponent<ZNetView>();
+                var chest = go.AddComponent<Container>();
+                chest.m_name = "Chest " + Chests.Count;
+                Chests.Add(chest);
+                System.Console.WriteLine($"chest {Chests.Count - 1} at {go.transform.position.x:0} m, {chest.GetInventory().GetWidth()}x{chest.GetInventory().GetHeight()}");
+                break;
+            case "open":
+                var toOpen = Chests[int.Parse(w[1])];
+                Player.m_localPlayer.m_hovering = toOpen.gameObject;
+                toOpen.Interact(Player.m_localPlayer, false, false);
+                GameObject.RunFrame(0.02f);
+                System.Console.WriteLine(InventoryGui.instance.m_currentContainer == toOpen ? "open: " + toOpen.m_name : "not open: " + toOpen.m_name);
+                break;
+            case "close":
+                InventoryGui.instance.Hide();
+                System.Console.WriteLine("closed");
+                break;
+            case "chestinv":
+                var shown = Chests[int.Parse(w[1])].GetInventory();
+                foreach (var i in shown.GetAllItems().OrderBy(i => i.m_gridPos.y).ThenBy(i => i.m_gridPos.x))
+                    System.Console.WriteLine($"{i.m_gridPos} {i.m_shared.m_name} x{i.m_stack}/{i.m_shared.m_maxStackSize}");
+                System.Console.WriteLine($"{shown.GetAllItems().Count} stacks");
+                break;
+            case "put":
+                var into = Chests[int.Parse(w[1])];
+                var putPrefab = ObjectDB.instance.GetItemPrefab(w[2]);
+                if (putPrefab == null) { System.Console.WriteLine("error: no item " + w[2]); break; }
+                var put = putPrefab.GetComponent<ItemDrop>().m_itemData.Clone();
+                put.m_stack = w.Length > 3 ? int.Parse(w[3]) : 1;
+                System.Console.WriteLine(into.GetInventory().AddItem(put) ? $"put {put.m_stack} {w[2]} in {into.m_name}" : "chest full");
+                break;
+            case "key":
+                System.Console.WriteLine(CyriBex.Core.Keys.Press(string.Join(" ", w.Skip(1))) ? "pressed " + string.Join(" ", w.Skip(1)) : "no action bound to " + string.Join(" ", w.Skip(1)));
+                GameObject.RunFrame(0.02f);
                 break;
             default:
                 System.Console.WriteLine("error: unknown command " + w[0] + " (help lists them)");
