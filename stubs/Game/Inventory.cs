@@ -271,7 +271,11 @@ public class Inventory
     }
 
     // Replaces the items with those saved; items whose prefab ObjectDB does not know are dropped.
-    public void Load(ZPackage pkg)
+    // The flagged form announces the change only when asked (a plug-in patches both forms).
+    public void Load(ZPackage pkg) => Read(pkg, true);
+    public void Load(ZPackage pkg, bool changed) => Read(pkg, changed);
+
+    void Read(ZPackage pkg, bool changed)
     {
         int version = pkg.ReadInt();
         int count = pkg.ReadUShort();
@@ -289,7 +293,7 @@ public class Inventory
             item.m_worldLevel = saved.m_worldLevel; item.m_customData = saved.m_customData;
             m_inventory.Add(item);
         }
-        Changed();
+        if (changed) Changed(); else UpdateTotalWeight();
     }
 
     // Announces a change to the inventory's owner; updateWeight also recounts the total weight
