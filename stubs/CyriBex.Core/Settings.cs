@@ -98,8 +98,10 @@ namespace CyriBex.Core
         public override object Clamp(object value) => _options.Contains(value as string) ? value : _fallback;
     }
 
+    // Every page keeps its rows in the config file's one "Settings" section; the title is shown only.
     public sealed class SettingsPage
     {
+        internal const string Section = "Settings";
         readonly ConfigFile _config;
         readonly string _id;
 
@@ -114,13 +116,13 @@ namespace CyriBex.Core
 
         public Setting<float> Slider(string key, string label, float value, float min, float max, float step, SettingPolicy policy = default, bool advanced = false)
         {
-            var entry = _config.Bind(Title, key, value, new ConfigDescription(label, new AcceptableValueRange<float>(min, max)));
+            var entry = _config.Bind(Section, key, value, new ConfigDescription(label, new AcceptableValueRange<float>(min, max)));
             return Settings.Add(_id, key, new Setting<float>(entry) { Policy = policy });
         }
 
         public Setting<bool> Toggle(string key, string label, bool value, SettingPolicy policy = default, bool advanced = false)
         {
-            var entry = _config.Bind(Title, key, value, new ConfigDescription(label));
+            var entry = _config.Bind(Section, key, value, new ConfigDescription(label));
             return Settings.Add(_id, key, new Setting<bool>(entry) { Policy = policy });
         }
 
@@ -129,13 +131,13 @@ namespace CyriBex.Core
 
         public Setting<string> Choice(string key, string label, string value, string[] options, SettingPolicy policy = default, bool advanced = false)
         {
-            var entry = _config.Bind(Title, key, value, new ConfigDescription(label + " (" + string.Join(", ", options) + ")", new OneOf(options, value)));
+            var entry = _config.Bind(Section, key, value, new ConfigDescription(label + " (" + string.Join(", ", options) + ")", new OneOf(options, value)));
             return Settings.Add(_id, key, new Setting<string>(entry) { Policy = policy });
         }
 
         public KeySetting Key(string key, string action, string label, bool advanced = false)
         {
-            var entry = _config.Bind(Title, key, Keys.Default(action), new ConfigDescription(label));
+            var entry = _config.Bind(Section, key, Keys.Default(action), new ConfigDescription(label));
             return Settings.Add(_id, key, new KeySetting(entry, action));
         }
 
@@ -153,7 +155,6 @@ namespace CyriBex.Core
     public static class Settings
     {
         static readonly Dictionary<string, object> _rows = new Dictionary<string, object>();
-        static readonly Dictionary<ConfigFile, HashSet<string>> _sections = new Dictionary<ConfigFile, HashSet<string>>();
 
         // Whether this player may change admin rows; with no server here the local player may.
         public static bool CanAdmin { get; set; } = true;
@@ -162,21 +163,15 @@ namespace CyriBex.Core
         public static UnityEngine.MonoBehaviour instance;
 
         public static SettingsPage Page(ConfigFile config, string id, string title)
-        {
-            if (!_sections.TryGetValue(config, out var titles)) _sections[config] = titles = new HashSet<string>();
-            titles.Add(title);
-            return new SettingsPage(config, id, title);
-        }
+            => new SettingsPage(config, id, title);
 
         // The row bound under "page.key", or null.
         public static object Find(string path) => _rows.TryGetValue(path, out var row) ? row : null;
 
-        // Removes keys that earlier versions wrote from every page section of the config file.
+        // Removes keys that earlier versions wrote from the pages' section of the config file.
         public static void DropRetired(ConfigFile config, params string[] keys)
         {
-            if (!_sections.TryGetValue(config, out var titles)) return;
-            foreach (var title in titles)
-                foreach (var key in keys) config.Remove(new ConfigDefinition(title, key));
+            foreach (var key in keys) config.Remove(new ConfigDefinition(SettingsPage.Section, key));
         }
 
         internal static T Add<T>(string page, string key, T row)
