@@ -229,9 +229,14 @@ public class Humanoid : Character
         return true;
     }
 
-    // Items in hands that are no longer in the inventory are let go.
+    // Items sitting outside the inventory's grid are dropped before the humanoid (one scan of
+    // GetAllItems, which a plug-in rewrites); items in hands that left the inventory are let go.
     public void DropInvalidItems()
     {
+        int width = m_inventory.GetWidth(), height = m_inventory.GetHeight();
+        foreach (var item in new List<ItemDrop.ItemData>(m_inventory.GetAllItems()))
+            if (item.m_gridPos.x < 0 || item.m_gridPos.y < 0 || item.m_gridPos.x >= width || item.m_gridPos.y >= height)
+                DropItem(m_inventory, item, item.m_stack);
         foreach (var item in Worn().Where(i => !m_inventory.ContainsItem(i)).ToList()) UnequipItem(item, false);
     }
 
