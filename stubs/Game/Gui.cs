@@ -138,7 +138,7 @@ public class Trader : MonoBehaviour
 public class InventoryElement : MonoBehaviour
 {
     public Vector2i m_pos;
-    public bool m_used, m_noteleport;
+    public bool m_used, m_equiped, m_noteleport;
     public Image m_icon;
     public TMP_Text m_amount;
     public UITooltip m_tooltip;
@@ -185,21 +185,27 @@ public class InventoryGrid : MonoBehaviour
         UpdateGui(player, dragItem);
     }
 
-    // One element per cell, marked used where an item lies and where it may not pass a portal.
+    // The root grows to the rows; one element per cell, marked used where an item lies, framed
+    // where it is equipped and where it may not pass a portal, with its count (or quality) text.
     public void UpdateGui(Player player, ItemDrop.ItemData dragItem)
     {
         int w = m_inventory.GetWidth(), h = m_inventory.GetHeight();
+        m_gridRoot.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, h * m_elementSpace);
         while (m_elements.Count < w * h) m_elements.Add(NewElement());
         if (m_elements.Count > w * h) m_elements.RemoveRange(w * h, m_elements.Count - w * h);
         bool teleportAll = ZoneSystem.instance != null && ZoneSystem.instance.GetGlobalKey(GlobalKeys.TeleportAll);
         for (int i = 0; i < m_elements.Count; i++)
         {
             var item = m_inventory.GetItemAt(i % w, i / w);
-            m_elements[i].m_pos = new Vector2i(i % w, i / w);
-            m_elements[i].m_used = item != null;
-            m_elements[i].m_noteleport = item != null && !item.m_shared.m_teleportable && !teleportAll;
-            m_elements[i].m_icon.enabled = item != null;
-            m_elements[i].m_amount.text = item != null && item.m_shared.m_maxStackSize > 1 ? item.m_stack + "/" + item.m_shared.m_maxStackSize : "";
+            var element = m_elements[i];
+            element.m_pos = new Vector2i(i % w, i / w);
+            element.m_used = item != null;
+            element.m_equiped = item != null && item.m_equipped;
+            element.m_noteleport = item != null && !item.m_shared.m_teleportable && !teleportAll;
+            element.m_icon.enabled = item != null;
+            if (item == null) element.m_amount.text = "";
+            else if (item.m_shared.m_maxStackSize > 1) element.m_amount.text = item.m_stack + "/" + item.m_shared.m_maxStackSize;
+            else element.m_amount.text = item.m_quality > 1 ? "q" + item.m_quality : "";
         }
     }
 
@@ -420,7 +426,7 @@ public class InventoryGui : MonoBehaviour
     public void UpdateContainer(Player player)
     {
         if (m_currentContainer != null && !m_currentContainer) m_currentContainer = null;
-        if (m_currentContainer != null) m_containerGrid.UpdateInventory(m_currentContainer.GetInventory(), null, m_dragItem);
+        if (m_currentContainer != null) m_containerGrid.UpdateInventory(m_currentContainer.GetInventory(), player, m_dragItem);
     }
 
     public void SetupDragItem(ItemDrop.ItemData item, Inventory inventory, int amount)
