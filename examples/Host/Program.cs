@@ -57,7 +57,7 @@ static class Program
             if (words.Length == 0) continue;
             if (words[0] == "quit") break;
             try { Run(words); }
-            catch (Exception e) { System.Console.WriteLine("error: " + e.Message); }
+            catch (Exception e) { var inner = e.GetBaseException(); System.Console.WriteLine("error: " + inner.Message + " " + inner.StackTrace?.Split('\n')[0].Trim()); }
         }
     }
 
