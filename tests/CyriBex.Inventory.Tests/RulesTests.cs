@@ -164,4 +164,28 @@ public class RulesTests
         Assert.Equal(65535, StackRules.Maximum(40000, 2));
         Assert.Equal(2, StackRules.Factor(float.NaN));
     }
+
+    sealed class CountingStore : IChestStore
+    {
+        public int Adds;
+        public int Size(ChestRequest r) => 16;
+        public int Remove(ChestRequest r, out object data) { data = null; return 0; }
+        public int Add(ChestRequest r) { Adds++; return r.Amount; }
+    }
+
+    [Fact]
+    public void ChestOwnerAppliesARequestOnceKeepsItsPurposeAndRefusesItLate()
+    {
+        var owner = new ChestOwner();
+        var store = new CountingStore();
+        var put = new ChestRequest { Id = 5, Sender = 9, Kind = ReqKind.Put, Amount = 3, Purpose = 2, Deadline = 100 };
+        var first = owner.Apply(store, put, 1);
+        var again = owner.Apply(store, put, 2);
+        Assert.Equal(1, store.Adds);
+        Assert.Equal(3, again.Amount);
+        Assert.Equal(2, first.Purpose);
+        var late = owner.Apply(store, new ChestRequest { Id = 6, Sender = 9, Kind = ReqKind.Put, Amount = 3, Deadline = 1 }, 5);
+        Assert.True(late.Late);
+        Assert.Equal(1, store.Adds);
+    }
 }
