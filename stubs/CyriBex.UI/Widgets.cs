@@ -22,6 +22,9 @@ namespace CyriBex.UI
             var rt = (RectTransform)transform;
             rt.sizeDelta = new Vector2(width, rt.sizeDelta.y);
             gameObject.AddComponent<Image>().color = Theme.Tip;
+            // The panel stacks its head and content and fits its height to them.
+            gameObject.AddComponent<VerticalLayoutGroup>();
+            gameObject.AddComponent<ContentSizeFitter>();
             Head = Kit.Rect(transform, "Head");
             Title = Kit.Label(Head, "Title", title ?? "");
             Title.font = Theme.HeadingFont;

@@ -386,6 +386,8 @@ public class InventoryGui : MonoBehaviour
         m_playerGrid = Grid("PlayerGrid", m_player);
         m_containerGrid = Grid("ContainerGrid", m_container);
         m_playerGrid.m_onSelected = m_containerGrid.m_onSelected = OnSelectedItem;
+        // The screen's animator carries its "visible" flag.
+        m_animator = gameObject.AddComponent<Animator>();
     }
 
     public void OnDestroy()
@@ -396,6 +398,7 @@ public class InventoryGui : MonoBehaviour
     public void Show(Container container, int activeGroup = 1)
     {
         m_visible = true;
+        m_animator.SetBool("visible", true);
         if (container != null) { CloseContainer(); m_currentContainer = container; container.m_inUse = true; }
     }
 
@@ -403,6 +406,7 @@ public class InventoryGui : MonoBehaviour
     {
         if (!m_visible) return;
         m_visible = false;
+        m_animator.SetBool("visible", false);
         SetupDragItem(null, null, 1);
         CloseContainer();
     }
