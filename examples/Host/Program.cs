@@ -16,7 +16,7 @@ static class Program
     static readonly (string Name, int Stack, float Weight)[] Prefabs =
     {
         ("Wood", 50, 2f), ("Stone", 50, 2f), ("Resin", 100, 0.3f), ("Coins", 999, 0.01f),
-        ("Raspberry", 50, 0.1f), ("AxeStone", 1, 2f), ("ShieldWood", 1, 4f), ("ArmorLeatherChest", 1, 5f),
+        ("Raspberry", 50, 0.1f), ("AxeStone", 1, 2f), ("ShieldWood", 1, 4f), ("ArmorLeatherChest", 1, 5f), ("Backpack", 1, 4f),
     };
 
     static void Main(string[] args)
@@ -44,7 +44,17 @@ static class Program
             prefab.SetActive(false);
             ObjectDB.instance.m_items.Add(prefab);
         }
-        Player.m_localPlayer = new GameObject("Player").AddComponent<Player>();
+        // The core plug-in's pack: the Backpack item adds two rows while worn.
+        CyriBex.Core.PackRules.Register("Backpack", 2);
+        // The player prefab (the equipment preview clones it) and the local player, each with its equipment look.
+        var playerPrefab = new GameObject("Player");
+        playerPrefab.AddComponent<VisEquipment>();
+        playerPrefab.AddComponent<Player>();
+        playerPrefab.SetActive(false);
+        Game.instance.m_playerPrefab = playerPrefab;
+        var playerObject = new GameObject("Player");
+        playerObject.AddComponent<VisEquipment>();
+        Player.m_localPlayer = playerObject.AddComponent<Player>();
         Game.instance.m_playerProfile.m_playerID = Player.m_localPlayer.GetPlayerID();
 
         LoadPlugins();
@@ -57,7 +67,7 @@ static class Program
             if (words.Length == 0) continue;
             if (words[0] == "quit") break;
             try { Run(words); }
-            catch (Exception e) { var inner = e.GetBaseException(); System.Console.WriteLine("error: " + inner.Message + " " + inner.StackTrace?.Split('\n')[0].Trim()); }
+            catch (Exception e) { var inner = e.GetBaseException(); System.Console.WriteLine("error: " + inner.Message + " " + inner.StackTrace?.Split('\n').FirstOrDefault(l => l.Contains(".cs:"))?.Trim()); }
         }
     }
 
