@@ -22,7 +22,9 @@ namespace CyriBex.Inventory
 
         public static void Init()
         {
-            new Harmony("miteren.cyribex.inventory.sheath").PatchAll(typeof(Patches));
+            var harmony = new Harmony("miteren.cyribex.inventory.sheath");
+            harmony.PatchAll(typeof(Patches));
+            LedgerTrack.Patch(harmony, "inventory hand sheath patches");
             Ledger.Add("inventory hand sheath", delegate
             {
                 _off = _main = PendingOff = PendingMain = null;

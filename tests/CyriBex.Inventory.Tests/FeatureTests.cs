@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Linq;
+using HarmonyLib;
 using BepInEx;
 using BepInEx.Configuration;
 using CyriBex.Core;
@@ -53,5 +55,37 @@ public class FeatureTests
         finally { Ledger.Undo(); }
         Assert.Equal(50, wood.m_itemData.m_shared.m_maxStackSize);
         Assert.Equal(2f, wood.m_itemData.m_shared.m_weight);
+    }
+
+    [Fact]
+    public void TheStartRunsEveryFeatureAndItsEndUndoesThem()
+    {
+        var world = new GameObject("world");
+        ZNet.instance = world.AddComponent<ZNet>();
+        ObjectDB.instance = world.AddComponent<ObjectDB>();
+        var wood = Prefab("Wood", 50, 2f);
+        new ZDOMan(1);
+        new ZRoutedRpc();
+        world.AddComponent<ZNetScene>();
+        world.AddComponent<Game>();
+        new GameObject("InventoryGui").AddComponent<InventoryGui>();
+        var body = new GameObject("Player");
+        body.AddComponent<VisEquipment>();
+        Player.m_localPlayer = body.AddComponent<Player>();
+        Page();
+        new GameObject(InventoryPlugin.Guid).AddComponent<InventoryPlugin>();
+        var owners = Harmony.GetAllPatchedMethods().SelectMany(m => Harmony.GetPatchInfo(m).Owners).Distinct().ToList();
+        try
+        {
+            foreach (var feature in "autoequip backpack basecarry busy chestpanel chests chestsize chrome death doorkeys dropguard equipment fill graveownership grid headericons pickup portalitems presentation share sheath shield slots sort stacks stackwait vanillasaves worn".Split(' '))
+                Assert.Contains(InventoryPlugin.Guid + "." + feature, owners);
+            var item = wood.m_itemData.Clone();
+            item.m_stack = 90;
+            Assert.True(Player.m_localPlayer.GetInventory().AddItem(item));
+            Assert.Equal(100, item.m_shared.m_maxStackSize);
+        }
+        finally { ModuleLife.End("inventory"); }
+        Assert.DoesNotContain(Harmony.GetAllPatchedMethods().SelectMany(m => Harmony.GetPatchInfo(m).Owners), o => o.StartsWith(InventoryPlugin.Guid));
+        Assert.Equal(50, wood.m_itemData.m_shared.m_maxStackSize);
     }
 }
