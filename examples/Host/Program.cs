@@ -90,7 +90,7 @@ static class Program
         switch (w[0])
         {
             case "help":
-                System.Console.WriteLine("help | frames N | give ITEM COUNT | inv | settings | set KEY VALUE | chest | open N | close | chestinv N | put N ITEM COUNT | key BINDING | quit");
+                System.Console.WriteLine("help | frames N | give ITEM COUNT | inv | settings | set KEY VALUE | chest | open N | tab | close | chestinv N | put N ITEM COUNT | key BINDING | move X Y X2 Y2 | debug [off] | quit");
                 System.Console.WriteLine("items: " + string.Join(", ", Prefabs.Select(p => p.Name)));
                 break;
             case "frames":
@@ -126,7 +126,9 @@ static class Program
             case "chest":
                 var go = new GameObject("piece_chest_wood");
                 go.transform.position = new Vector3(2f * (Chests.Count + 1), 0f, 0f);
-                go.AddComponent<ZNetView>();
+                // Placed by the local player, as the game's placement does: the piece and the ZDO name its creator.
+                go.AddComponent<Piece>().m_creator = Player.m_localPlayer.GetPlayerID();
+                go.AddComponent<ZNetView>().GetZDO().Set(ZDOVars.s_creator, Player.m_localPlayer.GetPlayerID());
                 var chest = go.AddComponent<Container>();
                 chest.m_name = "Chest " + Chests.Count;
                 Chests.Add(chest);
@@ -138,6 +140,12 @@ static class Program
                 toOpen.Interact(Player.m_localPlayer, false, false);
                 GameObject.RunFrame(0.02f);
                 System.Console.WriteLine(InventoryGui.instance.m_currentContainer == toOpen ? "open: " + toOpen.m_name : "not open: " + toOpen.m_name);
+                break;
+            case "tab":
+                // The inventory key: the screen opens on the player's bag alone.
+                InventoryGui.instance.Show(null);
+                GameObject.RunFrame(0.02f);
+                System.Console.WriteLine(InventoryGui.IsVisible() ? "inventory shown" : "inventory not shown");
                 break;
             case "close":
                 InventoryGui.instance.Hide();
@@ -156,6 +164,17 @@ static class Program
                 var put = putPrefab.GetComponent<ItemDrop>().m_itemData.Clone();
                 put.m_stack = w.Length > 3 ? int.Parse(w[3]) : 1;
                 System.Console.WriteLine(into.GetInventory().AddItem(put) ? $"put {put.m_stack} {w[2]} in {into.m_name}" : "chest full");
+                break;
+            case "move":
+                // Dragging a stack to another cell of the bag, as the inventory grid does.
+                var bag = Player.m_localPlayer.GetInventory();
+                var moving = bag.GetItemAt(int.Parse(w[1]), int.Parse(w[2]));
+                if (moving == null) { System.Console.WriteLine("error: nothing at " + w[1] + " " + w[2]); break; }
+                System.Console.WriteLine(bag.MoveItemToThis(bag, moving, moving.m_stack, int.Parse(w[3]), int.Parse(w[4])) ? $"moved {moving.m_shared.m_name} to ({w[3]}, {w[4]})" : "cannot move there");
+                break;
+            case "debug":
+                CyriBex.Core.MwLog.ShowDebug = w.Length < 2 || w[1] != "off";
+                System.Console.WriteLine("debug log " + (CyriBex.Core.MwLog.ShowDebug ? "on" : "off"));
                 break;
             case "key":
                 System.Console.WriteLine(CyriBex.Core.Keys.Press(string.Join(" ", w.Skip(1))) ? "pressed " + string.Join(" ", w.Skip(1)) : "no action bound to " + string.Join(" ", w.Skip(1)));
