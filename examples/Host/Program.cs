@@ -36,6 +36,10 @@ static class Program
         foreach (var p in Prefabs)
         {
             var prefab = new GameObject(p.Name);
+            // The prefab's own view stays offline; each drop made from it gets its ZDO.
+            ZNetView.m_forceDisableInit = true;
+            prefab.AddComponent<ZNetView>();
+            ZNetView.m_forceDisableInit = false;
             var drop = prefab.AddComponent<ItemDrop>();
             drop.m_itemData.m_shared.m_name = p.Name;
             drop.m_itemData.m_shared.m_maxStackSize = p.Stack;
@@ -90,7 +94,7 @@ static class Program
         switch (w[0])
         {
             case "help":
-                System.Console.WriteLine("help | frames N | give ITEM COUNT | inv | settings | set KEY VALUE | chest | open N | tab | close | chestinv N | put N ITEM COUNT | key BINDING | move X Y X2 Y2 | debug [off] | quit");
+                System.Console.WriteLine("help | frames N | give ITEM COUNT | inv | settings | set KEY VALUE | chest | open N | tab | close | chestinv N | put N ITEM COUNT | key BINDING | move X Y X2 Y2 | drop N ITEM COUNT | drops | walk X Z | click LABEL | debug [off] | quit");
                 System.Console.WriteLine("items: " + string.Join(", ", Prefabs.Select(p => p.Name)));
                 break;
             case "frames":
@@ -171,6 +175,35 @@ static class Program
                 var moving = bag.GetItemAt(int.Parse(w[1]), int.Parse(w[2]));
                 if (moving == null) { System.Console.WriteLine("error: nothing at " + w[1] + " " + w[2]); break; }
                 System.Console.WriteLine(bag.MoveItemToThis(bag, moving, moving.m_stack, int.Parse(w[3]), int.Parse(w[4])) ? $"moved {moving.m_shared.m_name} to ({w[3]}, {w[4]})" : "cannot move there");
+                break;
+            case "drop":
+                // An item dropped into the world a metre from chest N, as ItemDrop.DropItem makes it.
+                var near = Chests[int.Parse(w[1])];
+                var dropPrefab = ObjectDB.instance.GetItemPrefab(w[2]);
+                if (dropPrefab == null) { System.Console.WriteLine("error: no item " + w[2]); break; }
+                var dropped = ItemDrop.DropItem(dropPrefab.GetComponent<ItemDrop>().m_itemData, w.Length > 3 ? int.Parse(w[3]) : 1, near.transform.position + new Vector3(0f, 0f, 1f), Quaternion.identity);
+                System.Console.WriteLine($"dropped {dropped.m_itemData.m_stack} {dropped.m_itemData.m_shared.m_name} 1 m from {near.m_name}");
+                break;
+            case "drops":
+                foreach (var d in ItemDrop.s_instances.Where(d => d.m_nview != null && d.m_nview.IsValid()))
+                    System.Console.WriteLine($"{d.m_itemData.m_shared.m_name} x{d.m_itemData.m_stack} at {d.transform.position.x:0.#} {d.transform.position.y:0.#} {d.transform.position.z:0.#}");
+                System.Console.WriteLine(ItemDrop.s_instances.Count(d => d.m_nview != null && d.m_nview.IsValid()) + " drops");
+                break;
+            case "click":
+                // A click on a button or switch of the shown screens, found by its label.
+                var label = string.Join(" ", w.Skip(1));
+                var target = UnityEngine.Object.FindObjectsOfType<UnityEngine.UI.Selectable>()
+                    .FirstOrDefault(s => s is UnityEngine.EventSystems.ISubmitHandler && s.gameObject.activeInHierarchy && s.GetComponentsInChildren<TMPro.TMP_Text>().Any(t => t.text == label));
+                if (target == null) { System.Console.WriteLine("error: nothing shown labelled " + label); break; }
+                ((UnityEngine.EventSystems.ISubmitHandler)target).OnSubmit(null);
+                GameObject.RunFrame(0.02f);
+                System.Console.WriteLine("clicked " + label);
+                break;
+            case "walk":
+                // The player walks to (X, 0, Z).
+                Player.m_localPlayer.transform.position = new Vector3(float.Parse(w[1]), 0f, float.Parse(w[2]));
+                GameObject.RunFrame(0.02f);
+                System.Console.WriteLine($"at {w[1]} 0 {w[2]}");
                 break;
             case "debug":
                 CyriBex.Core.MwLog.ShowDebug = w.Length < 2 || w[1] != "off";

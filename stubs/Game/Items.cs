@@ -168,6 +168,7 @@ public class ItemDrop : MonoBehaviour
     public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)
     {
         var go = item.m_dropPrefab != null ? Instantiate(item.m_dropPrefab, position, rotation, null) : new GameObject("item");
+        go.SetActive(true);
         var drop = go.GetComponent<ItemDrop>() ?? go.AddComponent<ItemDrop>();
         drop.m_itemData = item.Clone();
         if (amount > 0) drop.m_itemData.m_stack = amount;
