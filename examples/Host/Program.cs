@@ -32,6 +32,9 @@ static class Program
         new ZRoutedRpc();
         world.AddComponent<ZNetScene>();
         world.AddComponent<Game>();
+        world.AddComponent<MessageHud>();
+        // The game's words for the messages it shows.
+        Localization.instance.SetLanguage(new System.Collections.Generic.Dictionary<string, string> { ["msg_inuse"] = "is in use by another player" });
         new GameObject("InventoryGui").AddComponent<InventoryGui>();
         foreach (var p in Prefabs)
         {
@@ -70,7 +73,7 @@ static class Program
             var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
             if (words.Length == 0) continue;
             if (words[0] == "quit") break;
-            try { Run(words); }
+            try { Run(words); ShowMessages(); }
             catch (Exception e) { var inner = e.GetBaseException(); System.Console.WriteLine("error: " + inner.Message + " " + inner.StackTrace?.Split('\n').FirstOrDefault(l => l.Contains(".cs:"))?.Trim()); }
         }
     }
@@ -89,16 +92,32 @@ static class Program
         }
     }
 
+    // What the HUD shows the player: each new message once.
+    static void ShowMessages()
+    {
+        foreach (var (type, text, amount) in MessageHud.instance.m_messages)
+            System.Console.WriteLine($"[{(type == MessageHud.MessageType.Center ? "center" : "top left")}] {text}" + (amount > 0 ? " x" + amount : ""));
+        MessageHud.instance.m_messages.Clear();
+    }
+
     static void Run(string[] w)
     {
         switch (w[0])
         {
             case "help":
-                System.Console.WriteLine("help | frames N | give ITEM COUNT | inv | settings | set KEY VALUE | chest | open N | tab | close | chestinv N | put N ITEM COUNT | key BINDING | move X Y X2 Y2 | drop N ITEM COUNT | drops | walk X Z | click LABEL | debug [off] | quit");
+                System.Console.WriteLine("help | frames N | give ITEM COUNT | inv | settings | set KEY VALUE | chest | open N | tab | close | chestinv N | put N ITEM COUNT | key BINDING | move X Y X2 Y2 | drop N ITEM COUNT | drops | walk X Z | busy N | free N | click LABEL | debug [off] | quit");
                 System.Console.WriteLine("items: " + string.Join(", ", Prefabs.Select(p => p.Name)));
                 break;
             case "frames":
-                for (int i = 0, n = int.Parse(w[1]); i < n; i++) GameObject.RunFrame(0.02f);
+                var wasOpen = InventoryGui.instance.m_currentContainer;
+                for (int i = 0, n = int.Parse(w[1]); i < n; i++)
+                {
+                    GameObject.RunFrame(0.02f);
+                    ShowMessages();
+                    var nowOpen = InventoryGui.instance.m_currentContainer;
+                    if (nowOpen != wasOpen) System.Console.WriteLine($"time {Time.time:0.00}: " + (nowOpen != null ? "open: " + nowOpen.m_name : "closed: " + wasOpen.m_name));
+                    wasOpen = nowOpen;
+                }
                 System.Console.WriteLine("time " + Time.time.ToString("0.00"));
                 break;
             case "give":
@@ -198,6 +217,13 @@ static class Program
                 ((UnityEngine.EventSystems.ISubmitHandler)target).OnSubmit(null);
                 GameObject.RunFrame(0.02f);
                 System.Console.WriteLine("clicked " + label);
+                break;
+            case "busy":
+            case "free":
+                // Another player opens chest N (it is in use) or closes it again.
+                var used = Chests[int.Parse(w[1])];
+                used.SetInUse(w[0] == "busy");
+                System.Console.WriteLine(used.m_name + (used.IsInUse() ? " in use by another player" : " free"));
                 break;
             case "walk":
                 // The player walks to (X, 0, Z).

@@ -74,7 +74,9 @@ public class Container : MonoBehaviour
 
     public void RPC_OpenResponse(long uid, bool granted)
     {
-        if (Player.m_localPlayer != null && granted) InventoryGui.instance?.Show(this);
+        if (Player.m_localPlayer == null) return;
+        if (granted) InventoryGui.instance?.Show(this);
+        else Player.m_localPlayer.Message(MessageHud.MessageType.Center, m_name + " $msg_inuse");
     }
 
     public void TakeAll(Humanoid character)
