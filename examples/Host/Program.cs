@@ -32,10 +32,17 @@ static class Program
         new ZRoutedRpc();
         world.AddComponent<ZNetScene>();
         world.AddComponent<Game>();
+        world.AddComponent<MessageHud>();
+        // The game's words for the messages it shows.
+        Localization.instance.SetLanguage(new System.Collections.Generic.Dictionary<string, string> { ["msg_inuse"] = "is in use by another player" });
         new GameObject("InventoryGui").AddComponent<InventoryGui>();
         foreach (var p in Prefabs)
         {
             var prefab = new GameObject(p.Name);
+            // The prefab's own view stays offline; each drop made from it gets its ZDO.
+            ZNetView.m_forceDisableInit = true;
+            prefab.AddComponent<ZNetView>();
+            ZNetView.m_forceDisableInit = false;
             var drop = prefab.AddComponent<ItemDrop>();
             drop.m_itemData.m_shared.m_name = p.Name;
             drop.m_itemData.m_shared.m_maxStackSize = p.Stack;
@@ -66,7 +73,7 @@ static class Program
             var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
             if (words.Length == 0) continue;
             if (words[0] == "quit") break;
-            try { Run(words); }
+            try { Run(words); ShowMessages(); }
             catch (Exception e) { var inner = e.GetBaseException(); System.Console.WriteLine("error: " + inner.Message + " " + inner.StackTrace?.Split('\n').FirstOrDefault(l => l.Contains(".cs:"))?.Trim()); }
         }
     }
@@ -85,16 +92,32 @@ static class Program
         }
     }
 
+    // What the HUD shows the player: each new message once.
+    static void ShowMessages()
+    {
+        foreach (var (type, text, amount) in MessageHud.instance.m_messages)
+            System.Console.WriteLine($"[{(type == MessageHud.MessageType.Center ? "center" : "top left")}] {text}" + (amount > 0 ? " x" + amount : ""));
+        MessageHud.instance.m_messages.Clear();
+    }
+
     static void Run(string[] w)
     {
         switch (w[0])
         {
             case "help":
-                System.Console.WriteLine("help | frames N | give ITEM COUNT | inv | settings | set KEY VALUE | chest | open N | close | chestinv N | put N ITEM COUNT | key BINDING | quit");
+                System.Console.WriteLine("help | frames N | give ITEM COUNT | inv | settings | set KEY VALUE | chest | open N | tab | close | chestinv N | put N ITEM COUNT | key BINDING | move X Y X2 Y2 | drop N ITEM COUNT | drops | walk X Z | busy N | free N | click LABEL | debug [off] | quit");
                 System.Console.WriteLine("items: " + string.Join(", ", Prefabs.Select(p => p.Name)));
                 break;
             case "frames":
-                for (int i = 0, n = int.Parse(w[1]); i < n; i++) GameObject.RunFrame(0.02f);
+                var wasOpen = InventoryGui.instance.m_currentContainer;
+                for (int i = 0, n = int.Parse(w[1]); i < n; i++)
+                {
+                    GameObject.RunFrame(0.02f);
+                    ShowMessages();
+                    var nowOpen = InventoryGui.instance.m_currentContainer;
+                    if (nowOpen != wasOpen) System.Console.WriteLine($"time {Time.time:0.00}: " + (nowOpen != null ? "open: " + nowOpen.m_name : "closed: " + wasOpen.m_name));
+                    wasOpen = nowOpen;
+                }
                 System.Console.WriteLine("time " + Time.time.ToString("0.00"));
                 break;
             case "give":
@@ -126,7 +149,9 @@ static class Program
             case "chest":
                 var go = new GameObject("piece_chest_wood");
                 go.transform.position = new Vector3(2f * (Chests.Count + 1), 0f, 0f);
-                go.AddComponent<ZNetView>();
+                // Placed by the local player, as the game's placement does: the piece and the ZDO name its creator.
+                go.AddComponent<Piece>().m_creator = Player.m_localPlayer.GetPlayerID();
+                go.AddComponent<ZNetView>().GetZDO().Set(ZDOVars.s_creator, Player.m_localPlayer.GetPlayerID());
                 var chest = go.AddComponent<Container>();
                 chest.m_name = "Chest " + Chests.Count;
                 Chests.Add(chest);
@@ -138,6 +163,12 @@ static class Program
                 toOpen.Interact(Player.m_localPlayer, false, false);
                 GameObject.RunFrame(0.02f);
                 System.Console.WriteLine(InventoryGui.instance.m_currentContainer == toOpen ? "open: " + toOpen.m_name : "not open: " + toOpen.m_name);
+                break;
+            case "tab":
+                // The inventory key: the screen opens on the player's bag alone.
+                InventoryGui.instance.Show(null);
+                GameObject.RunFrame(0.02f);
+                System.Console.WriteLine(InventoryGui.IsVisible() ? "inventory shown" : "inventory not shown");
                 break;
             case "close":
                 InventoryGui.instance.Hide();
@@ -156,6 +187,53 @@ static class Program
                 var put = putPrefab.GetComponent<ItemDrop>().m_itemData.Clone();
                 put.m_stack = w.Length > 3 ? int.Parse(w[3]) : 1;
                 System.Console.WriteLine(into.GetInventory().AddItem(put) ? $"put {put.m_stack} {w[2]} in {into.m_name}" : "chest full");
+                break;
+            case "move":
+                // Dragging a stack to another cell of the bag, as the inventory grid does.
+                var bag = Player.m_localPlayer.GetInventory();
+                var moving = bag.GetItemAt(int.Parse(w[1]), int.Parse(w[2]));
+                if (moving == null) { System.Console.WriteLine("error: nothing at " + w[1] + " " + w[2]); break; }
+                System.Console.WriteLine(bag.MoveItemToThis(bag, moving, moving.m_stack, int.Parse(w[3]), int.Parse(w[4])) ? $"moved {moving.m_shared.m_name} to ({w[3]}, {w[4]})" : "cannot move there");
+                break;
+            case "drop":
+                // An item dropped into the world a metre from chest N, as ItemDrop.DropItem makes it.
+                var near = Chests[int.Parse(w[1])];
+                var dropPrefab = ObjectDB.instance.GetItemPrefab(w[2]);
+                if (dropPrefab == null) { System.Console.WriteLine("error: no item " + w[2]); break; }
+                var dropped = ItemDrop.DropItem(dropPrefab.GetComponent<ItemDrop>().m_itemData, w.Length > 3 ? int.Parse(w[3]) : 1, near.transform.position + new Vector3(0f, 0f, 1f), Quaternion.identity);
+                System.Console.WriteLine($"dropped {dropped.m_itemData.m_stack} {dropped.m_itemData.m_shared.m_name} 1 m from {near.m_name}");
+                break;
+            case "drops":
+                foreach (var d in ItemDrop.s_instances.Where(d => d.m_nview != null && d.m_nview.IsValid()))
+                    System.Console.WriteLine($"{d.m_itemData.m_shared.m_name} x{d.m_itemData.m_stack} at {d.transform.position.x:0.#} {d.transform.position.y:0.#} {d.transform.position.z:0.#}");
+                System.Console.WriteLine(ItemDrop.s_instances.Count(d => d.m_nview != null && d.m_nview.IsValid()) + " drops");
+                break;
+            case "click":
+                // A click on a button or switch of the shown screens, found by its label.
+                var label = string.Join(" ", w.Skip(1));
+                var target = UnityEngine.Object.FindObjectsOfType<UnityEngine.UI.Selectable>()
+                    .FirstOrDefault(s => s is UnityEngine.EventSystems.ISubmitHandler && s.gameObject.activeInHierarchy && s.GetComponentsInChildren<TMPro.TMP_Text>().Any(t => t.text == label));
+                if (target == null) { System.Console.WriteLine("error: nothing shown labelled " + label); break; }
+                ((UnityEngine.EventSystems.ISubmitHandler)target).OnSubmit(null);
+                GameObject.RunFrame(0.02f);
+                System.Console.WriteLine("clicked " + label);
+                break;
+            case "busy":
+            case "free":
+                // Another player opens chest N (it is in use) or closes it again.
+                var used = Chests[int.Parse(w[1])];
+                used.SetInUse(w[0] == "busy");
+                System.Console.WriteLine(used.m_name + (used.IsInUse() ? " in use by another player" : " free"));
+                break;
+            case "walk":
+                // The player walks to (X, 0, Z).
+                Player.m_localPlayer.transform.position = new Vector3(float.Parse(w[1]), 0f, float.Parse(w[2]));
+                GameObject.RunFrame(0.02f);
+                System.Console.WriteLine($"at {w[1]} 0 {w[2]}");
+                break;
+            case "debug":
+                CyriBex.Core.MwLog.ShowDebug = w.Length < 2 || w[1] != "off";
+                System.Console.WriteLine("debug log " + (CyriBex.Core.MwLog.ShowDebug ? "on" : "off"));
                 break;
             case "key":
                 System.Console.WriteLine(CyriBex.Core.Keys.Press(string.Join(" ", w.Skip(1))) ? "pressed " + string.Join(" ", w.Skip(1)) : "no action bound to " + string.Join(" ", w.Skip(1)));
