@@ -57,13 +57,12 @@ public class FeatureTests
         Assert.Equal(2f, wood.m_itemData.m_shared.m_weight);
     }
 
-    [Fact]
-    public void TheStartRunsEveryFeatureAndItsEndUndoesThem()
+    // The game's world and local player as the host makes them; Start then starts the plug-in as BepInEx does.
+    static void World()
     {
         var world = new GameObject("world");
         ZNet.instance = world.AddComponent<ZNet>();
         ObjectDB.instance = world.AddComponent<ObjectDB>();
-        var wood = Prefab("Wood", 50, 2f);
         new ZDOMan(1);
         new ZRoutedRpc();
         world.AddComponent<ZNetScene>();
@@ -72,20 +71,69 @@ public class FeatureTests
         var body = new GameObject("Player");
         body.AddComponent<VisEquipment>();
         Player.m_localPlayer = body.AddComponent<Player>();
+        Game.instance.m_playerProfile.m_playerID = Player.m_localPlayer.GetPlayerID();
+    }
+
+    static void Start()
+    {
         Page();
         new GameObject(InventoryPlugin.Guid).AddComponent<InventoryPlugin>();
+    }
+
+    static ItemDrop.ItemData Give(ItemDrop prefab, int stack, int x, int y)
+    {
+        var item = prefab.m_itemData.Clone();
+        item.m_stack = stack;
+        Player.m_localPlayer.GetInventory().AddItem(item, new Vector2i(x, y));
+        return item;
+    }
+
+    [Fact]
+    public void TheStartRunsEveryFeatureAndItsEndUndoesThem()
+    {
+        World();
+        var wood = Prefab("Wood", 50, 2f);
+        Start();
         var owners = Harmony.GetAllPatchedMethods().SelectMany(m => Harmony.GetPatchInfo(m).Owners).Distinct().ToList();
         try
         {
             foreach (var feature in "autoequip backpack basecarry busy chestpanel chests chestsize chrome death doorkeys dropguard equipment fill graveownership grid headericons pickup portalitems presentation share sheath shield slots sort stacks stackwait vanillasaves worn".Split(' '))
                 Assert.Contains(InventoryPlugin.Guid + "." + feature, owners);
-            var item = wood.m_itemData.Clone();
-            item.m_stack = 90;
-            Assert.True(Player.m_localPlayer.GetInventory().AddItem(item));
-            Assert.Equal(100, item.m_shared.m_maxStackSize);
+            Assert.Equal(90, Give(wood, 90, 0, 1).m_stack);
+            Assert.Equal(100, wood.m_itemData.m_shared.m_maxStackSize);
         }
         finally { ModuleLife.End("inventory"); }
         Assert.DoesNotContain(Harmony.GetAllPatchedMethods().SelectMany(m => Harmony.GetPatchInfo(m).Owners), o => o.StartsWith(InventoryPlugin.Guid));
         Assert.Equal(50, wood.m_itemData.m_shared.m_maxStackSize);
+    }
+
+    [Fact]
+    public void TheStoreKeyPutsBagStacksIntoTheChestInReachThatHoldsThem()
+    {
+        World();
+        var stone = Prefab("Stone", 50, 2f);
+        var wood = Prefab("Wood", 50, 2f);
+        Start();
+        try
+        {
+            var go = new GameObject("piece_chest_wood");
+            go.transform.position = new Vector3(2f, 0f, 0f);
+            go.AddComponent<Piece>().m_creator = Player.m_localPlayer.GetPlayerID();
+            go.AddComponent<ZNetView>().GetZDO().Set(ZDOVars.s_creator, Player.m_localPlayer.GetPlayerID());
+            var chest = go.AddComponent<Container>();
+            var kept = stone.m_itemData.Clone();
+            kept.m_stack = 10;
+            chest.GetInventory().AddItem(kept);
+            Give(stone, 20, 0, 1);
+            Give(wood, 5, 1, 1);
+            Give(stone, 7, 0, 0);
+            Assert.True(Keys.Press("Ctrl+Q"));
+            for (int i = 0; i < 50; i++) GameObject.RunFrame(0.02f);
+            Assert.Equal(30, chest.GetInventory().CountItems(stone.m_itemData.m_shared.m_name));
+            var bag = Player.m_localPlayer.GetInventory();
+            Assert.Equal(5, bag.CountItems(wood.m_itemData.m_shared.m_name));
+            Assert.Equal(7, bag.CountItems(stone.m_itemData.m_shared.m_name));
+        }
+        finally { ModuleLife.End("inventory"); }
     }
 }
