@@ -34,7 +34,7 @@ static class Program
         world.AddComponent<Game>();
         world.AddComponent<MessageHud>();
         // The game's words for the messages it shows.
-        Localization.instance.SetLanguage(new System.Collections.Generic.Dictionary<string, string> { ["msg_inuse"] = "is in use by another player" });
+        Localization.instance.SetLanguage(new System.Collections.Generic.Dictionary<string, string> { ["msg_inuse"] = "is in use by another player", ["msg_stackall"] = "Stacked items" });
         new GameObject("InventoryGui").AddComponent<InventoryGui>();
         foreach (var p in Prefabs)
         {
@@ -105,7 +105,7 @@ static class Program
         switch (w[0])
         {
             case "help":
-                System.Console.WriteLine("help | frames N | give ITEM COUNT | inv | settings | set KEY VALUE | chest | open N | tab | close | chestinv N | put N ITEM COUNT | key BINDING | move X Y X2 Y2 | drop N ITEM COUNT | drops | walk X Z | busy N | free N | click LABEL | debug [off] | quit");
+                System.Console.WriteLine("help | frames N | give ITEM COUNT | inv | settings | set KEY VALUE | chest | open N | stack N | tab | close | chestinv N | put N ITEM COUNT | key BINDING | move X Y X2 Y2 | drop N ITEM COUNT | drops | walk X Z | busy N | free N | click LABEL | debug [off] | quit");
                 System.Console.WriteLine("items: " + string.Join(", ", Prefabs.Select(p => p.Name)));
                 break;
             case "frames":
@@ -169,6 +169,14 @@ static class Program
                 InventoryGui.instance.Show(null);
                 GameObject.RunFrame(0.02f);
                 System.Console.WriteLine(InventoryGui.IsVisible() ? "inventory shown" : "inventory not shown");
+                break;
+            case "stack":
+                // The player looks at chest N and holds Use: the game asks to stack the carried piles into it.
+                var toStack = Chests[int.Parse(w[1])];
+                Player.m_localPlayer.m_hovering = toStack.gameObject;
+                toStack.Interact(Player.m_localPlayer, true, false);
+                GameObject.RunFrame(0.02f);
+                System.Console.WriteLine($"asked to stack into {toStack.m_name}: it holds {toStack.GetInventory().GetAllItems().Sum(i => i.m_stack)} items");
                 break;
             case "close":
                 InventoryGui.instance.Hide();

@@ -57,10 +57,11 @@ public class Container : MonoBehaviour
         m_inventory.m_inventory.AddRange(old.m_inventory);
     }
 
-    // A player opens the chest by asking its owner.
+    // A player opens the chest by asking its owner; holding Use asks to stack the carried piles into it.
     public bool Interact(Humanoid character, bool hold, bool alt)
     {
-        if (hold || !(character is Player player)) return false;
+        if (!(character is Player player)) return false;
+        if (hold) { StackAll(); return true; }
         m_nview.InvokeRPC("RPC_RequestOpen", player.GetPlayerID());
         return true;
     }
@@ -135,7 +136,9 @@ public class Container : MonoBehaviour
     // Granted: the local player's piles top up the matching stacks in the chest.
     public void RPC_StackResponse(long uid, bool granted)
     {
-        if (granted && Player.m_localPlayer != null) m_inventory.StackAll(Player.m_localPlayer.GetInventory(), true);
+        if (Player.m_localPlayer == null) return;
+        if (granted) m_inventory.StackAll(Player.m_localPlayer.GetInventory(), true);
+        else Player.m_localPlayer.Message(MessageHud.MessageType.Center, m_name + " $msg_inuse");
     }
 
     public void CheckForChanges()

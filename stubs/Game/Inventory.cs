@@ -258,6 +258,7 @@ public class Inventory
                 if (item.m_stack == 0) { fromInventory.m_inventory.Remove(item); break; }
             }
         if (moved > 0) { fromInventory.Changed(); Changed(); }
+        if (message && moved > 0) Player.m_localPlayer?.Message(MessageHud.MessageType.Center, "$msg_stackall", moved);
         return moved;
     }
 
