@@ -69,7 +69,7 @@ public class ZPackage
     public void SetPos(int pos) => m_stream.Position = pos;
 }
 
-public struct ZDOID : IEquatable<ZDOID>
+public struct ZDOID : IEquatable<ZDOID>, IComparable<ZDOID>, IComparable
 {
     public static readonly ZDOID None = new ZDOID(0L, 0U);
 
@@ -81,6 +81,9 @@ public struct ZDOID : IEquatable<ZDOID>
     public bool IsNone() => UserID == 0L && ID == 0U;
 
     public bool Equals(ZDOID other) => UserID == other.UserID && ID == other.ID;
+    // Ordered by the creating peer, then by id.
+    public int CompareTo(ZDOID other) => UserID != other.UserID ? UserID.CompareTo(other.UserID) : ID.CompareTo(other.ID);
+    public int CompareTo(object obj) => obj is ZDOID other ? CompareTo(other) : 1;
     public override bool Equals(object obj) => obj is ZDOID other && Equals(other);
     public override int GetHashCode() => HashCode.Combine(UserID, ID);
     public static bool operator ==(ZDOID a, ZDOID b) => a.Equals(b);

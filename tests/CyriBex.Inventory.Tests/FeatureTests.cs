@@ -68,6 +68,7 @@ public class FeatureTests
         world.AddComponent<ZNetScene>();
         world.AddComponent<Game>();
         new GameObject("InventoryGui").AddComponent<InventoryGui>();
+        PackRules.Register("Backpack", 2);
         var body = new GameObject("Player");
         body.AddComponent<VisEquipment>();
         Player.m_localPlayer = body.AddComponent<Player>();
@@ -107,6 +108,38 @@ public class FeatureTests
         Assert.Equal(50, wood.m_itemData.m_shared.m_maxStackSize);
     }
 
+    // A chest the local player placed two metres away, as the game's placement makes it.
+    static Container Chest()
+    {
+        var go = new GameObject("piece_chest_wood");
+        go.transform.position = new Vector3(2f, 0f, 0f);
+        go.AddComponent<Piece>().m_creator = Player.m_localPlayer.GetPlayerID();
+        go.AddComponent<ZNetView>().GetZDO().Set(ZDOVars.s_creator, Player.m_localPlayer.GetPlayerID());
+        return go.AddComponent<Container>();
+    }
+
+    static void Frames(int count) { for (int i = 0; i < count; i++) GameObject.RunFrame(0.02f); }
+
+    [Fact]
+    public void ARefusedChestOpenIsAskedAgainUntilTheChestIsFree()
+    {
+        World();
+        Start();
+        try
+        {
+            var chest = Chest();
+            chest.SetInUse(true);
+            Player.m_localPlayer.m_hovering = chest.gameObject;
+            chest.Interact(Player.m_localPlayer, false, false);
+            Frames(60);
+            Assert.Null(InventoryGui.instance.m_currentContainer);
+            chest.SetInUse(false);
+            Frames(80);
+            Assert.Same(chest, InventoryGui.instance.m_currentContainer);
+        }
+        finally { InventoryGui.instance.Hide(); ModuleLife.End("inventory"); }
+    }
+
     [Fact]
     public void TheStoreKeyPutsBagStacksIntoTheChestInReachThatHoldsThem()
     {
@@ -116,11 +149,7 @@ public class FeatureTests
         Start();
         try
         {
-            var go = new GameObject("piece_chest_wood");
-            go.transform.position = new Vector3(2f, 0f, 0f);
-            go.AddComponent<Piece>().m_creator = Player.m_localPlayer.GetPlayerID();
-            go.AddComponent<ZNetView>().GetZDO().Set(ZDOVars.s_creator, Player.m_localPlayer.GetPlayerID());
-            var chest = go.AddComponent<Container>();
+            var chest = Chest();
             var kept = stone.m_itemData.Clone();
             kept.m_stack = 10;
             chest.GetInventory().AddItem(kept);
@@ -128,7 +157,7 @@ public class FeatureTests
             Give(wood, 5, 1, 1);
             Give(stone, 7, 0, 0);
             Assert.True(Keys.Press("Ctrl+Q"));
-            for (int i = 0; i < 50; i++) GameObject.RunFrame(0.02f);
+            Frames(50);
             Assert.Equal(30, chest.GetInventory().CountItems(stone.m_itemData.m_shared.m_name));
             var bag = Player.m_localPlayer.GetInventory();
             Assert.Equal(5, bag.CountItems(wood.m_itemData.m_shared.m_name));
