@@ -244,7 +244,7 @@ static class Program
                 System.Console.WriteLine("debug log " + (CyriBex.Core.MwLog.ShowDebug ? "on" : "off"));
                 break;
             case "key":
-                System.Console.WriteLine(CyriBex.Core.Keys.Press(string.Join(" ", w.Skip(1))) ? "pressed " + string.Join(" ", w.Skip(1)) : "no action bound to " + string.Join(" ", w.Skip(1)));
+                System.Console.WriteLine(CyriBex.Core.Keys.Press(string.Join(" ", w.Skip(1))) ? "pressed " + string.Join(" ", w.Skip(1)) : "nothing acts on " + string.Join(" ", w.Skip(1)) + (InventoryGui.IsVisible() ? "" : " here (keys of the inventory screen act once it is shown: tab)"));
                 GameObject.RunFrame(0.02f);
                 break;
             default:
