@@ -23,11 +23,15 @@ public class FeatureTests
     static ItemDrop Prefab(string name, int stack, float weight)
     {
         var go = new GameObject(name);
+        ZNetView.m_forceDisableInit = true;
+        go.AddComponent<ZNetView>();
+        ZNetView.m_forceDisableInit = false;
         var drop = go.AddComponent<ItemDrop>();
         drop.m_itemData.m_shared.m_name = name;
         drop.m_itemData.m_shared.m_maxStackSize = stack;
         drop.m_itemData.m_shared.m_weight = weight;
         drop.m_itemData.m_dropPrefab = go;
+        go.SetActive(false);
         ObjectDB.instance.m_items.Add(go);
         return drop;
     }
@@ -162,6 +166,28 @@ public class FeatureTests
             var bag = Player.m_localPlayer.GetInventory();
             Assert.Equal(5, bag.CountItems(wood.m_itemData.m_shared.m_name));
             Assert.Equal(7, bag.CountItems(stone.m_itemData.m_shared.m_name));
+        }
+        finally { ModuleLife.End("inventory"); }
+    }
+
+    [Fact]
+    public void AGatheringChestSweepsNearbyDropsIntoItself()
+    {
+        World();
+        var stone = Prefab("Stone", 50, 2f);
+        Start();
+        try
+        {
+            var chest = Chest();
+            Player.m_localPlayer.m_hovering = chest.gameObject;
+            chest.Interact(Player.m_localPlayer, false, false);
+            Frames(2);
+            Assert.True(ChestPreferences.SetCollect(chest, true));
+            InventoryGui.instance.Hide();
+            Player.m_localPlayer.transform.position = new Vector3(-20f, 0f, 0f);
+            ItemDrop.DropItem(stone.m_itemData, 5, chest.transform.position + new Vector3(0f, 0f, 1f), Quaternion.identity);
+            Frames(300);
+            Assert.Equal(5, chest.GetInventory().CountItems(stone.m_itemData.m_shared.m_name));
         }
         finally { ModuleLife.End("inventory"); }
     }
