@@ -191,4 +191,29 @@ public class FeatureTests
         }
         finally { ModuleLife.End("inventory"); }
     }
+
+    [Fact]
+    public void ARefusedStackAllIsRetriedUntilTheChestIsFree()
+    {
+        World();
+        var stone = Prefab("Stone", 50, 2f);
+        Start();
+        try
+        {
+            var chest = Chest();
+            var kept = stone.m_itemData.Clone();
+            kept.m_stack = 10;
+            chest.GetInventory().AddItem(kept);
+            Give(stone, 5, 0, 1);
+            chest.SetInUse(true);
+            Player.m_localPlayer.m_hovering = chest.gameObject;
+            chest.Interact(Player.m_localPlayer, true, false);
+            Frames(50);
+            Assert.Equal(10, chest.GetInventory().CountItems(stone.m_itemData.m_shared.m_name));
+            chest.SetInUse(false);
+            Frames(50);
+            Assert.Equal(15, chest.GetInventory().CountItems(stone.m_itemData.m_shared.m_name));
+        }
+        finally { ModuleLife.End("inventory"); }
+    }
 }
