@@ -13,11 +13,14 @@ using Xunit;
 // the stand-in game; each test undoes its feature through the ledger.
 public class FeatureTests
 {
+    static ConfigFile _config;
+
     static SettingsPage Page()
     {
         Paths.ConfigPath = Path.Combine(Path.GetTempPath(), "cyribex-tests-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Paths.ConfigPath);
-        return Settings.Page(new ConfigFile(Path.Combine(Paths.ConfigPath, "inventory.cfg"), false), "inventory", "Inventory");
+        _config = new ConfigFile(Path.Combine(Paths.ConfigPath, "inventory.cfg"), false);
+        return Settings.Page(_config, "inventory", "Inventory");
     }
 
     static ItemDrop Prefab(string name, int stack, float weight)
@@ -82,7 +85,7 @@ public class FeatureTests
     static void Start()
     {
         Page();
-        new GameObject(InventoryPlugin.Guid).AddComponent<InventoryPlugin>();
+        _config = new GameObject(InventoryPlugin.Guid).AddComponent<InventoryPlugin>().Config;
     }
 
     static ItemDrop.ItemData Give(ItemDrop prefab, int stack, int x, int y)
@@ -166,6 +169,15 @@ public class FeatureTests
             var bag = Player.m_localPlayer.GetInventory();
             Assert.Equal(5, bag.CountItems(wood.m_itemData.m_shared.m_name));
             Assert.Equal(7, bag.CountItems(stone.m_itemData.m_shared.m_name));
+            // Restock fills the carried wood from the chest; its key acts while the inventory is shown.
+            var wood40 = wood.m_itemData.Clone();
+            wood40.m_stack = 40;
+            chest.GetInventory().AddItem(wood40);
+            _config.Entries.First(e => e.Definition.Key == "restock_key").SetSerializedValue("Ctrl+R");
+            InventoryGui.instance.Show(null);
+            Assert.True(Keys.Press("Ctrl+R"));
+            Frames(50);
+            Assert.Equal(45, bag.CountItems(wood.m_itemData.m_shared.m_name));
         }
         finally { ModuleLife.End("inventory"); }
     }
@@ -210,6 +222,14 @@ public class FeatureTests
             chest.Interact(Player.m_localPlayer, true, false);
             Frames(50);
             Assert.Equal(10, chest.GetInventory().CountItems(stone.m_itemData.m_shared.m_name));
+            chest.SetInUse(false);
+            Frames(50);
+            Assert.Equal(15, chest.GetInventory().CountItems(stone.m_itemData.m_shared.m_name));
+            // A wait that lapses before the chest is free moves nothing.
+            Give(stone, 5, 0, 1);
+            chest.SetInUse(true);
+            chest.Interact(Player.m_localPlayer, true, false);
+            Frames(200);
             chest.SetInUse(false);
             Frames(50);
             Assert.Equal(15, chest.GetInventory().CountItems(stone.m_itemData.m_shared.m_name));
