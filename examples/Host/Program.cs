@@ -21,7 +21,8 @@ static class Program
 
     static void Main(string[] args)
     {
-        Paths.ConfigPath = Path.GetFullPath(args.Length > 0 ? args[0] : Path.Combine("BepInEx", "config"));
+        var folder = args.FirstOrDefault(a => !a.StartsWith("--"));
+        Paths.ConfigPath = Path.GetFullPath(folder ?? Path.Combine("BepInEx", "config"));
         Directory.CreateDirectory(Paths.ConfigPath);
 
         var world = new GameObject("_World");
@@ -64,6 +65,13 @@ static class Program
         Player.m_localPlayer = playerObject.AddComponent<Player>();
         Game.instance.m_playerProfile.m_playerID = Player.m_localPlayer.GetPlayerID();
 
+        // --other-screen: another plug-in, loaded first, owns the inventory screen's presentation.
+        if (args.Contains("--other-screen"))
+        {
+            new GameObject(OtherScreen.Guid).AddComponent<OtherScreen>();
+            CyriBex.Core.PanelOwners.Others[CyriBex.Core.PanelSurface.Presentation] = OtherScreen.Guid;
+            System.Console.WriteLine("loading Other inventory screen (owns the presentation surface)");
+        }
         LoadPlugins();
         GameObject.RunFrame(0.02f);
 
@@ -252,4 +260,11 @@ static class Program
                 break;
         }
     }
+}
+
+// Another plug-in that draws the inventory screen itself (for --other-screen).
+[BepInPlugin(Guid, "Other inventory screen", "1.0.0")]
+class OtherScreen : BaseUnityPlugin
+{
+    public const string Guid = "host.other.inventory.screen";
 }

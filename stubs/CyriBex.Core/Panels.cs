@@ -1,5 +1,6 @@
 // Stands in for the core plug-in's panel ownership: which inventory surfaces this plug-in may
-// take over, stepping aside from the inventory grid when another slot plug-in is loaded.
+// take over, stepping aside from the inventory grid when another slot plug-in is loaded, and from
+// a surface another loaded plug-in owns.
 using System.Collections.Generic;
 using System.Linq;
 using BepInEx.Bootstrap;
@@ -24,7 +25,11 @@ namespace CyriBex.Core
 
     public static class PanelOwners
     {
+        // Surfaces another loaded plug-in has taken over, by that plug-in's GUID.
+        public static readonly Dictionary<PanelSurface, string> Others = new Dictionary<PanelSurface, string>();
+
         public static bool CanUse(PanelSurface surface) =>
-            !(ForeignSlots.Present && (surface == PanelSurface.Inventory || surface == PanelSurface.Presentation));
+            !(ForeignSlots.Present && (surface == PanelSurface.Inventory || surface == PanelSurface.Presentation))
+            && !(Others.TryGetValue(surface, out var owner) && Chainloader.PluginInfos.ContainsKey(owner));
     }
 }

@@ -236,4 +236,23 @@ public class FeatureTests
         }
         finally { ModuleLife.End("inventory"); }
     }
+
+    [BepInPlugin("tests.other.screen", "Other screen", "1.0.0")]
+    sealed class OtherScreen : BaseUnityPlugin { }
+
+    [Fact]
+    public void WithAnotherPlugInOnTheScreenTheStartRestoresPacksInsteadOfDrawing()
+    {
+        World();
+        new GameObject("other").AddComponent<OtherScreen>();
+        PanelOwners.Others[PanelSurface.Presentation] = "tests.other.screen";
+        try
+        {
+            Start();
+            var owners = Harmony.GetAllPatchedMethods().SelectMany(m => Harmony.GetPatchInfo(m).Owners).ToList();
+            Assert.Contains(InventoryPlugin.Guid + ".packrestore", owners);
+            Assert.DoesNotContain(InventoryPlugin.Guid + ".chrome", owners);
+        }
+        finally { ModuleLife.End("inventory"); PanelOwners.Others.Clear(); }
+    }
 }
