@@ -86,17 +86,23 @@ static class Program
         }
     }
 
-    // As BepInEx does: every class with [BepInPlugin] in the plug-in's assembly, on its own GameObject.
+    // As BepInEx does: every class with [BepInPlugin] in the core and plug-in assemblies, each on its own
+    // GameObject, a plug-in only after the plug-ins it depends on.
     static void LoadPlugins()
     {
-        var assembly = typeof(CyriBex.Inventory.DropRules).Assembly;
-        var plugins = assembly.GetTypes().Where(t => t.GetCustomAttribute<BepInPlugin>() != null && typeof(BaseUnityPlugin).IsAssignableFrom(t)).ToArray();
-        if (plugins.Length == 0) System.Console.WriteLine("no plug-in found in " + assembly.GetName().Name);
-        foreach (var type in plugins)
+        var types = new[] { typeof(CyriBex.Core.CorePlugin).Assembly, typeof(CyriBex.Inventory.DropRules).Assembly }
+            .SelectMany(a => a.GetTypes())
+            .Where(t => t.GetCustomAttribute<BepInPlugin>() != null && typeof(BaseUnityPlugin).IsAssignableFrom(t)).ToList();
+        if (!types.Any(t => t.Assembly == typeof(CyriBex.Inventory.DropRules).Assembly)) System.Console.WriteLine("no plug-in found in CyriBex.Inventory");
+        while (types.Count > 0)
         {
+            var type = types.FirstOrDefault(t => t.GetCustomAttributes<BepInDependency>().All(d => BepInEx.Bootstrap.Chainloader.PluginInfos.ContainsKey(d.DependencyGUID)));
+            if (type == null) { System.Console.WriteLine("not loaded, a dependency is missing: " + string.Join(", ", types.Select(t => t.Name))); break; }
+            types.Remove(type);
             var meta = type.GetCustomAttribute<BepInPlugin>();
             System.Console.WriteLine("loading " + meta.Name + " " + meta.Version);
-            Loaded.Add((BaseUnityPlugin)new GameObject(meta.GUID).AddComponent(type));
+            var plugin = (BaseUnityPlugin)new GameObject(meta.GUID).AddComponent(type);
+            if (type.Assembly != typeof(CyriBex.Core.CorePlugin).Assembly) Loaded.Add(plugin);
         }
     }
 
