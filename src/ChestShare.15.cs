@@ -134,12 +134,25 @@ namespace CyriBex.Inventory
             return id;
         }
 
-        internal static long AccessDeposit(Container c, ItemDrop.ItemData item, int amount, Vector3 dropAt, ZDOID station)
+        internal static long AccessDeposit(Container c, ItemDrop.ItemData item, int amount, Vector3 dropAt, ZDOID station) =>
+            PutCopy(c, item, amount, 2, 0, station, "deposit", o => { o.State.DropAt = dropAt; o.State.DropSet = true; });
+
+        /// <summary>
+        /// Puts amount of a copy of item back into the chest for a station, as a StationReturn put.
+        /// Units the chest refuses come back to the bag, as for any put. Returns the request id, or
+        /// 0 when nothing was asked.
+        /// </summary>
+        internal static long AccessReturn(Container c, ItemDrop.ItemData item, int amount, ZDOID station) =>
+            PutCopy(c, item, amount, ChestShareRules.StationReturn, ChestShareRules.StationReturn, station, "return", null);
+
+        // Asks the chest to take a copy of amount of item under purpose, when the chest may be asked
+        // under ask; ready, when given, fills the entry before it is held.
+        static long PutCopy(Container c, ItemDrop.ItemData item, int amount, int purpose, int ask, ZDOID station, string what, Action<Outgoing> ready)
         {
             if (!On())
                 return 0;
             var pl = Player.m_localPlayer;
-            if (pl == null || pl.IsDead() || c == null || item == null || item.m_shared == null || item.m_shared.m_questItem || amount <= 0 || amount > item.m_shared.m_maxStackSize || !MayRequest(c))
+            if (pl == null || pl.IsDead() || c == null || item == null || item.m_shared == null || item.m_shared.m_questItem || amount <= 0 || amount > item.m_shared.m_maxStackSize || !MayRequest(c, ask))
                 return 0;
             // The clone keeps the request from changing the player's own item. The pack and unpack
             // round trip must preserve both the key and the amount, or nothing is sent.
@@ -152,41 +165,12 @@ namespace CyriBex.Inventory
                 var copy = Unpack(Pack(stack));
                 if (copy == null || !ChestOperationRules.RoundTrips(Key(stack), amount, Key(copy), copy.m_stack))
                     return 0;
-                o = Prepare(c, pl, ReqKind.Put, stack, amount, Vector2i.zero, null, 2, station);
+                o = Prepare(c, pl, ReqKind.Put, stack, amount, Vector2i.zero, null, purpose, station);
             }
-            catch (Exception e) { MwLog.Debug("chest deposit not asked: " + e.GetType().Name); return 0; }
-            o.State.DropAt = dropAt;
-            o.State.DropSet = true;
+            catch (Exception e) { MwLog.Debug("chest " + what + " not asked: " + e.GetType().Name); return 0; }
+            ready?.Invoke(o);
             // The entry is held before transmitting so a reply arriving at once finds its pending
             // entry.
-            Hold(o);
-            Transmit(c, pl, o);
-            return o.Id;
-        }
-
-        /// <summary>
-        /// Puts amount of a copy of item back into the chest for a station, as a StationReturn put.
-        /// Units the chest refuses come back to the bag, as for any put. Returns the request id, or
-        /// 0 when nothing was asked.
-        /// </summary>
-        internal static long AccessReturn(Container c, ItemDrop.ItemData item, int amount, ZDOID station)
-        {
-            if (!On()) return 0;
-            var pl = Player.m_localPlayer;
-            if (pl == null || pl.IsDead() || c == null || item == null || item.m_shared == null || item.m_shared.m_questItem ||
-                amount <= 0 || amount > item.m_shared.m_maxStackSize || !MayRequest(c, ChestShareRules.StationReturn))
-                return 0;
-            var stack = item.Clone();
-            stack.m_stack = amount;
-            stack.m_equipped = false;
-            Outgoing o;
-            try
-            {
-                var copy = Unpack(Pack(stack));
-                if (copy == null || !ChestOperationRules.RoundTrips(Key(stack), amount, Key(copy), copy.m_stack)) return 0;
-                o = Prepare(c, pl, ReqKind.Put, stack, amount, Vector2i.zero, null, ChestShareRules.StationReturn, station);
-            }
-            catch (Exception e) { MwLog.Debug("chest return not asked: " + e.GetType().Name); return 0; }
             Hold(o);
             Transmit(c, pl, o);
             return o.Id;
