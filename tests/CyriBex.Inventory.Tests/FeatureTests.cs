@@ -96,13 +96,23 @@ public class FeatureTests
         return item;
     }
 
+    static void Put(Container chest, ItemDrop prefab, int stack)
+    {
+        var item = prefab.m_itemData.Clone();
+        item.m_stack = stack;
+        chest.GetInventory().AddItem(item);
+    }
+
+    // The Harmony ids that have a patch on some method now.
+    static string[] PatchOwners() => Harmony.GetAllPatchedMethods().SelectMany(m => Harmony.GetPatchInfo(m).Owners).Distinct().ToArray();
+
     [Fact]
     public void TheStartRunsEveryFeatureAndItsEndUndoesThem()
     {
         World();
         var wood = Prefab("Wood", 50, 2f);
         Start();
-        var owners = Harmony.GetAllPatchedMethods().SelectMany(m => Harmony.GetPatchInfo(m).Owners).Distinct().ToList();
+        var owners = PatchOwners();
         try
         {
             foreach (var feature in "autoequip backpack basecarry busy chestpanel chests chestsize chrome death doorkeys dropguard equipment fill graveownership grid headericons pickup portalitems presentation share sheath shield slots sort stacks stackwait vanillasaves worn".Split(' '))
@@ -111,7 +121,7 @@ public class FeatureTests
             Assert.Equal(100, wood.m_itemData.m_shared.m_maxStackSize);
         }
         finally { ModuleLife.End("inventory"); }
-        Assert.DoesNotContain(Harmony.GetAllPatchedMethods().SelectMany(m => Harmony.GetPatchInfo(m).Owners), o => o.StartsWith(InventoryPlugin.Guid));
+        Assert.DoesNotContain(PatchOwners(), o => o.StartsWith(InventoryPlugin.Guid));
         Assert.Equal(50, wood.m_itemData.m_shared.m_maxStackSize);
     }
 
@@ -157,9 +167,7 @@ public class FeatureTests
         try
         {
             var chest = Chest();
-            var kept = stone.m_itemData.Clone();
-            kept.m_stack = 10;
-            chest.GetInventory().AddItem(kept);
+            Put(chest, stone, 10);
             Give(stone, 20, 0, 1);
             Give(wood, 5, 1, 1);
             Give(stone, 7, 0, 0);
@@ -170,9 +178,7 @@ public class FeatureTests
             Assert.Equal(5, bag.CountItems(wood.m_itemData.m_shared.m_name));
             Assert.Equal(7, bag.CountItems(stone.m_itemData.m_shared.m_name));
             // Restock fills the carried wood from the chest; its key acts while the inventory is shown.
-            var wood40 = wood.m_itemData.Clone();
-            wood40.m_stack = 40;
-            chest.GetInventory().AddItem(wood40);
+            Put(chest, wood, 40);
             _config.Entries.First(e => e.Definition.Key == "restock_key").SetSerializedValue("Ctrl+R");
             InventoryGui.instance.Show(null);
             Assert.True(Keys.Press("Ctrl+R"));
@@ -213,9 +219,7 @@ public class FeatureTests
         try
         {
             var chest = Chest();
-            var kept = stone.m_itemData.Clone();
-            kept.m_stack = 10;
-            chest.GetInventory().AddItem(kept);
+            Put(chest, stone, 10);
             Give(stone, 5, 0, 1);
             chest.SetInUse(true);
             Player.m_localPlayer.m_hovering = chest.gameObject;
@@ -249,7 +253,7 @@ public class FeatureTests
         try
         {
             Start();
-            var owners = Harmony.GetAllPatchedMethods().SelectMany(m => Harmony.GetPatchInfo(m).Owners).ToList();
+            var owners = PatchOwners();
             Assert.Contains(InventoryPlugin.Guid + ".packrestore", owners);
             Assert.DoesNotContain(InventoryPlugin.Guid + ".chrome", owners);
         }
