@@ -286,13 +286,10 @@ public class Inventory
             var (prefab, saved) = ItemDrop.ItemData.Load(pkg, (Version.Item)version);
             var drop = ObjectDB.instance?.GetItemPrefab(prefab)?.GetComponent<ItemDrop>();
             if (drop == null) continue;
-            var item = drop.m_itemData.Clone();
-            item.m_dropPrefab = drop.gameObject;
-            item.m_stack = saved.m_stack; item.m_durability = saved.m_durability; item.m_quality = saved.m_quality;
-            item.m_variant = saved.m_variant; item.m_gridPos = saved.m_gridPos; item.m_equipped = saved.m_equipped;
-            item.m_pickedUp = saved.m_pickedUp; item.m_crafterID = saved.m_crafterID; item.m_crafterName = saved.m_crafterName;
-            item.m_worldLevel = saved.m_worldLevel; item.m_customData = saved.m_customData;
-            m_inventory.Add(item);
+            // The record holds the item's own values; the prefab gives its shared data.
+            saved.m_shared = drop.m_itemData.m_shared;
+            saved.m_dropPrefab = drop.gameObject;
+            m_inventory.Add(saved);
         }
         if (changed) Changed(); else UpdateTotalWeight();
     }
