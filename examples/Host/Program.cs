@@ -106,6 +106,14 @@ static class Program
         }
     }
 
+    // A copy of the named item prefab's item, stack of it; null when no prefab has that name.
+    static ItemDrop.ItemData Copy(string name, int stack)
+    {
+        var item = ObjectDB.instance.GetItemPrefab(name)?.GetComponent<ItemDrop>().m_itemData.Clone();
+        if (item != null) item.m_stack = stack;
+        return item;
+    }
+
     // What the HUD shows the player: each new message once.
     static void ShowMessages()
     {
@@ -136,10 +144,8 @@ static class Program
                 break;
             case "give":
                 var itemName = w.Length > 1 ? w[1] : "";
-                var prefab = ObjectDB.instance.GetItemPrefab(itemName);
-                if (prefab == null) { System.Console.WriteLine("error: no item " + itemName); break; }
-                var item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
-                item.m_stack = w.Length > 2 ? int.Parse(w[2]) : 1;
+                var item = Copy(itemName, w.Length > 2 ? int.Parse(w[2]) : 1);
+                if (item == null) { System.Console.WriteLine("error: no item " + itemName); break; }
                 bool all = Player.m_localPlayer.GetInventory().AddItem(item);
                 System.Console.WriteLine(all ? $"gave {item.m_stack} {item.m_shared.m_name}" : "inventory full: not all of it fit");
                 break;
@@ -204,10 +210,8 @@ static class Program
                 break;
             case "put":
                 var into = Chests[int.Parse(w[1])];
-                var putPrefab = ObjectDB.instance.GetItemPrefab(w[2]);
-                if (putPrefab == null) { System.Console.WriteLine("error: no item " + w[2]); break; }
-                var put = putPrefab.GetComponent<ItemDrop>().m_itemData.Clone();
-                put.m_stack = w.Length > 3 ? int.Parse(w[3]) : 1;
+                var put = Copy(w[2], w.Length > 3 ? int.Parse(w[3]) : 1);
+                if (put == null) { System.Console.WriteLine("error: no item " + w[2]); break; }
                 System.Console.WriteLine(into.GetInventory().AddItem(put) ? $"put {put.m_stack} {w[2]} in {into.m_name}" : "chest full");
                 break;
             case "move":
@@ -220,9 +224,9 @@ static class Program
             case "drop":
                 // An item dropped into the world a metre from chest N, as ItemDrop.DropItem makes it.
                 var near = Chests[int.Parse(w[1])];
-                var dropPrefab = ObjectDB.instance.GetItemPrefab(w[2]);
-                if (dropPrefab == null) { System.Console.WriteLine("error: no item " + w[2]); break; }
-                var dropped = ItemDrop.DropItem(dropPrefab.GetComponent<ItemDrop>().m_itemData, w.Length > 3 ? int.Parse(w[3]) : 1, near.transform.position + new Vector3(0f, 0f, 1f), Quaternion.identity);
+                var toDrop = Copy(w[2], w.Length > 3 ? int.Parse(w[3]) : 1);
+                if (toDrop == null) { System.Console.WriteLine("error: no item " + w[2]); break; }
+                var dropped = ItemDrop.DropItem(toDrop, toDrop.m_stack, near.transform.position + new Vector3(0f, 0f, 1f), Quaternion.identity);
                 System.Console.WriteLine($"dropped {dropped.m_itemData.m_stack} {dropped.m_itemData.m_shared.m_name} 1 m from {near.m_name}");
                 break;
             case "drops":
