@@ -36,7 +36,7 @@ namespace CyriBex.Inventory
         public static bool CapabilityStale(bool chestGone, double now, double until) => chestGone || now > until;
 
         /// the only kinds a peer may put on the wire.
-        public static bool Kind(ReqKind kind) => kind == ReqKind.Check || kind == ReqKind.Put
+        public static bool Kind(ReqKind kind) => kind == ReqKind.Take || kind == ReqKind.Check || kind == ReqKind.Put
             || kind == ReqKind.Sort || kind == ReqKind.Label || kind == ReqKind.Crafting || kind == ReqKind.Fit;
 
         /// a put made by dragging onto a chest cell; what the cell does not hold goes elsewhere.

@@ -29,7 +29,6 @@ static class Program
         ZNet.instance = world.AddComponent<ZNet>();
         ZNet.instance.m_worldUID = 1;
         ObjectDB.instance = world.AddComponent<ObjectDB>();
-        new ZDOMan(1);
         new ZRoutedRpc();
         world.AddComponent<ZNetScene>();
         world.AddComponent<Game>();

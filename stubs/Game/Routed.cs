@@ -6,11 +6,12 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-// A connection to one peer. Calls go to the handlers registered on the other end (m_remote),
-// in-process, their arguments written to a package and read back as from the wire.
+// A connection to one peer (m_to, its session id). A call is written to a package, its method's
+// hash first, and sent on the wire; the other end reads it on its next frame (Receive) and hands
+// it to the handler registered under that hash.
 public class ZRpc
 {
-    public ZRpc m_remote;
+    public long m_to;
     public bool m_connected = true;
     public Dictionary<int, Action<ZRpc, ZPackage>> m_functions = new Dictionary<int, Action<ZRpc, ZPackage>>();
 
@@ -27,16 +28,24 @@ public class ZRpc
 
     public void Invoke(string method, params object[] parameters)
     {
-        var to = m_remote ?? this;
-        if (!m_connected || !to.m_functions.TryGetValue(method.GetStableHashCode(), out var f)) return;
+        if (!m_connected) return;
         var pkg = new ZPackage();
+        pkg.Write(method.GetStableHashCode());
         foreach (var p in parameters) ZRoutedRpc.Write(pkg, p);
-        f(to, new ZPackage(pkg.GetArray()));
+        Wire.Send(m_to, ZDOMan.GetSessionID(), pkg.GetArray());
+    }
+
+    // A packet from the other end: the handler its method names, if any, reads the rest.
+    public void Receive(byte[] data)
+    {
+        var pkg = new ZPackage(data);
+        if (m_functions.TryGetValue(pkg.ReadInt(), out var f)) f(this, pkg);
     }
 }
 
 public class ZNetPeer
 {
+    public ZNetPeer(long uid) { m_uid = uid; m_rpc.m_to = uid; }
     public ZRpc m_rpc = new ZRpc();
     public long m_uid;
     public string m_playerName = "";
@@ -90,7 +99,7 @@ public class ZRoutedRpc
         m_server = ZNet.instance == null || ZNet.instance.IsServer();
     }
 
-    public long GetServerPeerID() => ZDOMan.GetSessionID();
+    public long GetServerPeerID() => ZNet.instance?.GetServerPeer()?.m_uid ?? ZDOMan.GetSessionID();
 
     public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = (s, p) => f(s);
     public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = (s, p) => f(s, (T)Read(p, typeof(T)));
@@ -100,21 +109,32 @@ public class ZRoutedRpc
     public void InvokeRoutedRPC(string methodName, params object[] parameters) => InvokeRoutedRPC(GetServerPeerID(), methodName, parameters);
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters) => InvokeRoutedRPC(targetPeerID, ZDOID.None, methodName, parameters);
 
-    // The call goes out as a package and comes back in through RPC_RoutedRPC, as from the wire.
+    // The call goes out as a package and comes in through RPC_RoutedRPC, as from the wire.
     public void InvokeRoutedRPC(long targetPeerID, ZDOID targetZDO, string methodName, params object[] parameters)
     {
         var data = new RoutedRPCData { m_msgID = m_nextMsgID++, m_senderPeerID = ZDOMan.GetSessionID(), m_targetPeerID = targetPeerID, m_targetZDO = targetZDO, m_methodHash = methodName.GetStableHashCode() };
         foreach (var p in parameters) Write(data.m_parameters, p);
         var pkg = new ZPackage();
-        pkg.Write(data.m_msgID); pkg.Write(data.m_senderPeerID); pkg.Write(data.m_targetPeerID); pkg.Write(data.m_targetZDO); pkg.Write(data.m_methodHash); pkg.Write(data.m_parameters);
-        RPC_RoutedRPC(null, pkg);
+        data.Serialize(pkg);
+        RPC_RoutedRPC(null, new ZPackage(pkg.GetArray()));
     }
 
-    // A call reaches this machine when it targets this peer or everybody.
+    // A call made here (rpc null) or come in on a peer's connection: a client sends its own calls
+    // for others to the server, the server passes calls on to their target (or every peer but the
+    // one it came from), and a call for this peer or everybody is handled here.
     public void RPC_RoutedRPC(ZRpc rpc, ZPackage pkg)
     {
-        var data = new RoutedRPCData { m_msgID = pkg.ReadLong(), m_senderPeerID = pkg.ReadLong(), m_targetPeerID = pkg.ReadLong(), m_targetZDO = pkg.ReadZDOID(), m_methodHash = pkg.ReadInt(), m_parameters = pkg.ReadPackage() };
-        if (data.m_targetPeerID == Everybody || data.m_targetPeerID == ZDOMan.GetSessionID()) HandleRoutedRPC(data);
+        var data = new RoutedRPCData();
+        data.Deserialize(pkg);
+        long self = ZDOMan.GetSessionID();
+        if (data.m_targetPeerID != self && ZNet.instance != null && (rpc == null || m_server))
+        {
+            var wire = new ZPackage();
+            data.Serialize(wire);
+            foreach (var peer in ZNet.instance.GetPeers())
+                if (peer.m_rpc != rpc && (!m_server || data.m_targetPeerID == Everybody || peer.m_uid == data.m_targetPeerID)) peer.m_rpc.Invoke("RoutedRPC", wire);
+        }
+        if (data.m_targetPeerID == Everybody || data.m_targetPeerID == self) HandleRoutedRPC(data);
     }
 
     // Calls on an object go to its ZNetView, others to the handler registered by name.
@@ -178,5 +198,21 @@ public class ZNetScene : MonoBehaviour
 
     public ZNetView FindInstance(ZDO zdo) => zdo != null ? FindInstance(zdo.m_uid)?.GetComponent<ZNetView>() : null;
 
-    public void Destroy(GameObject go) => UnityEngine.Object.Destroy(go);
+    // The owner's destroy takes the ZDO with it, for every peer.
+    public void Destroy(GameObject go)
+    {
+        var zdo = go.GetComponent<ZNetView>()?.GetZDO();
+        if (zdo != null) ZDOMan.instance?.DestroyZDO(zdo);
+        UnityEngine.Object.Destroy(go);
+    }
+
+    // A ZDO new to this peer gets its live object, made from the prefab it names.
+    public void CreateObject(ZDO zdo)
+    {
+        var prefab = GetPrefab(zdo.GetPrefab());
+        if (prefab == null) return;
+        ZNetView.m_initZDO = zdo;
+        try { Instantiate(prefab, zdo.GetPosition(), Quaternion.identity, null).SetActive(true); }
+        finally { ZNetView.m_initZDO = null; }
+    }
 }

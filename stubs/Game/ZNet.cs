@@ -33,18 +33,59 @@ public class ZNet : MonoBehaviour
     // The server loads the world: a load that failed is marked.
     public void ServerLoadWorld() => m_loadError = !m_isServer;
 
-    // A peer connects: it joins the peers and this peer's ZDOMan sends it data.
+    // A peer connects: it joins the peers, its connection takes the calls of the routed network,
+    // the object data and the peer's player, and this peer's ZDOMan sends it data.
     public void OnNewConnection(ZNetPeer peer)
     {
         m_peers.Add(peer);
+        peer.m_rpc.Register<ZPackage>("RoutedRPC", (rpc, pkg) => ZRoutedRpc.instance?.RPC_RoutedRPC(rpc, pkg));
+        peer.m_rpc.Register<ZPackage>("ZDOData", (rpc, pkg) => ZDOMan.instance?.RPC_ZDOData(rpc, pkg));
+        peer.m_rpc.Register<ZPackage>("DestroyZDO", (rpc, pkg) => ZDOMan.instance?.RPC_DestroyZDO(rpc, pkg));
+        peer.m_rpc.Register<string, ZDOID, ZPackage>("PeerInfo", (rpc, name, character, at) =>
+            (peer.m_playerName, peer.m_characterID, peer.m_refPos) = (name, character, new Vector3(at.ReadSingle(), at.ReadSingle(), at.ReadSingle())));
         ZDOMan.instance?.AddPeer(peer);
+        m_sentRefPos = null;
+    }
+
+    bool m_online;
+    Vector3? m_sentRefPos;
+
+    // Each frame: the first time, a server listens on the wire and a client connects to it; then
+    // the packets come in (a server takes a packet from an unknown game as a new peer), this
+    // player's name and place go to the peers when they changed, and the ZDOs go out.
+    void Update()
+    {
+        long self = ZDOMan.GetSessionID();
+        if (!m_online)
+        {
+            m_online = true;
+            Wire.Open(self);
+            if (m_isServer) Wire.Server = self;
+            else if (Wire.Server != 0L) OnNewConnection(new ZNetPeer(Wire.Server));
+        }
+        while (Wire.Receive(self, out long from, out byte[] data))
+        {
+            var peer = GetPeer(from);
+            if (peer == null && m_isServer) OnNewConnection(peer = new ZNetPeer(from));
+            peer?.m_rpc.Receive(data);
+        }
+        var player = Player.m_localPlayer;
+        var at = player != null ? player.transform.position : Vector3.zero;
+        if (m_sentRefPos != at)
+        {
+            m_sentRefPos = at;
+            var pkg = new ZPackage();
+            pkg.Write(at.x); pkg.Write(at.y); pkg.Write(at.z);
+            foreach (var peer in m_peers) peer.m_rpc.Invoke("PeerInfo", player != null ? player.GetPlayerName() : "", LocalPlayerCharacterID, pkg);
+        }
+        ZDOMan.instance?.Update(Time.deltaTime);
     }
 
     public long GetWorldUID() => m_worldUID;
     public static long GetUID() => ZDOMan.GetSessionID();
     public bool IsServer() => m_isServer;
 
-    // This world runs alone: no other peers are connected.
+    // The peers connected: a client's one peer is the server.
     public List<ZNetPeer> m_peers = new List<ZNetPeer>();
     public List<ZNetPeer> GetPeers() => m_peers;
     public ZNetPeer GetPeer(long uid) => m_peers.Find(p => p.m_uid == uid);
@@ -58,6 +99,7 @@ public class ZNet : MonoBehaviour
 
     public void OnDestroy()
     {
+        Wire.Close(ZDOMan.GetSessionID());
         if (instance == this) instance = null;
     }
 }

@@ -4,14 +4,15 @@
 // ZDOVars value names.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 public class ZDO
 {
     public ZDOID m_uid;
     readonly Dictionary<int, object> m_values = new Dictionary<int, object>();
-    readonly int m_prefab;
-    readonly Vector3 m_position;
+    int m_prefab;
+    Vector3 m_position;
     long m_owner;
 
     internal ZDO(ZDOID uid, Vector3 position, int prefab) { m_uid = uid; m_position = position; m_prefab = prefab; }
@@ -80,6 +81,42 @@ public class ZDO
     public void Set(string name, bool value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, byte[] value) => Set(name.GetStableHashCode(), value);
+
+    // What goes on the wire after the id and owner: revisions, prefab, position and every value.
+    internal byte[] Serialize()
+    {
+        var pkg = new ZPackage();
+        pkg.Write(OwnerRevision); pkg.Write(DataRevision); pkg.Write(m_prefab);
+        pkg.Write(m_position.x); pkg.Write(m_position.y); pkg.Write(m_position.z);
+        pkg.Write(m_values.Count);
+        foreach (var (hash, value) in m_values)
+        {
+            pkg.Write(hash);
+            pkg.Write(value is int ? (byte)0 : value is long ? (byte)1 : value is float ? (byte)2 : value is string ? (byte)3 : (byte)4);
+            ZRoutedRpc.Write(pkg, value);
+        }
+        return pkg.GetArray();
+    }
+
+    // A record from a peer: a newer owner revision brings its owner, a newer data revision its values.
+    internal void Deserialize(long owner, ZPackage pkg)
+    {
+        ushort ownerRevision = pkg.ReadUShort();
+        uint dataRevision = pkg.ReadUInt();
+        int prefab = pkg.ReadInt();
+        var position = new Vector3(pkg.ReadSingle(), pkg.ReadSingle(), pkg.ReadSingle());
+        if (m_prefab == 0) (m_prefab, m_position) = (prefab, position);
+        if (ownerRevision > OwnerRevision) (m_owner, OwnerRevision) = (owner, ownerRevision);
+        if (dataRevision <= DataRevision) return;
+        DataRevision = dataRevision;
+        m_values.Clear();
+        var types = new[] { typeof(int), typeof(long), typeof(float), typeof(string), typeof(byte[]) };
+        for (int n = pkg.ReadInt(); n > 0; n--)
+        {
+            int hash = pkg.ReadInt();
+            m_values[hash] = ZRoutedRpc.Read(pkg, types[pkg.ReadByte()]);
+        }
+    }
 }
 
 public class ZDOMan
@@ -97,20 +134,48 @@ public class ZDOMan
 
     public float m_releaseZDOTimer;
     public List<ZDOID> m_destroySendList = new List<ZDOID>();
-    // A peer this ZDOMan sends data to.
-    public class ZDOPeer { public ZNetPeer m_peer; }
+    readonly HashSet<ZDOID> m_deadZDOs = new HashSet<ZDOID>();
+    // A peer this ZDOMan sends data to, with the owner and data revisions it has of each ZDO.
+    public class ZDOPeer { public ZNetPeer m_peer; public Dictionary<ZDOID, (ushort, uint)> m_known = new Dictionary<ZDOID, (ushort, uint)>(); }
     public List<ZDOPeer> m_peers = new List<ZDOPeer>();
     public List<ZDO> m_portalObjects = new List<ZDO>();
 
-    public void Update(float dt) => ReleaseZDOS(dt);
+    // Each frame: ownership settled, then what each peer lacks goes out.
+    public void Update(float dt)
+    {
+        ReleaseZDOS(dt);
+        foreach (var peer in m_peers)
+        {
+            var changed = m_objectsByID.Values.Where(z => !peer.m_known.TryGetValue(z.m_uid, out var k) || k != (z.OwnerRevision, z.DataRevision)).ToList();
+            if (changed.Count > 0) peer.m_peer.m_rpc.Invoke("ZDOData", Records(changed, peer));
+            if (m_destroySendList.Count > 0) peer.m_peer.m_rpc.Invoke("DestroyZDO", m_destroySendList.Aggregate(new ZPackage(), (p, id) => { p.Write(id); return p; }));
+        }
+        m_destroySendList.Clear();
+    }
 
-    // Every two seconds this peer takes the ownerless ZDOs near its player and lets go of far ones.
+    // A ZDO data package: the count, then per record the id, the owner and the rest of the ZDO.
+    static ZPackage Records(List<ZDO> zdos, ZDOPeer peer)
+    {
+        var pkg = new ZPackage();
+        pkg.Write(zdos.Count);
+        foreach (var zdo in zdos)
+        {
+            pkg.Write(zdo.m_uid); pkg.Write(zdo.GetOwner()); pkg.Write(zdo.Serialize());
+            peer.m_known[zdo.m_uid] = (zdo.OwnerRevision, zdo.DataRevision);
+        }
+        return pkg;
+    }
+
+    // Every two seconds the server gives the ZDOs without an owner here (none, or one that left)
+    // to the peer near them, itself first, and lets go of its own far ones.
     public void ReleaseZDOS(float dt)
     {
         m_releaseZDOTimer += dt;
         if (m_releaseZDOTimer < 2f) return;
         m_releaseZDOTimer = 0f;
+        if (ZNet.instance != null && !ZNet.instance.IsServer()) return;
         if (Player.m_localPlayer != null) ReleaseNearbyZDOS(Player.m_localPlayer.transform.position, m_sessionID);
+        foreach (var peer in m_peers) ReleaseNearbyZDOS(peer.m_peer.GetRefPos(), peer.m_peer.m_uid);
     }
 
     public void ReleaseNearbyZDOS(Vector3 refPosition, long uid)
@@ -120,15 +185,26 @@ public class ZDOMan
         {
             var at = ZoneSystem.GetZone(zdo.GetPosition());
             bool near = Math.Abs(at.x - zone.x) <= 1 && Math.Abs(at.y - zone.y) <= 1;
-            if (near) { if (!zdo.HasOwner()) zdo.SetOwner(uid); }
-            else if (zdo.GetOwner() == uid) zdo.SetOwner(0L);
+            bool ownerHere = zdo.GetOwner() == m_sessionID || m_peers.Any(p => p.m_peer.m_uid == zdo.GetOwner());
+            if (near) { if (!ownerHere) zdo.SetOwner(uid); }
+            else if (zdo.GetOwner() == uid && uid == m_sessionID) zdo.SetOwner(0L);
         }
     }
 
-    // A ZDO destroyed elsewhere: it goes, and so does its live object.
+    // This peer's own ZDO goes, and the peers are told on the next update.
+    public void DestroyZDO(ZDO zdo)
+    {
+        if (!zdo.IsOwner() || !m_objectsByID.Remove(zdo.m_uid)) return;
+        m_deadZDOs.Add(zdo.m_uid);
+        m_destroySendList.Add(zdo.m_uid);
+    }
+
+    // A ZDO destroyed elsewhere: it goes, and so does its live object; the server tells its other peers.
     public void HandleDestroyedZDO(ZDOID uid)
     {
+        m_deadZDOs.Add(uid);
         if (!m_objectsByID.Remove(uid)) return;
+        if (ZNet.instance == null || ZNet.instance.IsServer()) m_destroySendList.Add(uid);
         var go = ZNetScene.instance?.FindInstance(uid);
         if (go != null) UnityEngine.Object.Destroy(go);
     }
@@ -161,21 +237,35 @@ public class ZDOMan
         if (zdo.GetPrefab() == "portal_wood".GetStableHashCode() && !m_portalObjects.Contains(zdo)) m_portalObjects.Add(zdo);
     }
 
-    // ZDO records from a peer: the count, then per record its id and owner; known ZDOs take the owner.
+    // ZDO records from a peer (as Update writes them): each ZDO takes what is newer, a ZDO new here
+    // gets its live object, and the sender is known to hold what it sent.
     public void RPC_ZDOData(ZRpc rpc, ZPackage pkg)
     {
+        var from = m_peers.Find(p => p.m_peer.m_rpc == rpc);
         for (int n = pkg.ReadInt(); n > 0; n--)
         {
-            var zdo = GetZDO(pkg.ReadZDOID());
+            var id = pkg.ReadZDOID();
             long owner = pkg.ReadLong();
-            if (zdo != null) { zdo.SetOwnerInternal(owner); AddIfPortal(zdo); }
+            var data = new ZPackage(pkg.ReadByteArray());
+            if (m_deadZDOs.Contains(id)) continue;
+            var zdo = GetZDO(id);
+            bool isNew = zdo == null;
+            if (isNew) m_objectsByID.Add(id, zdo = new ZDO(id, Vector3.zero, 0));
+            zdo.Deserialize(owner, data);
+            if (from != null) from.m_known[id] = (zdo.OwnerRevision, zdo.DataRevision);
+            AddIfPortal(zdo);
+            if (isNew) ZNetScene.instance?.CreateObject(zdo);
         }
     }
 
-    // Sends a ZDO to a peer at once. This world has one peer, which already holds every ZDO, so
-    // there is no one to send to.
-    public void ForceSendZDO(long peerID, ZDOID id) { }
-    public void ForceSendZDO(ZDOID id) { }
+    public void RPC_DestroyZDO(ZRpc rpc, ZPackage pkg)
+    {
+        while (pkg.GetPos() < pkg.Size()) HandleDestroyedZDO(pkg.ReadZDOID());
+    }
+
+    // Sends a ZDO to a peer (or every peer) on the next update, even when it has it.
+    public void ForceSendZDO(long peerID, ZDOID id) => m_peers.Find(p => p.m_peer.m_uid == peerID)?.m_known.Remove(id);
+    public void ForceSendZDO(ZDOID id) => m_peers.ForEach(p => p.m_known.Remove(id));
 
     // A new ZDO made and owned by this peer.
     internal ZDO CreateNewZDO(Vector3 position, int prefab)
@@ -195,11 +285,16 @@ public class ZNetView : MonoBehaviour
     public bool m_ghost;
     ZDO m_zdo;
 
-    // Without a ZDOMan (no network up) the view has no ZDO and is not valid, as in the game.
+    // The ZDO a peer sent, for the object ZNetScene makes of it.
+    public static ZDO m_initZDO;
+
+    // Without a ZDOMan (no network up) the view has no ZDO and is not valid, as in the game. A new
+    // ZDO names the prefab the object was made from.
     void Awake()
     {
         m_ghost = m_forceDisableInit;
-        if (!m_forceDisableInit) m_zdo = ZDOMan.instance?.CreateNewZDO(transform.position, name.GetStableHashCode());
+        if (m_initZDO != null) m_zdo = m_initZDO;
+        else if (!m_forceDisableInit) m_zdo = ZDOMan.instance?.CreateNewZDO(transform.position, name.Replace("(Clone)", "").GetStableHashCode());
     }
 
     // The ZDO stays with ZDOMan; this view just lets go of it.
@@ -220,15 +315,10 @@ public class ZNetView : MonoBehaviour
     // Without a target the call goes to the ZDO's owner.
     public void InvokeRPC(string method, params object[] parameters) => InvokeRPC(m_zdo?.GetOwner() ?? 0L, method, parameters);
 
-    // This world has one peer: a call reaches its handler only when it targets this peer (or 0,
-    // everybody). Packages go as copies read from the start, as if sent over the wire.
+    // A routed call on this object's ZDO, to one peer or to everybody (0).
     public void InvokeRPC(long targetID, string method, params object[] parameters)
     {
-        long self = ZDOMan.GetSessionID();
-        if (m_zdo == null || targetID != 0L && targetID != self) return;
-        if (!m_functions.TryGetValue(method.GetStableHashCode(), out var f)) return;
-        var args = Array.ConvertAll(parameters, a => a is ZPackage p ? new ZPackage(p.GetArray()) : a);
-        f(self, args);
+        if (m_zdo != null) ZRoutedRpc.instance?.InvokeRoutedRPC(targetID, m_zdo.m_uid, method, parameters);
     }
 
     // A routed call aimed at this object: its arguments are read in the handler's parameter types.

@@ -38,8 +38,7 @@ namespace UnityEngine
         // A copy of the object and its children: each component copied field by field.
         public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation, Transform parent)
         {
-            var copy = original.Copy(parent);
-            copy.transform.position = position;
+            var copy = original.Copy(parent, position);
             copy.transform.rotation = rotation;
             return copy;
         }
@@ -258,8 +257,8 @@ namespace UnityEngine
 
         public IEnumerable<Component> Components => _components.ToArray();
 
-        // A copy with copied components and children, placed under parent.
-        internal GameObject Copy(Transform parent)
+        // A copy with copied components and children, placed under parent (and at position) before it wakes.
+        internal GameObject Copy(Transform parent, Vector3? position = null)
         {
             var copy = new GameObject(name + "(Clone)") { activeSelf = activeSelf, layer = layer };
             copy._components.Clear();
@@ -274,6 +273,7 @@ namespace UnityEngine
             tr.parent = null;
             tr.SetParent(parent, false);
             tr.localPosition = transform.localPosition;
+            if (position != null) tr.position = position.Value;
             foreach (var child in transform.children.ToArray()) child.gameObject.Copy(tr).transform.localPosition = child.localPosition;
             foreach (var mb in copy._components.OfType<MonoBehaviour>()) { mb.started = false; mb.Message("Awake"); }
             return copy;

@@ -70,7 +70,6 @@ public class FeatureTests
         var world = new GameObject("world");
         ZNet.instance = world.AddComponent<ZNet>();
         ObjectDB.instance = world.AddComponent<ObjectDB>();
-        new ZDOMan(1);
         new ZRoutedRpc();
         world.AddComponent<ZNetScene>();
         world.AddComponent<Game>();
