@@ -145,7 +145,7 @@ public class ChestStoresTests
         Assert.True(ChestCustodyRules.TryAsk(ChestCustodyRules.Ask(Enumerable.Repeat(q, 600)), out qs));
         Assert.Equal(ChestCustodyRules.MaxQuestions, qs.Count); Assert.Null(ChestCustodyRules.Ask(new ChestCustodyQuestion[] { null }));
         ChestCustodyQuestion With(Action<ChestCustodyQuestion> f) { var c = new ChestCustodyQuestion { ChestUser = 1, ChestObject = 2, Id = 3, Kind = ReqKind.Put, Epoch = 4 }; f(c); return c; }
-        foreach (var bad in new[] { With(x => x.Id = 0), With(x => x.Epoch = -1), With(x => x.Kind = ReqKind.Take), With(x => x.Deadline = double.NaN), With(x => x.ChestObject = 0) })
+        foreach (var bad in new[] { With(x => x.Id = 0), With(x => x.Epoch = -1), With(x => x.Kind = ReqKind.Open), With(x => x.Deadline = double.NaN), With(x => x.ChestObject = 0) })
             Assert.False(ChestCustodyRules.TryAsk(ChestCustodyRules.Ask(new[] { q, bad }), out _));
         Assert.False(ChestCustodyRules.TryAsk(Plus0(ChestCustodyRules.Ask(new[] { q })), out _));
         var answer = ChestCustodyRules.Answer(new[] { R(0, 3, 2, new byte[] { 1 }), null, new ChestReply { Id = 4, Kind = ReqKind.Fit, Late = true, Closed = true } });

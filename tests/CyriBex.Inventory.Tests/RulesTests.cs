@@ -87,7 +87,8 @@ public class RulesTests
     public void ChestOperationsTakeOnlyWireKindsAndBoundThePut()
     {
         Assert.True(ChestOperationRules.Kind(ReqKind.Put));
-        Assert.False(ChestOperationRules.Kind(ReqKind.Take));
+        Assert.True(ChestOperationRules.Kind(ReqKind.Take));
+        Assert.False(ChestOperationRules.Kind(ReqKind.Open));
         Assert.False(ChestOperationRules.Readable(4));
         Assert.False(ChestOperationRules.Trusted(false, 5));
         Assert.Equal(5, ChestOperationRules.PutAmount(30, 45, 50, true, true, false, false));
