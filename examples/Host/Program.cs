@@ -3,7 +3,9 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Collections.Generic;
 using System.Reflection;
+using System.Runtime.Loader;
 using BepInEx;
 using UnityEngine;
 
@@ -19,14 +21,40 @@ static class Program
         ("Raspberry", 50, 0.1f), ("AxeStone", 1, 2f), ("ShieldWood", 1, 4f), ("ArmorLeatherChest", 1, 5f), ("Backpack", 1, 4f),
     };
 
+    // The games of this process by player name, each with its command runner and its frame; a joined
+    // player's game runs in its own load context (its own game, plug-ins and settings), so the table
+    // holds framework types only.
+    static Dictionary<string, (Action<string> Run, Action Frame)> Peers =>
+        (Dictionary<string, (Action<string>, Action)>)(AppDomain.CurrentDomain.GetData("host peers")
+        ?? SetData("host peers", new Dictionary<string, (Action<string>, Action)>()));
+
+    static object SetData(string key, object value) { AppDomain.CurrentDomain.SetData(key, value); return value; }
+
+    static string Me = "";
+
     static void Main(string[] args)
     {
         var folder = args.FirstOrDefault(a => !a.StartsWith("--"));
         Paths.ConfigPath = Path.GetFullPath(folder ?? Path.Combine("BepInEx", "config"));
-        Directory.CreateDirectory(Paths.ConfigPath);
+        World("", true, args.Contains("--other-screen"));
 
+        string line;
+        while ((line = System.Console.ReadLine()) != null)
+        {
+            if (line.Trim() == "quit") break;
+            Peers[""].Run(line);
+        }
+    }
+
+    // The world and local player of one game (the first is the server), the plug-ins loaded, and
+    // the game in the table of peers.
+    static void World(string name, bool server, bool otherScreen)
+    {
+        Me = name;
+        Directory.CreateDirectory(Paths.ConfigPath);
         var world = new GameObject("_World");
         ZNet.instance = world.AddComponent<ZNet>();
+        ZNet.instance.m_isServer = server;
         ZNet.instance.m_worldUID = 1;
         ObjectDB.instance = world.AddComponent<ObjectDB>();
         new ZRoutedRpc();
@@ -34,7 +62,7 @@ static class Program
         world.AddComponent<Game>();
         world.AddComponent<MessageHud>();
         // The game's words for the messages it shows.
-        Localization.instance.SetLanguage(new System.Collections.Generic.Dictionary<string, string> { ["msg_inuse"] = "is in use by another player", ["msg_stackall"] = "Stacked items" });
+        Localization.instance.SetLanguage(new Dictionary<string, string> { ["msg_inuse"] = "is in use by another player", ["msg_stackall"] = "Stacked items" });
         new GameObject("InventoryGui").AddComponent<InventoryGui>();
         foreach (var p in Prefabs)
         {
@@ -51,6 +79,10 @@ static class Program
             prefab.SetActive(false);
             ObjectDB.instance.m_items.Add(prefab);
         }
+        // The chest pieces every game knows: the wooden chest and one of each size up to 8x8.
+        ChestPrefab("piece_chest_wood", 3, 2);
+        for (int w = 1; w <= 8; w++)
+            for (int h = 1; h <= 8; h++) ChestPrefab($"chest_{w}x{h}", w, h);
         // The core plug-in's pack: the Backpack item adds two rows while worn.
         CyriBex.Core.PackRules.Register("Backpack", 2);
         // The player prefab (the equipment preview clones it) and the local player, each with its equipment look.
@@ -62,27 +94,67 @@ static class Program
         var playerObject = new GameObject("Player");
         playerObject.AddComponent<VisEquipment>();
         Player.m_localPlayer = playerObject.AddComponent<Player>();
+        if (name != "") Player.m_localPlayer.m_playerName = name;
         Game.instance.m_playerProfile.m_playerID = Player.m_localPlayer.GetPlayerID();
 
         // --other-screen: another plug-in, loaded first, owns the inventory screen's presentation.
-        if (args.Contains("--other-screen"))
+        if (otherScreen)
         {
             new GameObject(OtherScreen.Guid).AddComponent<OtherScreen>();
             CyriBex.Core.PanelOwners.Others[CyriBex.Core.PanelSurface.Presentation] = OtherScreen.Guid;
             System.Console.WriteLine("loading Other inventory screen (owns the presentation surface)");
         }
         LoadPlugins();
-        GameObject.RunFrame(0.02f);
+        // Harmony is shared: names it looks up while this game runs are found in this game's context.
+        var context = AssemblyLoadContext.GetLoadContext(typeof(Program).Assembly);
+        Peers[name] = (line => { using (PeerContext.Enter(context)) Command(line); },
+            () => { using (PeerContext.Enter(context)) { GameObject.RunFrame(0.02f); ShowMessages(); } });
+        Frame();
+    }
 
-        string line;
-        while ((line = System.Console.ReadLine()) != null)
-        {
-            var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-            if (words.Length == 0) continue;
-            if (words[0] == "quit") break;
-            try { Run(words); ShowMessages(); }
-            catch (Exception e) { var inner = e.GetBaseException(); System.Console.WriteLine("error: " + inner.Message + " " + inner.StackTrace?.Split('\n').FirstOrDefault(l => l.Contains(".cs:"))?.Trim()); }
-        }
+    static void ChestPrefab(string name, int width, int height)
+    {
+        var prefab = new GameObject(name);
+        ZNetView.m_forceDisableInit = true;
+        prefab.AddComponent<ZNetView>();
+        ZNetView.m_forceDisableInit = false;
+        prefab.AddComponent<Piece>();
+        var chest = prefab.AddComponent<Container>();
+        (chest.m_name, chest.m_width, chest.m_height) = ("Chest", width, height);
+        prefab.SetActive(false);
+        ZNetScene.instance.m_prefabs.Add(prefab);
+        ZNetScene.instance.m_namedPrefabs[name.GetStableHashCode()] = prefab;
+    }
+
+    // A second player's game: its own load context holds this program, the game, the plug-ins and
+    // their settings (a folder of its own); it connects to the server on its first frame.
+    static void Join(string name)
+    {
+        var context = new PeerContext(name);
+        using var reflection = PeerContext.Enter(context);
+        var host = context.LoadFromAssemblyName(typeof(Program).Assembly.GetName());
+        host.GetType(nameof(Program)).GetMethod(nameof(Joined), BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { name, Paths.ConfigPath });
+    }
+
+    static void Joined(string name, string configPath)
+    {
+        Paths.ConfigPath = Path.Combine(configPath, name);
+        World(name, false, false);
+    }
+
+    // Every game runs one frame.
+    static void Frame()
+    {
+        foreach (var peer in Peers.Values.ToArray()) peer.Frame();
+    }
+
+    // One command line, for this game (or with "as NAME" for a joined player's).
+    static void Command(string line)
+    {
+        var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        if (words.Length == 0) return;
+        try { Run(words); ShowMessages(); }
+        catch (Exception e) { var inner = e.GetBaseException(); if (Environment.GetEnvironmentVariable("HOST_TRACE") != null) System.Console.WriteLine(e); System.Console.WriteLine("error: " + inner.Message + " " + inner.StackTrace?.Split('\n').FirstOrDefault(l => l.Contains(".cs:"))?.Trim()); }
     }
 
     // As BepInEx does: every class with [BepInPlugin] in the core and plug-in assemblies, each on its own
@@ -105,6 +177,20 @@ static class Program
         }
     }
 
+    // The ZDO value that names a chest for these commands on every peer.
+    static readonly int HostName = "host chest name".GetStableHashCode();
+
+    // A chest by its index here or by its name (a chest another player placed is found by its name).
+    static Container Chest(string key)
+    {
+        if (int.TryParse(key, out int index) && index >= 0 && index < Chests.Count) return Chests[index];
+        var found = Chests.Find(c => c != null && c.m_name == key)
+            ?? UnityEngine.Object.FindObjectsOfType<Container>().FirstOrDefault(c => c.m_nview != null && c.m_nview.IsValid() && c.m_nview.GetZDO().GetString(HostName) == key);
+        if (found == null) throw new ArgumentException("no chest " + key);
+        if (!Chests.Contains(found)) { found.m_name = key; Chests.Add(found); }
+        return found;
+    }
+
     // A copy of the named item prefab's item, stack of it; null when no prefab has that name.
     static ItemDrop.ItemData Copy(string name, int stack)
     {
@@ -113,11 +199,11 @@ static class Program
         return item;
     }
 
-    // What the HUD shows the player: each new message once.
+    // What the HUD shows the player: each new message once (a joined player's with the name first).
     static void ShowMessages()
     {
         foreach (var (type, text, amount) in MessageHud.instance.m_messages)
-            System.Console.WriteLine($"[{(type == MessageHud.MessageType.Center ? "center" : "top left")}] {text}" + (amount > 0 ? " x" + amount : ""));
+            System.Console.WriteLine((Me == "" ? "" : Me + ": ") + $"[{(type == MessageHud.MessageType.Center ? "center" : "top left")}] {text}" + (amount > 0 ? " x" + amount : ""));
         MessageHud.instance.m_messages.Clear();
     }
 
@@ -126,14 +212,14 @@ static class Program
         switch (w[0])
         {
             case "help":
-                System.Console.WriteLine("help | frames N | give ITEM COUNT | inv | settings | set KEY VALUE | chest | open N | stack N | tab | close | chestinv N | put N ITEM COUNT | key BINDING | move X Y X2 Y2 | drop N ITEM COUNT | drops | walk X Z | busy N | free N | click LABEL | debug [off] | quit");
-                System.Console.WriteLine("items: " + string.Join(", ", Prefabs.Select(p => p.Name)));
+                System.Console.WriteLine("help | frames N | give ITEM COUNT | inv | settings | set KEY VALUE | chest | chest place NAME W H | open CHEST | stack CHEST | tab | close | chestinv CHEST | put CHEST ITEM COUNT | put X,Y | take X,Y | stackall | key BINDING | move X Y X2 Y2 | drop CHEST ITEM COUNT | drops | walk X Z | busy CHEST | free CHEST | click LABEL | debug [off] | join NAME | as NAME COMMAND | quit");
+                System.Console.WriteLine("items: " + string.Join(", ", Prefabs.Select(p => p.Name)) + "; CHEST: a chest's index or name");
                 break;
             case "frames":
                 var wasOpen = InventoryGui.instance.m_currentContainer;
                 for (int i = 0, n = int.Parse(w[1]); i < n; i++)
                 {
-                    GameObject.RunFrame(0.02f);
+                    Frame();
                     ShowMessages();
                     var nowOpen = InventoryGui.instance.m_currentContainer;
                     if (nowOpen != wasOpen) System.Console.WriteLine($"time {Time.time:0.00}: " + (nowOpen != null ? "open: " + nowOpen.m_name : "closed: " + wasOpen.m_name));
@@ -166,35 +252,72 @@ static class Program
                 System.Console.WriteLine($"{found.Definition} = {found.GetSerializedValue()}");
                 break;
             case "chest":
-                var go = new GameObject("piece_chest_wood");
-                go.transform.position = new Vector3(2f * (Chests.Count + 1), 0f, 0f);
-                // Placed by the local player, as the game's placement does: the piece and the ZDO name its creator.
-                go.AddComponent<Piece>().m_creator = Player.m_localPlayer.GetPlayerID();
-                go.AddComponent<ZNetView>().GetZDO().Set(ZDOVars.s_creator, Player.m_localPlayer.GetPlayerID());
-                var chest = go.AddComponent<Container>();
-                chest.m_name = "Chest " + Chests.Count;
+                // "chest" places a wooden chest, "chest place NAME W H" a named one of that size.
+                bool named = w.Length > 1;
+                if (named && (w.Length != 5 || w[1] != "place" || !int.TryParse(w[3], out int cw) || !int.TryParse(w[4], out int ch) || cw < 1 || cw > 8 || ch < 1 || ch > 8))
+                { System.Console.WriteLine("error: chest place NAME W H (W and H from 1 to 8)"); break; }
+                var piece = ZNetScene.instance.GetPrefab(named ? $"chest_{w[3]}x{w[4]}" : "piece_chest_wood");
+                // Placed by the local player, as the game's placement does: the piece and its ZDO name its creator.
+                var go = UnityEngine.Object.Instantiate(piece, Player.m_localPlayer.transform.position + new Vector3(2f * (Chests.Count + 1), 0f, 0f), Quaternion.identity, null);
+                go.SetActive(true);
+                go.GetComponent<Piece>().SetCreator(Player.m_localPlayer.GetPlayerID());
+                var chest = go.GetComponent<Container>();
+                chest.m_name = named ? w[2] : "Chest " + Chests.Count;
+                go.GetComponent<ZNetView>().GetZDO().Set(HostName, chest.m_name);
                 Chests.Add(chest);
-                System.Console.WriteLine($"chest {Chests.Count - 1} at {go.transform.position.x:0} m, {chest.GetInventory().GetWidth()}x{chest.GetInventory().GetHeight()}");
+                System.Console.WriteLine($"chest {Chests.Count - 1} ({chest.m_name}) at {go.transform.position.x:0} m, {chest.GetInventory().GetWidth()}x{chest.GetInventory().GetHeight()}");
+                break;
+            case "join":
+                if (w.Length != 2 || Peers.ContainsKey(w[1])) { System.Console.WriteLine("error: join NAME (a name not yet playing)"); break; }
+                Join(w[1]);
+                Frame();
+                System.Console.WriteLine($"{w[1]} joined: {ZNet.instance.GetPeers().Count} peers here");
+                break;
+            case "as":
+                if (w.Length < 3 || !Peers.TryGetValue(w[1], out var other)) { System.Console.WriteLine("error: as NAME COMMAND (NAME joined first)"); break; }
+                other.Run(string.Join(" ", w.Skip(2)));
+                break;
+            case "put":
+            case "take":
+                if (w.Length != 2 && w[0] == "put") goto case "putitem";
+                // A move-click on a cell of the bag (put) or of the open chest (take): the stack goes to the other side.
+                var gui = InventoryGui.instance;
+                var cell = w[1].Split(',');
+                if (gui.m_currentContainer == null || cell.Length != 2 || !int.TryParse(cell[0], out int cx) || !int.TryParse(cell[1], out int cy))
+                { System.Console.WriteLine("error: " + w[0] + " X,Y needs an open chest and a cell"); break; }
+                var grid = w[0] == "put" ? gui.m_playerGrid : gui.m_containerGrid;
+                var clicked = grid.GetInventory().GetItemAt(cx, cy);
+                if (clicked == null) { System.Console.WriteLine($"error: nothing at {cx},{cy}"); break; }
+                gui.OnSelectedItem(grid, clicked, new Vector2i(cx, cy), InventoryGrid.Modifier.Move);
+                Frame();
+                System.Console.WriteLine($"{w[0]} {clicked.m_shared.m_name}: {gui.m_currentContainer?.m_name} holds {gui.m_currentContainer?.GetInventory().GetAllItems().Sum(i => i.m_stack)} items");
+                break;
+            case "stackall":
+                if (InventoryGui.instance.m_currentContainer == null) { System.Console.WriteLine("error: stackall needs an open chest"); break; }
+                InventoryGui.instance.OnStackAll();
+                Frame();
+                System.Console.WriteLine($"stacked: {InventoryGui.instance.m_currentContainer?.m_name} holds {InventoryGui.instance.m_currentContainer?.GetInventory().GetAllItems().Sum(i => i.m_stack)} items");
                 break;
             case "open":
-                var toOpen = Chests[int.Parse(w[1])];
+                var toOpen = Chest(w[1]);
                 Player.m_localPlayer.m_hovering = toOpen.gameObject;
                 toOpen.Interact(Player.m_localPlayer, false, false);
-                GameObject.RunFrame(0.02f);
+                // The owner may be another peer: its answer comes back a few frames later.
+                for (int i = 0; i < 5 && InventoryGui.instance.m_currentContainer != toOpen; i++) Frame();
                 System.Console.WriteLine(InventoryGui.instance.m_currentContainer == toOpen ? "open: " + toOpen.m_name : "not open: " + toOpen.m_name);
                 break;
             case "tab":
                 // The inventory key: the screen opens on the player's bag alone.
                 InventoryGui.instance.Show(null);
-                GameObject.RunFrame(0.02f);
+                Frame();
                 System.Console.WriteLine(InventoryGui.IsVisible() ? "inventory shown" : "inventory not shown");
                 break;
             case "stack":
                 // The player looks at chest N and holds Use: the game asks to stack the carried piles into it.
-                var toStack = Chests[int.Parse(w[1])];
+                var toStack = Chest(w[1]);
                 Player.m_localPlayer.m_hovering = toStack.gameObject;
                 toStack.Interact(Player.m_localPlayer, true, false);
-                GameObject.RunFrame(0.02f);
+                Frame();
                 System.Console.WriteLine($"asked to stack into {toStack.m_name}: it holds {toStack.GetInventory().GetAllItems().Sum(i => i.m_stack)} items");
                 break;
             case "close":
@@ -202,13 +325,13 @@ static class Program
                 System.Console.WriteLine("closed");
                 break;
             case "chestinv":
-                var shown = Chests[int.Parse(w[1])].GetInventory();
+                var shown = Chest(w[1]).GetInventory();
                 foreach (var i in shown.GetAllItems().OrderBy(i => i.m_gridPos.y).ThenBy(i => i.m_gridPos.x))
                     System.Console.WriteLine($"{i.m_gridPos} {i.m_shared.m_name} x{i.m_stack}/{i.m_shared.m_maxStackSize}");
                 System.Console.WriteLine($"{shown.GetAllItems().Count} stacks");
                 break;
-            case "put":
-                var into = Chests[int.Parse(w[1])];
+            case "putitem":
+                var into = Chest(w[1]);
                 var put = Copy(w[2], w.Length > 3 ? int.Parse(w[3]) : 1);
                 if (put == null) { System.Console.WriteLine("error: no item " + w[2]); break; }
                 System.Console.WriteLine(into.GetInventory().AddItem(put) ? $"put {put.m_stack} {w[2]} in {into.m_name}" : "chest full");
@@ -222,7 +345,7 @@ static class Program
                 break;
             case "drop":
                 // An item dropped into the world a metre from chest N, as ItemDrop.DropItem makes it.
-                var near = Chests[int.Parse(w[1])];
+                var near = Chest(w[1]);
                 var toDrop = Copy(w[2], w.Length > 3 ? int.Parse(w[3]) : 1);
                 if (toDrop == null) { System.Console.WriteLine("error: no item " + w[2]); break; }
                 var dropped = ItemDrop.DropItem(toDrop, toDrop.m_stack, near.transform.position + new Vector3(0f, 0f, 1f), Quaternion.identity);
@@ -240,20 +363,20 @@ static class Program
                     .FirstOrDefault(s => s is UnityEngine.EventSystems.ISubmitHandler && s.gameObject.activeInHierarchy && s.GetComponentsInChildren<TMPro.TMP_Text>().Any(t => t.text == label));
                 if (target == null) { System.Console.WriteLine("error: nothing shown labelled " + label); break; }
                 ((UnityEngine.EventSystems.ISubmitHandler)target).OnSubmit(null);
-                GameObject.RunFrame(0.02f);
+                Frame();
                 System.Console.WriteLine("clicked " + label);
                 break;
             case "busy":
             case "free":
                 // Another player opens chest N (it is in use) or closes it again.
-                var used = Chests[int.Parse(w[1])];
+                var used = Chest(w[1]);
                 used.SetInUse(w[0] == "busy");
                 System.Console.WriteLine(used.m_name + (used.IsInUse() ? " in use by another player" : " free"));
                 break;
             case "walk":
                 // The player walks to (X, 0, Z).
                 Player.m_localPlayer.transform.position = new Vector3(float.Parse(w[1]), 0f, float.Parse(w[2]));
-                GameObject.RunFrame(0.02f);
+                Frame();
                 System.Console.WriteLine($"at {w[1]} 0 {w[2]}");
                 break;
             case "debug":
@@ -262,7 +385,7 @@ static class Program
                 break;
             case "key":
                 System.Console.WriteLine(CyriBex.Core.Keys.Press(string.Join(" ", w.Skip(1))) ? "pressed " + string.Join(" ", w.Skip(1)) : "nothing acts on " + string.Join(" ", w.Skip(1)) + (InventoryGui.IsVisible() ? "" : " here (keys of the inventory screen act once it is shown: tab)"));
-                GameObject.RunFrame(0.02f);
+                Frame();
                 break;
             default:
                 System.Console.WriteLine("error: unknown command " + w[0] + " (help lists them)");
@@ -276,4 +399,38 @@ static class Program
 class OtherScreen : BaseUnityPlugin
 {
     public const string Guid = "host.other.inventory.screen";
+}
+
+// A joined player's game: this program's own assemblies (game, plug-ins) load anew from its
+// folder, each under a module id of its own; the framework's and Harmony (one patcher per
+// process) are shared. Harmony finds the
+// types a patch names by assembly name and keeps what it found: Enter forgets that and makes the
+// names found in this game's context while it runs.
+class PeerContext : AssemblyLoadContext
+{
+    public PeerContext(string name) : base(name) { }
+
+    public static IDisposable Enter(AssemblyLoadContext context)
+    {
+        var helper = typeof(HarmonyLib.Harmony).Assembly.GetType("MonoMod.Utils.ReflectionHelper");
+        foreach (var cache in new[] { "AssemblyCache", "AssembliesCache", "ResolveReflectionCache" })
+            (helper?.GetField(cache, BindingFlags.NonPublic | BindingFlags.Static)?.GetValue(null) as System.Collections.IDictionary)?.Clear();
+        return context.EnterContextualReflection();
+    }
+
+    protected override Assembly Load(AssemblyName name)
+    {
+        var path = Path.Combine(AppContext.BaseDirectory, name.Name + ".dll");
+        if (!File.Exists(path) || name.Name == "0Harmony") return null;
+        // Harmony knows a patch method by its module's id and token: this game's copy gets an id of its own.
+        var bytes = File.ReadAllBytes(path);
+        using (var pe = new System.Reflection.PortableExecutable.PEReader(new MemoryStream(bytes)))
+        {
+            var metadata = System.Reflection.Metadata.PEReaderExtensions.GetMetadataReader(pe);
+            var mvid = metadata.GetGuid(metadata.GetModuleDefinition().Mvid).ToByteArray();
+            var fresh = Guid.NewGuid().ToByteArray();
+            for (int at; (at = bytes.AsSpan().IndexOf(mvid)) >= 0;) fresh.CopyTo(bytes, at);
+        }
+        return LoadFromStream(new MemoryStream(bytes));
+    }
 }

@@ -66,10 +66,16 @@ public class Container : MonoBehaviour
         return true;
     }
 
+    // The owner grants a free chest the player may open, and hands the chest to the asking peer.
     public void RPC_RequestOpen(long uid, long playerID)
     {
         if (!m_nview.IsOwner()) return;
         bool granted = !IsInUse() && CheckAccess(playerID);
+        if (granted && uid != ZDOMan.GetSessionID())
+        {
+            ZDOMan.instance.ForceSendZDO(uid, m_nview.GetZDO().m_uid);
+            m_nview.GetZDO().SetOwner(uid);
+        }
         m_nview.InvokeRPC(uid, "RPC_OpenResponse", granted);
     }
 

@@ -295,6 +295,14 @@ public class InventoryGui : MonoBehaviour
         if (group != null) group.IsActive = true;
     }
 
+    // The window's stack-all button: the carried piles go to matching stacks in the chest.
+    public void OnStackAll()
+    {
+        if (m_currentContainer == null) return;
+        SetupDragItem(null, null, 1);
+        m_currentContainer.StackAll();
+    }
+
     public void OnTakeAll()
     {
         if (m_currentContainer == null) return;

@@ -39,6 +39,15 @@ public class PrivateArea : MonoBehaviour
 public class Piece : MonoBehaviour
 {
     public long m_creator;
+
+    // The creator stands in the ZDO, so every peer's copy of the piece knows it.
+    void Awake() => m_creator = GetComponent<ZNetView>()?.GetZDO()?.GetLong(ZDOVars.s_creator, 0L) ?? 0L;
+
+    public void SetCreator(long uid)
+    {
+        m_creator = uid;
+        GetComponent<ZNetView>()?.GetZDO()?.Set(ZDOVars.s_creator, uid);
+    }
     public long GetCreator() => m_creator;
     public bool IsPlacedByPlayer() => m_creator != 0L;
 }
