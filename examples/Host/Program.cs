@@ -92,6 +92,7 @@ static class Program
         playerPrefab.SetActive(false);
         Game.instance.m_playerPrefab = playerPrefab;
         var playerObject = new GameObject("Player");
+        playerObject.AddComponent<ZNetView>();
         playerObject.AddComponent<VisEquipment>();
         Player.m_localPlayer = playerObject.AddComponent<Player>();
         if (name != "") Player.m_localPlayer.m_playerName = name;
@@ -118,7 +119,9 @@ static class Program
         ZNetView.m_forceDisableInit = true;
         prefab.AddComponent<ZNetView>();
         ZNetView.m_forceDisableInit = false;
+        // A built piece, as the game's chests are: it wears and breaks.
         prefab.AddComponent<Piece>();
+        prefab.AddComponent<WearNTear>();
         var chest = prefab.AddComponent<Container>();
         (chest.m_name, chest.m_width, chest.m_height) = ("Chest", width, height);
         prefab.SetActive(false);

@@ -331,6 +331,8 @@ public class Player : Humanoid
         base.Awake();
         s_players.Add(this);
         m_visEquipment = GetComponent<VisEquipment>();
+        // The player's ZDO names the player, so other peers know whose character it is.
+        if (m_nview != null && m_nview.IsOwner()) m_nview.GetZDO().Set(ZDOVars.s_playerID, m_playerID);
     }
 
     public override bool IsPlayer() => true;

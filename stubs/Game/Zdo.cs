@@ -37,6 +37,13 @@ public class ZDO
     public void SetOwnerInternal(long uid) => m_owner = uid;
 
     public Vector3 GetPosition() => m_position;
+
+    public void SetPosition(Vector3 position)
+    {
+        if (m_position == position) return;
+        m_position = position;
+        IncreaseDataRevision();
+    }
     public int GetPrefab() => m_prefab;
 
     T Get<T>(int hash, T defaultValue) => m_values.TryGetValue(hash, out var v) && v is T t ? t : defaultValue;
@@ -108,7 +115,7 @@ public class ZDO
         if (m_prefab == 0) (m_prefab, m_position) = (prefab, position);
         if (ownerRevision > OwnerRevision) (m_owner, OwnerRevision) = (owner, ownerRevision);
         if (dataRevision <= DataRevision) return;
-        DataRevision = dataRevision;
+        (DataRevision, m_position) = (dataRevision, position);
         m_values.Clear();
         var types = new[] { typeof(int), typeof(long), typeof(float), typeof(string), typeof(byte[]) };
         for (int n = pkg.ReadInt(); n > 0; n--)
@@ -295,6 +302,12 @@ public class ZNetView : MonoBehaviour
         m_ghost = m_forceDisableInit;
         if (m_initZDO != null) m_zdo = m_initZDO;
         else if (!m_forceDisableInit) m_zdo = ZDOMan.instance?.CreateNewZDO(transform.position, name.Replace("(Clone)", "").GetStableHashCode());
+    }
+
+    // The owner keeps its ZDO at the object's place, as the game's transform sync does.
+    void LateUpdate()
+    {
+        if (m_zdo != null && m_zdo.IsOwner()) m_zdo.SetPosition(transform.position);
     }
 
     // The ZDO stays with ZDOMan; this view just lets go of it.
