@@ -307,6 +307,7 @@ static class Program
                 toOpen.Interact(Player.m_localPlayer, false, false);
                 // The owner may be another peer: its answer comes back a few frames later.
                 for (int i = 0; i < 5 && InventoryGui.instance.m_currentContainer != toOpen; i++) Frame();
+                Frame();
                 System.Console.WriteLine(InventoryGui.instance.m_currentContainer == toOpen ? "open: " + toOpen.m_name : "not open: " + toOpen.m_name);
                 break;
             case "tab":

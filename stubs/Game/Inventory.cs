@@ -65,7 +65,15 @@ public class Inventory
     }
 
     // Puts item into a given cell: onto a matching stack there, or into the cell when free.
-    public bool AddItem(ItemDrop.ItemData item, Vector2i pos) => AddItem(item, item.m_stack, pos.x, pos.y);
+    // The item itself goes to an empty cell at pos; onto a matching stack there, its units move.
+    public bool AddItem(ItemDrop.ItemData item, Vector2i pos)
+    {
+        if (GetItemAt(pos.x, pos.y) != null || !Inside(pos.x, pos.y)) return AddItem(item, item.m_stack, pos.x, pos.y);
+        item.m_gridPos = pos;
+        m_inventory.Add(item);
+        Changed();
+        return true;
+    }
 
     // A new item made from the named prefab, put at position or, when that is taken, anywhere; when
     // it does not fit it is dropped at the local player's feet if dropIfFullInv, else lost.
@@ -96,20 +104,26 @@ public class Inventory
     }
 
     // Puts amount of item into cell (x, y); with changed false the change is not announced.
+    // Moves up to amount of item's stack to cell (x, y): a new stack in an empty cell, or onto a
+    // matching stack as far as it has room. The units moved leave item's own stack; true when all
+    // of amount moved.
     public bool AddItem(ItemDrop.ItemData item, int amount, int x, int y, bool changed = true)
     {
+        amount = Math.Min(amount, item.m_stack);
         var there = GetItemAt(x, y);
+        int moved;
         if (there == null)
         {
             if (!Inside(x, y)) return false;
             var part = item.Clone();
-            part.m_stack = Math.Min(amount, item.m_shared.m_maxStackSize); part.m_gridPos = new Vector2i(x, y);
+            part.m_stack = moved = Math.Min(amount, item.m_shared.m_maxStackSize); part.m_gridPos = new Vector2i(x, y);
             m_inventory.Add(part);
         }
-        else if (!Same(there, item) || there.m_stack + amount > there.m_shared.m_maxStackSize) return false;
-        else there.m_stack += amount;
+        else if (!Same(there, item)) return false;
+        else there.m_stack += moved = Math.Max(0, Math.Min(amount, there.m_shared.m_maxStackSize - there.m_stack));
+        item.m_stack -= moved;
         if (changed) Changed();
-        return true;
+        return moved == amount;
     }
 
     // Room for stack of item (all of it when stack is -1): free space on matching stacks and in

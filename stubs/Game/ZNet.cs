@@ -19,8 +19,10 @@ public class ZNet : MonoBehaviour
         new ZDOMan(System.Random.Shared.NextInt64(1, long.MaxValue));
     }
 
-    // The world's time: the seconds the game has run.
-    public double GetTimeSeconds() => Time.timeAsDouble;
+    // The world's time: the seconds the server's game has run (a client keeps the offset to the
+    // time the server last sent).
+    double m_netTimeOffset;
+    public double GetTimeSeconds() => Time.timeAsDouble + m_netTimeOffset;
     public bool IsSaving() => m_saving;
     public bool InPasswordDialog() => m_passwordDialog;
     public bool InConnectingScreen() => m_connectingScreen;
@@ -41,6 +43,7 @@ public class ZNet : MonoBehaviour
         peer.m_rpc.Register<ZPackage>("RoutedRPC", (rpc, pkg) => ZRoutedRpc.instance?.RPC_RoutedRPC(rpc, pkg));
         peer.m_rpc.Register<ZPackage>("ZDOData", (rpc, pkg) => ZDOMan.instance?.RPC_ZDOData(rpc, pkg));
         peer.m_rpc.Register<ZPackage>("DestroyZDO", (rpc, pkg) => ZDOMan.instance?.RPC_DestroyZDO(rpc, pkg));
+        peer.m_rpc.Register<double>("NetTime", (rpc, time) => { if (!m_isServer) m_netTimeOffset = time - Time.timeAsDouble; });
         peer.m_rpc.Register<string, ZDOID, ZPackage>("PeerInfo", (rpc, name, character, at) =>
             (peer.m_playerName, peer.m_characterID, peer.m_refPos) = (name, character, new Vector3(at.ReadSingle(), at.ReadSingle(), at.ReadSingle())));
         ZDOMan.instance?.AddPeer(peer);
@@ -52,7 +55,8 @@ public class ZNet : MonoBehaviour
 
     // Each frame: the first time, a server listens on the wire and a client connects to it; then
     // the packets come in (a server takes a packet from an unknown game as a new peer), this
-    // player's name and place go to the peers when they changed, and the ZDOs go out.
+    // player's name and place go to the peers when they changed, the server's time to its peers,
+    // and the ZDOs go out.
     void Update()
     {
         long self = ZDOMan.GetSessionID();
@@ -78,6 +82,7 @@ public class ZNet : MonoBehaviour
             pkg.Write(at.x); pkg.Write(at.y); pkg.Write(at.z);
             foreach (var peer in m_peers) peer.m_rpc.Invoke("PeerInfo", player != null ? player.GetPlayerName() : "", LocalPlayerCharacterID, pkg);
         }
+        if (m_isServer) foreach (var peer in m_peers) peer.m_rpc.Invoke("NetTime", GetTimeSeconds());
         ZDOMan.instance?.Update(Time.deltaTime);
     }
 
