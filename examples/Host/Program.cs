@@ -186,8 +186,9 @@ static class Program
     // A chest by its index here or by its name (a chest another player placed is found by its name).
     static Container Chest(string key)
     {
+        Chests.RemoveAll(c => !c);
         if (int.TryParse(key, out int index) && index >= 0 && index < Chests.Count) return Chests[index];
-        var found = Chests.Find(c => c != null && c.m_name == key)
+        var found = Chests.Find(c => c.m_name == key)
             ?? UnityEngine.Object.FindObjectsOfType<Container>().FirstOrDefault(c => c.m_nview != null && c.m_nview.IsValid() && c.m_nview.GetZDO().GetString(HostName) == key);
         if (found == null) throw new ArgumentException("no chest " + key);
         if (!Chests.Contains(found)) { found.m_name = key; Chests.Add(found); }
@@ -215,7 +216,7 @@ static class Program
         switch (w[0])
         {
             case "help":
-                System.Console.WriteLine("help | frames N | give ITEM COUNT | inv | settings | set KEY VALUE | chest | chest place NAME W H | open CHEST | stack CHEST | tab | close | chestinv CHEST | put CHEST ITEM COUNT | put X,Y | take X,Y | stackall | key BINDING | move X Y X2 Y2 | drop CHEST ITEM COUNT | drops | walk X Z | busy CHEST | free CHEST | click LABEL | debug [off] | join NAME | as NAME COMMAND | quit");
+                System.Console.WriteLine("help | frames N | give ITEM COUNT | inv | settings | set KEY VALUE | chest | chest place NAME W H | open CHEST | stack CHEST | tab | close | chestinv CHEST | put CHEST ITEM COUNT | put X,Y | take X,Y | stackall | break CHEST | key BINDING | move X Y X2 Y2 | drop CHEST ITEM COUNT | drops | walk X Z | busy CHEST | free CHEST | click LABEL | debug [off] | join NAME | as NAME COMMAND | quit");
                 System.Console.WriteLine("items: " + string.Join(", ", Prefabs.Select(p => p.Name)) + "; CHEST: a chest's index or name");
                 break;
             case "frames":
@@ -369,6 +370,14 @@ static class Program
                 ((UnityEngine.EventSystems.ISubmitHandler)target).OnSubmit(null);
                 Frame();
                 System.Console.WriteLine("clicked " + label);
+                break;
+            case "break":
+                // The chest breaks, as a piece does when its holder's copy is worn down: it spills its items.
+                var broken = Chest(w[1]);
+                if (!broken.m_nview.IsOwner()) { System.Console.WriteLine("error: " + broken.m_name + " is held by another peer; break it there"); break; }
+                broken.GetComponent<WearNTear>().Destroy();
+                Frame();
+                System.Console.WriteLine("broke " + w[1]);
                 break;
             case "busy":
             case "free":

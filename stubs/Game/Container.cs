@@ -32,6 +32,8 @@ public class Container : MonoBehaviour
         m_inventory = new Inventory(m_name, null, m_width, m_height);
         m_inventory.m_onChanged = OnContainerChanged;
         if (m_nview == null || !m_nview.IsValid()) return;
+        var wear = GetComponent<WearNTear>();
+        if (wear != null) wear.m_onDestroyed += OnDestroyed;
         m_nview.Register<long>("RPC_RequestStack", RPC_RequestStack);
         m_nview.Register<bool>("RPC_StackResponse", RPC_StackResponse);
         m_nview.Register<long>("RPC_RequestOpen", RPC_RequestOpen);

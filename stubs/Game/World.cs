@@ -3,6 +3,7 @@
 // session (Game with the player profile and stats), the input reader ZInput, the open-window
 // checks (Menu, TextInput, Chat, Minimap, Hud, StoreGui, FejdStartup), the save counter
 // SaveSystem, the add-on list DLCMan and Utils.
+using System;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -52,7 +53,18 @@ public class Piece : MonoBehaviour
     public bool IsPlacedByPlayer() => m_creator != 0L;
 }
 
-public class WearNTear : MonoBehaviour { }
+// A built piece's wear: when it breaks, what it holds is told (a chest spills) and the piece goes,
+// its ZDO with it.
+public class WearNTear : MonoBehaviour
+{
+    public Action m_onDestroyed;
+
+    public void Destroy()
+    {
+        m_onDestroyed?.Invoke();
+        ZNetScene.instance.Destroy(gameObject);
+    }
+}
 public class Ship : MonoBehaviour { }
 
 // A door opens and shuts on use; a locked one needs its key item.

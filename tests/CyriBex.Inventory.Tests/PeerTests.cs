@@ -47,4 +47,12 @@ public class PeerTests
         var output = Host([.. BobPutsWood[..4], BobPutsWood[6], "as bob walk 200 0", "frames 10", "as bob give Stone 9", "as bob move 0 0 0 1", "as bob put 0,1", "frames 300", "as bob inv", "chestinv box"]);
         Assert.Contains("(0, 0) Stone x9/100 weight 9\ntotal weight 9\n0 stacks\n", output);
     }
+
+    [Fact]
+    public void ABrokenSharedChestSpillsWhatWasPutOnceAndIsGoneForEveryPlayer()
+    {
+        var output = Host([.. BobPutsWood, "break box", "drops", "frames 300", "as bob inv", "as bob chestinv box"]);
+        Assert.Contains("broke box\nWood x30 at 2 0 0\n1 drops\n", output);
+        Assert.Contains("total weight 0\nerror: no chest box", output);
+    }
 }
