@@ -55,4 +55,14 @@ public class PeerTests
         Assert.Contains("broke box\nWood x30 at 2 0 0\n1 drops\n", output);
         Assert.Contains("total weight 0\nerror: no chest box", output);
     }
+
+    [Fact]
+    public void AChestAJoinedPlayerPlacesIsHandedToTheServerAndTakesBothPlayersPuts()
+    {
+        var output = Host("join bob", "frames 50", "as bob chest place crate 3 2", "frames 150",
+            "give Stone 10", "move 0 0 0 1", "open crate", "put 0,1", "frames 20",
+            "as bob give Wood 5", "as bob move 0 0 0 1", "as bob open crate", "as bob put 0,1", "frames 20", "chestinv crate");
+        Assert.Contains("sequencing started", output);
+        Assert.Contains("(0, 0) Stone x10/100\n(1, 0) Wood x5/100\n2 stacks\n", output);
+    }
 }
