@@ -216,7 +216,7 @@ static class Program
         switch (w[0])
         {
             case "help":
-                System.Console.WriteLine("help | frames N | give ITEM COUNT | inv | settings | set KEY VALUE | chest | chest place NAME W H | open CHEST | stack CHEST | tab | close | chestinv CHEST | put CHEST ITEM COUNT | put X,Y | take X,Y | stackall | break CHEST | key BINDING | move X Y X2 Y2 | drop CHEST ITEM COUNT | drops | walk X Z | busy CHEST | free CHEST | click LABEL | debug [off] | join NAME | as NAME COMMAND | quit");
+                System.Console.WriteLine("help | frames N | give ITEM COUNT | inv | settings | set KEY VALUE | chest | chest place NAME W H | open CHEST | stack CHEST | tab | close | chestinv CHEST | put CHEST ITEM COUNT | put X,Y | take X,Y | stackall | break CHEST | key BINDING | move X Y X2 Y2 | drop CHEST ITEM COUNT | drops | walk X Z | busy CHEST | free CHEST | click LABEL | debug [off] | join NAME | as NAME COMMAND | leave | quit");
                 System.Console.WriteLine("items: " + string.Join(", ", Prefabs.Select(p => p.Name)) + "; CHEST: a chest's index or name");
                 break;
             case "frames":
@@ -370,6 +370,15 @@ static class Program
                 ((UnityEngine.EventSystems.ISubmitHandler)target).OnSubmit(null);
                 Frame();
                 System.Console.WriteLine("clicked " + label);
+                break;
+            case "leave":
+                // A joined player quits: their game shuts down and stops; the server sees the peer gone.
+                if (Me == "") { System.Console.WriteLine("error: the server stays; a joined player leaves (as NAME leave)"); break; }
+                ZNet.instance.Shutdown();
+                UnityEngine.Object.Destroy(ZNet.instance.gameObject);
+                Peers.Remove(Me);
+                Frame();
+                System.Console.WriteLine(Me + " left");
                 break;
             case "break":
                 // The chest breaks, as a piece does when its holder's copy is worn down: it spills its items.

@@ -25,6 +25,7 @@ public static class Wire
 
     public static void Open(long uid) => Boxes.TryAdd(uid, new Queue<(long, byte[])>());
     public static void Close(long uid) => Boxes.Remove(uid);
+    public static bool IsOpen(long uid) => Boxes.ContainsKey(uid);
 
     // A packet to a game that is gone is lost, as on a real wire.
     public static void Send(long to, long from, byte[] data)

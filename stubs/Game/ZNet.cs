@@ -1,6 +1,7 @@
 // Stands in for the game's network host: ZNet with the world's id, this peer's ZDOMan, the
 // connected peers, the clock and the world's simulation distance.
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 public class ZNet : MonoBehaviour
@@ -50,7 +51,7 @@ public class ZNet : MonoBehaviour
         m_sentRefPos = null;
     }
 
-    bool m_online;
+    long m_online;
     Vector3? m_sentRefPos;
 
     // Each frame: the first time, a server listens on the wire and a client connects to it; then
@@ -60,13 +61,14 @@ public class ZNet : MonoBehaviour
     void Update()
     {
         long self = ZDOMan.GetSessionID();
-        if (!m_online)
+        if (m_online == 0L)
         {
-            m_online = true;
+            m_online = self;
             Wire.Open(self);
             if (m_isServer) Wire.Server = self;
             else if (Wire.Server != 0L) OnNewConnection(new ZNetPeer(Wire.Server));
         }
+        foreach (var gone in m_peers.Where(p => !Wire.IsOpen(p.m_uid)).ToArray()) Disconnect(gone);
         while (Wire.Receive(self, out long from, out byte[] data))
         {
             var peer = GetPeer(from);
@@ -102,9 +104,17 @@ public class ZNet : MonoBehaviour
     // Leaving the world takes the network down: no ZDOMan any more.
     public void Shutdown() => ZDOMan.instance = null;
 
+    // A peer that left: its connection closes and nothing more is sent to it.
+    public void Disconnect(ZNetPeer peer)
+    {
+        m_peers.Remove(peer);
+        peer.m_rpc.m_connected = false;
+        ZDOMan.instance?.m_peers.RemoveAll(p => p.m_peer == peer);
+    }
+
     public void OnDestroy()
     {
-        Wire.Close(ZDOMan.GetSessionID());
+        Wire.Close(m_online);
         if (instance == this) instance = null;
     }
 }
