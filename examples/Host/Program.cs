@@ -157,7 +157,7 @@ static class Program
         var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         if (words.Length == 0) return;
         try { Run(words); ShowMessages(); }
-        catch (Exception e) { var inner = e.GetBaseException(); if (Environment.GetEnvironmentVariable("HOST_TRACE") != null) System.Console.WriteLine(e); System.Console.WriteLine("error: " + inner.Message + " " + inner.StackTrace?.Split('\n').FirstOrDefault(l => l.Contains(".cs:"))?.Trim()); }
+        catch (Exception e) { var inner = e.GetBaseException(); System.Console.WriteLine("error: " + inner.Message + " " + inner.StackTrace?.Split('\n').FirstOrDefault(l => l.Contains(".cs:"))?.Trim()); }
     }
 
     // As BepInEx does: every class with [BepInPlugin] in the core and plug-in assemblies, each on its own
