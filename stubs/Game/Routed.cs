@@ -1,6 +1,6 @@
 // Stands in for the game's routed network: ZRoutedRpc (calls by method name to a peer or to
-// everybody, delivered here in-process to the handlers registered on this machine), the peer
-// ZNetPeer and its connection ZRpc (calls handed in-process to the other end's handlers), ZNetScene (prefabs by name and the live object of a
+// everybody, passed on through the server), the peer ZNetPeer and its connection ZRpc (calls sent
+// on the Wire to the other end's handlers), ZNetScene (prefabs by name and the live object of a
 // ZDO) and the sector coordinate Vector2s.
 using System;
 using System.Collections.Generic;
@@ -129,8 +129,7 @@ public class ZRoutedRpc
         long self = ZDOMan.GetSessionID();
         if (data.m_targetPeerID != self && ZNet.instance != null && (rpc == null || m_server))
         {
-            var wire = new ZPackage();
-            data.Serialize(wire);
+            var wire = new ZPackage(pkg.GetArray());
             foreach (var peer in ZNet.instance.GetPeers())
                 if (peer.m_rpc != rpc && (!m_server || data.m_targetPeerID == Everybody || peer.m_uid == data.m_targetPeerID)) peer.m_rpc.Invoke("RoutedRPC", wire);
         }

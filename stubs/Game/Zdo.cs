@@ -89,6 +89,9 @@ public class ZDO
     public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, byte[] value) => Set(name.GetStableHashCode(), value);
 
+    // The kinds of value a ZDO holds, by the code each goes on the wire under.
+    static readonly Type[] ValueTypes = { typeof(int), typeof(long), typeof(float), typeof(string), typeof(byte[]) };
+
     // What goes on the wire after the id and owner: revisions, prefab, position and every value.
     internal byte[] Serialize()
     {
@@ -99,7 +102,7 @@ public class ZDO
         foreach (var (hash, value) in m_values)
         {
             pkg.Write(hash);
-            pkg.Write(value is int ? (byte)0 : value is long ? (byte)1 : value is float ? (byte)2 : value is string ? (byte)3 : (byte)4);
+            pkg.Write((byte)Array.IndexOf(ValueTypes, value.GetType()));
             ZRoutedRpc.Write(pkg, value);
         }
         return pkg.GetArray();
@@ -117,11 +120,10 @@ public class ZDO
         if (dataRevision <= DataRevision) return;
         (DataRevision, m_position) = (dataRevision, position);
         m_values.Clear();
-        var types = new[] { typeof(int), typeof(long), typeof(float), typeof(string), typeof(byte[]) };
         for (int n = pkg.ReadInt(); n > 0; n--)
         {
             int hash = pkg.ReadInt();
-            m_values[hash] = ZRoutedRpc.Read(pkg, types[pkg.ReadByte()]);
+            m_values[hash] = ZRoutedRpc.Read(pkg, ValueTypes[pkg.ReadByte()]);
         }
     }
 }
@@ -151,11 +153,13 @@ public class ZDOMan
     public void Update(float dt)
     {
         ReleaseZDOS(dt);
+        var destroyed = new ZPackage();
+        m_destroySendList.ForEach(destroyed.Write);
         foreach (var peer in m_peers)
         {
             var changed = m_objectsByID.Values.Where(z => !peer.m_known.TryGetValue(z.m_uid, out var k) || k != (z.OwnerRevision, z.DataRevision)).ToList();
             if (changed.Count > 0) peer.m_peer.m_rpc.Invoke("ZDOData", Records(changed, peer));
-            if (m_destroySendList.Count > 0) peer.m_peer.m_rpc.Invoke("DestroyZDO", m_destroySendList.Aggregate(new ZPackage(), (p, id) => { p.Write(id); return p; }));
+            if (m_destroySendList.Count > 0) peer.m_peer.m_rpc.Invoke("DestroyZDO", destroyed);
         }
         m_destroySendList.Clear();
     }
