@@ -28,6 +28,11 @@ static class Program
         (Dictionary<string, (Action<string>, Action)>)(AppDomain.CurrentDomain.GetData("host peers")
         ?? SetData("host peers", new Dictionary<string, (Action<string>, Action)>()));
 
+    // The characters saved by players who left, by name: a player who joins again comes back as saved.
+    static Dictionary<string, byte[]> Characters =>
+        (Dictionary<string, byte[]>)(AppDomain.CurrentDomain.GetData("host characters")
+        ?? SetData("host characters", new Dictionary<string, byte[]>()));
+
     static object SetData(string key, object value) { AppDomain.CurrentDomain.SetData(key, value); return value; }
 
     static string Me = "";
@@ -106,6 +111,13 @@ static class Program
             System.Console.WriteLine("loading Other inventory screen (owns the presentation surface)");
         }
         LoadPlugins();
+        // A player who left earlier spawns with their saved character, as the game loads the profile at spawn.
+        if (Characters.TryGetValue(name, out var saved))
+        {
+            Game.instance.m_playerProfile.m_savedData = saved;
+            Game.instance.m_playerProfile.Load();
+            Game.instance.m_playerProfile.LoadPlayerData(Player.m_localPlayer);
+        }
         // Harmony is shared: names it looks up while this game runs are found in this game's context.
         var context = AssemblyLoadContext.GetLoadContext(typeof(Program).Assembly);
         Peers[name] = (line => { using (PeerContext.Enter(context)) Command(line); },
@@ -292,8 +304,8 @@ static class Program
                 var grid = w[0] == "put" ? gui.m_playerGrid : gui.m_containerGrid;
                 var clicked = grid.GetInventory().GetItemAt(cx, cy);
                 if (clicked == null) { System.Console.WriteLine($"error: nothing at {cx},{cy}"); break; }
+                // The click is this frame's; a holder's answer comes in later frames.
                 gui.OnSelectedItem(grid, clicked, new Vector2i(cx, cy), InventoryGrid.Modifier.Move);
-                Frame();
                 System.Console.WriteLine($"{w[0]} {clicked.m_shared.m_name}: {gui.m_currentContainer?.m_name} holds {gui.m_currentContainer?.GetInventory().GetAllItems().Sum(i => i.m_stack)} items");
                 break;
             case "stackall":
@@ -374,6 +386,9 @@ static class Program
             case "leave":
                 // A joined player quits: their game shuts down and stops; the server sees the peer gone.
                 if (Me == "") { System.Console.WriteLine("error: the server stays; a joined player leaves (as NAME leave)"); break; }
+                // As the game logs out: the character is saved first.
+                Game.instance.SavePlayerProfile(true);
+                Characters[Me] = Game.instance.m_playerProfile.m_savedData;
                 ZNet.instance.Shutdown();
                 UnityEngine.Object.Destroy(ZNet.instance.gameObject);
                 Peers.Remove(Me);

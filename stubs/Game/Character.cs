@@ -489,13 +489,18 @@ public class Player : Humanoid
     {
         pkg.Write(m_playerID);
         m_inventory.Save(pkg);
+        pkg.Write(m_customData.Count);
+        foreach (var pair in m_customData) { pkg.Write(pair.Key); pkg.Write(pair.Value); }
     }
 
-    // Reads the inventory back and puts on again what was worn.
+    // Reads the player id, the inventory and the custom data back and puts on again what was worn.
     public void Load(ZPackage pkg)
     {
         m_playerID = pkg.ReadLong();
+        if (m_nview != null && m_nview.IsOwner()) m_nview.GetZDO().Set(ZDOVars.s_playerID, m_playerID);
         m_inventory.Load(pkg);
+        m_customData.Clear();
+        for (int count = pkg.ReadInt(); count > 0; count--) m_customData[pkg.ReadString()] = pkg.ReadString();
         EquipInventoryItems();
     }
 

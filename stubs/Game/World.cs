@@ -173,13 +173,26 @@ public class PlayerProfile
         if (m_playerData != null) player.Load(new ZPackage(m_playerData));
     }
 
-    // Saving writes the player data to the profile's file (kept here as bytes).
+    // Saving writes the profile's file (kept here as bytes): the player id, then the player data.
     public byte[] m_savedData;
     public bool Save()
     {
         if (m_playerData == null) return m_saved = false;
-        m_savedData = (byte[])m_playerData.Clone();
+        var file = new ZPackage();
+        file.Write(m_playerID);
+        file.Write(m_playerData);
+        m_savedData = file.GetArray();
         return m_saved = true;
+    }
+
+    // Loading reads the profile's file back.
+    public bool Load()
+    {
+        if (m_savedData == null) return false;
+        var file = new ZPackage(m_savedData);
+        m_playerID = file.ReadLong();
+        m_playerData = file.ReadByteArray();
+        return true;
     }
 
     public ZPackage LoadPlayerDataFromDisk() => m_savedData != null ? new ZPackage(m_savedData) : null;

@@ -68,13 +68,14 @@ public class ZNet : MonoBehaviour
             if (m_isServer) Wire.Server = self;
             else if (Wire.Server != 0L) OnNewConnection(new ZNetPeer(Wire.Server));
         }
-        foreach (var gone in m_peers.Where(p => !Wire.IsOpen(p.m_uid)).ToArray()) Disconnect(gone);
+        // What a peer sent before it left still arrives; then the peers gone are dropped.
         while (Wire.Receive(self, out long from, out byte[] data))
         {
             var peer = GetPeer(from);
-            if (peer == null && m_isServer) OnNewConnection(peer = new ZNetPeer(from));
+            if (peer == null && m_isServer && Wire.IsOpen(from)) OnNewConnection(peer = new ZNetPeer(from));
             peer?.m_rpc.Receive(data);
         }
+        foreach (var gone in m_peers.Where(p => !Wire.IsOpen(p.m_uid)).ToArray()) Disconnect(gone);
         var player = Player.m_localPlayer;
         var at = player != null ? player.transform.position : Vector3.zero;
         if (m_sentRefPos != at)
