@@ -228,7 +228,7 @@ static class Program
         switch (w[0])
         {
             case "help":
-                System.Console.WriteLine("help | frames N | give ITEM COUNT | inv | settings | set KEY VALUE | chest | chest place NAME W H | open CHEST | stack CHEST | tab | close | chestinv CHEST | put CHEST ITEM COUNT | put X,Y | take X,Y | stackall | break CHEST | key BINDING | move X Y X2 Y2 | drop CHEST ITEM COUNT | drops | walk X Z | busy CHEST | free CHEST | click LABEL | debug [off] | join NAME | as NAME COMMAND | leave | quit");
+                System.Console.WriteLine("help | frames N | give ITEM COUNT | inv | settings | set KEY VALUE | chest | chest place NAME W H | open CHEST | stack CHEST | tab | close | chestinv CHEST | put CHEST ITEM COUNT | put X,Y | take X,Y | drag bag|chest X,Y bag|chest X2,Y2 | stackall | break CHEST | key BINDING | move X Y X2 Y2 | drop CHEST ITEM COUNT | drops | walk X Z | busy CHEST | free CHEST | click LABEL | debug [off] | join NAME | as NAME COMMAND | leave | quit");
                 System.Console.WriteLine("items: " + string.Join(", ", Prefabs.Select(p => p.Name)) + "; CHEST: a chest's index or name");
                 break;
             case "frames":
@@ -307,6 +307,21 @@ static class Program
                 // The click is this frame's; a holder's answer comes in later frames.
                 gui.OnSelectedItem(grid, clicked, new Vector2i(cx, cy), InventoryGrid.Modifier.Move);
                 System.Console.WriteLine($"{w[0]} {clicked.m_shared.m_name}: {gui.m_currentContainer?.m_name} holds {gui.m_currentContainer?.GetInventory().GetAllItems().Sum(i => i.m_stack)} items");
+                break;
+            case "drag":
+                // A drag with a chest open: a click picks the stack up from a cell of the bag or the chest, a
+                // click on a cell of either grid puts it down.
+                var dragGui = InventoryGui.instance;
+                var grids = new Dictionary<string, InventoryGrid> { ["bag"] = dragGui.m_playerGrid, ["chest"] = dragGui.m_containerGrid };
+                var cells = new[] { w.ElementAtOrDefault(2), w.ElementAtOrDefault(4) }.Select(c => c?.Split(',')).ToArray();
+                if (dragGui.m_currentContainer == null || w.Length != 5 || !grids.ContainsKey(w[1]) || !grids.ContainsKey(w[3]) || cells.Any(c => c.Length != 2 || !c.All(n => int.TryParse(n, out _))))
+                { System.Console.WriteLine("error: drag bag|chest X,Y bag|chest X2,Y2 needs an open chest"); break; }
+                var (from, to) = (new Vector2i(int.Parse(cells[0][0]), int.Parse(cells[0][1])), new Vector2i(int.Parse(cells[1][0]), int.Parse(cells[1][1])));
+                var lifted = grids[w[1]].GetInventory().GetItemAt(from.x, from.y);
+                if (lifted == null) { System.Console.WriteLine($"error: nothing at {from.x},{from.y}"); break; }
+                dragGui.OnSelectedItem(grids[w[1]], lifted, from, InventoryGrid.Modifier.Select);
+                dragGui.OnSelectedItem(grids[w[3]], grids[w[3]].GetInventory().GetItemAt(to.x, to.y), to, InventoryGrid.Modifier.Select);
+                System.Console.WriteLine($"drag {lifted.m_shared.m_name} to {w[3]} ({to.x}, {to.y})");
                 break;
             case "stackall":
                 if (InventoryGui.instance.m_currentContainer == null) { System.Console.WriteLine("error: stackall needs an open chest"); break; }

@@ -42,6 +42,24 @@ public class PeerTests
     }
 
     [Fact]
+    public void TwoPlayersWithTheChestOpenSeeEachOthersDragsAndTakes()
+    {
+        var output = Host([.. BobPutsWood[..4], "open box", "as bob give Wood 30", "as bob move 0 0 0 1", "as bob open box",
+            "as bob drag bag 0,1 chest 3,1", "frames 10", "chestinv box", "take 3,1", "frames 10", "as bob chestinv box"]);
+        Assert.Contains("(3, 1) Wood x30/100\n1 stacks\ntake Wood", output);
+        Assert.EndsWith("0 stacks\n", output);
+    }
+
+    [Fact]
+    public void AChestWhoseHolderLeavesPassesToTheServerWithWhatItHolds()
+    {
+        var output = Host("join bob", "frames 50", "as bob chest place crate 3 2", "as bob give Wood 5", "as bob move 0 0 0 1",
+            "as bob open crate", "as bob put 0,1", "frames 2", "as bob leave", "frames 150", "chestinv crate");
+        Assert.Contains("sequencing started", output);
+        Assert.EndsWith("(0, 0) Wood x5/100\n1 stacks\n", output);
+    }
+
+    [Fact]
     public void APutFromOutOfReachIsRefusedAndItsStackComesBack()
     {
         var output = Host([.. BobPutsWood[..4], BobPutsWood[6], "as bob walk 200 0", "frames 10", "as bob give Stone 9", "as bob move 0 0 0 1", "as bob put 0,1", "frames 300", "as bob inv", "chestinv box"]);
