@@ -10,7 +10,9 @@ using UnityEngine;
 using Xunit;
 
 // The plug-in's features started as InventoryPlugin.Init starts them, on one settings page, against
-// the stand-in game; each test undoes its feature through the ledger.
+// the stand-in game; each test undoes its feature through the ledger. The game's state is static, so
+// the classes that drive it share one collection and run one at a time.
+[Collection("game")]
 public class FeatureTests
 {
     static ConfigFile _config;
