@@ -19,7 +19,31 @@ static class Program
     {
         ("Wood", 50, 2f), ("Stone", 50, 2f), ("Resin", 100, 0.3f), ("Coins", 999, 0.01f),
         ("Raspberry", 50, 0.1f), ("AxeStone", 1, 2f), ("ShieldWood", 1, 4f), ("ArmorLeatherChest", 1, 5f), ("Backpack", 1, 4f),
+        ("Mushroom", 50, 0.1f), ("MeadHealthMinor", 10, 1f), ("BeltStrength", 1, 1f), ("Wishbone", 1, 0.1f), ("TrinketBronze", 1, 0.5f), ("TrinketIron", 1, 0.5f),
     };
+
+    // What the game's items are: their type, and what a food gives or a mead or worn item runs.
+    static readonly Dictionary<string, Action<ItemDrop.ItemData.SharedData>> Kinds = new Dictionary<string, Action<ItemDrop.ItemData.SharedData>>
+    {
+        ["Raspberry"] = s => (s.m_itemType, s.m_food, s.m_foodStamina) = (ItemDrop.ItemData.ItemType.Consumable, 7f, 20f),
+        ["Mushroom"] = s => (s.m_itemType, s.m_food, s.m_foodStamina) = (ItemDrop.ItemData.ItemType.Consumable, 15f, 15f),
+        ["MeadHealthMinor"] = s => (s.m_itemType, s.m_consumeStatusEffect) = (ItemDrop.ItemData.ItemType.Consumable, Effect<StatusEffect>("Potion_health_minor", "healthpotion")),
+        ["AxeStone"] = s => s.m_itemType = ItemDrop.ItemData.ItemType.OneHandedWeapon,
+        ["ShieldWood"] = s => (s.m_itemType, s.m_blockPower) = (ItemDrop.ItemData.ItemType.Shield, 10f),
+        ["ArmorLeatherChest"] = s => (s.m_itemType, s.m_armor) = (ItemDrop.ItemData.ItemType.Chest, 2f),
+        ["Backpack"] = s => s.m_itemType = ItemDrop.ItemData.ItemType.Utility,
+        ["BeltStrength"] = s => (s.m_itemType, s.m_equipStatusEffect) = (ItemDrop.ItemData.ItemType.Utility, Effect<SE_Stats>("BeltStrength", "", e => e.m_addMaxCarryWeight = 150f)),
+        ["Wishbone"] = s => (s.m_itemType, s.m_equipStatusEffect) = (ItemDrop.ItemData.ItemType.Utility, Effect<StatusEffect>("Wishbone", "")),
+        ["TrinketBronze"] = s => (s.m_itemType, s.m_equipStatusEffect) = (ItemDrop.ItemData.ItemType.Trinket, Effect<StatusEffect>("TrinketBronze", "")),
+        ["TrinketIron"] = s => (s.m_itemType, s.m_equipStatusEffect) = (ItemDrop.ItemData.ItemType.Trinket, Effect<StatusEffect>("TrinketIron", "")),
+    };
+
+    static T Effect<T>(string name, string category, Action<T> set = null) where T : StatusEffect, new()
+    {
+        var effect = new T { name = name, m_name = name, m_category = category };
+        set?.Invoke(effect);
+        return effect;
+    }
 
     // The games of this process by player name, each with its command runner and its frame; a joined
     // player's game runs in its own load context (its own game, plug-ins and settings), so the table
@@ -81,6 +105,7 @@ static class Program
             drop.m_itemData.m_shared.m_maxStackSize = p.Stack;
             drop.m_itemData.m_shared.m_weight = p.Weight;
             drop.m_itemData.m_dropPrefab = prefab;
+            if (Kinds.TryGetValue(p.Name, out var kind)) kind(drop.m_itemData.m_shared);
             prefab.SetActive(false);
             ObjectDB.instance.m_items.Add(prefab);
         }
@@ -309,13 +334,13 @@ static class Program
                 System.Console.WriteLine($"{w[0]} {clicked.m_shared.m_name}: {gui.m_currentContainer?.m_name} holds {gui.m_currentContainer?.GetInventory().GetAllItems().Sum(i => i.m_stack)} items");
                 break;
             case "drag":
-                // A drag with a chest open: a click picks the stack up from a cell of the bag or the chest, a
-                // click on a cell of either grid puts it down.
+                // A drag in the bag, or with a chest open between the bag and the chest: a click picks the stack
+                // up from a cell of one grid, a click on a cell of either grid puts it down.
                 var dragGui = InventoryGui.instance;
                 var grids = new Dictionary<string, InventoryGrid> { ["bag"] = dragGui.m_playerGrid, ["chest"] = dragGui.m_containerGrid };
                 var cells = new[] { w.ElementAtOrDefault(2), w.ElementAtOrDefault(4) }.Select(c => c?.Split(',')).ToArray();
-                if (dragGui.m_currentContainer == null || w.Length != 5 || !grids.ContainsKey(w[1]) || !grids.ContainsKey(w[3]) || cells.Any(c => c.Length != 2 || !c.All(n => int.TryParse(n, out _))))
-                { System.Console.WriteLine("error: drag bag|chest X,Y bag|chest X2,Y2 needs an open chest"); break; }
+                if (w.Length != 5 || dragGui.m_currentContainer == null && (w[1] != "bag" || w[3] != "bag") || !grids.ContainsKey(w[1]) || !grids.ContainsKey(w[3]) || cells.Any(c => c.Length != 2 || !c.All(n => int.TryParse(n, out _))))
+                { System.Console.WriteLine("error: drag bag|chest X,Y bag|chest X2,Y2 (chest needs an open chest)"); break; }
                 var (from, to) = (new Vector2i(int.Parse(cells[0][0]), int.Parse(cells[0][1])), new Vector2i(int.Parse(cells[1][0]), int.Parse(cells[1][1])));
                 var lifted = grids[w[1]].GetInventory().GetItemAt(from.x, from.y);
                 if (lifted == null) { System.Console.WriteLine($"error: nothing at {from.x},{from.y}"); break; }
@@ -397,6 +422,49 @@ static class Program
                 ((UnityEngine.EventSystems.ISubmitHandler)target).OnSubmit(null);
                 Frame();
                 System.Console.WriteLine("clicked " + label);
+                break;
+            case "pickup":
+                // An item lying at the player's feet, picked up as the game's Use on it does.
+                var lying = Copy(w.ElementAtOrDefault(1) ?? "", w.Length > 2 && int.TryParse(w[2], out int pickCount) ? pickCount : 1);
+                if (lying == null) { System.Console.WriteLine("error: no item " + w.ElementAtOrDefault(1)); break; }
+                var lyingDrop = ItemDrop.DropItem(lying, lying.m_stack, Player.m_localPlayer.transform.position, Quaternion.identity);
+                System.Console.WriteLine(Player.m_localPlayer.Pickup(lyingDrop.gameObject) ? $"picked up {lying.m_stack} {lying.m_shared.m_name}" : "cannot pick up " + lying.m_shared.m_name);
+                break;
+            case "use":
+                // A right-click on a bag cell: the game eats, drinks, puts on or takes off the item there.
+                var useGrid = InventoryGui.instance.m_playerGrid;
+                var useCell = w.ElementAtOrDefault(1)?.Split(',');
+                if (useCell == null || useCell.Length != 2 || !int.TryParse(useCell[0], out int ux) || !int.TryParse(useCell[1], out int uy) || useGrid.GetInventory()?.GetItemAt(ux, uy) == null)
+                { System.Console.WriteLine("error: use X,Y needs an item at a bag cell (tab shows the bag)"); break; }
+                var usedItem = useGrid.GetInventory().GetItemAt(ux, uy);
+                InventoryGui.instance.OnRightClickItem(useGrid, usedItem, new Vector2i(ux, uy));
+                System.Console.WriteLine($"used {usedItem.m_shared.m_name}: " + (usedItem.m_equipped ? "worn" : useGrid.GetInventory().ContainsItem(usedItem) ? usedItem.m_stack + " left" : "none left"));
+                break;
+            case "worn":
+                // What the player wears and runs: hands, gear, foods, effects and the carry limit.
+                var me = Player.m_localPlayer;
+                foreach (var wornItem in me.GetInventory().GetAllItems().Where(i => i.m_equipped).OrderBy(i => i.m_gridPos.y).ThenBy(i => i.m_gridPos.x))
+                    System.Console.WriteLine($"worn {wornItem.m_shared.m_name} at {wornItem.m_gridPos}" + (me.m_rightItem == wornItem ? " (right hand)" : me.m_leftItem == wornItem ? " (left hand)" : ""));
+                if (me.m_hiddenRightItem != null || me.m_hiddenLeftItem != null) System.Console.WriteLine($"put away: {me.m_hiddenRightItem?.m_shared.m_name} {me.m_hiddenLeftItem?.m_shared.m_name}".TrimEnd());
+                System.Console.WriteLine("foods: " + string.Join(", ", me.GetFoods().Select(f => f.m_item.m_shared.m_name)));
+                System.Console.WriteLine("effects: " + string.Join(", ", me.GetSEMan().GetStatusEffects().Select(e => e.name)));
+                System.Console.WriteLine($"equipment weight {me.GetEquipmentWeight():0.##}, carry limit {me.GetMaxCarryWeight():0.##}, bag {me.GetInventory().GetWidth()}x{me.GetInventory().GetHeight()}");
+                break;
+            case "station":
+                // The player walks up to a workbench (on) or away from it (off).
+                if (w.Length != 2 || w[1] != "on" && w[1] != "off") { System.Console.WriteLine("error: station on|off"); break; }
+                Player.m_localPlayer.SetCraftingStation(w[1] == "on" ? new GameObject("piece_workbench").AddComponent<CraftingStation>() : null);
+                Frame();
+                System.Console.WriteLine(w[1] == "on" ? "at the workbench" : "left the workbench");
+                break;
+            case "relog":
+                // The player logs out (the character is saved) and comes back: the saved character is loaded again.
+                Game.instance.SavePlayerProfile(true);
+                Player.m_localPlayer.UnequipAllItems();
+                Game.instance.m_playerProfile.Load();
+                Game.instance.m_playerProfile.LoadPlayerData(Player.m_localPlayer);
+                Frame();
+                System.Console.WriteLine("logged in again");
                 break;
             case "leave":
                 // A joined player quits: their game shuts down and stops; the server sees the peer gone.

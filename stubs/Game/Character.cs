@@ -378,7 +378,13 @@ public class Player : Humanoid
         return item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable && (!food || CanEat(item, true));
     }
     public void TriggerEquipEffect(ItemDrop.ItemData item) => item.m_shared.m_equipEffect.Create(transform.position, transform.rotation);
-    public void SetCraftingStation(CraftingStation station) => m_currentStation = station;
+    // At a station the hands are put away; leaving it draws nothing.
+    public void SetCraftingStation(CraftingStation station)
+    {
+        if (m_currentStation == station) return;
+        if (station != null) HideHandItems();
+        m_currentStation = station;
+    }
     public CraftingStation GetCurrentCraftingStation() => m_currentStation;
 
     // The first of the recipe's resources the inventory holds enough of, with the amount it takes.

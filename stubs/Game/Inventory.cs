@@ -41,7 +41,7 @@ public class Inventory
     }
 
     // Tops up stacks of the same item and quality, then puts what is left in free cells; false when
-    // not all of it fits (what fits stays added, as in the game).
+    // not all of it fits (what fits stays added, as in the game). An item that does not stack goes in itself.
     public bool AddItem(ItemDrop.ItemData item)
     {
         int left = item.m_stack;
@@ -54,7 +54,7 @@ public class Inventory
         {
             var cell = FindEmptySlot(true);
             if (cell.x < 0) break;
-            var part = item.Clone();
+            var part = item.m_shared.m_maxStackSize > 1 ? item.Clone() : item;
             part.m_stack = Math.Min(left, item.m_shared.m_maxStackSize);
             part.m_gridPos = cell;
             m_inventory.Add(part);
