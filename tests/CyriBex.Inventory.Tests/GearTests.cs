@@ -1,0 +1,156 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using CyriBex.Inventory;
+using Xunit;
+
+// Gear the player wears, carries and eats, run through the host: auto equip, shield equip, worn
+// extras and the trinket pair, base carry and the hand sheath; then the rules they rest on.
+public class GearTests
+{
+    static string Host(params string[] lines)
+    {
+        var root = AppContext.BaseDirectory;
+        while (!Directory.Exists(Path.Combine(root, "examples", "Host"))) root = Path.GetDirectoryName(root);
+        var config = Directory.CreateTempSubdirectory().FullName;
+        try
+        {
+            var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, WorkingDirectory = config };
+            start.ArgumentList.Add(Path.Combine(root, "examples", "Host", "bin", "Debug", "net10.0", "Host.dll"));
+            start.ArgumentList.Add(config);
+            using var host = Process.Start(start);
+            host.StandardInput.Write(string.Join("\n", lines) + "\nquit\n");
+            host.StandardInput.Close();
+            var output = host.StandardOutput.ReadToEnd();
+            host.WaitForExit();
+            return output;
+        }
+        finally { Directory.Delete(config, true); }
+    }
+
+    [Fact]
+    public void PickedUpGearGoesOnOnlyWhileTheToggleIsOn()
+    {
+        Assert.Contains("worn ArmorLeatherChest", Host("pickup ArmorLeatherChest", "worn"));
+        Assert.DoesNotContain("worn ArmorLeatherChest", Host("set auto_equip false", "pickup ArmorLeatherChest", "worn"));
+    }
+
+    [Fact]
+    public void AShieldGoesOnAfterAOneHandedWeapon()
+    {
+        var output = Host("tab", "give AxeStone 1", "give ShieldWood 1", "use 0,0", "worn");
+        Assert.Contains("worn AxeStone at (0, 0) (right hand)", output);
+        Assert.Contains("worn ShieldWood at (1, 0) (left hand)", output);
+    }
+
+    [Fact]
+    public void ExtraUtilityAndSecondTrinketCountAsWornThroughSaveAndLoad()
+    {
+        var output = Host("tab", "give TrinketBronze 1", "give TrinketIron 1", "give BeltStrength 1", "give Wishbone 1",
+            "use 0,0", "use 1,0", "use 2,0", "use 3,0", "relog", "worn");
+        var after = output.Substring(output.IndexOf("logged in again", StringComparison.Ordinal));
+        foreach (var name in new[] { "TrinketBronze", "TrinketIron", "BeltStrength", "Wishbone" })
+            Assert.Contains("worn " + name, after);
+        Assert.Contains("effects: TrinketBronze, BeltStrength, Wishbone, TrinketIron", after);
+        // The belt's effect adds 150 to the carry limit; the four weigh 2.1.
+        Assert.Contains("equipment weight 2.1, carry limit 450", after);
+    }
+
+    [Fact]
+    public void CarryLimitFollowsTheSlider()
+    {
+        var output = Host("set base_carry_weight 437", "worn", "set base_carry_weight 300", "worn");
+        Assert.Contains("carry limit 450,", output);
+        Assert.Contains("carry limit 300,", output);
+    }
+
+    [Fact]
+    public void HandItemsArePutAwayAtAStationAndDrawnOnLeaving()
+    {
+        var output = Host("tab", "give AxeStone 1", "use 0,0", "station on", "worn", "station off", "worn");
+        Assert.Contains("put away: AxeStone", output);
+        Assert.Contains("(right hand)", output.Substring(output.IndexOf("left the workbench", StringComparison.Ordinal)));
+    }
+
+    [Fact]
+    public void BadGearCommandsPrintAnError()
+    {
+        var output = Host("pickup Nothing", "use 9,9", "station maybe");
+        Assert.Contains("error: no item Nothing", output);
+        Assert.Contains("error: use X,Y", output);
+        Assert.Contains("error: station on|off", output);
+    }
+
+    [Fact]
+    public void AutoEquipMapsTypesAndPacksToSlots()
+    {
+        Assert.Equal(GearSlot.Pack, AutoEquipRules.SlotFor("Chest", true));
+        Assert.Equal(GearSlot.Cape, AutoEquipRules.SlotFor("Shoulder"));
+        Assert.Equal(GearSlot.None, AutoEquipRules.SlotFor("OneHandedWeapon"));
+        Assert.False(AutoEquipRules.ShouldEquip(true, GearSlot.None, true));
+        Assert.False(AutoEquipRules.ShouldEquip(true, GearSlot.Head, false));
+    }
+
+    [Fact]
+    public void AutoFoodChoosesTheFirstNewFoodWithRoom()
+    {
+        var active = new List<string> { "Bread" };
+        var slots = new List<AutoFoodRules.Candidate>
+        {
+            new AutoFoodRules.Candidate { Name = "Bread", Stack = 2, Food = true, NativeAllowed = true },
+            new AutoFoodRules.Candidate { Name = "Honey", Stack = 0, Food = true, NativeAllowed = true },
+            new AutoFoodRules.Candidate { Name = "Jam", Stack = 1, Food = true, NativeAllowed = false },
+            new AutoFoodRules.Candidate { Name = "Jerky", Stack = 1, Food = true, NativeAllowed = true },
+        };
+        Assert.Equal(3, AutoFoodRules.Choose(active, slots));
+        Assert.Equal(-1, AutoFoodRules.Choose(new List<string> { "A", "B", "C" }, slots));
+        Assert.False(AutoFoodRules.CanRun(true, false, true, false));
+    }
+
+    [Fact]
+    public void QuickConsumeEatsOnlyWithRoomAndDrinksTheFirstReadyMead()
+    {
+        var eaten = new List<ConsumeRules.Eaten> { new() { Name = "A" }, new() { Name = "B", Again = true }, new() { Name = "C" } };
+        Assert.False(ConsumeRules.EatNow(eaten, "D", true, 1, true));
+        Assert.True(ConsumeRules.EatNow(eaten, "B", true, 1, true));
+        Assert.False(ConsumeRules.EatNow(null, "D", true, 1, false));
+        Assert.Equal(2, ConsumeRules.NextMead(new List<ConsumeRules.Mead>
+        {
+            new() { Stack = 1, LevelAllowed = true, Running = true },
+            new() { Stack = 0, LevelAllowed = true },
+            new() { Stack = 1, LevelAllowed = true },
+        }));
+    }
+
+    [Fact]
+    public void ShieldChoicePrefersLastThenHotbarThenBlockAndSkipsBroken()
+    {
+        Assert.Equal(1, ShieldEquipRules.Choose(new[] { new ShieldEquipRules.Option(1, 50, false, false), new ShieldEquipRules.Option(0, 5, false, true) }));
+        Assert.Equal(1, ShieldEquipRules.Choose(new[] { new ShieldEquipRules.Option(5, 50, false, false), new ShieldEquipRules.Option(2, 5, false, false) }));
+        Assert.Equal(0, ShieldEquipRules.Choose(new[] { new ShieldEquipRules.Option(0, 20, false, false), new ShieldEquipRules.Option(0, 20, false, false) }));
+        Assert.Equal(-1, ShieldEquipRules.Choose(new[] { new ShieldEquipRules.Option(1, 50, true, true) }));
+        Assert.False(ShieldEquipRules.Offer(true, true, true, false, false, ShieldEquipRules.Refuse(true, true), false));
+    }
+
+    [Fact]
+    public void TrinketPairDecidesKeepSwapRefuseAndFill()
+    {
+        Assert.Equal("swap", TrinketPairRules.Decide(true, true, false, true, false, TrinketPairRules.Second, false));
+        Assert.Equal("keep", TrinketPairRules.Decide(true, false, false, true, false, null, false));
+        Assert.Equal("refuse", TrinketPairRules.Decide(true, false, true, false, false, null, false));
+        Assert.Equal("second", TrinketPairRules.Decide(false, false, false, false, false, null, true));
+        Assert.Equal("replace-first", TrinketPairRules.Decide(true, true, false, false, false, null, false));
+        Assert.Equal(TrinketPairRules.Second, TrinketPairRules.LoadSlot(TrinketPairRules.Second, false));
+    }
+
+    [Fact]
+    public void BaseCarryRoundsClampsAndKeepsTheOwnBaseAtNative()
+    {
+        Assert.Equal(450f, BaseCarryRules.Limit(437f, 300f));
+        Assert.Equal(1000f, BaseCarryRules.Limit(1180f, 300f));
+        Assert.Equal(100f, BaseCarryRules.Limit(125f, 300f));
+        Assert.Equal(320f, BaseCarryRules.Limit(300f, 320f));
+        Assert.Equal(320f, BaseCarryRules.Limit(float.NaN, 320f));
+    }
+}
