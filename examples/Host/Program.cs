@@ -90,8 +90,12 @@ static class Program
         world.AddComponent<ZNetScene>();
         world.AddComponent<Game>();
         world.AddComponent<MessageHud>();
+        // The HUD's crosshair names what the player looks at.
+        var hud = new GameObject("Hud").AddComponent<Hud>();
+        hud.m_hoverName = new GameObject("HoverName").AddComponent<TMPro.TextMeshProUGUI>();
+        hud.m_hoverName.transform.SetParent(hud.transform, false);
         // The game's words for the messages it shows.
-        Localization.instance.SetLanguage(new Dictionary<string, string> { ["msg_inuse"] = "is in use by another player", ["msg_stackall"] = "Stacked items" });
+        Localization.instance.SetLanguage(new Dictionary<string, string> { ["msg_inuse"] = "is in use by another player", ["msg_stackall"] = "Stacked items", ["KEY_Use"] = "E", ["piece_container_open"] = "Open" });
         new GameObject("InventoryGui").AddComponent<InventoryGui>();
         foreach (var p in Prefabs)
         {
@@ -253,7 +257,7 @@ static class Program
         switch (w[0])
         {
             case "help":
-                System.Console.WriteLine("help | frames N | give ITEM COUNT | inv | settings | set KEY VALUE | chest | chest place NAME W H | open CHEST | stack CHEST | tab | close | chestinv CHEST | put CHEST ITEM COUNT | put X,Y | take X,Y | drag bag|chest X,Y bag|chest X2,Y2 | stackall | break CHEST | key BINDING | move X Y X2 Y2 | drop CHEST ITEM COUNT | drops | walk X Z | busy CHEST | free CHEST | click LABEL | debug [off] | join NAME | as NAME COMMAND | leave | quit");
+                System.Console.WriteLine("help | frames N | give ITEM COUNT | inv | settings | set KEY VALUE | chest | chest place NAME W H | open CHEST | stack CHEST | tab | close | chestinv CHEST | put CHEST ITEM COUNT | put X,Y | take X,Y | drag bag|chest X,Y bag|chest X2,Y2 | look [CHEST] | stackall | break CHEST | key BINDING | move X Y X2 Y2 | drop CHEST ITEM COUNT | drops | walk X Z | busy CHEST | free CHEST | click LABEL | debug [off] | join NAME | as NAME COMMAND | leave | quit");
                 System.Console.WriteLine("items: " + string.Join(", ", Prefabs.Select(p => p.Name)) + "; CHEST: a chest's index or name");
                 break;
             case "frames":
@@ -332,6 +336,13 @@ static class Program
                 // The click is this frame's; a holder's answer comes in later frames.
                 gui.OnSelectedItem(grid, clicked, new Vector2i(cx, cy), InventoryGrid.Modifier.Move);
                 System.Console.WriteLine($"{w[0]} {clicked.m_shared.m_name}: {gui.m_currentContainer?.m_name} holds {gui.m_currentContainer?.GetInventory().GetAllItems().Sum(i => i.m_stack)} items");
+                break;
+            case "look":
+                // The player looks at a chest (or, with no chest, away): the HUD shows what the crosshair is on.
+                Player.m_localPlayer.m_hovering = w.Length > 1 ? Chest(w[1]).gameObject : null;
+                Frame();
+                foreach (var text in UnityEngine.Object.FindObjectsOfType<TMPro.TMP_Text>().Where(t => t.enabled && t.gameObject.activeInHierarchy && !string.IsNullOrEmpty(t.text) && !t.transform.IsChildOf(InventoryGui.instance.transform)))
+                    System.Console.WriteLine(System.Text.RegularExpressions.Regex.Replace(text.text, "<[^>]*>", " ").Replace("  ", " ").Trim());
                 break;
             case "drag":
                 // A drag in the bag, or with a chest open between the bag and the chest: a click picks the stack

@@ -39,7 +39,7 @@ namespace CyriBex.Core
         public static float For(Player player) => player == null ? 0f : player.GetMaxCarryWeight() + StatSources.Total(Stat.CarryWeight, player);
     }
 
-    // The one object the core's screen pieces hang under.
+    // The one object the core's screen pieces hang under: a rect the size of the screen.
     public static class Root
     {
         static UnityEngine.GameObject _root;
@@ -50,7 +50,8 @@ namespace CyriBex.Core
             {
                 if (_root == null)
                 {
-                    _root = new UnityEngine.GameObject("CyriBex");
+                    _root = new UnityEngine.GameObject("CyriBex", typeof(UnityEngine.RectTransform));
+                    ((UnityEngine.RectTransform)_root.transform).sizeDelta = new UnityEngine.Vector2(UnityEngine.Screen.width, UnityEngine.Screen.height);
                     UnityEngine.Object.DontDestroyOnLoad(_root);
                 }
                 return _root.transform;

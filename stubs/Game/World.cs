@@ -249,6 +249,7 @@ public class Hud : MonoBehaviour
     public GameObject m_rootObject;
     public TMPro.TMP_Text m_hoverName;
     void Awake() => instance = this;
+    void Update() => UpdateCrosshair(Player.m_localPlayer, 0f);
 
     // The crosshair's hover text names what the player looks at.
     public void UpdateCrosshair(Player player, float bowDrawPercentage)

@@ -43,9 +43,17 @@ namespace UnityEngine
             return copy;
         }
 
+        // As Unity copies an object: the fields it saves (public, writable, not dictionaries, sets or
+        // delegates) are copied; every other field starts as in a new object.
         internal Object Clone()
         {
             var copy = (Object)MemberwiseClone();
+            var fresh = Activator.CreateInstance(GetType(), true);
+            for (var type = GetType(); type != null; type = type.BaseType)
+                foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    if (!field.IsPublic || field.IsInitOnly || typeof(Delegate).IsAssignableFrom(field.FieldType)
+                        || field.FieldType.IsGenericType && field.FieldType.GetGenericTypeDefinition() != typeof(List<>))
+                        field.SetValue(copy, field.GetValue(fresh));
             copy._id = ++_lastId;
             return copy;
         }
