@@ -257,7 +257,7 @@ static class Program
         switch (w[0])
         {
             case "help":
-                System.Console.WriteLine("help | frames N | give ITEM COUNT | inv | settings | set KEY VALUE | chest | chest place NAME W H | open CHEST | stack CHEST | tab | close | chestinv CHEST | put CHEST ITEM COUNT | put X,Y | take X,Y | drag bag|chest X,Y bag|chest X2,Y2 | look [CHEST] | stackall | break CHEST | key BINDING | move X Y X2 Y2 | drop CHEST ITEM COUNT | drops | walk X Z | busy CHEST | free CHEST | click LABEL | pickup ITEM [COUNT] | use X,Y | worn | station on|off | relog | debug [off] | join NAME | as NAME COMMAND | leave | quit");
+                System.Console.WriteLine("help | frames N | give ITEM COUNT | inv | settings | set KEY VALUE | chest | chest place NAME W H | open CHEST | stack CHEST | tab | close | chestinv CHEST | put CHEST ITEM COUNT | put X,Y | take X,Y | drag bag|chest X,Y bag|chest X2,Y2 | look [CHEST] | stackall | break CHEST | key BINDING | move X Y X2 Y2 | drop CHEST ITEM COUNT | drops | walk X Z | busy CHEST | free CHEST | click LABEL | type FIELD TEXT | pickup ITEM [COUNT] | use X,Y | worn | station on|off | relog | debug [off] | join NAME | as NAME COMMAND | leave | quit");
                 System.Console.WriteLine("items: " + string.Join(", ", Prefabs.Select(p => p.Name)) + "; CHEST: a chest's index or name");
                 break;
             case "frames":
@@ -342,7 +342,8 @@ static class Program
                 Player.m_localPlayer.m_hovering = w.Length > 1 ? Chest(w[1]).gameObject : null;
                 Frame();
                 foreach (var text in UnityEngine.Object.FindObjectsOfType<TMPro.TMP_Text>().Where(t => t.enabled && t.gameObject.activeInHierarchy && !string.IsNullOrEmpty(t.text) && !t.transform.IsChildOf(InventoryGui.instance.transform)))
-                    System.Console.WriteLine(System.Text.RegularExpressions.Regex.Replace(text.text, "<[^>]*>", " ").Replace("  ", " ").Trim());
+                    foreach (var line in System.Text.RegularExpressions.Regex.Replace(text.text, "<[^>]*>", " ").Split('\n'))
+                        System.Console.WriteLine(System.Text.RegularExpressions.Regex.Replace(line, " +", " ").Trim());
                 break;
             case "drag":
                 // A drag in the bag, or with a chest open between the bag and the chest: a click picks the stack
@@ -389,8 +390,9 @@ static class Program
                 System.Console.WriteLine($"asked to stack into {toStack.m_name}: it holds {toStack.GetInventory().GetAllItems().Sum(i => i.m_stack)} items");
                 break;
             case "close":
+                var closing = InventoryGui.instance.m_currentContainer;
                 InventoryGui.instance.Hide();
-                System.Console.WriteLine("closed");
+                System.Console.WriteLine("closed" + (closing != null ? " " + closing.m_name : ""));
                 break;
             case "chestinv":
                 var shown = Chest(w[1]).GetInventory();
@@ -425,14 +427,24 @@ static class Program
                 System.Console.WriteLine(ItemDrop.s_instances.Count(d => d.m_nview != null && d.m_nview.IsValid()) + " drops");
                 break;
             case "click":
-                // A click on a button or switch of the shown screens, found by its label.
+                // A click on a button or switch of the shown screens, found by its label (an icon by the name it shows on hover).
                 var label = string.Join(" ", w.Skip(1));
                 var target = UnityEngine.Object.FindObjectsOfType<UnityEngine.UI.Selectable>()
-                    .FirstOrDefault(s => s is UnityEngine.EventSystems.ISubmitHandler && s.gameObject.activeInHierarchy && s.GetComponentsInChildren<TMPro.TMP_Text>().Any(t => t.text == label));
+                    .FirstOrDefault(s => s is UnityEngine.EventSystems.ISubmitHandler && s.gameObject.activeInHierarchy && s.interactable
+                        && (s.GetComponentsInChildren<TMPro.TMP_Text>().Any(t => t.text == label) || s is CyriBex.UI.KitButton icon && icon.HoverName == label));
                 if (target == null) { System.Console.WriteLine("error: nothing shown labelled " + label); break; }
                 ((UnityEngine.EventSystems.ISubmitHandler)target).OnSubmit(null);
                 Frame();
                 System.Console.WriteLine("clicked " + label);
+                break;
+            case "type":
+                // Typing into a shown text field, found by the hint it shows while empty, and pressing Enter.
+                var field = UnityEngine.Object.FindObjectsOfType<CyriBex.UI.KitTextField>().FirstOrDefault(f => f.gameObject.activeInHierarchy && w.Length > 2 && f.Placeholder == w[1]);
+                if (field == null) { System.Console.WriteLine("error: type FIELD TEXT needs a shown text field with that hint"); break; }
+                field.Type(string.Join(" ", w.Skip(2)));
+                field.OnSubmit(null);
+                Frame();
+                System.Console.WriteLine(w[1] + ": " + field.Value);
                 break;
             case "pickup":
                 // An item lying at the player's feet, picked up as the game's Use on it does.

@@ -291,7 +291,7 @@ namespace CyriBex.UI
         public string Value { get => _text.text; set => _text.text = value; }
 
         // Typed text waits as a draft until submit.
-        internal void Type(string text)
+        public void Type(string text)
         {
             if (!IsInteractable()) return;
             _draft = MaxLength > 0 && text.Length > MaxLength ? text.Substring(0, MaxLength) : text;

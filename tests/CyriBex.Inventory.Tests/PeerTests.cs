@@ -7,7 +7,7 @@ using Xunit;
 // as a player would drive them, and its output is read back.
 public class PeerTests
 {
-    static string Host(params string[] lines)
+    internal static string Host(params string[] lines)
     {
         var root = AppContext.BaseDirectory;
         while (!Directory.Exists(Path.Combine(root, "examples", "Host"))) root = Path.GetDirectoryName(root);
