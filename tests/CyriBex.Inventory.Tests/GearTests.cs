@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
-using System.IO;
 using CyriBex.Inventory;
 using Xunit;
 
@@ -9,25 +7,7 @@ using Xunit;
 // extras and the trinket pair, base carry and the hand sheath; then the rules they rest on.
 public class GearTests
 {
-    static string Host(params string[] lines)
-    {
-        var root = AppContext.BaseDirectory;
-        while (!Directory.Exists(Path.Combine(root, "examples", "Host"))) root = Path.GetDirectoryName(root);
-        var config = Directory.CreateTempSubdirectory().FullName;
-        try
-        {
-            var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, WorkingDirectory = config };
-            start.ArgumentList.Add(Path.Combine(root, "examples", "Host", "bin", "Debug", "net10.0", "Host.dll"));
-            start.ArgumentList.Add(config);
-            using var host = Process.Start(start);
-            host.StandardInput.Write(string.Join("\n", lines) + "\nquit\n");
-            host.StandardInput.Close();
-            var output = host.StandardOutput.ReadToEnd();
-            host.WaitForExit();
-            return output;
-        }
-        finally { Directory.Delete(config, true); }
-    }
+    static string Host(params string[] lines) => PeerTests.Host(lines);
 
     [Fact]
     public void PickedUpGearGoesOnOnlyWhileTheToggleIsOn()
