@@ -19,6 +19,7 @@ static class Program
     {
         ("Wood", 50, 2f), ("Stone", 50, 2f), ("Resin", 100, 0.3f), ("Coins", 999, 0.01f),
         ("Raspberry", 50, 0.1f), ("AxeStone", 1, 2f), ("ShieldWood", 1, 4f), ("ArmorLeatherChest", 1, 5f), ("Backpack", 1, 4f),
+        ("CopperOre", 50, 10f), ("CryptKey", 1, 0.1f),
     };
 
     // The games of this process by player name, each with its command runner and its frame; a joined
@@ -66,6 +67,7 @@ static class Program
         world.AddComponent<ZNetScene>();
         world.AddComponent<Game>();
         world.AddComponent<MessageHud>();
+        world.AddComponent<ZoneSystem>();
         // The game's words for the messages it shows.
         Localization.instance.SetLanguage(new Dictionary<string, string> { ["msg_inuse"] = "is in use by another player", ["msg_stackall"] = "Stacked items" });
         new GameObject("InventoryGui").AddComponent<InventoryGui>();
@@ -81,6 +83,8 @@ static class Program
             drop.m_itemData.m_shared.m_maxStackSize = p.Stack;
             drop.m_itemData.m_shared.m_weight = p.Weight;
             drop.m_itemData.m_dropPrefab = prefab;
+            // Ore may not go through a portal.
+            drop.m_itemData.m_shared.m_teleportable = p.Name != "CopperOre";
             prefab.SetActive(false);
             ObjectDB.instance.m_items.Add(prefab);
         }
@@ -430,6 +434,61 @@ static class Program
                 Player.m_localPlayer.transform.position = new Vector3(float.Parse(w[1]), 0f, float.Parse(w[2]));
                 Frame();
                 System.Console.WriteLine($"at {w[1]} 0 {w[2]}");
+                break;
+            case "throw":
+                // A bag stack picked up and let go outside the grid, as the inventory screen drops it.
+                var throwCell = w.ElementAtOrDefault(1)?.Split(',');
+                if (throwCell == null || throwCell.Length != 2 || !int.TryParse(throwCell[0], out int tx) || !int.TryParse(throwCell[1], out int ty))
+                { System.Console.WriteLine("error: throw X,Y (a bag cell)"); break; }
+                var throwGui = InventoryGui.instance;
+                if (!InventoryGui.IsVisible()) { System.Console.WriteLine("error: throw needs the inventory shown (tab)"); break; }
+                var thrown = throwGui.m_playerGrid.GetInventory().GetItemAt(tx, ty);
+                if (thrown == null) { System.Console.WriteLine($"error: nothing at {tx},{ty}"); break; }
+                throwGui.OnSelectedItem(throwGui.m_playerGrid, thrown, new Vector2i(tx, ty), InventoryGrid.Modifier.Select);
+                if (throwGui.m_dragItem != null) throwGui.OnDropOutside();
+                System.Console.WriteLine(Player.m_localPlayer.GetInventory().ContainsItem(thrown) ? $"kept {thrown.m_shared.m_name} x{thrown.m_stack}" : $"dropped {thrown.m_shared.m_name} x{thrown.m_stack}");
+                break;
+            case "hold":
+                // A key binding held down (or let go with off) while the next commands run.
+                if (w.Length < 2) { System.Console.WriteLine("error: hold BINDING [off]"); break; }
+                CyriBex.Core.Keys.Hold(w[1], w.Length < 3 || w[2] != "off");
+                System.Console.WriteLine((w.Length < 3 || w[2] != "off" ? "holding " : "let go of ") + w[1]);
+                break;
+            case "portal":
+                // The player steps into a portal: it asks the carried inventory whether it may go through.
+                System.Console.WriteLine(Player.m_localPlayer.GetInventory().IsTeleportable() ? "the portal takes you" : "the portal refuses: " + string.Join(", ", Player.m_localPlayer.GetInventory().GetAllItems().Where(i => !i.m_shared.m_teleportable).Select(i => i.m_shared.m_name)));
+                break;
+            case "die":
+                // The player dies: the game's death leaves a grave with what is not kept.
+                Player.m_localPlayer.OnDeath();
+                Frame();
+                var tomb = Player.m_localPlayer.m_tombstone;
+                System.Console.WriteLine("died; grave: " + (tomb == null ? "none" : string.Join(", ", tomb.GetComponent<Container>().GetInventory().GetAllItems().Select(i => $"{i.m_shared.m_name} x{i.m_stack}")))
+                    + "; kept: " + string.Join(", ", Player.m_localPlayer.GetInventory().GetAllItems().Select(i => $"{i.m_shared.m_name} x{i.m_stack}")));
+                break;
+            case "respawn":
+                Player.m_localPlayer.m_health = Player.m_localPlayer.GetMaxHealth();
+                Player.m_localPlayer.m_tombstone = null;
+                System.Console.WriteLine("respawned");
+                break;
+            case "door":
+                // A door locked by the crypt key, placed by this game two metres ahead; opened by using it.
+                if (w.Length > 1 && w[1] == "use")
+                {
+                    var doorNear = UnityEngine.Object.FindObjectsOfType<Door>().OrderBy(d => Vector3.Distance(d.transform.position, Player.m_localPlayer.transform.position)).FirstOrDefault();
+                    if (doorNear == null) { System.Console.WriteLine("error: no door (door place)"); break; }
+                    Player.m_localPlayer.m_hovering = doorNear.gameObject;
+                    bool opened = doorNear.Interact(Player.m_localPlayer, false, false);
+                    for (int i = 0; i < 5; i++) Frame();
+                    System.Console.WriteLine((opened ? "used the door: " : "the door does not open: ") + (doorNear.m_nview.GetZDO().GetInt(ZDOVars.s_state, 0) == 0 ? "shut" : "open"));
+                    break;
+                }
+                if (w.Length != 2 || w[1] != "place") { System.Console.WriteLine("error: door place | door use"); break; }
+                var doorGo = new GameObject("door");
+                doorGo.transform.position = Player.m_localPlayer.transform.position + new Vector3(0f, 0f, 2f);
+                doorGo.AddComponent<ZNetView>();
+                doorGo.AddComponent<Door>().m_keyItem = ObjectDB.instance.GetItemPrefab("CryptKey").GetComponent<ItemDrop>();
+                System.Console.WriteLine("a door locked by CryptKey 2 m ahead");
                 break;
             case "debug":
                 CyriBex.Core.MwLog.ShowDebug = w.Length < 2 || w[1] != "off";

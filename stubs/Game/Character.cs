@@ -423,12 +423,15 @@ public class Player : Humanoid
         foreach (var item in m_inventory.GetAllItems().Where(i => i.m_equipped).ToList()) { item.m_equipped = false; EquipItem(item, false); }
     }
 
+    // Each frame the local player picks up what lies near.
+    void Update() { if (this == m_localPlayer) AutoPickup(Time.deltaTime); }
+
     // Drops near the player with auto pickup on move into the inventory.
     public void AutoPickup(float dt)
     {
         if (!m_enableAutoPickup) return;
         foreach (var drop in ItemDrop.s_instances.ToArray())
-            if (drop && drop.m_autoPickup && drop.CanPickup() && Vector3.Distance(drop.transform.position, transform.position) <= m_autoPickupRange) Pickup(drop.gameObject);
+            if (drop && drop.gameObject.activeInHierarchy && drop.m_autoPickup && drop.CanPickup() && Vector3.Distance(drop.transform.position, transform.position) <= m_autoPickupRange) Pickup(drop.gameObject);
     }
 
     public class Food

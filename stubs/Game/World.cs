@@ -81,11 +81,19 @@ public class Door : MonoBehaviour
         if (m_nview != null && m_nview.IsValid()) m_nview.Register<bool>("UseDoor", RPC_UseDoor);
     }
 
-    public bool CanInteract() => m_keyItem == null && m_nview.IsValid();
+    // A locked door may be opened but, once open, not shut again.
+    public bool CanInteract() => (m_keyItem == null || m_nview.GetZDO().GetInt(ZDOVars.s_state, 0) == 0) && m_nview.IsValid();
 
+    // A locked door opens for a character holding its key, which the lock uses up.
     public bool Interact(Humanoid character, bool hold, bool alt)
     {
         if (hold || !CanInteract() || m_checkGuardStone && !PrivateArea.CheckAccess(transform.position)) return false;
+        if (m_keyItem != null)
+        {
+            var key = character.GetInventory().GetAllItems().Find(i => i.m_shared.m_name == m_keyItem.m_itemData.m_shared.m_name);
+            if (key == null) { character.Message(MessageHud.MessageType.Center, "$msg_door_needkey"); return false; }
+            return UseItem(character, key);
+        }
         Open((character.transform.position - transform.position).normalized);
         return true;
     }
