@@ -471,6 +471,18 @@ static class Program
                 Player.m_localPlayer.m_tombstone = null;
                 System.Console.WriteLine("respawned");
                 break;
+            case "grave":
+                // The player opens the nearest grave (or OWNER's) and takes all from its window.
+                var grave = UnityEngine.Object.FindObjectsOfType<TombStone>().Where(t => w.Length < 3 || t.GetOwnerName() == w[2]).OrderBy(t => Vector3.Distance(t.transform.position, Player.m_localPlayer.transform.position)).FirstOrDefault();
+                if (w.Length < 2 || w.Length > 3 || w[1] != "take" || grave == null) { System.Console.WriteLine("error: grave take [OWNER] (with a grave in the world)"); break; }
+                var graveChest = grave.GetComponent<Container>();
+                graveChest.Interact(Player.m_localPlayer, false, false);
+                for (int i = 0; i < 5 && InventoryGui.instance.m_currentContainer != graveChest; i++) Frame();
+                if (InventoryGui.instance.m_currentContainer != graveChest) { System.Console.WriteLine("the grave does not open"); break; }
+                InventoryGui.instance.OnTakeAll();
+                for (int i = 0; i < 5; i++) Frame();
+                System.Console.WriteLine($"took from {grave.GetOwnerName()}'s grave; it holds {graveChest.GetInventory().GetAllItems().Sum(i => i.m_stack)} items");
+                break;
             case "door":
                 // A door locked by the crypt key, placed by this game two metres ahead; opened by using it.
                 if (w.Length > 1 && w[1] == "use")

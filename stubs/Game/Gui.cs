@@ -303,11 +303,12 @@ public class InventoryGui : MonoBehaviour
         m_currentContainer.StackAll();
     }
 
+    // The window's take-all: the open container's items move into the player's bag, as far as they fit.
     public void OnTakeAll()
     {
-        if (m_currentContainer == null) return;
+        if (m_currentContainer == null || Player.m_localPlayer == null) return;
         SetupDragItem(null, null, 1);
-        m_currentContainer.TakeAll(Player.m_localPlayer);
+        Player.m_localPlayer.GetInventory().MoveAll(m_currentContainer.GetInventory());
     }
 
     // Right-clicking an item uses it (eat, equip).
