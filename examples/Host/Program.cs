@@ -483,6 +483,31 @@ static class Program
                 for (int i = 0; i < 5; i++) Frame();
                 System.Console.WriteLine($"took from {grave.GetOwnerName()}'s grave; it holds {graveChest.GetInventory().GetAllItems().Sum(i => i.m_stack)} items");
                 break;
+            case "lift":
+                // A click on a bag cell of the shown inventory: the stack hangs on the cursor for the next click.
+                var liftCell = w.ElementAtOrDefault(1)?.Split(',');
+                if (!InventoryGui.IsVisible() || liftCell == null || liftCell.Length != 2 || !int.TryParse(liftCell[0], out int lx) || !int.TryParse(liftCell[1], out int ly))
+                { System.Console.WriteLine("error: lift X,Y (a bag cell, with the inventory shown)"); break; }
+                var liftGui = InventoryGui.instance;
+                var liftItem = liftGui.m_playerGrid.GetInventory().GetItemAt(lx, ly);
+                if (liftItem == null) { System.Console.WriteLine($"error: nothing at {lx},{ly}"); break; }
+                liftGui.OnSelectedItem(liftGui.m_playerGrid, liftItem, new Vector2i(lx, ly), InventoryGrid.Modifier.Select);
+                System.Console.WriteLine(liftGui.m_dragItem != null ? $"holding {liftGui.m_dragItem.m_shared.m_name} x{liftGui.m_dragAmount}" : "nothing lifted");
+                break;
+            case "slot":
+                // A click on a slot of the character panel, found by its caption (the key ring: slot KEY RING).
+                var caption = string.Join(" ", w.Skip(1));
+                var pressed = UnityEngine.Object.FindObjectsOfType<CyriBex.UI.KitSlot>()
+                    .Where(s => s.gameObject.activeInHierarchy && s.GetComponentsInChildren<TMPro.TMP_Text>().Any(t => t.text == caption))
+                    .Select(s => s.GetComponent<UnityEngine.EventSystems.ISubmitHandler>()).FirstOrDefault(h => h != null);
+                if (pressed == null) { System.Console.WriteLine("error: no slot shown captioned " + caption + " (tab shows the panel)"); break; }
+                pressed.OnSubmit(null);
+                Frame();
+                // The panels now shown, each with the item icons of its cells.
+                foreach (var panel in UnityEngine.Object.FindObjectsOfType<CyriBex.UI.KitPanel>().Where(p => p.gameObject.activeInHierarchy && p.Title != null && p.Title.text == caption))
+                    System.Console.WriteLine(caption + " panel: " + string.Join(", ", panel.Content.GetComponentsInChildren<CyriBex.UI.KitSlot>(true).Select(c => (c.Icon != null ? c.Icon.name : "empty") + (c.Number != "" ? " x" + c.Number : ""))));
+                System.Console.WriteLine("clicked slot " + caption);
+                break;
             case "door":
                 // A door locked by the crypt key, placed by this game two metres ahead; opened by using it.
                 if (w.Length > 1 && w[1] == "use")
