@@ -20,6 +20,7 @@ static class Program
         ("Wood", 50, 2f), ("Stone", 50, 2f), ("Resin", 100, 0.3f), ("Coins", 999, 0.01f),
         ("Raspberry", 50, 0.1f), ("AxeStone", 1, 2f), ("ShieldWood", 1, 4f), ("ArmorLeatherChest", 1, 5f), ("Backpack", 1, 4f),
         ("Mushroom", 50, 0.1f), ("MeadHealthMinor", 10, 1f), ("BeltStrength", 1, 1f), ("Wishbone", 1, 0.1f), ("TrinketBronze", 1, 0.5f), ("TrinketIron", 1, 0.5f),
+        ("CopperOre", 50, 10f), ("CryptKey", 1, 0.1f),
     };
 
     // What the game's items are: their type, and what a food gives or a mead or worn item runs.
@@ -94,6 +95,7 @@ static class Program
         var hud = new GameObject("Hud").AddComponent<Hud>();
         hud.m_hoverName = new GameObject("HoverName").AddComponent<TMPro.TextMeshProUGUI>();
         hud.m_hoverName.transform.SetParent(hud.transform, false);
+        world.AddComponent<ZoneSystem>();
         // The game's words for the messages it shows.
         Localization.instance.SetLanguage(new Dictionary<string, string> { ["msg_inuse"] = "is in use by another player", ["msg_stackall"] = "Stacked items", ["KEY_Use"] = "E", ["piece_container_open"] = "Open" });
         new GameObject("InventoryGui").AddComponent<InventoryGui>();
@@ -110,6 +112,8 @@ static class Program
             drop.m_itemData.m_shared.m_weight = p.Weight;
             drop.m_itemData.m_dropPrefab = prefab;
             if (Kinds.TryGetValue(p.Name, out var kind)) kind(drop.m_itemData.m_shared);
+            // Ore may not go through a portal.
+            drop.m_itemData.m_shared.m_teleportable = p.Name != "CopperOre";
             prefab.SetActive(false);
             ObjectDB.instance.m_items.Add(prefab);
         }
@@ -257,7 +261,7 @@ static class Program
         switch (w[0])
         {
             case "help":
-                System.Console.WriteLine("help | frames N | give ITEM COUNT | inv | settings | set KEY VALUE | chest | chest place NAME W H | open CHEST | stack CHEST | tab | close | chestinv CHEST | put CHEST ITEM COUNT | put X,Y | take X,Y | drag bag|chest X,Y bag|chest X2,Y2 | look [CHEST] | stackall | break CHEST | key BINDING | move X Y X2 Y2 | drop CHEST ITEM COUNT | drops | walk X Z | busy CHEST | free CHEST | click LABEL | type FIELD TEXT | pickup ITEM [COUNT] | use X,Y | worn | station on|off | relog | debug [off] | join NAME | as NAME COMMAND | leave | quit");
+                System.Console.WriteLine("help | frames N | give ITEM COUNT | inv | settings | set KEY VALUE | chest | chest place NAME W H | open CHEST | stack CHEST | tab | close | chestinv CHEST | put CHEST ITEM COUNT | put X,Y | take X,Y | drag bag|chest X,Y bag|chest X2,Y2 | look [CHEST] | stackall | break CHEST | key BINDING | move X Y X2 Y2 | drop CHEST ITEM COUNT | drops | walk X Z | busy CHEST | free CHEST | click LABEL | type FIELD TEXT | pickup ITEM [COUNT] | use X,Y | worn | station on|off | relog | throw X,Y | lift X,Y | slot CAPTION | hold BINDING [off] | portal | die | respawn | grave take [OWNER] | door place|use | debug [off] | join NAME | as NAME COMMAND | leave | quit");
                 System.Console.WriteLine("items: " + string.Join(", ", Prefabs.Select(p => p.Name)) + "; CHEST: a chest's index or name");
                 break;
             case "frames":
@@ -521,6 +525,98 @@ static class Program
                 Player.m_localPlayer.transform.position = new Vector3(float.Parse(w[1]), 0f, float.Parse(w[2]));
                 Frame();
                 System.Console.WriteLine($"at {w[1]} 0 {w[2]}");
+                break;
+            case "throw":
+                // A bag stack picked up and let go outside the grid, as the inventory screen drops it.
+                var throwCell = w.ElementAtOrDefault(1)?.Split(',');
+                if (throwCell == null || throwCell.Length != 2 || !int.TryParse(throwCell[0], out int tx) || !int.TryParse(throwCell[1], out int ty))
+                { System.Console.WriteLine("error: throw X,Y (a bag cell)"); break; }
+                var throwGui = InventoryGui.instance;
+                if (!InventoryGui.IsVisible()) { System.Console.WriteLine("error: throw needs the inventory shown (tab)"); break; }
+                var thrown = throwGui.m_playerGrid.GetInventory().GetItemAt(tx, ty);
+                if (thrown == null) { System.Console.WriteLine($"error: nothing at {tx},{ty}"); break; }
+                throwGui.OnSelectedItem(throwGui.m_playerGrid, thrown, new Vector2i(tx, ty), InventoryGrid.Modifier.Select);
+                if (throwGui.m_dragItem != null) throwGui.OnDropOutside();
+                System.Console.WriteLine(Player.m_localPlayer.GetInventory().ContainsItem(thrown) ? $"kept {thrown.m_shared.m_name} x{thrown.m_stack}" : $"dropped {thrown.m_shared.m_name} x{thrown.m_stack}");
+                break;
+            case "hold":
+                // A key binding held down (or let go with off) while the next commands run.
+                if (w.Length < 2) { System.Console.WriteLine("error: hold BINDING [off]"); break; }
+                CyriBex.Core.Keys.Hold(w[1], w.Length < 3 || w[2] != "off");
+                System.Console.WriteLine((w.Length < 3 || w[2] != "off" ? "holding " : "let go of ") + w[1]);
+                break;
+            case "portal":
+                // The player steps into a portal: it asks the carried inventory whether it may go through.
+                System.Console.WriteLine(Player.m_localPlayer.GetInventory().IsTeleportable() ? "the portal takes you" : "the portal refuses: " + string.Join(", ", Player.m_localPlayer.GetInventory().GetAllItems().Where(i => !i.m_shared.m_teleportable).Select(i => i.m_shared.m_name)));
+                break;
+            case "die":
+                // The player dies: the game's death leaves a grave with what is not kept.
+                Player.m_localPlayer.OnDeath();
+                Frame();
+                var tomb = Player.m_localPlayer.m_tombstone;
+                System.Console.WriteLine("died; grave: " + (tomb == null ? "none" : string.Join(", ", tomb.GetComponent<Container>().GetInventory().GetAllItems().Select(i => $"{i.m_shared.m_name} x{i.m_stack}")))
+                    + "; kept: " + string.Join(", ", Player.m_localPlayer.GetInventory().GetAllItems().Select(i => $"{i.m_shared.m_name} x{i.m_stack}")));
+                break;
+            case "respawn":
+                Player.m_localPlayer.m_health = Player.m_localPlayer.GetMaxHealth();
+                Player.m_localPlayer.m_tombstone = null;
+                System.Console.WriteLine("respawned");
+                break;
+            case "grave":
+                // The player opens the nearest grave (or OWNER's) and takes all from its window.
+                var grave = UnityEngine.Object.FindObjectsOfType<TombStone>().Where(t => w.Length < 3 || t.GetOwnerName() == w[2]).OrderBy(t => Vector3.Distance(t.transform.position, Player.m_localPlayer.transform.position)).FirstOrDefault();
+                if (w.Length < 2 || w.Length > 3 || w[1] != "take" || grave == null) { System.Console.WriteLine("error: grave take [OWNER] (with a grave in the world)"); break; }
+                var graveChest = grave.GetComponent<Container>();
+                graveChest.Interact(Player.m_localPlayer, false, false);
+                for (int i = 0; i < 5 && InventoryGui.instance.m_currentContainer != graveChest; i++) Frame();
+                if (InventoryGui.instance.m_currentContainer != graveChest) { System.Console.WriteLine("the grave does not open"); break; }
+                InventoryGui.instance.OnTakeAll();
+                for (int i = 0; i < 5; i++) Frame();
+                System.Console.WriteLine($"took from {grave.GetOwnerName()}'s grave; it holds {graveChest.GetInventory().GetAllItems().Sum(i => i.m_stack)} items");
+                break;
+            case "lift":
+                // A click on a bag cell of the shown inventory: the stack hangs on the cursor for the next click.
+                var liftCell = w.ElementAtOrDefault(1)?.Split(',');
+                if (!InventoryGui.IsVisible() || liftCell == null || liftCell.Length != 2 || !int.TryParse(liftCell[0], out int lx) || !int.TryParse(liftCell[1], out int ly))
+                { System.Console.WriteLine("error: lift X,Y (a bag cell, with the inventory shown)"); break; }
+                var liftGui = InventoryGui.instance;
+                var liftItem = liftGui.m_playerGrid.GetInventory().GetItemAt(lx, ly);
+                if (liftItem == null) { System.Console.WriteLine($"error: nothing at {lx},{ly}"); break; }
+                liftGui.OnSelectedItem(liftGui.m_playerGrid, liftItem, new Vector2i(lx, ly), InventoryGrid.Modifier.Select);
+                System.Console.WriteLine(liftGui.m_dragItem != null ? $"holding {liftGui.m_dragItem.m_shared.m_name} x{liftGui.m_dragAmount}" : "nothing lifted");
+                break;
+            case "slot":
+                // A click on a slot of the character panel, found by its caption (the key ring: slot KEY RING).
+                var caption = string.Join(" ", w.Skip(1));
+                var pressed = UnityEngine.Object.FindObjectsOfType<CyriBex.UI.KitSlot>()
+                    .Where(s => s.gameObject.activeInHierarchy && s.GetComponentsInChildren<TMPro.TMP_Text>().Any(t => t.text == caption))
+                    .Select(s => s.GetComponent<UnityEngine.EventSystems.ISubmitHandler>()).FirstOrDefault(h => h != null);
+                if (pressed == null) { System.Console.WriteLine("error: no slot shown captioned " + caption + " (tab shows the panel)"); break; }
+                pressed.OnSubmit(null);
+                Frame();
+                // The panels now shown, each with the item icons of its cells.
+                foreach (var panel in UnityEngine.Object.FindObjectsOfType<CyriBex.UI.KitPanel>().Where(p => p.gameObject.activeInHierarchy && p.Title != null && p.Title.text == caption))
+                    System.Console.WriteLine(caption + " panel: " + string.Join(", ", panel.Content.GetComponentsInChildren<CyriBex.UI.KitSlot>(true).Select(c => (c.Icon != null ? c.Icon.name : "empty") + (c.Number != "" ? " x" + c.Number : ""))));
+                System.Console.WriteLine("clicked slot " + caption);
+                break;
+            case "door":
+                // A door locked by the crypt key, placed by this game two metres ahead; opened by using it.
+                if (w.Length > 1 && w[1] == "use")
+                {
+                    var doorNear = UnityEngine.Object.FindObjectsOfType<Door>().OrderBy(d => Vector3.Distance(d.transform.position, Player.m_localPlayer.transform.position)).FirstOrDefault();
+                    if (doorNear == null) { System.Console.WriteLine("error: no door (door place)"); break; }
+                    Player.m_localPlayer.m_hovering = doorNear.gameObject;
+                    bool opened = doorNear.Interact(Player.m_localPlayer, false, false);
+                    for (int i = 0; i < 5; i++) Frame();
+                    System.Console.WriteLine((opened ? "used the door: " : "the door does not open: ") + (doorNear.m_nview.GetZDO().GetInt(ZDOVars.s_state, 0) == 0 ? "shut" : "open"));
+                    break;
+                }
+                if (w.Length != 2 || w[1] != "place") { System.Console.WriteLine("error: door place | door use"); break; }
+                var doorGo = new GameObject("door");
+                doorGo.transform.position = Player.m_localPlayer.transform.position + new Vector3(0f, 0f, 2f);
+                doorGo.AddComponent<ZNetView>();
+                doorGo.AddComponent<Door>().m_keyItem = ObjectDB.instance.GetItemPrefab("CryptKey").GetComponent<ItemDrop>();
+                System.Console.WriteLine("a door locked by CryptKey 2 m ahead");
                 break;
             case "debug":
                 CyriBex.Core.MwLog.ShowDebug = w.Length < 2 || w[1] != "off";
