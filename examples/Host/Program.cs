@@ -19,6 +19,14 @@ static class Program
     {
         ("Wood", 50, 2f), ("Stone", 50, 2f), ("Resin", 100, 0.3f), ("Coins", 999, 0.01f),
         ("Raspberry", 50, 0.1f), ("AxeStone", 1, 2f), ("ShieldWood", 1, 4f), ("ArmorLeatherChest", 1, 5f), ("Backpack", 1, 4f),
+        ("CookedMeat", 20, 0.5f), ("MeadHealthMinor", 10, 1f), ("ArrowWood", 100, 0.1f),
+    };
+
+    // The food, mead and ammo among the prefabs: item type, health a bite gives, ammo type.
+    static readonly Dictionary<string, (ItemDrop.ItemData.ItemType Type, float Food, string Ammo)> Kinds = new()
+    {
+        ["Raspberry"] = (ItemDrop.ItemData.ItemType.Consumable, 10f, ""), ["CookedMeat"] = (ItemDrop.ItemData.ItemType.Consumable, 30f, ""),
+        ["MeadHealthMinor"] = (ItemDrop.ItemData.ItemType.Consumable, 0f, ""), ["ArrowWood"] = (ItemDrop.ItemData.ItemType.Ammo, 0f, "$ammo_arrows"),
     };
 
     // The games of this process by player name, each with its command runner and its frame; a joined
@@ -81,6 +89,8 @@ static class Program
             drop.m_itemData.m_shared.m_maxStackSize = p.Stack;
             drop.m_itemData.m_shared.m_weight = p.Weight;
             drop.m_itemData.m_dropPrefab = prefab;
+            if (Kinds.TryGetValue(p.Name, out var kind))
+                (drop.m_itemData.m_shared.m_itemType, drop.m_itemData.m_shared.m_food, drop.m_itemData.m_shared.m_ammoType) = kind;
             prefab.SetActive(false);
             ObjectDB.instance.m_items.Add(prefab);
         }
@@ -309,13 +319,13 @@ static class Program
                 System.Console.WriteLine($"{w[0]} {clicked.m_shared.m_name}: {gui.m_currentContainer?.m_name} holds {gui.m_currentContainer?.GetInventory().GetAllItems().Sum(i => i.m_stack)} items");
                 break;
             case "drag":
-                // A drag with a chest open: a click picks the stack up from a cell of the bag or the chest, a
-                // click on a cell of either grid puts it down.
+                // A drag: a click picks the stack up from a cell of the bag or the open chest, a click on a
+                // cell of either grid puts it down.
                 var dragGui = InventoryGui.instance;
                 var grids = new Dictionary<string, InventoryGrid> { ["bag"] = dragGui.m_playerGrid, ["chest"] = dragGui.m_containerGrid };
                 var cells = new[] { w.ElementAtOrDefault(2), w.ElementAtOrDefault(4) }.Select(c => c?.Split(',')).ToArray();
-                if (dragGui.m_currentContainer == null || w.Length != 5 || !grids.ContainsKey(w[1]) || !grids.ContainsKey(w[3]) || cells.Any(c => c.Length != 2 || !c.All(n => int.TryParse(n, out _))))
-                { System.Console.WriteLine("error: drag bag|chest X,Y bag|chest X2,Y2 needs an open chest"); break; }
+                if (dragGui.m_currentContainer == null && (w.ElementAtOrDefault(1) != "bag" || w.ElementAtOrDefault(3) != "bag") || w.Length != 5 || !grids.ContainsKey(w[1]) || !grids.ContainsKey(w[3]) || cells.Any(c => c.Length != 2 || !c.All(n => int.TryParse(n, out _))))
+                { System.Console.WriteLine("error: drag bag|chest X,Y bag|chest X2,Y2 (a chest cell needs an open chest)"); break; }
                 var (from, to) = (new Vector2i(int.Parse(cells[0][0]), int.Parse(cells[0][1])), new Vector2i(int.Parse(cells[1][0]), int.Parse(cells[1][1])));
                 var lifted = grids[w[1]].GetInventory().GetItemAt(from.x, from.y);
                 if (lifted == null) { System.Console.WriteLine($"error: nothing at {from.x},{from.y}"); break; }
