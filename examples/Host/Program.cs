@@ -21,6 +21,7 @@ static class Program
         ("Raspberry", 50, 0.1f), ("AxeStone", 1, 2f), ("ShieldWood", 1, 4f), ("ArmorLeatherChest", 1, 5f), ("Backpack", 1, 4f),
         ("Mushroom", 50, 0.1f), ("MeadHealthMinor", 10, 1f), ("BeltStrength", 1, 1f), ("Wishbone", 1, 0.1f), ("TrinketBronze", 1, 0.5f), ("TrinketIron", 1, 0.5f),
         ("CopperOre", 50, 10f), ("CryptKey", 1, 0.1f),
+        ("CookedMeat", 20, 0.5f), ("ArrowWood", 100, 0.1f),
     };
 
     // What the game's items are: their type, and what a food gives or a mead or worn item runs.
@@ -28,6 +29,8 @@ static class Program
     {
         ["Raspberry"] = s => (s.m_itemType, s.m_food, s.m_foodStamina) = (ItemDrop.ItemData.ItemType.Consumable, 7f, 20f),
         ["Mushroom"] = s => (s.m_itemType, s.m_food, s.m_foodStamina) = (ItemDrop.ItemData.ItemType.Consumable, 15f, 15f),
+        ["CookedMeat"] = s => (s.m_itemType, s.m_food, s.m_foodStamina) = (ItemDrop.ItemData.ItemType.Consumable, 30f, 10f),
+        ["ArrowWood"] = s => (s.m_itemType, s.m_ammoType) = (ItemDrop.ItemData.ItemType.Ammo, "$ammo_arrows"),
         ["MeadHealthMinor"] = s => (s.m_itemType, s.m_consumeStatusEffect) = (ItemDrop.ItemData.ItemType.Consumable, Effect<StatusEffect>("Potion_health_minor", "healthpotion")),
         ["AxeStone"] = s => s.m_itemType = ItemDrop.ItemData.ItemType.OneHandedWeapon,
         ["ShieldWood"] = s => (s.m_itemType, s.m_blockPower) = (ItemDrop.ItemData.ItemType.Shield, 10f),
@@ -356,7 +359,7 @@ static class Program
                 var grids = new Dictionary<string, InventoryGrid> { ["bag"] = dragGui.m_playerGrid, ["chest"] = dragGui.m_containerGrid };
                 var cells = new[] { w.ElementAtOrDefault(2), w.ElementAtOrDefault(4) }.Select(c => c?.Split(',')).ToArray();
                 if (w.Length != 5 || dragGui.m_currentContainer == null && (w[1] != "bag" || w[3] != "bag") || !grids.ContainsKey(w[1]) || !grids.ContainsKey(w[3]) || cells.Any(c => c.Length != 2 || !c.All(n => int.TryParse(n, out _))))
-                { System.Console.WriteLine("error: drag bag|chest X,Y bag|chest X2,Y2 (chest needs an open chest)"); break; }
+                { System.Console.WriteLine("error: drag bag|chest X,Y bag|chest X2,Y2 (a chest cell needs an open chest)"); break; }
                 var (from, to) = (new Vector2i(int.Parse(cells[0][0]), int.Parse(cells[0][1])), new Vector2i(int.Parse(cells[1][0]), int.Parse(cells[1][1])));
                 var lifted = grids[w[1]].GetInventory().GetItemAt(from.x, from.y);
                 if (lifted == null) { System.Console.WriteLine($"error: nothing at {from.x},{from.y}"); break; }
