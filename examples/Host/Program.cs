@@ -264,7 +264,7 @@ static class Program
         switch (w[0])
         {
             case "help":
-                System.Console.WriteLine("help | frames N | give ITEM COUNT | inv | settings | set KEY VALUE | chest | chest place NAME W H | open CHEST | stack CHEST | tab | close | chestinv CHEST | put CHEST ITEM COUNT | put X,Y | take X,Y | drag bag|chest X,Y bag|chest X2,Y2 | look [CHEST] | stackall | break CHEST | key BINDING | move X Y X2 Y2 | drop CHEST ITEM COUNT | drops | walk X Z | busy CHEST | free CHEST | click LABEL | type FIELD TEXT | pickup ITEM [COUNT] | use X,Y | worn | station on|off | relog | throw X,Y | lift X,Y | slot CAPTION | hold BINDING [off] | portal | die | respawn | grave take [OWNER] | door place|use | debug [off] | join NAME | as NAME COMMAND | leave | quit");
+                System.Console.WriteLine("help | frames N | give ITEM COUNT | inv | settings | set KEY VALUE | chest | chest place NAME W H | open CHEST | stack CHEST | tab | close | window | chestinv CHEST | put CHEST ITEM COUNT | put X,Y | take X,Y | drag bag|chest X,Y bag|chest X2,Y2 | look [CHEST] | stackall | break CHEST | key BINDING | move X Y X2 Y2 | drop CHEST ITEM COUNT | drops | walk X Z | busy CHEST | free CHEST | click LABEL | type FIELD TEXT | pickup ITEM [COUNT] | use X,Y | worn | station on|off | relog | throw X,Y | lift X,Y | slot CAPTION | hold BINDING [off] | portal | die | respawn | grave take [OWNER] | door place|use | debug [off] | join NAME | as NAME COMMAND | leave | quit");
                 System.Console.WriteLine("items: " + string.Join(", ", Prefabs.Select(p => p.Name)) + "; CHEST: a chest's index or name");
                 break;
             case "frames":
@@ -400,6 +400,14 @@ static class Program
                 var closing = InventoryGui.instance.m_currentContainer;
                 InventoryGui.instance.Hide();
                 System.Console.WriteLine("closed" + (closing != null ? " " + closing.m_name : ""));
+                break;
+            case "window":
+                // The open chest's window as shown: its texts and controls outside the grid, in order, then its icons by hover name.
+                var window = InventoryGui.instance;
+                if (window.m_currentContainer == null) { System.Console.WriteLine("error: window needs an open chest"); break; }
+                System.Console.WriteLine("window: " + string.Join(" | ", window.m_container.GetComponentsInChildren<TMPro.TMP_Text>()
+                    .Where(t => t.enabled && !string.IsNullOrEmpty(t.text) && !t.transform.IsChildOf(window.m_containerGrid.transform)).Select(t => t.text)));
+                System.Console.WriteLine("icons: " + string.Join(" | ", window.m_container.GetComponentsInChildren<CyriBex.UI.KitButton>().Where(b => !string.IsNullOrEmpty(b.HoverName)).Select(b => b.HoverName)));
                 break;
             case "chestinv":
                 var shown = Chest(w[1]).GetInventory();

@@ -395,6 +395,18 @@ public class InventoryGui : MonoBehaviour
         m_playerGrid = Grid("PlayerGrid", m_player);
         m_containerGrid = Grid("ContainerGrid", m_container);
         m_playerGrid.m_onSelected = m_containerGrid.m_onSelected = OnSelectedItem;
+        // The chest window's own art: its background, the chest's name and the Take all and Stack all buttons.
+        T Part<T>(string name, string text) where T : Component
+        {
+            var part = new GameObject(name, typeof(RectTransform)).AddComponent<T>();
+            part.transform.SetParent(m_container, false);
+            if (text != null) { var label = new GameObject("Text", typeof(RectTransform)).AddComponent<TextMeshProUGUI>(); label.transform.SetParent(part.transform, false); label.text = text; }
+            return part;
+        }
+        Part<Image>("Bkg", null);
+        m_containerName = Part<TextMeshProUGUI>("Name", null);
+        m_takeAllButton = Part<Button>("TakeAll", "Take all");
+        m_stackAllButton = Part<Button>("StackAll", "Stack all");
         // The screen's animator carries its "visible" flag.
         m_animator = gameObject.AddComponent<Animator>();
     }
@@ -408,7 +420,7 @@ public class InventoryGui : MonoBehaviour
     {
         m_visible = true;
         m_animator.SetBool("visible", true);
-        if (container != null) { CloseContainer(); m_currentContainer = container; container.m_inUse = true; }
+        if (container != null) { CloseContainer(); m_currentContainer = container; container.m_inUse = true; m_containerName.text = container.GetHoverName(); }
     }
 
     public void Hide()

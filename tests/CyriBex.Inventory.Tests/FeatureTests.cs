@@ -139,6 +139,26 @@ public class FeatureTests
     static void Frames(int count) { for (int i = 0; i < count; i++) GameObject.RunFrame(0.02f); }
 
     [Fact]
+    public void TheChestWindowBecomesThePlugInsPanelAndComesBackWhenItEnds()
+    {
+        World();
+        Start();
+        var gui = InventoryGui.instance;
+        try
+        {
+            gui.Show(Chest());
+            Frames(2);
+            Assert.False(gui.m_takeAllButton.gameObject.activeSelf);
+            Assert.False(gui.m_containerName.gameObject.activeSelf);
+            Assert.Contains(gui.m_container.GetComponentsInChildren<TMPro.TMP_Text>(), t => t.text == "Put similar");
+        }
+        finally { ModuleLife.End("inventory"); }
+        Assert.True(gui.m_takeAllButton.gameObject.activeSelf && gui.m_stackAllButton.gameObject.activeSelf && gui.m_containerName.gameObject.activeSelf);
+        Assert.DoesNotContain(gui.m_container.GetComponentsInChildren<TMPro.TMP_Text>(), t => t.text == "Put similar");
+        gui.Hide();
+    }
+
+    [Fact]
     public void ARefusedChestOpenIsAskedAgainUntilTheChestIsFree()
     {
         World();
