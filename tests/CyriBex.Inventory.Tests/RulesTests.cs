@@ -84,6 +84,53 @@ public class RulesTests
         Assert.Equal(-1, ChestTidyRules.Target("Stone", own, others));
     }
     [Fact]
+    public void ChestSizesNeverDropBelowTheItemsAndOnlyPlayerBuiltChestsGrow()
+    {
+        Assert.Equal(3, ChestSizeRules.Rows(6, 2, 0, 17, 0));
+        Assert.Equal(2, ChestSizeRules.Rows(6, 2, 5, 0, 0));
+        Assert.Equal(5, ChestSizeRules.Rows(6, 2, 5, 1, 0));
+        Assert.Equal(4, ChestSizeRules.Columns(4, 7, 3, 0, true));
+        Assert.Equal((3, 6, 7), (ChestSizeRules.MigratedColumns(2), ChestSizeRules.MigratedColumns(4), ChestSizeRules.MigratedColumns(9)));
+        Assert.True(ChestSizeRules.Eligible("piece_chest_wood", 7, false));
+        Assert.False(ChestSizeRules.Eligible("piece_chest_wood", 0, false));
+        Assert.False(ChestSizeRules.Eligible("piece_chest_wood", 7, true));
+        Assert.False(ChestSizeRules.Eligible("Cart", 7, false));
+    }
+
+    [Fact]
+    public void ClosingSortsHereOnlyForTheHolderAsksForARemoteViewAndNeverForGraves()
+    {
+        Assert.Equal(CloseSortRoute.Direct, ChestSortRules.OnClose(true, false, true, false));
+        Assert.Equal(CloseSortRoute.None, ChestSortRules.OnClose(true, false, false, false));
+        Assert.Equal(CloseSortRoute.Request, ChestSortRules.OnClose(true, true, false, false));
+        Assert.Equal(CloseSortRoute.None, ChestSortRules.OnClose(true, true, false, true));
+        Assert.Equal(CloseSortRoute.None, ChestSortRules.OnClose(false, true, true, false));
+        Assert.False(ChestSortRules.TidyOnClose(ContainerKind.Chest, true, true));
+        Assert.False(ChestSortRules.TidyOnClose(ContainerKind.Grave, false, true));
+    }
+
+    [Fact]
+    public void ACycleStepWrapsSkipsTheIneligibleAndAcceptsOnlyTheCurrentTimelyReply()
+    {
+        var chests = new[] { "a", "b", "c", "d" };
+        Assert.Equal("d", ChestCycleRules.Neighbor(chests, 0, -1, c => true));
+        Assert.Equal("d", ChestCycleRules.Neighbor(chests, 1, 1, c => c != "c"));
+        Assert.Null(ChestCycleRules.Neighbor(chests, -1, 1, c => true));
+        Assert.Null(ChestCycleRules.Neighbor(new[] { "a" }, 0, 1, c => true));
+        Assert.True(ChestCycleRules.AcceptReply(true, true, true, true, 5f, 5f));
+        Assert.False(ChestCycleRules.AcceptReply(true, true, true, true, 5.1f, 5f));
+        Assert.False(ChestCycleRules.AcceptReply(false, true, true, true, 1f, 5f));
+    }
+
+    [Fact]
+    public void AChestLabelDropsMarkupAndControlsAndKeepsFortyCharacters()
+    {
+        Assert.Equal("bOre", ChestPanelRules.Label("  <b>Ore\n"));
+        Assert.Equal(40, ChestPanelRules.Label(new string('x', 50)).Length);
+        Assert.False(ChestPanelRules.LabelChanged("<Ore>", "Ore"));
+    }
+
+    [Fact]
     public void ChestOperationsTakeOnlyWireKindsAndBoundThePut()
     {
         Assert.True(ChestOperationRules.Kind(ReqKind.Put));
