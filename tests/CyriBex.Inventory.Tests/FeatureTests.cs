@@ -159,6 +159,22 @@ public class FeatureTests
     }
 
     [Fact]
+    public void TheCarryLimitFollowsTheSliderAndComesBackWhenThePlugInEnds()
+    {
+        World();
+        var player = Player.m_localPlayer;
+        var own = player.m_maxCarryWeight;
+        Start();
+        try
+        {
+            _config.Entries.First(e => e.Definition.Key == "base_carry_weight").SetSerializedValue("437");
+            Assert.Equal(450f, player.m_maxCarryWeight);
+        }
+        finally { ModuleLife.End("inventory"); }
+        Assert.Equal(own, player.m_maxCarryWeight);
+    }
+
+    [Fact]
     public void ARefusedChestOpenIsAskedAgainUntilTheChestIsFree()
     {
         World();

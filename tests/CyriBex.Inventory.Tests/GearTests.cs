@@ -10,6 +10,15 @@ public class GearTests
     static string Host(params string[] lines) => PeerTests.Host(lines);
 
     [Fact]
+    public void AWornPackAddsRowsAndStaysOnWhileWhatTheyHoldHasNoRoomElsewhere()
+    {
+        var output = Host("pickup Backpack", "frames 5", "worn", "give Wood 3300", "tab", "hold Ctrl+Mouse0", "throw 7,7", "throw 0,4", "throw 7,7", "frames 60", "worn");
+        Assert.Contains("bag 8x10\n", output);
+        Assert.Contains("kept Backpack x1\n[center] $inventory_full\ndropped Wood x100\ndropped Backpack x1\n", output);
+        Assert.EndsWith("bag 8x8\n", output);
+    }
+
+    [Fact]
     public void PickedUpGearGoesOnOnlyWhileTheToggleIsOn()
     {
         Assert.Contains("worn ArmorLeatherChest", Host("pickup ArmorLeatherChest", "worn"));
