@@ -63,12 +63,12 @@ namespace CyriBex.Inventory
         Swap
     }
 
-    /// <summary>How a slot move ended (SlotMovement.Finish).</summary>
+    /// <summary>How a slot move ended (SlotMovement.Finish). Rejected is zero, so default(SlotMoveOutcome) is Rejected.</summary>
     public enum SlotMoveOutcome
     {
+        Rejected,
         Complete,
-        Partial,
-        Rejected
+        Partial
     }
 
     /// <summary>

@@ -164,27 +164,20 @@ public class Inventory
         if (there == item) return true;
         bool same = there != null && Same(there, item);
         if (there != null && !same && amount != item.m_stack) return false;
-        if (same)
-        {
-            amount = Math.Min(amount, there.m_shared.m_maxStackSize - there.m_stack);
-            if (amount <= 0) return false;
-            there.m_stack += amount;
-            item.m_stack -= amount;
-            if (item.m_stack == 0) fromInventory.m_inventory.Remove(item);
-        }
-        else if (amount == item.m_stack)
+        if (there != null && !same)
         {
             fromInventory.m_inventory.Remove(item);
-            if (there != null) { m_inventory.Remove(there); there.m_gridPos = item.m_gridPos; fromInventory.m_inventory.Add(there); }
+            m_inventory.Remove(there); there.m_gridPos = item.m_gridPos; fromInventory.m_inventory.Add(there);
             item.m_gridPos = new Vector2i(x, y);
             m_inventory.Add(item);
         }
         else
         {
-            var part = item.Clone();
-            part.m_stack = amount; part.m_gridPos = new Vector2i(x, y);
-            m_inventory.Add(part);
-            item.m_stack -= amount;
+            // Onto a matching stack or into a free cell through the positioned AddItem, as the game does.
+            int before = item.m_stack;
+            AddItem(item, amount, x, y, false);
+            if (item.m_stack == before) return false;
+            if (item.m_stack == 0) fromInventory.m_inventory.Remove(item);
         }
         fromInventory.Changed();
         if (fromInventory != this) Changed();
