@@ -444,6 +444,15 @@ static class Program
                 Frame();
                 System.Console.WriteLine("clicked " + label);
                 break;
+            case "choose":
+                // A pick from a shown dropdown, found by its caption, of the option showing OPTION.
+                var dropdown = UnityEngine.Object.FindObjectsOfType<CyriBex.UI.KitDropdown>().FirstOrDefault(d => d.gameObject.activeInHierarchy && d.interactable && d.Caption == w.ElementAtOrDefault(1));
+                var option = dropdown == null ? -1 : dropdown.Options.ToList().IndexOf(string.Join(" ", w.Skip(2)));
+                if (option < 0) { System.Console.WriteLine("error: choose LABEL OPTION needs a shown dropdown with that caption and option"); break; }
+                dropdown.Choose(option);
+                Frame();
+                System.Console.WriteLine($"chose {dropdown.Options[option]}");
+                break;
             case "type":
                 // Typing into a shown text field, found by the hint it shows while empty, and pressing Enter.
                 var field = UnityEngine.Object.FindObjectsOfType<CyriBex.UI.KitTextField>().FirstOrDefault(f => f.gameObject.activeInHierarchy && w.Length > 2 && f.Placeholder == w[1]);

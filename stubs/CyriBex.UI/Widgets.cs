@@ -356,7 +356,10 @@ namespace CyriBex.UI
 
         public void Toggle() => MenuOpen = !MenuOpen && IsInteractable();
 
-        internal void Choose(int index)
+        public IReadOnlyList<string> Options => _options;
+
+        // A player's pick of the option at index: the menu closes and the choice is handed on.
+        public void Choose(int index)
         {
             MenuOpen = false;
             if (index < 0 || index >= _options.Length) return;

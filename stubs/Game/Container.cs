@@ -134,11 +134,12 @@ public class Container : MonoBehaviour
     public bool CheckAccess(long playerID)
         => m_privacy == PrivacySetting.Public || m_nview.GetZDO().GetLong(ZDOVars.s_creator, 0L) == playerID;
 
-    // The owner grants stacking when the chest is free and the player may open it.
+    // The owner grants stacking when the chest is free, or open on the owner's own screen (its stack-all
+    // button), and the player may open it.
     public void RPC_RequestStack(long uid, long playerID)
     {
         if (!m_nview.IsOwner()) return;
-        m_nview.InvokeRPC(uid, "RPC_StackResponse", !IsInUse() && CheckAccess(playerID));
+        m_nview.InvokeRPC(uid, "RPC_StackResponse", (!IsInUse() || uid == ZDOMan.GetSessionID()) && CheckAccess(playerID));
     }
 
     // Granted: the local player's piles top up the matching stacks in the chest.

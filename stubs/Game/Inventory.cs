@@ -256,7 +256,7 @@ public class Inventory
     public int StackAll(Inventory fromInventory, bool message)
     {
         int moved = 0;
-        foreach (var item in fromInventory.m_inventory.Where(i => !i.m_equipped).ToList())
+        foreach (var item in fromInventory.GetAllItems().Where(i => !i.m_equipped).ToList())
             foreach (var s in m_inventory.Where(i => Same(i, item)))
             {
                 int n = Math.Min(item.m_stack, s.m_shared.m_maxStackSize - s.m_stack);
