@@ -134,12 +134,13 @@ public class Container : MonoBehaviour
     public bool CheckAccess(long playerID)
         => m_privacy == PrivacySetting.Public || m_nview.GetZDO().GetLong(ZDOVars.s_creator, 0L) == playerID;
 
-    // The owner grants stacking when the chest is free, or open on the owner's own screen (its stack-all
+    // The owner grants stacking when the chest is free, or in use on the owner's own screen (its stack-all
     // button), and the player may open it.
     public void RPC_RequestStack(long uid, long playerID)
     {
         if (!m_nview.IsOwner()) return;
-        m_nview.InvokeRPC(uid, "RPC_StackResponse", (!IsInUse() || uid == ZDOMan.GetSessionID()) && CheckAccess(playerID));
+        bool own = uid == ZDOMan.GetSessionID() && InventoryGui.instance?.m_currentContainer == this;
+        m_nview.InvokeRPC(uid, "RPC_StackResponse", (!IsInUse() || own) && CheckAccess(playerID));
     }
 
     // Granted: the local player's piles top up the matching stacks in the chest.
