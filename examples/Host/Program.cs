@@ -264,7 +264,7 @@ static class Program
         switch (w[0])
         {
             case "help":
-                System.Console.WriteLine("help | frames N | give ITEM COUNT | inv | settings | set KEY VALUE | chest | chest place NAME W H | open CHEST | stack CHEST | tab | close | window | chestinv CHEST | put CHEST ITEM COUNT | put X,Y | take X,Y | drag bag|chest X,Y bag|chest X2,Y2 | look [CHEST] | stackall | break CHEST | key BINDING | move X Y X2 Y2 | drop CHEST ITEM COUNT | drops | walk X Z | busy CHEST | free CHEST | click LABEL | type FIELD TEXT | pickup ITEM [COUNT] | use X,Y | worn | station on|off | relog | throw X,Y | lift X,Y | slot CAPTION | hold BINDING [off] | portal | die | respawn | grave take [OWNER] | door place|use | debug [off] | join NAME | as NAME COMMAND | leave | quit");
+                System.Console.WriteLine("help | frames N | give ITEM COUNT | inv | settings | set KEY VALUE | chest | chest place NAME W H | open CHEST | stack CHEST | tab | close | window | chestinv CHEST | put CHEST ITEM COUNT | put X,Y | take X,Y | drag bag|chest X,Y bag|chest X2,Y2 | look [CHEST] | stackall | break CHEST | key BINDING | move X Y X2 Y2 | drop CHEST ITEM COUNT | drops | walk X Z | busy CHEST | free CHEST | click LABEL | type FIELD TEXT | choose LABEL OPTION | pickup ITEM [COUNT] | use X,Y | worn | station on|off | relog | throw X,Y | lift X,Y | slot CAPTION | hold BINDING [off] | portal | die | respawn | grave take [OWNER] | door place|use | debug [off] | join NAME | as NAME COMMAND | leave | quit");
                 System.Console.WriteLine("items: " + string.Join(", ", Prefabs.Select(p => p.Name)) + "; CHEST: a chest's index or name");
                 break;
             case "frames":
