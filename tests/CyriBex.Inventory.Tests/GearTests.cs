@@ -9,6 +9,24 @@ public class GearTests
 {
     static string Host(params string[] lines) => PeerTests.Host(lines);
 
+    static readonly string[] FoodInSlots = { "tab", "give CookedMeat 5", "drag bag 0,0 bag 0,5", "give Raspberry 5", "drag bag 0,0 bag 1,5",
+        "give Mushroom 5", "drag bag 0,0 bag 2,5", "give MeadHealthMinor 3", "drag bag 0,0 bag 3,5" };
+
+    [Fact]
+    public void ThePlayerEatsFromTheFoodSlotsUntilThreeFoodsRunWhileAutoEatIsOn()
+    {
+        Assert.Contains("foods: CookedMeat, Raspberry, Mushroom\n", Host([.. FoodInSlots, "frames 600", "worn"]));
+        Assert.Contains("foods: \n", Host(["set auto_eat false", .. FoodInSlots, "frames 600", "worn"]));
+    }
+
+    [Fact]
+    public void EatAllAndDrinkConsumeFromTheSlots()
+    {
+        var output = Host(["set auto_eat false", .. FoodInSlots, "click Eat all", "click Drink", "worn", "inv"]);
+        Assert.Contains("foods: CookedMeat, Raspberry, Mushroom\neffects: Potion_health_minor\n", output);
+        Assert.Contains("(3, 5) MeadHealthMinor x2/20", output);
+    }
+
     [Fact]
     public void AWornPackAddsRowsAndStaysOnWhileWhatTheyHoldHasNoRoomElsewhere()
     {
