@@ -9,6 +9,13 @@ public class SurvivalTests
     static string Host(params string[] lines) => PeerTests.Host(lines);
 
     [Fact]
+    public void AKeyPutOnTheRingIsShownInTheKeyRingPanel()
+    {
+        var output = Host("give CryptKey 1", "tab", "lift 0,0", "slot KEY RING", "frames 60", "slot KEY RING");
+        Assert.EndsWith("KEY RING panel: item:CryptKey#0\nclicked slot KEY RING\n", output);
+    }
+
+    [Fact]
     public void NearbyDropsGlideInWhileTheSettingIsOnAndTheGameLoopTakesOverWhileOff()
     {
         var on = Host("chest", "drop 0 Resin 7", "frames 20", "inv");
