@@ -1,6 +1,8 @@
 // Stands in for the core plug-in itself: the BepInEx plug-in the inventory plug-in depends on.
-// Loading it is all it does here; its pieces are the static classes beside this file.
+// Loading it patches the game's death and grave take-back with the core's grave hooks (Death.cs);
+// its other pieces are the static classes beside this file.
 using BepInEx;
+using HarmonyLib;
 
 namespace CyriBex.Core
 {
@@ -8,5 +10,10 @@ namespace CyriBex.Core
     public class CorePlugin : BaseUnityPlugin
     {
         public const string Guid = "miteren.cyribex.core";
+
+        void Awake()
+        {
+            if (!Harmony.HasAnyPatches(Guid)) new Harmony(Guid).PatchAll(typeof(GraveHooks));
+        }
     }
 }
