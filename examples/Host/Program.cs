@@ -121,6 +121,17 @@ static class Program
         ChestPrefab("piece_chest_wood", 3, 2);
         for (int w = 1; w <= 8; w++)
             for (int h = 1; h <= 8; h++) ChestPrefab($"chest_{w}x{h}", w, h);
+        // The grave a player's death leaves: a public container that names its dead player.
+        var gravePrefab = new GameObject("Player_tombstone");
+        ZNetView.m_forceDisableInit = true;
+        gravePrefab.AddComponent<ZNetView>();
+        ZNetView.m_forceDisableInit = false;
+        var graveContainer = gravePrefab.AddComponent<Container>();
+        (graveContainer.m_name, graveContainer.m_width, graveContainer.m_height) = ("Grave", 8, 4);
+        gravePrefab.AddComponent<TombStone>();
+        gravePrefab.SetActive(false);
+        ZNetScene.instance.m_prefabs.Add(gravePrefab);
+        ZNetScene.instance.m_namedPrefabs["Player_tombstone".GetStableHashCode()] = gravePrefab;
         // The core plug-in's pack: the Backpack item adds two rows while worn.
         CyriBex.Core.PackRules.Register("Backpack", 2);
         // The player prefab (the equipment preview clones it) and the local player, each with its equipment look.

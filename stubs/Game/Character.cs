@@ -519,18 +519,21 @@ public class Player : Humanoid
         CreateTombStone();
     }
 
-    // Everything carried moves into a new tombstone at the player's place.
+    // Everything carried moves into a new tombstone at the player's place, made from the world's
+    // grave prefab (a bare one where the world has none).
     public void CreateTombStone()
     {
         if (m_inventory.GetAllItems().Count == 0) return;
         UnequipAllItems();
-        var go = new GameObject("Player_tombstone");
+        var prefab = ZNetScene.instance?.GetPrefab("Player_tombstone");
+        var go = prefab != null ? Instantiate(prefab, transform.position, Quaternion.identity, null) : new GameObject("Player_tombstone");
         go.transform.position = transform.position;
-        go.AddComponent<ZNetView>();
-        var container = go.AddComponent<Container>();
+        if (prefab != null) go.SetActive(true);
+        else { go.AddComponent<ZNetView>(); go.AddComponent<Container>(); }
+        var container = go.GetComponent<Container>();
         container.m_inventory = new Inventory("Grave", null, m_inventory.GetWidth(), m_inventory.GetHeight()) { m_onChanged = container.OnContainerChanged };
         container.GetInventory().MoveInventoryToGrave(m_inventory);
-        go.AddComponent<TombStone>().Setup(GetPlayerName(), m_playerID);
+        (go.GetComponent<TombStone>() ?? go.AddComponent<TombStone>()).Setup(GetPlayerName(), m_playerID);
         m_tombstone = go;
     }
 
@@ -558,15 +561,20 @@ public class Skills : MonoBehaviour
     public float GetSkillFactor(SkillType type) => (m_skills.Find(s => s.m_info.m_skill == type)?.m_level ?? 0f) / 100f;
 }
 
-// A dead player's grave: a container that remembers whose it is.
+// A dead player's grave: a container that remembers whose it is, in its ZDO for every peer.
 public class TombStone : MonoBehaviour
 {
     public string m_text = "$piece_tombstone", m_ownerName = "";
     public long m_ownerID;
     public ZNetView m_nview;
     void Awake() => m_nview = GetComponent<ZNetView>();
-    public string GetOwnerName() => m_ownerName;
-    public void Setup(string ownerName, long ownerUID) { m_ownerName = ownerName; m_ownerID = ownerUID; }
+    public string GetOwnerName() => m_nview?.GetZDO()?.GetString(ZDOVars.s_ownerName, m_ownerName) ?? m_ownerName;
+    public void Setup(string ownerName, long ownerUID)
+    {
+        m_ownerName = ownerName; m_ownerID = ownerUID;
+        m_nview?.GetZDO()?.Set(ZDOVars.s_ownerName, ownerName);
+        m_nview?.GetZDO()?.Set(ZDOVars.s_owner, ownerUID);
+    }
 }
 
 public class WeakSpot : MonoBehaviour { }

@@ -109,14 +109,18 @@ public class ZRoutedRpc
     public void InvokeRoutedRPC(string methodName, params object[] parameters) => InvokeRoutedRPC(GetServerPeerID(), methodName, parameters);
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters) => InvokeRoutedRPC(targetPeerID, ZDOID.None, methodName, parameters);
 
-    // The call goes out as a package and comes in through RPC_RoutedRPC, as from the wire.
+    // The call goes out as a package and comes in through RPC_RoutedRPC, as from the wire; a call
+    // for this peer itself is handled here at once, as the game does.
     public void InvokeRoutedRPC(long targetPeerID, ZDOID targetZDO, string methodName, params object[] parameters)
     {
         var data = new RoutedRPCData { m_msgID = m_nextMsgID++, m_senderPeerID = ZDOMan.GetSessionID(), m_targetPeerID = targetPeerID, m_targetZDO = targetZDO, m_methodHash = methodName.GetStableHashCode() };
         foreach (var p in parameters) Write(data.m_parameters, p);
         var pkg = new ZPackage();
         data.Serialize(pkg);
-        RPC_RoutedRPC(null, new ZPackage(pkg.GetArray()));
+        if (targetPeerID != ZDOMan.GetSessionID()) { RPC_RoutedRPC(null, new ZPackage(pkg.GetArray())); return; }
+        var local = new RoutedRPCData();
+        local.Deserialize(new ZPackage(pkg.GetArray()));
+        HandleRoutedRPC(local);
     }
 
     // A call made here (rpc null) or come in on a peer's connection: a client sends its own calls

@@ -361,6 +361,7 @@ public static class ZDOVars
     public static readonly int s_inUse = "InUse".GetStableHashCode();
     public static readonly int s_creator = "creator".GetStableHashCode();
     public static readonly int s_owner = "owner".GetStableHashCode();
+    public static readonly int s_ownerName = "ownerName".GetStableHashCode();
     public static readonly int s_playerID = "playerID".GetStableHashCode();
     public static readonly int s_dead = "dead".GetStableHashCode();
     public static readonly int s_enabled = "enabled".GetStableHashCode();
