@@ -130,4 +130,22 @@ public class SurvivalTests
         Assert.False(PickupRules.AllowPickup(0, 0));
         Assert.Equal(1f, PickupRules.Step(1f, 0.1f, 15f));
     }
+
+    [Fact]
+    public void GearTakenBackFromTheGraveIsWornAgain()
+    {
+        var output = Host("give ArmorLeatherChest 1", "tab", "use 0,0", "tab", "die", "respawn", "grave take", "worn");
+        Assert.Contains("died; grave: ArmorLeatherChest x1", output);
+        Assert.Contains("worn ArmorLeatherChest at", output);
+    }
+
+    [Fact]
+    public void AnotherPlayersGraveIsReleasedToTheTakerAndRefusedToItsOwnerWhileOpen()
+    {
+        var output = Host("join bob", "frames 50", "as bob give Wood 5", "as bob die", "frames 30", "as bob respawn",
+            "grave take bob", "as bob grave take", "inv");
+        Assert.Contains("took from bob's grave; it holds 0 items", output);
+        Assert.Contains("bob: [center] is in use by another player", output);
+        Assert.Contains("Wood x5/", output);
+    }
 }
