@@ -275,7 +275,7 @@ static class Program
         switch (w[0])
         {
             case "help":
-                System.Console.WriteLine("help | frames N | give ITEM COUNT | inv | settings | set KEY VALUE | chest | chest place NAME W H | open CHEST | stack CHEST | tab | close | window | chestinv CHEST | put CHEST ITEM COUNT | put X,Y | take X,Y | drag bag|chest X,Y bag|chest X2,Y2 | look [CHEST] | stackall | break CHEST | key BINDING | move X Y X2 Y2 | drop CHEST ITEM COUNT | drops | walk X Z | busy CHEST | free CHEST | click LABEL | type FIELD TEXT | choose LABEL OPTION | pickup ITEM [COUNT] | use X,Y | worn | station on|off | relog | throw X,Y | lift X,Y | slot CAPTION | hold BINDING [off] | portal | die | respawn | grave take [OWNER] | door place|use | debug [off] | join NAME | as NAME COMMAND | leave | quit");
+                System.Console.WriteLine("help | frames N | give ITEM COUNT | inv | settings | set KEY VALUE | chest | chest place NAME W H | open CHEST | stack CHEST | tab | close | window | chestinv CHEST | put CHEST ITEM COUNT | put X,Y | take X,Y | drag bag|chest X,Y bag|chest X2,Y2 | look [CHEST] | stackall | break CHEST | key BINDING | move X Y X2 Y2 | drop CHEST ITEM COUNT | drops | walk X Z | busy CHEST | free CHEST | click LABEL | type FIELD TEXT | hotbar N | choose LABEL OPTION | pickup ITEM [COUNT] | use X,Y | worn | station on|off | relog | throw X,Y | lift X,Y | slot CAPTION | hold BINDING [off] | portal | die | respawn | grave take [OWNER] | door place|use | debug [off] | join NAME | as NAME COMMAND | leave | quit");
                 System.Console.WriteLine("items: " + string.Join(", ", Prefabs.Select(p => p.Name)) + "; CHEST: a chest's index or name");
                 break;
             case "frames":
@@ -471,6 +471,13 @@ static class Program
                 dropdown.Choose(option);
                 Frame();
                 System.Console.WriteLine($"chose {dropdown.Options[option]}");
+                break;
+            case "hotbar":
+                // A hotbar key (1 to 8): the game uses the item of that action-bar column.
+                if (w.Length != 2 || !int.TryParse(w[1], out int barKey) || barKey < 1 || barKey > 8) { System.Console.WriteLine("error: hotbar N (1 to 8)"); break; }
+                Player.m_localPlayer.UseHotbarItem(barKey);
+                Frame();
+                System.Console.WriteLine("pressed hotbar " + barKey);
                 break;
             case "type":
                 // Typing into a shown text field, found by the hint it shows while empty, and pressing Enter.

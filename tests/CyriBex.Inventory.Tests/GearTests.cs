@@ -13,6 +13,15 @@ public class GearTests
         "give Mushroom 5", "drag bag 0,0 bag 2,5", "give MeadHealthMinor 3", "drag bag 0,0 bag 3,5" };
 
     [Fact]
+    public void WornGearKeepsItsActionBarKey()
+    {
+        var output = Host("tab", "give AxeStone 1", "use 0,0", "frames 60", "inv", "hotbar 1", "worn", "hotbar 1", "worn");
+        Assert.Contains("(6, 4) AxeStone x1/1", output);
+        Assert.Contains("pressed hotbar 1\nfoods: \neffects: \nequipment weight 0,", output);
+        Assert.Contains("pressed hotbar 1\nworn AxeStone at (6, 4) (right hand)\n", output);
+    }
+
+    [Fact]
     public void ThePlayerEatsFromTheFoodSlotsUntilThreeFoodsRunWhileAutoEatIsOn()
     {
         Assert.Contains("foods: CookedMeat, Raspberry, Mushroom\n", Host([.. FoodInSlots, "frames 600", "worn"]));
