@@ -98,6 +98,7 @@ static class Program
         var hud = new GameObject("Hud").AddComponent<Hud>();
         hud.m_hoverName = new GameObject("HoverName").AddComponent<TMPro.TextMeshProUGUI>();
         hud.m_hoverName.transform.SetParent(hud.transform, false);
+        hud.gameObject.AddComponent<HotkeyBar>();
         world.AddComponent<ZoneSystem>();
         // The game's words for the messages it shows.
         Localization.instance.SetLanguage(new Dictionary<string, string> { ["msg_inuse"] = "is in use by another player", ["msg_stackall"] = "Stacked items", ["KEY_Use"] = "E", ["piece_container_open"] = "Open" });
@@ -275,7 +276,7 @@ static class Program
         switch (w[0])
         {
             case "help":
-                System.Console.WriteLine("help | frames N | give ITEM COUNT | inv | settings | set KEY VALUE | chest | chest place NAME W H | open CHEST | stack CHEST | tab | close | window | chestinv CHEST | put CHEST ITEM COUNT | put X,Y | take X,Y | drag bag|chest X,Y bag|chest X2,Y2 | look [CHEST] | stackall | break CHEST | key BINDING | move X Y X2 Y2 | drop CHEST ITEM COUNT | drops | walk X Z | busy CHEST | free CHEST | click LABEL | type FIELD TEXT | hotbar N | choose LABEL OPTION | pickup ITEM [COUNT] | use X,Y | worn | station on|off | relog | throw X,Y | lift X,Y | slot CAPTION | hold BINDING [off] | portal | die | respawn | grave take [OWNER] | door place|use | debug [off] | join NAME | as NAME COMMAND | leave | quit");
+                System.Console.WriteLine("help | frames N | give ITEM COUNT | inv | settings | set KEY VALUE | chest | chest place NAME W H | open CHEST | stack CHEST | tab | close | window | chestinv CHEST | put CHEST ITEM COUNT | put X,Y | take X,Y | drag bag|chest X,Y bag|chest X2,Y2 | look [CHEST] | stackall | break CHEST | key BINDING | move X Y X2 Y2 | drop CHEST ITEM COUNT | drops | walk X Z | busy CHEST | free CHEST | click LABEL | type FIELD TEXT | bar | hotbar N | choose LABEL OPTION | pickup ITEM [COUNT] | use X,Y | worn | station on|off | relog | throw X,Y | lift X,Y | slot CAPTION | hold BINDING [off] | portal | die | respawn | grave take [OWNER] | door place|use | debug [off] | join NAME | as NAME COMMAND | leave | quit");
                 System.Console.WriteLine("items: " + string.Join(", ", Prefabs.Select(p => p.Name)) + "; CHEST: a chest's index or name");
                 break;
             case "frames":
@@ -471,6 +472,11 @@ static class Program
                 dropdown.Choose(option);
                 Frame();
                 System.Console.WriteLine($"chose {dropdown.Options[option]}");
+                break;
+            case "bar":
+                // The HUD's action bar: each key's item, faded where it stands in for gear kept in another cell, and whether it is worn.
+                foreach (var (key, index) in Hud.instance.GetComponent<HotkeyBar>().m_elements.Select((e, i) => (e, i)).Where(p => p.Item1.m_item != null && p.Item2 < 8))
+                    System.Console.WriteLine($"{index + 1} {key.m_item.m_shared.m_name}" + (key.m_icon.color.a < 1f ? " faded" : "") + (key.m_equiped.activeSelf ? " worn" : ""));
                 break;
             case "hotbar":
                 // A hotbar key (1 to 8): the game uses the item of that action-bar column.

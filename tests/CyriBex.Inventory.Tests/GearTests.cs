@@ -15,8 +15,8 @@ public class GearTests
     [Fact]
     public void WornGearKeepsItsActionBarKey()
     {
-        var output = Host("tab", "give AxeStone 1", "use 0,0", "frames 60", "inv", "hotbar 1", "worn", "hotbar 1", "worn");
-        Assert.Contains("(6, 4) AxeStone x1/1", output);
+        var output = Host("tab", "give AxeStone 1", "use 0,0", "frames 60", "inv", "bar", "hotbar 1", "worn", "hotbar 1", "worn");
+        Assert.Contains("(6, 4) AxeStone x1/1 weight 2\ntotal weight 2\n1 AxeStone faded worn\n", output);
         Assert.Contains("pressed hotbar 1\nfoods: \neffects: \nequipment weight 0,", output);
         Assert.Contains("pressed hotbar 1\nworn AxeStone at (6, 4) (right hand)\n", output);
     }
