@@ -263,6 +263,32 @@ static class Program
         return item;
     }
 
+    // The inventory screen as laid out: each panel with its place, size and what it shows (texts, icons by
+    // hover name, slot items), the bag grid's size, and the screen's own art that is hidden or faded out.
+    static void Screen()
+    {
+        var screen = InventoryGui.instance;
+        bool InPanel(Component c, CyriBex.UI.KitPanel panel) => c.gameObject.activeInHierarchy && c.GetComponentInParent<CyriBex.UI.KitPanel>() == panel && c.GetComponentInParent<InventoryGrid>() == null;
+        foreach (var panel in screen.GetComponentsInChildren<CyriBex.UI.KitPanel>())
+        {
+            var shows = panel.GetComponentsInChildren<Component>().Where(c => InPanel(c, panel)).Select(c => c switch
+            {
+                TMPro.TMP_Text t when t.enabled && !string.IsNullOrWhiteSpace(t.text) && t != panel.Title => t.text,
+                CyriBex.UI.KitButton b when !string.IsNullOrEmpty(b.HoverName) => "[" + b.HoverName + "]",
+                CyriBex.UI.KitSlot slot when slot.Icon != null => "<" + slot.Icon.name + ">",
+                _ => null,
+            }).Where(t => t != null);
+            var place = (RectTransform)panel.transform;
+            System.Console.WriteLine($"panel {panel.Title?.text} at {place.anchoredPosition} size {place.sizeDelta}: {string.Join(" | ", shows)}");
+        }
+        var bag = screen.m_playerGrid.GetInventory();
+        if (bag != null) System.Console.WriteLine($"bag grid {bag.GetWidth()}x{bag.GetHeight()}");
+        string Path(Transform t) => t.parent == null || t.parent == screen.transform ? t.name : Path(t.parent) + "/" + t.name;
+        var hidden = screen.GetComponentsInChildren<Transform>(true).Select(t => (t, Path(t))).Where(p => !p.Item2.Contains("CyriBex") && p.Item1.GetComponentInParent<InventoryGrid>() == null
+            && (!p.Item1.gameObject.activeSelf || p.Item1.GetComponent<CanvasGroup>() is CanvasGroup g && g.alpha == 0f)).Select(p => p.Item2);
+        System.Console.WriteLine("hidden: " + string.Join(", ", hidden));
+    }
+
     // What the HUD shows the player: each new message once (a joined player's with the name first).
     static void ShowMessages()
     {
@@ -399,6 +425,7 @@ static class Program
                 InventoryGui.instance.Show(null);
                 Frame();
                 System.Console.WriteLine(InventoryGui.IsVisible() ? "inventory shown" : "inventory not shown");
+                Screen();
                 break;
             case "stack":
                 // The player looks at chest N and holds Use: the game asks to stack the carried piles into it.

@@ -396,10 +396,10 @@ public class InventoryGui : MonoBehaviour
         m_containerGrid = Grid("ContainerGrid", m_container);
         m_playerGrid.m_onSelected = m_containerGrid.m_onSelected = OnSelectedItem;
         // The chest window's own art: its background, the chest's name and the Take all and Stack all buttons.
-        T Part<T>(string name, string text) where T : Component
+        T Part<T>(string name, string text, Transform parent = null) where T : Component
         {
             var part = new GameObject(name, typeof(RectTransform)).AddComponent<T>();
-            part.transform.SetParent(m_container, false);
+            part.transform.SetParent(parent ?? m_container, false);
             if (text != null) { var label = new GameObject("Text", typeof(RectTransform)).AddComponent<TextMeshProUGUI>(); label.transform.SetParent(part.transform, false); label.text = text; }
             return part;
         }
@@ -407,6 +407,13 @@ public class InventoryGui : MonoBehaviour
         m_containerName = Part<TextMeshProUGUI>("Name", null);
         m_takeAllButton = Part<Button>("TakeAll", "Take all");
         m_stackAllButton = Part<Button>("StackAll", "Stack all");
+        // The windows' shading and frames, the info panel's background, and the armor and weight tiles with their texts.
+        foreach (var window in new[] { m_player, m_container })
+            foreach (var art in new[] { "Darken", "sunken", "selected_frame" }) Part<Image>(art, null, window);
+        Part<Image>("Bkg", null, m_infoPanel);
+        m_armor = Part<Image>("Armor", "0", m_player).GetComponentInChildren<TMP_Text>();
+        m_weight = Part<Image>("Weight", "0/300", m_player).GetComponentInChildren<TMP_Text>();
+        m_containerWeight = Part<Image>("Weight", "0", m_container).GetComponentInChildren<TMP_Text>();
         // The screen's animator carries its "visible" flag.
         m_animator = gameObject.AddComponent<Animator>();
     }

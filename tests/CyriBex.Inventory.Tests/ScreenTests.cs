@@ -1,0 +1,31 @@
+using Xunit;
+
+// The inventory screen as the host lays it out when it is opened (tab).
+public class ScreenTests
+{
+    static string Host(params string[] lines) => PeerTests.Host(lines);
+
+    [Fact]
+    public void TheBagPanelReplacesTheStockWindowWhoseArtAndTilesAreHidden()
+    {
+        var output = Host("tab");
+        Assert.Contains("panel Inventory at (0, 0) size (528, 100): [Lock slots] | [Destroy item] | To chests | Restock | Sort |", output);
+        Assert.Contains("hidden: Player/Darken, Player/sunken, Player/selected_frame, Player/Armor, Player/Weight,", output);
+        Assert.Contains("Info/Bkg\n", output);
+    }
+
+    [Fact]
+    public void TheBagGridIsEightWideWithTheRowsOfTheSliderAndTheSlotBand()
+    {
+        var output = Host("tab", "close", "set bag_rows 5", "tab");
+        Assert.Contains("bag grid 8x8\n", output);
+        Assert.Contains("bag grid 8x9\n", output);
+    }
+
+    [Fact]
+    public void WornGearIsShownInItsSlotAroundTheCharacter()
+    {
+        var output = Host("pickup ArmorLeatherChest", "tab");
+        Assert.Contains("| HEAD | <item:ArmorLeatherChest#0> | LEGS |", output);
+    }
+}
