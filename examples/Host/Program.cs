@@ -302,7 +302,7 @@ static class Program
         switch (w[0])
         {
             case "help":
-                System.Console.WriteLine("help | frames N | give ITEM COUNT | inv | settings | set KEY VALUE | chest | chest place NAME W H | open CHEST | stack CHEST | tab | close | window | chestinv CHEST | put CHEST ITEM COUNT | put X,Y | take X,Y | drag bag|chest X,Y bag|chest X2,Y2 | look [CHEST] | stackall | break CHEST | key BINDING | move X Y X2 Y2 | drop CHEST ITEM COUNT | drops | walk X Z | busy CHEST | free CHEST | click LABEL | type FIELD TEXT | bar | hotbar N | choose LABEL OPTION | pickup ITEM [COUNT] | use X,Y | worn | station on|off | relog | throw X,Y | lift X,Y | slot CAPTION | hold BINDING [off] | portal | die | respawn | grave take [OWNER] | door place|use | debug [off] | join NAME | as NAME COMMAND | leave | quit");
+                System.Console.WriteLine("help | frames N | give ITEM COUNT | inv | settings | set KEY VALUE | chest | chest place NAME W H | open CHEST | stack CHEST | tab | close | window | chestinv CHEST | put CHEST ITEM COUNT | put X,Y | take X,Y | drag bag|chest X,Y bag|chest X2,Y2 | look [CHEST] | stackall | break CHEST | key BINDING | move X Y X2 Y2 | drop CHEST ITEM COUNT | drops | walk X Z | busy CHEST | free CHEST | click LABEL | type FIELD TEXT | grid | bar | hotbar N | choose LABEL OPTION | pickup ITEM [COUNT] | use X,Y | worn | station on|off | relog | throw X,Y | lift X,Y | slot CAPTION | hold BINDING [off] | portal | die | respawn | grave take [OWNER] | door place|use | debug [off] | join NAME | as NAME COMMAND | leave | quit");
                 System.Console.WriteLine("items: " + string.Join(", ", Prefabs.Select(p => p.Name)) + "; CHEST: a chest's index or name");
                 break;
             case "frames":
@@ -499,6 +499,18 @@ static class Program
                 dropdown.Choose(option);
                 Frame();
                 System.Console.WriteLine($"chose {dropdown.Options[option]}");
+                break;
+            case "grid":
+                // The bag grid as shown: each cell shown with its item and count text (and any marks drawn on it), then how many cells are hidden.
+                var shownGrid = InventoryGui.instance.m_playerGrid;
+                var shownBag = Player.m_localPlayer.GetInventory();
+                foreach (var shownCell in shownGrid.m_elements.Where(e => e.gameObject.activeSelf && e.m_used))
+                {
+                    var at = ((RectTransform)shownCell.transform).anchoredPosition;
+                    var marks = shownCell.GetComponentsInChildren<Transform>().Where(t => t != shownCell.transform && t.gameObject.activeSelf && t.name != "icon" && t.name != "amount" && t.GetComponent<UITooltip>() == null).Select(t => t.name);
+                    System.Console.WriteLine($"{shownCell.m_pos} {shownBag.GetItemAt(shownCell.m_pos.x, shownCell.m_pos.y)?.m_shared.m_name} {shownCell.m_amount.text} shown at {at}" + (marks.Any() ? " marks " + string.Join(",", marks) : ""));
+                }
+                System.Console.WriteLine(shownGrid.m_elements.Count(e => !e.gameObject.activeSelf) + " cells hidden");
                 break;
             case "bar":
                 // The HUD's action bar: each key's item, faded where it stands in for gear kept in another cell, and whether it is worn.

@@ -23,6 +23,13 @@ public class ScreenTests
     }
 
     [Fact]
+    public void BagCellsShowRestyledCountsAndALockMarkOnALockedCell()
+    {
+        var output = Host("give Wood 5", "give Stone 30", "tab", "click Lock slots", "lift 1,0", "click Lock slots", "frames 5", "grid");
+        Assert.Contains("(0, 0) Wood 5 shown at (0, 0)\n(1, 0) Stone 30 shown at (70, -0) marks CyriBex.SlotLock,Glyph\n", output);
+    }
+
+    [Fact]
     public void WornGearIsShownInItsSlotAroundTheCharacter()
     {
         var output = Host("pickup ArmorLeatherChest", "tab");
