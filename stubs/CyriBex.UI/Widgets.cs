@@ -104,6 +104,8 @@ namespace CyriBex.UI
 
         internal void Build(float height)
         {
+            // In a layout the list asks for its height.
+            gameObject.AddComponent<LayoutElement>().preferredHeight = height;
             var scroll = gameObject.AddComponent<ScrollRect>();
             scroll.viewport = Kit.Rect(transform, "Viewport");
             scroll.content = Content = Kit.Rect(scroll.viewport, "Content");

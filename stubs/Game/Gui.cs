@@ -386,7 +386,9 @@ public class InventoryGui : MonoBehaviour
         {
             var grid = new GameObject(name, typeof(RectTransform)).AddComponent<InventoryGrid>();
             grid.transform.SetParent(panel, false);
-            grid.m_gridRoot = (RectTransform)grid.transform;
+            // The cells hang under the grid's root, a child of the grid.
+            grid.m_gridRoot = (RectTransform)new GameObject("Root", typeof(RectTransform)).transform;
+            grid.m_gridRoot.SetParent(grid.transform, false);
             return grid;
         }
         m_player = Panel("Player");
