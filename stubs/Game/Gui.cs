@@ -190,6 +190,7 @@ public class InventoryGrid : MonoBehaviour
     public void UpdateGui(Player player, ItemDrop.ItemData dragItem)
     {
         int w = m_inventory.GetWidth(), h = m_inventory.GetHeight();
+        m_width = w;
         m_gridRoot.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, h * m_elementSpace);
         while (m_elements.Count < w * h) m_elements.Add(NewElement());
         if (m_elements.Count > w * h) m_elements.RemoveRange(w * h, m_elements.Count - w * h);
