@@ -109,37 +109,6 @@ public class GearTests
     }
 
     [Fact]
-    public void AutoFoodChoosesTheFirstNewFoodWithRoom()
-    {
-        var active = new List<string> { "Bread" };
-        var slots = new List<AutoFoodRules.Candidate>
-        {
-            new AutoFoodRules.Candidate { Name = "Bread", Stack = 2, Food = true, NativeAllowed = true },
-            new AutoFoodRules.Candidate { Name = "Honey", Stack = 0, Food = true, NativeAllowed = true },
-            new AutoFoodRules.Candidate { Name = "Jam", Stack = 1, Food = true, NativeAllowed = false },
-            new AutoFoodRules.Candidate { Name = "Jerky", Stack = 1, Food = true, NativeAllowed = true },
-        };
-        Assert.Equal(3, AutoFoodRules.Choose(active, slots));
-        Assert.Equal(-1, AutoFoodRules.Choose(new List<string> { "A", "B", "C" }, slots));
-        Assert.False(AutoFoodRules.CanRun(true, false, true, false));
-    }
-
-    [Fact]
-    public void QuickConsumeEatsOnlyWithRoomAndDrinksTheFirstReadyMead()
-    {
-        var eaten = new List<ConsumeRules.Eaten> { new() { Name = "A" }, new() { Name = "B", Again = true }, new() { Name = "C" } };
-        Assert.False(ConsumeRules.EatNow(eaten, "D", true, 1, true));
-        Assert.True(ConsumeRules.EatNow(eaten, "B", true, 1, true));
-        Assert.False(ConsumeRules.EatNow(null, "D", true, 1, false));
-        Assert.Equal(2, ConsumeRules.NextMead(new List<ConsumeRules.Mead>
-        {
-            new() { Stack = 1, LevelAllowed = true, Running = true },
-            new() { Stack = 0, LevelAllowed = true },
-            new() { Stack = 1, LevelAllowed = true },
-        }));
-    }
-
-    [Fact]
     public void ShieldChoicePrefersLastThenHotbarThenBlockAndSkipsBroken()
     {
         Assert.Equal(1, ShieldEquipRules.Choose(new[] { new ShieldEquipRules.Option(1, 50, false, false), new ShieldEquipRules.Option(0, 5, false, true) }));
@@ -158,15 +127,5 @@ public class GearTests
         Assert.Equal("second", TrinketPairRules.Decide(false, false, false, false, false, null, true));
         Assert.Equal("replace-first", TrinketPairRules.Decide(true, true, false, false, false, null, false));
         Assert.Equal(TrinketPairRules.Second, TrinketPairRules.LoadSlot(TrinketPairRules.Second, false));
-    }
-
-    [Fact]
-    public void BaseCarryRoundsClampsAndKeepsTheOwnBaseAtNative()
-    {
-        Assert.Equal(450f, BaseCarryRules.Limit(437f, 300f));
-        Assert.Equal(1000f, BaseCarryRules.Limit(1180f, 300f));
-        Assert.Equal(100f, BaseCarryRules.Limit(125f, 300f));
-        Assert.Equal(320f, BaseCarryRules.Limit(300f, 320f));
-        Assert.Equal(320f, BaseCarryRules.Limit(float.NaN, 320f));
     }
 }

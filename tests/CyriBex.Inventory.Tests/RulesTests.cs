@@ -35,7 +35,9 @@ public class RulesTests
         Assert.True(ConsumeRules.EatNow(eaten, "b", true, 1, true));
         Assert.False(ConsumeRules.EatNow(eaten, "a", true, 1, true));
         Assert.True(ConsumeRules.EatNow(null, "d", true, 1, true));
+        Assert.False(ConsumeRules.EatNow(null, "d", true, 1, false));
         Assert.Equal(1, ConsumeRules.NextMead(new[] { new ConsumeRules.Mead { Stack = 1, LevelAllowed = true, Running = true }, new ConsumeRules.Mead { Stack = 1, LevelAllowed = true } }));
+        Assert.Equal(2, ConsumeRules.NextMead(new[] { new ConsumeRules.Mead { Stack = 1, LevelAllowed = true, Running = true }, new ConsumeRules.Mead { Stack = 0, LevelAllowed = true }, new ConsumeRules.Mead { Stack = 1, LevelAllowed = true } }));
     }
 
     [Fact]
