@@ -102,7 +102,17 @@ static class Program
         world.AddComponent<ZoneSystem>();
         // The game's words for the messages it shows.
         Localization.instance.SetLanguage(new Dictionary<string, string> { ["msg_inuse"] = "is in use by another player", ["msg_stackall"] = "Stacked items", ["KEY_Use"] = "E", ["piece_container_open"] = "Open" });
-        new GameObject("InventoryGui").AddComponent<InventoryGui>();
+        // The game's screen-sized canvas, and the inventory screen on it.
+        var canvas = new GameObject("GUI", typeof(RectTransform)).AddComponent<Canvas>();
+        ((RectTransform)canvas.transform).sizeDelta = new Vector2(UnityEngine.Screen.width, UnityEngine.Screen.height);
+        var gui = new GameObject("InventoryGui", typeof(RectTransform)).AddComponent<InventoryGui>();
+        gui.transform.SetParent(canvas.transform, false);
+        var screen = (RectTransform)gui.transform;
+        (screen.anchorMin, screen.anchorMax, screen.sizeDelta) = (Vector2.zero, Vector2.one, Vector2.zero);
+        // The core plug-in's strip of hosted tabs, over the crafting panel.
+        var strip = (RectTransform)new GameObject("CyriBex.HostStrip", typeof(RectTransform)).AddComponent<CyriBex.UI.KitHostStrip>().transform;
+        strip.SetParent(gui.m_crafting, false);
+        (strip.anchorMin, strip.anchorMax, strip.sizeDelta) = (Vector2.zero, Vector2.one, Vector2.zero);
         foreach (var p in Prefabs)
         {
             var prefab = new GameObject(p.Name);
@@ -278,15 +288,25 @@ static class Program
                 CyriBex.UI.KitSlot slot when slot.Icon != null => "<" + slot.Icon.name + ">",
                 _ => null,
             }).Where(t => t != null);
-            var place = (RectTransform)panel.transform;
-            System.Console.WriteLine($"panel {panel.Title?.text} at {place.anchoredPosition} size {place.sizeDelta}: {string.Join(" | ", shows)}");
+            System.Console.WriteLine($"panel {panel.Title?.text} {Box(panel.transform)}: {string.Join(" | ", shows)}");
         }
+        System.Console.WriteLine("crafting " + Box(screen.m_crafting));
+        foreach (var stock in screen.GetComponentsInChildren<UnityEngine.UI.Button>().Where(b => b.gameObject.activeInHierarchy))
+            System.Console.WriteLine($"button {stock.name} {Box(stock.transform)}");
         var bag = screen.m_playerGrid.GetInventory();
         if (bag != null) System.Console.WriteLine($"bag grid {bag.GetWidth()}x{bag.GetHeight()}");
         string Path(Transform t) => t.parent == null || t.parent == screen.transform ? t.name : Path(t.parent) + "/" + t.name;
         var hidden = screen.GetComponentsInChildren<Transform>(true).Select(t => (t, Path(t))).Where(p => !p.Item2.Contains("CyriBex") && p.Item1.GetComponentInParent<InventoryGrid>() == null
             && (!p.Item1.gameObject.activeSelf || p.Item1.GetComponent<CanvasGroup>() is CanvasGroup g && g.alpha == 0f)).Select(p => p.Item2);
         System.Console.WriteLine("hidden: " + string.Join(", ", hidden));
+    }
+
+    // Where a part is drawn on the screen: its top-left corner and its drawn size.
+    static string Box(Transform part)
+    {
+        var corners = new Vector3[4];
+        ((RectTransform)part).GetWorldCorners(corners);
+        return $"at ({corners[1].x:0}, {corners[1].y:0}) size ({corners[2].x - corners[1].x:0}, {corners[1].y - corners[0].y:0})";
     }
 
     // What the HUD shows the player: each new message once (a joined player's with the name first).
@@ -417,6 +437,8 @@ static class Program
                 toOpen.Interact(Player.m_localPlayer, false, false);
                 // The owner may be another peer: its answer comes back a few frames later.
                 for (int i = 0; i < 5 && InventoryGui.instance.m_currentContainer != toOpen; i++) Frame();
+                // The chest panel built on the first frame lays the chest grid out on the next two.
+                Frame();
                 Frame();
                 System.Console.WriteLine(InventoryGui.instance.m_currentContainer == toOpen ? "open: " + toOpen.m_name : "not open: " + toOpen.m_name);
                 break;
@@ -487,9 +509,10 @@ static class Program
                     .FirstOrDefault(s => s is UnityEngine.EventSystems.ISubmitHandler && s.gameObject.activeInHierarchy && s.interactable
                         && (s.GetComponentsInChildren<TMPro.TMP_Text>().Any(t => t.text == label) || s is CyriBex.UI.KitButton icon && icon.HoverName == label));
                 if (target == null) { System.Console.WriteLine("error: nothing shown labelled " + label); break; }
+                var page = InventoryGui.instance.m_openedPage;
                 ((UnityEngine.EventSystems.ISubmitHandler)target).OnSubmit(null);
                 Frame();
-                System.Console.WriteLine("clicked " + label);
+                System.Console.WriteLine("clicked " + label + (InventoryGui.instance.m_openedPage != page ? ": the " + InventoryGui.instance.m_openedPage + " page opens" : ""));
                 break;
             case "choose":
                 // A pick from a shown dropdown, found by its caption, of the option showing OPTION.

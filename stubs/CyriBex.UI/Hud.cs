@@ -133,17 +133,33 @@ namespace CyriBex.UI
         }
     }
 
-    // The column beside the inventory that other windows (crafting, stations) line up with.
+    // The column beside the inventory that other windows (crafting, stations) line up with: here it seats
+    // the game's crafting panel, drawn at the zoom with its left edge at the given x, or at its own place.
     public static class SideColumn
     {
         static bool _shown;
         static float _width, _side;
         static float? _left;
+        static RectTransform _seated;
+        static Vector2 _home;
+        static readonly Vector3[] Corners = new Vector3[4];
         public static float Zoom { get; private set; } = 1f;
 
         public static void Set(bool shown, float width) { _shown = shown; _width = width; }
-        public static void SetLeft(float? left) => _left = left;
-        public static void SetZoom(float zoom, float side) { Zoom = zoom; _side = side; }
+        public static void SetLeft(float? left) { _left = left; Seat(); }
+        public static void SetZoom(float zoom, float side) { Zoom = zoom; _side = side; Seat(); }
+
+        static void Seat()
+        {
+            var column = InventoryGui.instance != null ? InventoryGui.instance.m_crafting : null;
+            if (column == null) return;
+            if (_seated != column) (_seated, _home) = (column, column.anchoredPosition);
+            column.localScale = Vector3.one * Zoom;
+            column.anchoredPosition = _home;
+            if (_left is not float left) return;
+            column.GetWorldCorners(Corners);
+            column.position += new Vector3(left - Corners[0].x, 0f, 0f);
+        }
     }
 
     // Whether the core plug-in's restyle of the game's windows is applied; the stand-in applies none.
@@ -155,7 +171,8 @@ namespace CyriBex.UI
     // Sizes the game's inventory grid cells as kit slots while kit grids are in use.
     public static class ItemSlotSizing
     {
-        const float SlotSide = 64f;
+        // A kit cell leaves a gap inside the grids' 62-unit pitch.
+        const float SlotSide = 58f;
         static bool _kit;
 
         public static void UseKitGrids(bool on) => _kit = on;

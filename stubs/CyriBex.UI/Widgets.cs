@@ -108,6 +108,8 @@ namespace CyriBex.UI
             gameObject.AddComponent<LayoutElement>().preferredHeight = height;
             var scroll = gameObject.AddComponent<ScrollRect>();
             scroll.viewport = Kit.Rect(transform, "Viewport");
+            // The viewport covers the whole list.
+            (scroll.viewport.anchorMin, scroll.viewport.anchorMax, scroll.viewport.sizeDelta) = (Vector2.zero, Vector2.one, Vector2.zero);
             scroll.content = Content = Kit.Rect(scroll.viewport, "Content");
             Content.gameObject.AddComponent<VerticalLayoutGroup>();
             Content.gameObject.AddComponent<ContentSizeFitter>().verticalFit = ContentSizeFitter.FitMode.PreferredSize;

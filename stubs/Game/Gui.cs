@@ -190,6 +190,8 @@ public class InventoryGrid : MonoBehaviour
     public void UpdateGui(Player player, ItemDrop.ItemData dragItem)
     {
         int w = m_inventory.GetWidth(), h = m_inventory.GetHeight();
+        // A new width (or m_width reset to -1) lays the cells out again, row by row from the root's top left.
+        bool layout = m_width != w || m_elements.Count != w * h;
         m_width = w;
         m_gridRoot.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, h * m_elementSpace);
         while (m_elements.Count < w * h) m_elements.Add(NewElement());
@@ -200,6 +202,7 @@ public class InventoryGrid : MonoBehaviour
             var item = m_inventory.GetItemAt(i % w, i / w);
             var element = m_elements[i];
             element.m_pos = new Vector2i(i % w, i / w);
+            if (layout) ((RectTransform)element.transform).anchoredPosition = new Vector2(i % w * m_elementSpace, -(i / w) * m_elementSpace);
             element.m_used = item != null;
             element.m_equiped = item != null && item.m_equipped;
             element.m_noteleport = item != null && !item.m_shared.m_teleportable && !teleportAll;
@@ -215,6 +218,8 @@ public class InventoryGrid : MonoBehaviour
     {
         var go = new GameObject("element", typeof(RectTransform));
         go.transform.SetParent(m_gridRoot != null ? m_gridRoot : transform, false);
+        var cell = (RectTransform)go.transform;
+        (cell.anchorMin, cell.anchorMax, cell.pivot) = (Vector2.up, Vector2.up, Vector2.up);
         var element = go.AddComponent<InventoryElement>();
         element.m_icon = new GameObject("icon", typeof(Image)).GetComponent<Image>();
         element.m_icon.transform.SetParent(go.transform, false);
@@ -390,6 +395,7 @@ public class InventoryGui : MonoBehaviour
             // The cells hang under the grid's root, a child of the grid.
             grid.m_gridRoot = (RectTransform)new GameObject("Root", typeof(RectTransform)).transform;
             grid.m_gridRoot.SetParent(grid.transform, false);
+            (grid.m_gridRoot.anchorMin, grid.m_gridRoot.anchorMax, grid.m_gridRoot.pivot) = (Vector2.up, Vector2.up, Vector2.up);
             return grid;
         }
         m_player = Panel("Player");
@@ -417,6 +423,16 @@ public class InventoryGui : MonoBehaviour
         m_armor = Part<Image>("Armor", "0", m_player).GetComponentInChildren<TMP_Text>();
         m_weight = Part<Image>("Weight", "0/300", m_player).GetComponentInChildren<TMP_Text>();
         m_containerWeight = Part<Image>("Weight", "0", m_container).GetComponentInChildren<TMP_Text>();
+        // The info card's header buttons open the screen's other pages.
+        foreach (var (page, open) in new (string, Action)[] { ("Texts", OnOpenTexts), ("Skills", OnOpenSkills), ("Trophies", OnOpenTrophies), ("Achievements", OnOpenAchievements) })
+        {
+            var button = Part<Button>(page, page, m_infoPanel);
+            button.onClick = open;
+            ((RectTransform)button.transform).sizeDelta = new Vector2(40f, 40f);
+        }
+        // The crafting panel, beside the inventory.
+        m_crafting = Panel("Crafting");
+        m_crafting.sizeDelta = new Vector2(570f, 600f);
         // The screen's animator carries its "visible" flag.
         m_animator = gameObject.AddComponent<Animator>();
     }
@@ -461,6 +477,8 @@ public class InventoryGui : MonoBehaviour
     public void UpdateContainer(Player player)
     {
         if (m_currentContainer != null && !m_currentContainer) m_currentContainer = null;
+        // The chest window shows only while a chest is open.
+        m_container.gameObject.SetActive(m_currentContainer != null);
         if (m_currentContainer != null) m_containerGrid.UpdateInventory(m_currentContainer.GetInventory(), player, m_dragItem);
     }
 

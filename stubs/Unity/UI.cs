@@ -35,7 +35,13 @@ namespace UnityEngine.UI
         public virtual bool IsInteractable() => interactable;
     }
 
-    public class Button : Selectable { }
+    // A button: a press (submit) runs what the screen wired to it.
+    public class Button : Selectable, ISubmitHandler
+    {
+        public System.Action onClick;
+
+        public void OnSubmit(BaseEventData eventData) => onClick?.Invoke();
+    }
     public class Scrollbar : Selectable { }
 
     public class ScrollRect : UIBehaviour

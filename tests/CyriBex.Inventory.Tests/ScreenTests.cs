@@ -9,9 +9,26 @@ public class ScreenTests
     public void TheBagPanelReplacesTheStockWindowWhoseArtAndTilesAreHidden()
     {
         var output = Host("tab");
-        Assert.Contains("panel Inventory at (0, 0) size (528, 100): [Lock slots] | [Destroy item] | To chests | Restock | Sort |", output);
+        Assert.Contains("panel Inventory at (-642, 500) size (528, 418): [Lock slots] | [Destroy item] | To chests | Restock | Sort |", output);
         Assert.Contains("hidden: Player/Darken, Player/sunken, Player/selected_frame, Player/Armor, Player/Weight,", output);
         Assert.Contains("Info/Bkg\n", output);
+    }
+
+    [Fact]
+    public void TheHeaderIconsLeaveTheHiddenInfoCardForARowOverTheBagAndStillOpenTheirPages()
+    {
+        var output = Host("tab", "click Skills");
+        Assert.Contains("button Texts at (-634, 492) size (40, 40)\nbutton Skills at (-586, 492) size (40, 40)\nbutton Trophies at (-538, 492)", output);
+        Assert.Contains("clicked Skills: the skills page opens", output);
+    }
+
+    [Fact]
+    public void TheCraftingColumnSitsBesideTheBagAndBesideTheOpenChest()
+    {
+        var output = Host("tab", "chest place C 4 3", "open C", "tab");
+        Assert.Contains("crafting at (-106, 300)", output);
+        Assert.Contains("panel C at (-106, 500) size (318, 472)", output);
+        Assert.Contains("crafting at (220, 300)", output);
     }
 
     [Fact]
@@ -26,7 +43,7 @@ public class ScreenTests
     public void BagCellsShowRestyledCountsAndALockMarkOnALockedCell()
     {
         var output = Host("give Wood 5", "give Stone 30", "tab", "click Lock slots", "lift 1,0", "click Lock slots", "frames 5", "grid");
-        Assert.Contains("(0, 0) Wood 5 shown at (0, 0)\n(1, 0) Stone 30 shown at (70, -0) marks CyriBex.SlotLock,Glyph\n", output);
+        Assert.Contains("(0, 0) Wood 5 shown at (0, 0)\n(1, 0) Stone 30 shown at (70, 0) marks CyriBex.SlotLock,Glyph\n", output);
     }
 
     [Fact]
