@@ -149,10 +149,12 @@ static class Program
         // The core plug-in's pack: the Backpack item adds two rows while worn.
         CyriBex.Core.PackRules.Register("Backpack", 2);
         // The player prefab (the equipment preview clones it) and the local player, each with its equipment look.
+        // A prefab is active, as the game's are, and stands in no list of the world's characters.
         var playerPrefab = new GameObject("Player");
         playerPrefab.AddComponent<VisEquipment>();
-        playerPrefab.AddComponent<Player>();
-        playerPrefab.SetActive(false);
+        var prefabPlayer = playerPrefab.AddComponent<Player>();
+        Player.s_players.Remove(prefabPlayer);
+        Character.s_characters.Remove(prefabPlayer);
         Game.instance.m_playerPrefab = playerPrefab;
         var playerObject = new GameObject("Player");
         playerObject.AddComponent<ZNetView>();
@@ -286,11 +288,18 @@ static class Program
                 TMPro.TMP_Text t when t.enabled && !string.IsNullOrWhiteSpace(t.text) && t != panel.Title => t.text,
                 CyriBex.UI.KitButton b when !string.IsNullOrEmpty(b.HoverName) => "[" + b.HoverName + "]",
                 CyriBex.UI.KitSlot slot when slot.Icon != null => "<" + slot.Icon.name + ">",
+                UnityEngine.UI.RawImage view when view.texture != null => $"(view {view.texture.width}x{view.texture.height})",
                 _ => null,
             }).Where(t => t != null);
             System.Console.WriteLine($"panel {panel.Title?.text} {Box(panel.transform)}: {string.Join(" | ", shows)}");
         }
         System.Console.WriteLine("crafting " + Box(screen.m_crafting));
+        // The character model drawn in a view: the gear its body shows.
+        foreach (var model in UnityEngine.Object.FindObjectsOfType<VisEquipment>().Where(v => v.name == "CyriBex.ModelClone"))
+        {
+            var shows = new[] { model.m_helmetItem, model.m_chestItem, model.m_legItem, model.m_shoulderItem, model.m_utilityItem, model.m_rightItem, model.m_leftItem };
+            System.Console.WriteLine("model wears: " + string.Join(", ", ObjectDB.instance.m_items.Where(p => shows.Contains(p.name.GetStableHashCode())).Select(p => p.name)));
+        }
         foreach (var stock in screen.GetComponentsInChildren<UnityEngine.UI.Button>().Where(b => b.gameObject.activeInHierarchy))
             System.Console.WriteLine($"button {stock.name} {Box(stock.transform)}");
         var bag = screen.m_playerGrid.GetInventory();

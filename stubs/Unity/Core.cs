@@ -13,7 +13,13 @@ namespace UnityEngine
 
     public class Object
     {
-        public string name;
+        string _name;
+        // A component's name is its object's.
+        public string name
+        {
+            get => this is Component c && c.gameObject != null ? c.gameObject.name : _name;
+            set { if (this is Component c && c.gameObject != null) c.gameObject.name = value; else _name = value; }
+        }
         internal bool destroyed;
         static int _lastId;
         int _id = ++_lastId;

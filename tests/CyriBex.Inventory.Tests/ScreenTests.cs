@@ -47,9 +47,12 @@ public class ScreenTests
     }
 
     [Fact]
-    public void WornGearIsShownInItsSlotAroundTheCharacter()
+    public void WornGearIsShownInItsSlotAroundTheCharacterAndOnTheModel()
     {
-        var output = Host("pickup ArmorLeatherChest", "tab");
-        Assert.Contains("| HEAD | <item:ArmorLeatherChest#0> | LEGS |", output);
+        var output = Host("tab", "give ArmorLeatherChest 1", "use 0,0", "frames 30", "tab");
+        Assert.Contains("| (view 116x136) |", output);
+        Assert.Contains("model wears: \n", output);
+        Assert.Contains("| HEAD | <ArmorLeatherChest> | LEGS |", output);
+        Assert.Contains("model wears: ArmorLeatherChest\n", output);
     }
 }
