@@ -543,6 +543,17 @@ static class Program
                     System.Console.WriteLine($"{shownCell.m_pos} {shownBag.GetItemAt(shownCell.m_pos.x, shownCell.m_pos.y)?.m_shared.m_name} {shownCell.m_amount.text} shown at {at}" + (marks.Any() ? " marks " + string.Join(",", marks) : ""));
                 }
                 System.Console.WriteLine(shownGrid.m_elements.Count(e => !e.gameObject.activeSelf) + " cells hidden");
+                // The rows whose cells lie wholly inside the grid's scrolled view.
+                var view = shownGrid.GetComponentInChildren<UnityEngine.UI.ScrollRect>()?.viewport;
+                if (view == null) break;
+                var (viewCorners, cellCorners) = (new Vector3[4], new Vector3[4]);
+                view.GetWorldCorners(viewCorners);
+                var rowsShown = shownGrid.m_elements.Where(e => e.gameObject.activeInHierarchy).Where(e =>
+                {
+                    ((RectTransform)e.transform).GetWorldCorners(cellCorners);
+                    return cellCorners[0].y >= viewCorners[0].y - 0.01f && cellCorners[1].y <= viewCorners[1].y + 0.01f;
+                }).Select(e => e.m_pos.y).Distinct().ToList();
+                System.Console.WriteLine(rowsShown.Count == 0 ? "no row in view" : $"rows {rowsShown.Min()} to {rowsShown.Max()} in view");
                 break;
             case "bar":
                 // The HUD's action bar: each key's item, faded where it stands in for gear kept in another cell, and whether it is worn.

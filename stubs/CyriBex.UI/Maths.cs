@@ -52,13 +52,14 @@ namespace CyriBex.UI
 
     public static class ScrollRevealRules
     {
-        // How far the view must move so the item lies inside it (0 when it already does).
+        // How far the content must move so the item lies inside the view (0 when it already does):
+        // up (or right) for an item past the view's low edge, down (or left) for one past its high edge.
         public static float Offset(float viewMin, float viewMax, float itemMin, float itemMax) =>
-            itemMin < viewMin ? itemMin - viewMin : itemMax > viewMax ? Math.Min(itemMax - viewMax, itemMin - viewMin) : 0f;
+            itemMin < viewMin ? viewMin - itemMin : itemMax > viewMax ? Math.Max(viewMax - itemMax, viewMin - itemMin) : 0f;
 
-        // An offset kept within what the content can still move on each side.
+        // A content move kept within how far the content still reaches past the view on each side.
         public static float Clamp(float offset, float areaMin, float areaMax, float lowReach, float highReach) =>
-            Math.Clamp(offset, Math.Min(0f, lowReach - areaMin), Math.Max(0f, highReach - areaMax));
+            Math.Clamp(offset, Math.Min(0f, areaMax - highReach), Math.Max(0f, areaMin - lowReach));
 
         // A scroll position moved by delta, kept between 0 and the content's overhang.
         public static float Moved(float position, float delta, float contentSize, float viewSize) =>

@@ -47,6 +47,14 @@ public class ScreenTests
     }
 
     [Fact]
+    public void AStackArrivingBelowTheBagViewScrollsItIntoView()
+    {
+        var output = Host("pickup Backpack", "tab", "give Wood 4000", "frames 2", "grid", "give Stone 30", "frames 2", "grid");
+        Assert.Contains("rows 0 to 4 in view", output);
+        Assert.Contains("(0, 5) Stone 30 shown at (0, -370)\n0 cells hidden\nrows 1 to 5 in view", output);
+    }
+
+    [Fact]
     public void WornGearIsShownInItsSlotAroundTheCharacterAndOnTheModel()
     {
         var output = Host("tab", "give ArmorLeatherChest 1", "use 0,0", "frames 30", "tab");
