@@ -75,7 +75,8 @@ public class FeatureTests
         new ZRoutedRpc();
         world.AddComponent<ZNetScene>();
         world.AddComponent<Game>();
-        new GameObject("InventoryGui").AddComponent<InventoryGui>();
+        var canvas = new GameObject("GUI", typeof(RectTransform)).AddComponent<Canvas>();
+        new GameObject("InventoryGui", typeof(RectTransform)).AddComponent<InventoryGui>().transform.SetParent(canvas.transform, false);
         PackRules.Register("Backpack", 2);
         var body = new GameObject("Player");
         body.AddComponent<VisEquipment>();
@@ -155,6 +156,29 @@ public class FeatureTests
         finally { ModuleLife.End("inventory"); }
         Assert.True(gui.m_takeAllButton.gameObject.activeSelf && gui.m_stackAllButton.gameObject.activeSelf && gui.m_containerName.gameObject.activeSelf);
         Assert.DoesNotContain(gui.m_container.GetComponentsInChildren<TMPro.TMP_Text>(), t => t.text == "Put similar");
+        gui.Hide();
+    }
+
+    [Fact]
+    public void TheBagPanelReplacesTheStockWindowAndTheWindowComesBackWhenThePlugInEnds()
+    {
+        World();
+        Start();
+        var gui = InventoryGui.instance;
+        var darken = gui.m_player.Find("Darken");
+        var armorTile = gui.m_armor.transform.parent.gameObject;
+        try
+        {
+            gui.Show(null);
+            Frames(2);
+            Assert.Equal(0f, darken.GetComponent<CanvasGroup>().alpha);
+            Assert.False(armorTile.activeSelf);
+            Assert.Contains(gui.m_player.GetComponentsInChildren<CyriBex.UI.KitPanel>(), p => p.Title?.text == "Inventory");
+        }
+        finally { ModuleLife.End("inventory"); }
+        Assert.Null(darken.GetComponent<CanvasGroup>());
+        Assert.True(armorTile.activeSelf);
+        Assert.DoesNotContain(gui.m_player.GetComponentsInChildren<CyriBex.UI.KitPanel>(), p => p.gameObject.activeInHierarchy);
         gui.Hide();
     }
 
