@@ -27,7 +27,7 @@ namespace CyriBex.Core
     {
         static readonly Dictionary<Container, (HandOverRefusal Refusal, uint Revision)> _refused = new Dictionary<Container, (HandOverRefusal, uint)>();
 
-        // The module's say on whether items may move into or out of a chest; null allows all.
+        // The module's say on whether a chest's ownership may move to another peer; null allows all.
         public static Func<Container, bool> TransferAllowed;
 
         static ZDO Zdo(Container c) => c != null && c.m_nview != null && c.m_nview.IsValid() ? c.m_nview.GetZDO() : null;
@@ -53,7 +53,7 @@ namespace CyriBex.Core
         {
             var zdo = Zdo(c);
             if (zdo == null) return false;
-            var refusal = TransferAllowed != null && !TransferAllowed(c) ? HandOverRefusal.Declined
+            var refusal = !zdo.IsOwner() && TransferAllowed != null && !TransferAllowed(c) ? HandOverRefusal.Declined
                 : OpenElsewhere(c) ? HandOverRefusal.InUse
                 : !Player.m_localPlayer || !c.CheckAccess(Player.m_localPlayer.GetPlayerID()) ? HandOverRefusal.NoAccess
                 : HandOverRefusal.None;

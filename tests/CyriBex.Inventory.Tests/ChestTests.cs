@@ -48,6 +48,13 @@ public class ChestTests
     }
 
     [Fact]
+    public void AGatheringChestSweepsNearbyDropsIntoItself()
+    {
+        var output = Host("chest", "frames 100", "open 0", "click Collects drops", "close", "walk -10 0", "drop 0 Resin 7", "frames 300", "chestinv 0");
+        Assert.EndsWith("(0, 0) Resin x7/200\n1 stacks\n", output);
+    }
+
+    [Fact]
     public void AChestsLabelIsKeptOnTheChestAndShownToEveryPlayer()
     {
         var output = Host("chest place box 3 2", "frames 100", "open box", "type Label Tools", "close", "join bob", "frames 100", "as bob look box");

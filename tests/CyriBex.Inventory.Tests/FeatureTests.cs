@@ -238,35 +238,6 @@ public class FeatureTests
             var bag = Player.m_localPlayer.GetInventory();
             Assert.Equal(5, bag.CountItems(wood.m_itemData.m_shared.m_name));
             Assert.Equal(7, bag.CountItems(stone.m_itemData.m_shared.m_name));
-            // Restock fills the carried wood from the chest; its key acts while the inventory is shown.
-            Put(chest, wood, 40);
-            _config.Entries.First(e => e.Definition.Key == "restock_key").SetSerializedValue("Ctrl+R");
-            InventoryGui.instance.Show(null);
-            Assert.True(Keys.Press("Ctrl+R"));
-            Frames(50);
-            Assert.Equal(45, bag.CountItems(wood.m_itemData.m_shared.m_name));
-        }
-        finally { ModuleLife.End("inventory"); }
-    }
-
-    [Fact]
-    public void AGatheringChestSweepsNearbyDropsIntoItself()
-    {
-        World();
-        var stone = Prefab("Stone", 50, 2f);
-        Start();
-        try
-        {
-            var chest = Chest();
-            Player.m_localPlayer.m_hovering = chest.gameObject;
-            chest.Interact(Player.m_localPlayer, false, false);
-            Frames(2);
-            Assert.True(ChestPreferences.SetCollect(chest, true));
-            InventoryGui.instance.Hide();
-            Player.m_localPlayer.transform.position = new Vector3(-20f, 0f, 0f);
-            ItemDrop.DropItem(stone.m_itemData, 5, chest.transform.position + new Vector3(0f, 0f, 1f), Quaternion.identity);
-            Frames(300);
-            Assert.Equal(5, chest.GetInventory().CountItems(stone.m_itemData.m_shared.m_name));
         }
         finally { ModuleLife.End("inventory"); }
     }

@@ -30,9 +30,16 @@ public class SlotTests
     [Fact]
     public void StoringToNearbyChestsTellsWhatMoved()
     {
-        var output = Host("give Stone 20", "move 0 0 0 1", "chest", "put 0 Stone 10", "key Ctrl+Q", "frames 100", "chestinv 0");
+        var output = Host("give Stone 20", "move 0 0 0 1", "chest", "put 0 Stone 10", "frames 100", "key Ctrl+Q", "frames 100", "chestinv 0");
         Assert.Contains("[top left] Stored 20 items in 1 chest", output);
         Assert.Contains("(0, 0) Stone x30/100\n1 stacks\n", output);
+    }
+
+    [Fact]
+    public void RestockTopsUpCarriedStacksFromTheChestsInReach()
+    {
+        var output = Host("give Wood 90", "give Stone 5", "chest", "put 0 Wood 40", "put 0 Stone 40", "frames 100", "set restock_key Ctrl+R", "tab", "key Ctrl+R", "inv");
+        Assert.Contains("(0, 0) Wood x100/100 weight 100\n(1, 0) Stone x45/100", output);
     }
 
     [Fact]
