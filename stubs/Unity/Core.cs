@@ -65,6 +65,11 @@ namespace UnityEngine
         }
 
         public static implicit operator bool(Object obj) => obj is not null && !obj.destroyed;
+        // A destroyed object compares equal to null, as the engine's objects do.
+        public static bool operator ==(Object a, Object b) => a ? ReferenceEquals(a, b) : !b;
+        public static bool operator !=(Object a, Object b) => !(a == b);
+        public override bool Equals(object other) => base.Equals(other);
+        public override int GetHashCode() => base.GetHashCode();
     }
 
     public class Component : Object

@@ -57,7 +57,7 @@ public class ScreenTests
     [Fact]
     public void TheTrashKeyDestroysTheHeldStackAfterTheConfirmationOrAtOnceWithoutIt()
     {
-        var output = Host("give Wood 30", "give Stone 5", "tab", "lift 0,0", "key Delete", "click Destroy", "inv",
+        var output = Host("give Wood 30", "give Stone 5", "tab", "lift 0,0", "key Delete", "click Cancel", "key Delete", "click Destroy", "inv",
             "set trash_confirm false", "lift 1,0", "key Delete", "inv");
         Assert.Contains("clicked Destroy\n(1, 0) Stone x5/100 weight 5\ntotal weight 5\n", output);
         Assert.Contains("pressed Delete\ntotal weight 0\n", output);
