@@ -350,8 +350,9 @@ static class Program
                 var itemName = w.Length > 1 ? w[1] : "";
                 var item = Copy(itemName, w.Length > 2 ? int.Parse(w[2]) : 1);
                 if (item == null) { System.Console.WriteLine("error: no item " + itemName); break; }
+                var given = item.m_stack;
                 bool all = Player.m_localPlayer.GetInventory().AddItem(item);
-                System.Console.WriteLine(all ? $"gave {item.m_stack} {item.m_shared.m_name}" : "inventory full: not all of it fit");
+                System.Console.WriteLine(all ? $"gave {given} {item.m_shared.m_name}" : "inventory full: not all of it fit");
                 break;
             case "inv":
                 var inv = Player.m_localPlayer.GetInventory();

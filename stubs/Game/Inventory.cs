@@ -41,7 +41,7 @@ public class Inventory
     }
 
     // Tops up stacks of the same item and quality, then puts what is left in free cells; false when
-    // not all of it fits (what fits stays added, as in the game). An item that does not stack goes in itself.
+    // not all of it fits (what fits stays added, as in the game). The item itself fills the last cell.
     public bool AddItem(ItemDrop.ItemData item)
     {
         int left = item.m_stack;
@@ -54,8 +54,10 @@ public class Inventory
         {
             var cell = FindEmptySlot(true);
             if (cell.x < 0) break;
-            var part = item.m_shared.m_maxStackSize > 1 ? item.Clone() : item;
-            part.m_stack = Math.Min(left, item.m_shared.m_maxStackSize);
+            // The item itself is the part that lands last; the parts before it are copies.
+            int n = Math.Min(left, item.m_shared.m_maxStackSize);
+            var part = n < left ? item.Clone() : item;
+            part.m_stack = n;
             part.m_gridPos = cell;
             m_inventory.Add(part);
             left -= part.m_stack;

@@ -9,9 +9,10 @@ public class SurvivalTests
     static string Host(params string[] lines) => PeerTests.Host(lines);
 
     [Fact]
-    public void AKeyPutOnTheRingIsShownInTheKeyRingPanel()
+    public void APickedUpKeyStaysOnTheRingAndIsShownInTheKeyRingPanel()
     {
-        var output = Host("give CryptKey 1", "tab", "lift 0,0", "slot KEY RING", "frames 60", "slot KEY RING");
+        var output = Host("pickup CryptKey", "frames 5", "inv", "tab", "slot KEY RING");
+        Assert.Contains("(3, 6) CryptKey x1/10", output);
         Assert.EndsWith("KEY RING panel: item:CryptKey#0\nclicked slot KEY RING\n", output);
     }
 
