@@ -11,9 +11,13 @@ namespace CyriBex.Core
     {
         public const string Guid = "miteren.cyribex.core";
 
+        // Once for each game: a joined game loads its own copy of the game's methods.
+        static bool _patched;
+
         void Awake()
         {
-            if (!Harmony.HasAnyPatches(Guid)) new Harmony(Guid).PatchAll(typeof(GraveHooks));
+            if (!_patched) new Harmony(Guid).PatchAll(typeof(GraveHooks));
+            _patched = true;
         }
     }
 }

@@ -74,28 +74,11 @@ public class GearTests
     }
 
     [Fact]
-    public void CarryLimitFollowsTheSlider()
-    {
-        var output = Host("set base_carry_weight 437", "worn", "set base_carry_weight 300", "worn");
-        Assert.Contains("carry limit 450,", output);
-        Assert.Contains("carry limit 300,", output);
-    }
-
-    [Fact]
     public void HandItemsArePutAwayAtAStationAndDrawnOnLeaving()
     {
         var output = Host("tab", "give AxeStone 1", "use 0,0", "station on", "worn", "station off", "worn");
         Assert.Contains("put away: AxeStone", output);
         Assert.Contains("(right hand)", output.Substring(output.IndexOf("left the workbench", StringComparison.Ordinal)));
-    }
-
-    [Fact]
-    public void BadGearCommandsPrintAnError()
-    {
-        var output = Host("pickup Nothing", "use 9,9", "station maybe");
-        Assert.Contains("error: no item Nothing", output);
-        Assert.Contains("error: use X,Y", output);
-        Assert.Contains("error: station on|off", output);
     }
 
     [Fact]

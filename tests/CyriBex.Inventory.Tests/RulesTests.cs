@@ -14,6 +14,7 @@ public class RulesTests
         Assert.False(DoorKeyRules.TryOpen(5, 0, () => { opened++; return true; }));
         Assert.False(DoorKeyRules.TryOpen(0, 1, () => { opened++; return true; }));
         Assert.Equal(1, opened);
+        Assert.Equal(0, DoorKeyRules.Charge(0));
     }
 
     [Fact]
@@ -25,6 +26,7 @@ public class RulesTests
         Assert.Equal(50, DropRules.SplitLeft(250, 100, 1));
         Assert.Equal(0, DropRules.SplitUnits(100, 100, 3));
         Assert.Equal(0, DropRules.SplitUnits(250, 0, 3));
+        Assert.Equal(int.MaxValue - 1, DropRules.SplitUnits(int.MaxValue, 1, int.MaxValue));
     }
 
     [Fact]

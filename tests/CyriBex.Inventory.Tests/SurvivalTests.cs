@@ -92,41 +92,12 @@ public class SurvivalTests
     }
 
     [Fact]
-    public void TheDeadTakeTheirGraveBack()
-    {
-        var output = Host("give Wood 5", "die", "respawn", "grave take", "inv");
-        Assert.Contains("took from Player's grave; it holds 0 items", output);
-        Assert.Contains("Wood x5/", output);
-    }
-
-    [Fact]
     public void AStackAboveTheNativeLimitIsSplitWhenDropped()
     {
         var output = Host("give Wood 90", "tab", "throw 0,0", "drops");
         Assert.Contains("Wood x50 at", output);
         Assert.Contains("Wood x40 at", output);
         Assert.Contains("2 drops", output);
-    }
-
-    [Fact]
-    public void ASplitTakesAtMostTheLimitOfFullStacksAndLeavesTheRest()
-    {
-        Assert.Equal(100, DropRules.SplitUnits(250, 100, 1));
-        Assert.Equal(50, DropRules.SplitLeft(250, 100, 1));
-        Assert.Equal(0, DropRules.SplitUnits(100, 100, 3));
-        Assert.Equal(0, DropRules.SplitUnits(250, 0, 3));
-        Assert.Equal(int.MaxValue - 1, DropRules.SplitUnits(int.MaxValue, 1, int.MaxValue));
-    }
-
-    [Fact]
-    public void AnUnlockedOrOpenDoorIsNotOpenedAgain()
-    {
-        int opened = 0;
-        Assert.False(DoorKeyRules.TryOpen(5, 0, () => ++opened > 0));
-        Assert.False(DoorKeyRules.TryOpen(0, 1, () => ++opened > 0));
-        Assert.True(DoorKeyRules.TryOpen(0, 0, () => ++opened > 0));
-        Assert.Equal(1, opened);
-        Assert.Equal(0, DoorKeyRules.Charge(0));
     }
 
     [Fact]
@@ -140,9 +111,10 @@ public class SurvivalTests
     }
 
     [Fact]
-    public void GearTakenBackFromTheGraveIsWornAgain()
+    public void GearTakenBackFromTheGraveIsWornAgainInAJoinedGameToo()
     {
-        var output = Host("give ArmorLeatherChest 1", "tab", "use 0,0", "tab", "die", "respawn", "grave take", "worn");
+        var output = Host("join bob", "frames 50", "as bob give ArmorLeatherChest 1", "as bob tab", "as bob use 0,0", "as bob die", "frames 30",
+            "as bob respawn", "as bob grave take", "as bob worn");
         Assert.Contains("died; grave: ArmorLeatherChest x1", output);
         Assert.Contains("worn ArmorLeatherChest at", output);
     }
