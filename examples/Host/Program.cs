@@ -203,18 +203,18 @@ static class Program
 
     // A second player's game: its own load context holds this program, the game, the plug-ins and
     // their settings (a folder of its own); it connects to the server on its first frame.
-    static void Join(string name)
+    static void Join(string name, bool otherScreen)
     {
         var context = new PeerContext(name);
         using var reflection = PeerContext.Enter(context);
         var host = context.LoadFromAssemblyName(typeof(Program).Assembly.GetName());
-        host.GetType(nameof(Program)).GetMethod(nameof(Joined), BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { name, Paths.ConfigPath });
+        host.GetType(nameof(Program)).GetMethod(nameof(Joined), BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { name, Paths.ConfigPath, otherScreen });
     }
 
-    static void Joined(string name, string configPath)
+    static void Joined(string name, string configPath, bool otherScreen)
     {
         Paths.ConfigPath = Path.Combine(configPath, name);
-        World(name, false, false);
+        World(name, false, otherScreen);
     }
 
     // Every game runs one frame.
@@ -331,7 +331,7 @@ static class Program
         switch (w[0])
         {
             case "help":
-                System.Console.WriteLine("help | frames N | give ITEM COUNT | inv | settings | set KEY VALUE | chest | chest place NAME W H | open CHEST | stack CHEST | tab | close | window | chestinv CHEST | put CHEST ITEM COUNT | put X,Y | take X,Y | drag bag|chest X,Y bag|chest X2,Y2 | look [CHEST] | stackall | break CHEST | key BINDING | move X Y X2 Y2 | drop CHEST ITEM COUNT | drops | walk X Z | busy CHEST | free CHEST | click LABEL | type FIELD TEXT | grid | bar | hotbar N | choose LABEL OPTION | pickup ITEM [COUNT] | use X,Y | worn | station on|off | relog | throw X,Y | lift X,Y | slot CAPTION | hold BINDING [off] | portal | die | respawn | grave take [OWNER] | door place|use | debug [off] | join NAME | as NAME COMMAND | leave | quit");
+                System.Console.WriteLine("help | frames N | give ITEM COUNT | inv | settings | set KEY VALUE | chest | chest place NAME W H | open CHEST | stack CHEST | tab | close | window | chestinv CHEST | put CHEST ITEM COUNT | put X,Y | take X,Y | drag bag|chest X,Y bag|chest X2,Y2 | look [CHEST] | stackall | break CHEST | key BINDING | move X Y X2 Y2 | drop CHEST ITEM COUNT | drops | walk X Z | busy CHEST | free CHEST | click LABEL | type FIELD TEXT | grid | bar | hotbar N | choose LABEL OPTION | pickup ITEM [COUNT] | use X,Y | worn | station on|off | relog | throw X,Y | lift X,Y | slot CAPTION | hold BINDING [off] | portal | die | respawn | grave take [OWNER] | door place|use | debug [off] | join NAME [--other-screen] | as NAME COMMAND | leave | quit");
                 System.Console.WriteLine("items: " + string.Join(", ", Prefabs.Select(p => p.Name)) + "; CHEST: a chest's index or name");
                 break;
             case "frames":
@@ -387,8 +387,8 @@ static class Program
                 System.Console.WriteLine($"chest {Chests.Count - 1} ({chest.m_name}) at {go.transform.position.x:0} m, {chest.GetInventory().GetWidth()}x{chest.GetInventory().GetHeight()}");
                 break;
             case "join":
-                if (w.Length != 2 || Peers.ContainsKey(w[1])) { System.Console.WriteLine("error: join NAME (a name not yet playing)"); break; }
-                Join(w[1]);
+                if (w.Length != 2 && (w.Length != 3 || w[2] != "--other-screen") || Peers.ContainsKey(w[1])) { System.Console.WriteLine("error: join NAME [--other-screen] (a name not yet playing)"); break; }
+                Join(w[1], w.Length == 3);
                 Frame();
                 System.Console.WriteLine($"{w[1]} joined: {ZNet.instance.GetPeers().Count} peers here");
                 break;
@@ -478,6 +478,9 @@ static class Program
                 System.Console.WriteLine("window: " + string.Join(" | ", window.m_container.GetComponentsInChildren<TMPro.TMP_Text>()
                     .Where(t => t.enabled && !string.IsNullOrEmpty(t.text) && !t.transform.IsChildOf(window.m_containerGrid.transform)).Select(t => t.text)));
                 System.Console.WriteLine("icons: " + string.Join(" | ", window.m_container.GetComponentsInChildren<CyriBex.UI.KitButton>().Where(b => !string.IsNullOrEmpty(b.HoverName)).Select(b => b.HoverName)));
+                // The chest's stacks as the grid shows them: dimmed (faded out) or marked (ringed) by a search.
+                System.Console.WriteLine("cells: " + string.Join(" | ", window.m_containerGrid.m_elements.Where(e => e.gameObject.activeSelf && e.m_used).Select(e => $"{e.m_pos} {window.m_currentContainer.GetInventory().GetItemAt(e.m_pos.x, e.m_pos.y)?.m_shared.m_name} {e.m_amount.text}"
+                    + (e.GetComponent<CanvasGroup>() is CanvasGroup g && g.alpha < 1f ? " dimmed" : "") + (e.GetComponentsInChildren<Transform>().Any(t => t.name == "CyriBex.SearchHit") ? " marked" : ""))));
                 break;
             case "chestinv":
                 var shown = Chest(w[1]).GetInventory();
@@ -568,7 +571,11 @@ static class Program
                 System.Console.WriteLine("pressed hotbar " + barKey);
                 break;
             case "type":
-                // Typing into a shown text field, found by the hint it shows while empty, and pressing Enter.
+                // Typing into a shown text field, found by the hint it shows while empty, and pressing Enter;
+                // a search box filters as it is typed into.
+                var search = UnityEngine.Object.FindObjectsOfType<CyriBex.UI.KitSearch>().FirstOrDefault(s => s.gameObject.activeInHierarchy && w.Length > 2
+                    && s.GetComponentsInChildren<TMPro.TMP_Text>().Any(t => t.name == "Placeholder" && t.text == w[1]));
+                if (search != null) { search.Query = string.Join(" ", w.Skip(2)); Frame(); System.Console.WriteLine(w[1] + ": " + search.Query); break; }
                 var field = UnityEngine.Object.FindObjectsOfType<CyriBex.UI.KitTextField>().FirstOrDefault(f => f.gameObject.activeInHierarchy && w.Length > 2 && f.Placeholder == w[1]);
                 if (field == null) { System.Console.WriteLine("error: type FIELD TEXT needs a shown text field with that hint"); break; }
                 field.Type(string.Join(" ", w.Skip(2)));

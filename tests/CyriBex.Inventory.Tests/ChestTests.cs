@@ -53,4 +53,12 @@ public class ChestTests
         var output = Host("chest place box 3 2", "frames 100", "open box", "type Label Tools", "close", "join bob", "frames 100", "as bob look box");
         Assert.EndsWith("Tools 0/6\n[ E ] Open\n", output);
     }
+
+    [Fact]
+    public void TheChestSearchCountsAndMarksTheMatchingStacksAndDimsTheRest()
+    {
+        var output = Host("chest place box 3 2", "frames 100", "put box Wood 7", "put box Stone 3", "open box", "type Search Wood", "window");
+        Assert.Contains("| Search | Wood | 1 |", output);
+        Assert.EndsWith("cells: (0, 0) Wood 7 marked | (1, 0) Stone 3 dimmed\n", output);
+    }
 }

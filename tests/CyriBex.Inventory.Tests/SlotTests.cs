@@ -20,6 +20,15 @@ public class SlotTests
     }
 
     [Fact]
+    public void UnderAnotherScreenTheBagGrowsBackToHoldAFoodSavedInItsSlot()
+    {
+        var output = Host("join bob", "frames 50", "as bob give CookedMeat 5", "as bob tab", "as bob drag bag 0,0 bag 0,5", "as bob leave",
+            "join bob --other-screen", "frames 50", "as bob inv", "as bob worn");
+        Assert.Contains("(0, 5) CookedMeat x5/40 weight 1.25\ntotal weight 1.25\n", output);
+        Assert.EndsWith(", bag 8x6\n", output);
+    }
+
+    [Fact]
     public void TheMeadShortcutUsesTheMeadInItsSlot()
     {
         var output = Host("give Wood 5", "give MeadHealthMinor 3", "move 1 0 3 5", "key Alt+Z", "inv");
