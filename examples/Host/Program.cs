@@ -577,7 +577,7 @@ static class Program
                     && s.GetComponentsInChildren<TMPro.TMP_Text>().Any(t => t.name == "Placeholder" && t.text == w[1]));
                 if (search != null) { search.Query = string.Join(" ", w.Skip(2)); Frame(); System.Console.WriteLine(w[1] + ": " + search.Query); break; }
                 var field = UnityEngine.Object.FindObjectsOfType<CyriBex.UI.KitTextField>().FirstOrDefault(f => f.gameObject.activeInHierarchy && w.Length > 2 && f.Placeholder == w[1]);
-                if (field == null) { System.Console.WriteLine("error: type FIELD TEXT needs a shown text field with that hint"); break; }
+                if (field == null) { System.Console.WriteLine("error: type FIELD TEXT needs a shown text field or search box with that hint"); break; }
                 field.Type(string.Join(" ", w.Skip(2)));
                 field.OnSubmit(null);
                 Frame();
