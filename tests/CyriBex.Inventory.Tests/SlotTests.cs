@@ -31,7 +31,7 @@ public class SlotTests
     [Fact]
     public void TheMeadShortcutUsesTheMeadInItsSlot()
     {
-        var output = Host("give Wood 5", "give MeadHealthMinor 3", "move 1 0 3 5", "key Alt+Z", "inv");
+        var output = Host("give Wood 5", "give MeadHealthMinor 3", "tab", "drag bag 1,0 bag 3,5", "frames 1", "key Alt+Z", "inv");
         Assert.Contains("pressed Alt+Z", output);
         Assert.Contains("MeadHealthMinor x2/20", output);
     }
