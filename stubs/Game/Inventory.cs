@@ -54,7 +54,6 @@ public class Inventory
         {
             var cell = FindEmptySlot(true);
             if (cell.x < 0) break;
-            // The item itself is the part that lands last; the parts before it are copies.
             int n = Math.Min(left, item.m_shared.m_maxStackSize);
             var part = n < left ? item.Clone() : item;
             part.m_stack = n;
