@@ -93,6 +93,9 @@ public static class BarHold {
      View[x].m_gridPos = new Vector2i(x, 0);
      View[x].m_equipped = false;
     }
+   } else if (View[x] != null) {
+    View[x].m_stack = found[x].m_stack;
+    View[x].m_durability = found[x].m_durability;
    }
  }
 }
@@ -151,7 +154,7 @@ internal static class BarHoldPatches {
    return;
   // Slots with a parked item are drawn dimmed.
   for (int i = 0; i < elements.Count && i < 8; i++)
-   if (BarHold.Hold[i] != null && _icon.GetValue(elements[i]) is Image image && image != null)
+   if (BarHold.Hold[i] != null && Player.m_localPlayer?.GetInventory()?.GetItemAt(i, 0) == null && _icon.GetValue(elements[i]) is Image image && image != null)
     image.color = new Color(1f, 1f, 1f, BarHold.Dim);
  }
 
