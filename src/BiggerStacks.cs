@@ -148,9 +148,10 @@ namespace CyriBex.Inventory
             {
                 original.Prefab = prefab;
             }
-            // The coin and key flags are recomputed on every call, even when prefab is null.
-            original.Coin = CoinRules.IsCoin(prefab, item.m_shared.m_name);
-            original.Key = KeyRingRules.IsGameKey(prefab);
+            // The coin and key flags are recomputed on every call from the recorded name, which
+            // covers a null prefab.
+            original.Coin = CoinRules.IsCoin(original.Prefab, item.m_shared.m_name);
+            original.Key = KeyRingRules.IsGameKey(original.Prefab);
             // When the item uses its prefab's data, shared and source are the same object, and the
             // data is rewritten in place from its own record.
             ScaleShared(item.m_shared, source?.m_shared ?? item.m_shared, StackRules.Factor(_factor.Value));

@@ -149,10 +149,10 @@ namespace CyriBex.Inventory
                 ? item.m_dropPrefab.name : null;
             var original = OriginalFor(source?.m_shared ?? item.m_shared);
             if (prefab != null) original.Prefab = prefab;
-            // Coin and key flags are recomputed on every call, from the prefab name and the item's
-            // shared name.
-            original.Coin = CoinRules.IsCoin(prefab, item.m_shared.m_name);
-            original.Key = KeyRingRules.IsGameKey(prefab);
+            // Coin and key flags are recomputed on every call, from the recorded prefab name and
+            // the item's shared name.
+            original.Coin = CoinRules.IsCoin(original.Prefab, item.m_shared.m_name);
+            original.Key = KeyRingRules.IsGameKey(original.Prefab);
             ScaleShared(item.m_shared, source?.m_shared ?? item.m_shared,
                 StackRules.Factor(_factor.Value));
         }
