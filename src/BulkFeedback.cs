@@ -44,10 +44,11 @@ namespace CyriBex.Inventory
             batch._counts.Ask(ticket, chest.ToString());
             return amount =>
             {
+                int pendingBefore = batch._counts.Pending;
                 batch._counts.Settle(ticket, amount);
                 // Replies before Dispose only count; the toast comes only from the reply that
                 // clears the last pending ticket afterwards.
-                if (batch._finished && batch._counts.Pending == 0)
+                if (batch._finished && pendingBefore > 0 && batch._counts.Pending == 0)
                 {
                     Layout3.Toast(batch._counts.Message(batch._restock));
                 }
@@ -56,7 +57,10 @@ namespace CyriBex.Inventory
 
         public void Dispose()
         {
-            _current = null;
+            if (_current == this)
+            {
+                _current = null;
+            }
             _finished = true;
             Layout3.Toast(_counts.Message(_restock));
         }

@@ -27,6 +27,6 @@ namespace CyriBex.Inventory
             // comes once Dispose has run and the last reply settles.
             return amount => { batch._counts.Settle(ticket, amount); if (batch._finished && batch._counts.Pending == 0) Layout3.Toast(batch._counts.Message(batch._restock)); };
         }
-        public void Dispose() { _current = null; _finished = true; Layout3.Toast(_counts.Message(_restock)); }
+        public void Dispose() { if (_current == this) _current = null; _finished = true; Layout3.Toast(_counts.Message(_restock)); }
     }
 }
