@@ -55,8 +55,8 @@ public sealed class ChestClosedStore
         _books.TryGetValue(key, out old);
         // An older epoch never replaces a newer book. An equal or newer one replaces it whole.
         if (old != null && old.Epoch > epoch) return;
-        // Null entries and ids of 0 or below are dropped before the budget is checked.
-        List<ChestReply> selected = applied == null ? null : applied.Where(r => r != null && r.Id > 0).ToList();
+        // Null entries and entries TryDecode would reject are dropped before the budget is checked.
+        List<ChestReply> selected = applied == null ? null : applied.Where(r => r != null && r.Id > 0 && r.Amount >= 0 && ChestOperationRules.Kind(r.Kind) && !(r.Late && r.Amount != 0)).ToList();
         if (selected != null && (selected.Count > MaxEntriesPerBook || selected.Sum(r => EntrySize(r)) > MaxBookBytes)) selected = null;
         Book b = new Book
         {
