@@ -50,7 +50,7 @@ public static class ChestCustodyRules
             else if (reply.Sender == 0L) closed = true;
         }
         if (held != null)
-            return new ChestReply { Id = held.Id, Kind = held.Kind, Amount = held.Amount, Late = held.Late, Data = held.Data, Sender = player };
+            return new ChestReply { Id = held.Id, Kind = held.Kind, Amount = held.Amount, Late = held.Late, Closed = held.Closed, Data = held.Data, Sender = player };
         // When not standing, the question's own deadline is replaced by infinity before the
         // absence check.
         double deadline = standing ? q.Deadline : double.PositiveInfinity;
