@@ -86,6 +86,9 @@ namespace CyriBex.Inventory {
         record.Ledger.AddRange(add);
         return true;
       }
+      // Repeats of a (Sender, Id) pair within the batch are kept once, as in the merge path.
+      HashSet<Tuple<long,long>> seen = new HashSet<Tuple<long,long>>();
+      incoming = incoming.Where(r => seen.Add(Tuple.Create(r.Sender, r.Id))).ToList();
       // A ledger over the per-record cap is never stored, only marked.
       if (incoming.Count > MaxEntriesPerRecord) { Poison(user, obj); return false; }
       // Purge runs only when a limit is hit, and the limits are then checked again.

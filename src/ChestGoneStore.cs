@@ -128,6 +128,9 @@ namespace CyriBex.Inventory
                 return true;
             }
 
+            // Repeats of a (Sender, Id) pair within the batch are kept once, as in the merge path.
+            var seen = new HashSet<Tuple<long, long>>();
+            replies = replies.Where(r => seen.Add(Tuple.Create(r.Sender, r.Id))).ToList();
             // A batch larger than one record may hold can never fit, so it is refused without
             // purging other records.
             if (replies.Count > MaxEntriesPerRecord)
