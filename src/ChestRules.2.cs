@@ -50,9 +50,10 @@ public sealed class ChestClosedStore
 		_books.TryGetValue(key, out var previous);
 		// An older epoch never overwrites a newer book; an equal epoch replaces it.
 		if (previous != null && previous.Epoch > epoch) return;
-		// Null replies and replies with non-positive ids are dropped; a null list leaves copy null
+		// Null replies and replies that TryDecode would reject are dropped; a null list leaves copy null
 		// and takes the oversize path below.
-		var copy = applied?.Where(r => r != null && r.Id > 0).ToList();
+		var copy = applied?.Where(r => r != null && r.Id > 0 && r.Amount >= 0 &&
+			ChestOperationRules.Kind(r.Kind) && !(r.Late && r.Amount != 0)).ToList();
 		if (copy != null && (copy.Count > MaxEntriesPerBook ||
 			copy.Sum(r => EntrySize(r)) > MaxBookBytes)) copy = null;
 		var book = new Book

@@ -121,7 +121,7 @@ public class ChestStoresTests
     [Fact]
     public void ClosedBooksKeepTheNewestEpochCarryOverOnOversizeTrimByAgeAndSizeAndRoundTrip()
     {
-        var c = new ChestClosedStore(); c.Close(1, 2, 5, 0, new[] { R(5, 1), R(6, 2), null, R(5, 0) }, 100);
+        var c = new ChestClosedStore(); c.Close(1, 2, 5, 0, new[] { R(5, 1), R(6, 2), null, R(5, 0), R(5, 3, -1), new ChestReply { Sender = 5, Id = 4, Kind = ReqKind.Put, Amount = 1, Late = true } }, 100);
         Assert.Equal(new long[] { 1, 2 }, c.Find(1, 2).Applied.Select(r => r.Id)); c.Close(1, 2, 4, 0, new[] { R(5, 9) }, 100);
         Assert.Equal(new long[] { 1, 2 }, c.Find(1, 2).Applied.Select(r => r.Id)); c.Close(1, 2, 5, 3, new[] { R(5, 7) }, 200);
         c.Close(1, 2, 6, 0, Many(1, 4097), 300); var b = c.Find(1, 2);
