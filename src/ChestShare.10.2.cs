@@ -356,7 +356,7 @@ public static partial class ChestShare
             if (player == null || ZNet.instance == null || ZNet.instance.IsServer()) return;
             var world = ZNet.instance.GetWorldUID();
             IEnumerable<SavedTransfer> kept = Receipts.Items.Where(r => r.WorldId == world && r.PlayerId == player.GetPlayerID())
-                .Concat(Pending.Entries.Where(e => !e.State.NeedsReconciliation &&
+                .Concat(Pending.Entries.Where(e => e.State.NeedsReconciliation &&
                     e.State.WorldId == world && e.State.PlayerId == player.GetPlayerID())
                     .Select(Transfer));
             foreach (var receipt in kept.GroupBy(r => ChestReceiptRules.Source(world, r.ChestUser, r.ChestObject, player.GetPlayerID())))
