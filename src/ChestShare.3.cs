@@ -243,7 +243,7 @@ namespace CyriBex.Inventory
             detail = null;
             var me = Player.m_localPlayer;
             var zdo = me != null && ZNet.instance != null && c != null && c.m_nview != null && c.m_nview.IsValid() ? c.m_nview.GetZDO() : null;
-            if (c != _gateChest || _gateStage == ChestGateStage.None || zdo == null)
+            if (c != _gateChest || _gateStage == ChestGateStage.None || _gateStage == ChestGateStage.Shared || zdo == null)
             {
                 bool enabled = On();
                 if (zdo != null && detailed) detail = "flag=" + zdo.GetBool(SequencedHash) + " session=" + (zdo.GetLong(BootHash) == SessionId && SessionId != 0) + " owner=" + zdo.GetOwner() + " server=" + Server + " handback=" + (zdo.GetLong(NativeHash) != 0) + " vouched=" + _vouched + " setting=" + (_on != null && _on.Value);
