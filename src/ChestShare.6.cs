@@ -197,7 +197,7 @@ namespace CyriBex.Inventory
                 catch (Exception) { store.Uncertain = true; }
                 if (store.Add(chest.UserID, chest.ID, ledger, UnixNow, (u, o) =>
                         FindStoredChest(new ZDOID(u, o)) != null,
-                        zdo.GetLong(LostEpochHash, 0L) == 0L))
+                        (zdo?.GetLong(LostEpochHash, 0L) ?? 0L) == 0L))
                 { SaveGone(); return; }
                 // When Add refuses, the log tells apart a record that was kept only in part from
                 // one that was refused outright.
