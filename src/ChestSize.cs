@@ -370,7 +370,7 @@ internal static class ChestSize
         {
             foreach (var item in remaining)
             {
-                changed |= DropHeld(player, inventory, item, out bool failed) > 0;
+                changed |= item.m_stack > DropHeld(player, inventory, item, out bool failed);
                 if (failed) break;
             }
             inventory.UpdateTotalWeight();
