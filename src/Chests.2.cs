@@ -224,7 +224,7 @@ namespace CyriBex.Inventory
                 if (!published)
                 {
                     // Drop the hold so a failed publication re-applies on retry.
-                    Forget(key); Undo(commit); Faults++; return Refuse(r);
+                    Forget(key); Undo(commit); Faults++; return Refusal(r);
                 }
             }
             return result;

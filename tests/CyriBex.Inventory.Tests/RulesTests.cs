@@ -217,9 +217,13 @@ public class RulesTests
         Assert.Equal(2, StackRules.Factor(float.NaN));
     }
 
-    sealed class CountingStore : IChestStore
+    sealed class CountingStore : IChestStore, IChestCommit
     {
         public int Adds;
+        public bool Publishes = true;
+        public void Begin(ChestRequest request) { }
+        public bool Commit(ChestOwner ledger) => Publishes;
+        public void Rollback() => Adds--;
         public int Size(ChestRequest r) => 16;
         public int Remove(ChestRequest r, out object data) { data = null; return 0; }
         public int Add(ChestRequest r) { Adds++; return r.Amount; }
@@ -239,5 +243,12 @@ public class RulesTests
         var late = owner.Apply(store, new ChestRequest { Id = 6, Sender = 9, Kind = ReqKind.Put, Amount = 3, Deadline = 1 }, 5);
         Assert.True(late.Late);
         Assert.Equal(1, store.Adds);
+        // A put whose publication failed is applied afresh when it is sent again.
+        store.Publishes = false;
+        var retried = new ChestRequest { Id = 7, Sender = 9, Kind = ReqKind.Put, Amount = 2, Deadline = 100 };
+        Assert.True(owner.Apply(store, retried, 6).Late);
+        store.Publishes = true;
+        Assert.Equal(2, owner.Apply(store, retried, 7).Amount);
+        Assert.Equal(2, store.Adds);
     }
 }
