@@ -188,7 +188,7 @@ namespace CyriBex.Inventory
                 // When the item is not worn the mark is removed, so a mark written earlier does
                 // not stay on the item.
                 if (worn != null)
-                    item.m_customData[GraveRecoveryRules.WornKey] = player.GetPlayerID() + ":" + worn;
+                    item.m_customData[GraveRecoveryRules.WornKey] = player.GetPlayerID().ToString(System.Globalization.CultureInfo.InvariantCulture) + ":" + worn;
                 else
                     item.m_customData.Remove(GraveRecoveryRules.WornKey);
                 GraveLayout.Remember(item, player.GetPlayerID(), GridSize.Rows, Slots.Rows(player.GetInventory()),

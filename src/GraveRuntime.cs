@@ -84,7 +84,7 @@ internal static class GraveRecovery
             if (role == null && item == player.m_ammoItem) role = "AMMO";
             // The mark is "playerId:role". It is removed when nothing is worn, so a stale mark
             // cannot re-equip the item.
-            if (role != null) item.m_customData["mw.inventory.grave_worn"] = player.GetPlayerID().ToString() + ":" + role;
+            if (role != null) item.m_customData["mw.inventory.grave_worn"] = player.GetPlayerID().ToString(CultureInfo.InvariantCulture) + ":" + role;
             else item.m_customData.Remove("mw.inventory.grave_worn");
             GraveLayout.Remember(item, player.GetPlayerID(), GridSize.Height, Slots.Rows(player.GetInventory()), Slots.Banded(player.GetInventory()), role, HandEquipment.Current.Read(player, item).Hand, KeepOnDeath.Mode);
         }
