@@ -509,7 +509,7 @@ internal static class NearbyStore
         for (int itemIndex = 0; itemIndex < items.Length; itemIndex++)
         {
             var item = items[itemIndex];
-            if (!InventoryActions.Movable(item, true))
+            if (Slots.Holds(item) || !InventoryActions.Movable(item, true))
                 continue;
             foreach (int index in Enumerable.Range(0, chests.Length).Where(index =>
                 InventoryActions.HasSimilar(chests[index].GetInventory(), item)))
