@@ -114,6 +114,7 @@ public static class TrinketPair
 		{
 			// Forget the tracked one before the game unequips the other, so the teardown does not treat it as still worn.
 			_current = null;
+			second.m_customData?.Remove("mw.inventory.slot");
 			player.UnequipItem(first, false);
 			if (!player.EquipItem(second, false)) return false;
 			return Wear(player, first, false);
