@@ -75,6 +75,7 @@ public static class TrinketPair
             result = false;
             return true;
         }
+        if (item == player.m_trinketItem) player.UnequipItem(item, false);
         result = Wear(player, item, effects);
         return true;
     }
@@ -125,6 +126,7 @@ public static class TrinketPair
             // Cleared first so the old second leaves the held field before EquipItem puts it in
             // the native slot; the former native item then becomes the second through Wear.
             _current = null;
+            second.m_customData?.Remove("mw.inventory.slot");
             player.UnequipItem(first, false);
             if (!player.EquipItem(second, false)) return false;
             return Wear(player, first, false);
