@@ -22,6 +22,7 @@ namespace CyriBex.Inventory
         static Setting<float> _count;
         static Player _owner;
         static HashSet<StatusEffect> _effects = new HashSet<StatusEffect>();
+        static HashSet<StatusEffect> _native = new HashSet<StatusEffect>();
         static ItemDrop.ItemData _pack;
         static ItemDrop.ItemData _explicitSecond;
         static readonly List<ItemDrop.ItemData> Cache = new List<ItemDrop.ItemData>();
@@ -79,8 +80,11 @@ namespace CyriBex.Inventory
                 // is left alone.
                 if (player != null && player == _owner)
                     foreach (var effect in _effects)
-                        if (!player.m_equipmentStatusEffects.Contains(effect))
+                        if (!_native.Contains(effect))
+                        {
+                            player.m_equipmentStatusEffects.Remove(effect);
                             player.GetSEMan().RemoveStatusEffect(effect.NameHash(), true);
+                        }
                 Forget();
                 _owner = null;
                 // Zeroed so a teardown during a call cannot leave Busy stuck true.
@@ -100,6 +104,7 @@ namespace CyriBex.Inventory
             _explicitSecond = null;
             TrinketPair.Forget();
             _effects = new HashSet<StatusEffect>();
+            _native = new HashSet<StatusEffect>();
             Version++;
         }
 
@@ -566,6 +571,7 @@ namespace CyriBex.Inventory
                 // Assigned even after a failure, so the next refresh starts from what was
                 // collected.
                 _effects = active;
+                _native = new HashSet<StatusEffect>(__instance.m_equipmentStatusEffects);
                 __instance.m_equipmentStatusEffects.UnionWith(active);
             }
 

@@ -49,6 +49,7 @@ namespace CyriBex.Inventory
         /// replace the set rather than clearing it.
         /// </summary>
         private static HashSet<StatusEffect> _effects = new HashSet<StatusEffect>();
+        private static HashSet<StatusEffect> _native = new HashSet<StatusEffect>();
         /// <summary>
         /// Bumped on each change to the extra places; All compares it with _cached, and Touch lets
         /// other code force a rebuild.
@@ -134,7 +135,11 @@ namespace CyriBex.Inventory
                 Player p = Player.m_localPlayer;
                 if (p != null && (object)p == (object)_owner)
                     foreach (StatusEffect stale in _effects)
-                        if (!p.m_equipmentStatusEffects.Contains(stale)) p.GetSEMan().RemoveStatusEffect(stale.NameHash(), true);
+                        if (!_native.Contains(stale))
+                        {
+                            p.m_equipmentStatusEffects.Remove(stale);
+                            p.GetSEMan().RemoveStatusEffect(stale.NameHash(), true);
+                        }
                 Forget();
                 _owner = null;
                 _equipping = _bulk = 0;
@@ -153,6 +158,7 @@ namespace CyriBex.Inventory
             _explicitSecond = null;
             TrinketPair.Forget();
             _effects = new HashSet<StatusEffect>();
+            _native = new HashSet<StatusEffect>();
             Version++;
         }
 
@@ -787,6 +793,7 @@ namespace CyriBex.Inventory
                 // Assigned even after an exception, so _effects then holds only what was gathered
                 // before the throw.
                 _effects = wanted;
+                _native = new HashSet<StatusEffect>(__instance.m_equipmentStatusEffects);
                 // The union keeps the game's set including extra effects until the next refresh
                 // strips them again.
                 __instance.m_equipmentStatusEffects.UnionWith(wanted);
