@@ -263,7 +263,7 @@ namespace CyriBex.Inventory
         // prefab follows its listed limit or the factor.
         private static int Maximum(int native, int factor, string prefab, bool coin, bool key)
         {
-            if (coin)
+            if (coin && !_unloading)
             {
                 return 999;
             }

@@ -223,7 +223,7 @@ namespace CyriBex.Inventory
         {
             // Coins always get 999 and keys 10, except during unload. Everything else goes through
             // the table rules with the listed amount. Coin weight is never scaled.
-            shared.m_maxStackSize = original.Coin ? 999 :
+            shared.m_maxStackSize = original.Coin && !_unloading ? 999 :
                 original.Key && !_unloading ? 10 :
                 StackTableRules.Maximum(original.Maximum, factor, Listed(original));
             shared.m_weight      = original.Coin      ? original.Weight
