@@ -25,7 +25,7 @@ namespace CyriBex.Inventory
             batch._counts.Ask(ticket, chest.ToString());
             // The callback keeps its own batch, so late replies still count there. The final toast
             // comes once Dispose has run and the last reply settles.
-            return amount => { batch._counts.Settle(ticket, amount); if (batch._finished && batch._counts.Pending == 0) Layout3.Toast(batch._counts.Message(batch._restock)); };
+            return amount => { var before = batch._counts.Pending; batch._counts.Settle(ticket, amount); if (batch._finished && before > 0 && batch._counts.Pending == 0) Layout3.Toast(batch._counts.Message(batch._restock)); };
         }
         public void Dispose() { if (_current == this) _current = null; _finished = true; Layout3.Toast(_counts.Message(_restock)); }
     }
