@@ -122,9 +122,9 @@ public class ChestRulesTests
         Assert.Equal(10, ChestDropRules.Taken(true, 10, 10));
         ChestDropRules.Split(-3, true, out var recorded, out var counted); Assert.Equal((0, 0), (recorded, counted));
         ChestDropRules.Split(4, false, out recorded, out counted); Assert.Equal((0, 4), (recorded, counted));
-        var late = new SavedTransfer { Id = 9, Kind = 1, Amount = 10 };
-        var first = new SavedTransfer { Id = 2, Kind = 1, Amount = 10, Delivered = 2, Collected = 1, Linked = 2 };
-        var bad = new SavedTransfer { Id = 5, Kind = 1, Amount = 10, Linked = -1 };
+        var late = new SavedTransfer { Id = 9, Kind = TransferKind.ChestPut, Amount = 10 };
+        var first = new SavedTransfer { Id = 2, Kind = TransferKind.ChestPut, Amount = 10, Delivered = 2, Collected = 1, Linked = 2 };
+        var bad = new SavedTransfer { Id = 5, Kind = TransferKind.ChestPut, Amount = 10, Linked = -1 };
         var changed = ChestDropRules.Collect(new[] { late, bad, first }, p => 6, 5, out var left);
         Assert.Equal(new[] { first, late }, changed);
         Assert.Equal((4, 2, 0), (first.Collected, late.Collected, left));
@@ -141,7 +141,7 @@ public class ChestRulesTests
         var a = new SavedTransfer { Id = 1, Kind = 0, Delivered = 3 };
         var unreadable = new SavedTransfer { Id = 3, Kind = 0, Delivered = 4, Wire = new byte[] { 1 } };
         var compensated = new SavedTransfer { Id = 2, Kind = 0, Delivered = 2, Compensation = 1 };
-        var put = new SavedTransfer { Id = 10, Kind = 1, Amount = 5 };
+        var put = new SavedTransfer { Id = 10, Kind = TransferKind.ChestPut, Amount = 5 };
         ChestDropRules.Offset(put, 5, new[] { a, compensated, unreadable }, out var replaced, out var emptied);
         Assert.Equal(new[] { a }, emptied);
         Assert.Empty(replaced);
