@@ -64,10 +64,10 @@ public class ChestStoresTests
     [Fact]
     public void GoneStoreRefusesPastItsLimitsWithATombstoneThenUncertaintyAndScopesItBack()
     {
-        var s = new ChestGoneStore(); Assert.False(s.Add(1, 2, Many(1, 4097), 0));
+        var s = new ChestGoneStore(); Assert.False(s.Add(1, 2, Many(1, ChestGoneStore.MaxEntriesPerRecord + 1), 0));
         Assert.Equal(0, s.Count); Assert.True(s.IsPartial(1, 2)); Assert.False(s.Uncertain); Assert.True(s.Add(1, 3, Many(1, 4000), 0));
         Assert.True(s.Add(1, 3, Many(4001, 96), 0)); Assert.False(s.IsPartial(1, 3));
-        Assert.False(s.Add(1, 3, new[] { R(5, 5000), R(5, 5001) }, 0)); Assert.Equal(4096, s.Query(1, 3, 5).Count); Assert.True(s.IsPartial(1, 3));
+        Assert.False(s.Add(1, 3, new[] { R(5, 5000), R(5, 5001) }, 0)); Assert.Equal(ChestGoneStore.MaxEntriesPerRecord, s.Query(1, 3, 5).Count); Assert.True(s.IsPartial(1, 3));
         var full = new ChestGoneStore(); for (uint o = 1; o <= ChestGoneStore.MaxRecords; o++) full.Add(1, o, new[] { R(5, 1) }, o == 7 ? 0 : 1000);
         Assert.True(full.Add(2, 1, new[] { R(5, 1) }, 301, (u, o) => o == 7)); Assert.Equal(ChestGoneStore.MaxRecords, full.Count);
         Assert.Null(full.Query(1, 7, 5)); Assert.True(full.IsPartial(1, 7)); var tiny = new ChestGoneStore { MaxFileBytes = 13 + 12 };
@@ -82,7 +82,7 @@ public class ChestStoresTests
     public void GoneStoreEncodingRoundTripsKeepsLossMarksAndRefusesCorruptOrOlderTrust()
     {
         var s = new ChestGoneStore(); s.Add(1, 2, new[] { R(5, 1, 2, new byte[] { 3, 4 }), R(6, 2) }, 100);
-        s.Add(1, 3, new[] { R(5, 1) }, 100, null, complete: false); s.Add(1, 4, Many(1, 4097), 100); var bytes = s.Encode();
+        s.Add(1, 3, new[] { R(5, 1) }, 100, null, complete: false); s.Add(1, 4, Many(1, ChestGoneStore.MaxEntriesPerRecord + 1), 100); var bytes = s.Encode();
         Assert.True(ChestGoneStore.TryDecode(bytes, out var d)); Assert.Equal(bytes, d.Encode());
         Assert.Equal(new byte[] { 3, 4 }, (byte[])d.Query(1, 2, 5).Single().Data);
         Assert.Equal((false, true, true), (d.IsPartial(1, 2), d.IsPartial(1, 3), d.IsPartial(1, 4)));
