@@ -290,9 +290,9 @@ internal static class ChestStackWait
             var local = __instance.m_nview;
             // Invalid views and chests handled by request go straight to the game.
             if (local == null || !local.IsValid() || ChestShare.ByRequest(__instance)) return true;
-            // Independent here means we asked and the chest is not open here, or ContainerAccess
-            // marks it stationary. Only then is ownership checked before stacking.
-            var independent = !openHere && unanswered > 0
+            // The grant must be ready here before stacking when it answers our own ask (the chest is
+            // not open here) or ContainerAccess marks the chest stationary.
+            var needsGrant = !openHere && unanswered > 0
                 || ContainerAccess.Stationary(__instance);
             var answer = ChestStackRules.Answer(
                 granted,
@@ -300,7 +300,7 @@ internal static class ChestStackWait
                 unanswered,
                 mine,
                 mine && Holds(__instance, Time.unscaledTime, _until),
-                !independent || ContainerAccess.GrantReady(__instance));
+                !needsGrant || ContainerAccess.GrantReady(__instance));
             MwLog.Debug($"{System.DateTime.Now:HH:mm:ss.fff} stackwait: StackResponse: t={Time.unscaledTime:F2} "
                 + $"granted={granted} openHere={openHere} unanswered={unanswered} "
                 + $"waitingOnThis={mine} answer={answer} invVisible={InventoryGui.IsVisible()} "
