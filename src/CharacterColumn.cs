@@ -751,18 +751,18 @@ namespace CyriBex.Inventory
                 HideCard();
                 // The scroll offset is saved before the old views are destroyed and restored once
                 // the new list is built.
-                var page = _statsList != null ? _statsList.Content.anchoredPosition : Vector2.zero;
+                var offset = _statsList != null ? _statsList.Content.anchoredPosition : Vector2.zero;
                 _statsList = null;
-                var page2 = _pages[StatsPage];
+                var statsPage = _pages[StatsPage];
                 // Every child of the stats page is destroyed, including the old scrolling list.
-                foreach (Transform old in page2) Destroy(old.gameObject);
-                Transform parent = page2;
+                foreach (Transform old in statsPage) Destroy(old.gameObject);
+                Transform parent = statsPage;
                 // The row width depends on scrolling, since StatSheetRules.SheetWidth is given the
                 // scroll flag.
                 float top = 0f, width = StatSheetRules.SheetWidth(scrolls);
                 if (scrolls)
                 {
-                    _statsList = Kit.List(page2, fit);
+                    _statsList = Kit.List(statsPage, fit);
                     _statsList.Bare = true;
 
                     // The scrolling list holds one sheet tall enough for every row.
@@ -875,7 +875,7 @@ namespace CyriBex.Inventory
                 }
                 // Restores the saved scroll offset; on a page with no scrolling list there is
                 // nothing to restore.
-                if (_statsList != null) _statsList.Content.anchoredPosition = page;
+                if (_statsList != null) _statsList.Content.anchoredPosition = offset;
             }
             else
             {

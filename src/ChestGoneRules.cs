@@ -109,7 +109,7 @@ namespace CyriBex.Inventory {
         using (BinaryReader r = new BinaryReader(new MemoryStream(bytes))) {
           int count = r.ReadInt32();
           if (count < 0 || count > MaxEntries) return false;
-          List<ChestReply> replies2 = new List<ChestReply>();
+          List<ChestReply> parsed = new List<ChestReply>();
           for (int i = 0; i < count; i++) {
             ChestReply c = new ChestReply {
               Id = r.ReadInt64(), Kind = (ReqKind)r.ReadInt32(),
@@ -126,11 +126,11 @@ namespace CyriBex.Inventory {
             c.Data = r.ReadBytes(len);
             if (c.Id <= 0 || c.Amount < 0 || !ChestOperationRules.Kind(c.Kind) ||
                 (c.Late && c.Amount != 0)) return false;
-            replies2.Add(c);
+            parsed.Add(c);
           }
           // Trailing bytes make the packet invalid.
           if (r.BaseStream.Position != bytes.Length) return false;
-          replies = replies2;
+          replies = parsed;
           return true;
         }
       } catch (Exception e) when (e is IOException || e is InvalidDataException ||

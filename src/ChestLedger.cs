@@ -75,10 +75,10 @@ namespace CyriBex.Inventory
                 if (ms.Length >= CompressAt && ms.Length <= 512 << 10)
                 {
                     using (var compressed = new MemoryStream())
-                    using (var out_ = new BinaryWriter(compressed))
+                    using (var header = new BinaryWriter(compressed))
                     {
-                        out_.Write(Compressed);
-                        out_.Write((int)ms.Length);
+                        header.Write(Compressed);
+                        header.Write((int)ms.Length);
                         // leaveOpen keeps the compressed stream usable. Disposing the gzip stream
                         // flushes it before the length is compared. GetBuffer avoids a copy, and
                         // ms.Length limits the read to bytes actually written.

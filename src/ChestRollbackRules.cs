@@ -227,10 +227,10 @@ internal static class ChestRollbackRules {
             var mixed = group.Any(i => IsTake(i.Receipt)) && group.Any(i => !IsTake(i.Receipt));
             // Because this is an iterator, each enumeration draws fresh GUIDs, so callers must
             // materialize the result once.
-            var group_ = Guid.NewGuid();
+            var holdGroup = Guid.NewGuid();
             // A group holding both takes and puts is tagged as a whole; otherwise only the
             // receipts still answered NotDone are tagged.
-            foreach (var i in mixed ? group.AsEnumerable() : open) yield return (i.Receipt, group_);
+            foreach (var i in mixed ? group.AsEnumerable() : open) yield return (i.Receipt, holdGroup);
         }
     }
 

@@ -133,8 +133,8 @@ namespace CyriBex.Inventory
             if (p != _loadedPlayer) RestorePending(p);
             long id = ((long)Ids.Next() << 32) | (uint)Ids.Next();
             double deadline = Now + 2.0;
-            var item2 = item != null ? item.Clone() : null;
-            if (item2 != null) item2.m_stack = amount;
+            var copy = item != null ? item.Clone() : null;
+            if (copy != null) copy.m_stack = amount;
             var request = operation ?? new ChestRequest {
                 Key = Key(item),
                 X = item.m_gridPos.x,
@@ -148,7 +148,7 @@ namespace CyriBex.Inventory
             request.Epoch = c.m_nview.GetZDO().GetLong(EpochHash, 0);
             var chest = Identity(c.m_nview.GetZDO());
             request.ChestUser = chest.UserID; request.ChestObject = chest.ID;
-            var bytes = item2 == null ? null : Pack(item2);
+            var bytes = copy == null ? null : Pack(copy);
             if (System.Text.Encoding.UTF8.GetByteCount(request.Key) > 16384) throw new ArgumentException("chest item key is too large");
             var package = Wire(request, kind == ReqKind.Put ? bytes : null);
             var owner = c.m_nview.GetZDO();

@@ -323,11 +323,11 @@ namespace CyriBex.Inventory
                     || !CyriBex.Core.RoutedSenderRules.ArrivedFrom(sender, CyriBex.Core.RoutedSender.ArrivalPeer(routed, rpc)))
                     return;
                 var chest = new ZDOID(chestUser, chestObject);
-                var object_ = ZDOMan.instance?.GetZDO(chest);
+                var zdo = ZDOMan.instance?.GetZDO(chest);
                 // Fences only chests that exist here, are not being sequenced, and whose prefab
                 // maps to a container.
-                if (object_ == null || Sequencing.Contains(chest)
-                    || ContainerPrefab(object_.GetPrefab())?.Container == null) return;
+                if (zdo == null || Sequencing.Contains(chest)
+                    || ContainerPrefab(zdo.GetPrefab())?.Container == null) return;
                 FenceGrant(chest);
             }
             catch (Exception e) { MwLog.Debug("chest grant not noted: " + e.GetType().Name); }

@@ -110,15 +110,15 @@ namespace CyriBex.Inventory
             var z = data.Zdo;
             var peer = ZNet.instance.GetPeer(packet.m_senderPeerID);
             // Readiness and range are computed once and passed to every rule below.
-            var ready = peer != null && peer.IsReady(); var in_range = peer != null && PeerInDataArea(z, peer);
+            var ready = peer != null && peer.IsReady(); var inRange = peer != null && PeerInDataArea(z, peer);
             if (!NativeTransfers.TryGetValue(z.m_uid, out var transfer))
             {
                 // A request that cannot start a handback may still be a snow update. That update
                 // is applied only while the server owns the chest and the parsed level differs
                 // from the stored one.
-                if (!ChestNativeRules.MayBegin(packet.m_methodHash, ready, in_range))
+                if (!ChestNativeRules.MayBegin(packet.m_methodHash, ready, inRange))
                 {
-                    if (ChestNativeRules.Step(packet.m_methodHash, ready, in_range)
+                    if (ChestNativeRules.Step(packet.m_methodHash, ready, inRange)
                         == ChestNativeRules.NativeStep.Snow
                         && ChestNativeRules.TrySnow(packet.m_parameters.GetArray(), out float level)
                         && Owns(z) && z.GetFloat(ZDOVars.s_snow, 0) != level)
@@ -147,10 +147,10 @@ namespace CyriBex.Inventory
             // queued.
             if (transfer.Transferred)
             {
-                if (ChestNativeRules.MayForward(packet.m_methodHash, ready, in_range)) ForwardNative(transfer, packet);
+                if (ChestNativeRules.MayForward(packet.m_methodHash, ready, inRange)) ForwardNative(transfer, packet);
                 return;
             }
-            if (!ChestNativeRules.MayBegin(packet.m_methodHash, ready, in_range)) return;
+            if (!ChestNativeRules.MayBegin(packet.m_methodHash, ready, inRange)) return;
             // The parameters are copied into a new package, so the queued request does not share a
             // buffer with the caller's packet.
             var copy = new ZRoutedRpc.RoutedRPCData

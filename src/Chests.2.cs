@@ -181,7 +181,7 @@ namespace CyriBex.Inventory
             // A non-positive amount never touches the store and publishes Amount 0.
             if (r.Amount > 0) try
             {
-                if (r.Kind == ReqKind.Take) { object item0; result.Amount = store.Remove(r, out item0); result.Data = item0; }
+                if (r.Kind == ReqKind.Take) { object taken; result.Amount = store.Remove(r, out taken); result.Data = taken; }
                 else if (r.Kind == ReqKind.Put) result.Amount = store.Add(r);
                 else if (operations != null) result.Amount = operations.Execute(r);
             } catch (System.Exception)

@@ -363,9 +363,9 @@ namespace CyriBex.Inventory
             _appliedPack = pack;
             // Set is told not to notify, so a single Changed below covers both the drained moves
             // and the size change.
-            bool moved2 = Set(inv, size.Width, SlotRules.TotalRows(size.Height, slots), false);
+            bool resized = Set(inv, size.Width, SlotRules.TotalRows(size.Height, slots), false);
             Slots.EnsureStorage(inv);
-            if (moved || moved2) inv.Changed(false, false);
+            if (moved || resized) inv.Changed(false, false);
             return size;
         }
 

@@ -609,13 +609,13 @@ public static class Slots
         // recomputes the drag amount from the item's current stack.
         if (gui != null && gui.m_dragGo != null && gui.m_dragInventory != null)
         {
-            var source = gui.m_dragInventory; var source_item = gui.m_dragItem;
+            var source = gui.m_dragInventory; var sourceItem = gui.m_dragItem;
             var current = source == inv || gui.m_currentContainer != null && gui.m_currentContainer.GetInventory() == source;
-            if (!SlotDragRules.KeepDrag(source_item != null && (source.ContainsItem(source_item)
-                || BarHold.DragOwner(source, source_item) != null), current,
-                source_item != null ? source_item.m_stack : 0))
+            if (!SlotDragRules.KeepDrag(sourceItem != null && (source.ContainsItem(sourceItem)
+                || BarHold.DragOwner(source, sourceItem) != null), current,
+                sourceItem != null ? sourceItem.m_stack : 0))
                 gui.SetupDragItem(item: null, inventory: null, amount: 0);
-            else gui.m_dragAmount = SlotDragRules.DragAmount(gui.m_dragAmount, source_item.m_stack);
+            else gui.m_dragAmount = SlotDragRules.DragAmount(gui.m_dragAmount, sourceItem.m_stack);
         }
         // The player's inventory object changed, so the change handler moves to it and a reconcile
         // is requested.

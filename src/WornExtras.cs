@@ -549,21 +549,21 @@ namespace CyriBex.Inventory
                 })) { __result = true; return false; }
                 // Only utilities that are not equipped yet are routed.
                 if (!Utility(item) || p.IsItemEquiped(item)) return true;
-                // Only packs get a currently worn pack looked up; for other utilities took_off
+                // Only packs get a currently worn pack looked up; for other utilities wornPack
                 // stays null.
-                bool pack_ = Backpack.Is(item);
+                bool isPack = Backpack.Is(item);
                 // An item dropped onto a belt slot brings the slot it was dropped on.
                 bool vanishing = item == _utilityDrop.Item;
                 // A worn utility saved in the second utility slot is routed back there.
-                bool rerouted = !pack_ && !vanishing && item.m_equipped
+                bool rerouted = !isPack && !vanishing && item.m_equipped
                     && item.m_customData.TryGetValue("mw.inventory.slot", out string kept) && kept == UtilityRules.SlotKey(1);
-                ItemDrop.ItemData took_off = pack_ ? Backpack.Worn(p) : null;
+                ItemDrop.ItemData wornPack = isPack ? Backpack.Worn(p) : null;
                 ItemDrop.ItemData displaced = null;
                 bool explicitSecond = false;
                 Wear where;
                 // The pack can go only where no pack is worn yet or the new pack's rows fit, as
                 // reported by Backpack.Fits.
-                if (pack_) where = UtilityRules.EquipPack(Slots.Active, took_off == null || Backpack.Fits(p, Backpack.RowsOf(item), took_off), true, 0, Count);
+                if (isPack) where = UtilityRules.EquipPack(Slots.Active, wornPack == null || Backpack.Fits(p, Backpack.RowsOf(item), wornPack), true, 0, Count);
                 else
                 {
                     (Wear Wear, ItemDrop.ItemData Displaced, bool explicitSecondSlot) routed = UtilityRules.Route<ItemDrop.ItemData>(
@@ -599,7 +599,7 @@ namespace CyriBex.Inventory
                 {
                     // Checked against the displaced utility, or for a pack against the worn pack,
                     // before anything comes off.
-                    string refusal = EquipChecks.Current.Refusal(item, displaced ?? took_off);
+                    string refusal = EquipChecks.Current.Refusal(item, displaced ?? wornPack);
                     if (refusal != null)
                     {
                         p.Message(MessageHud.MessageType.Center, refusal);
@@ -609,8 +609,8 @@ namespace CyriBex.Inventory
                 }
                 // The worn pack comes off first when it is outside the game's utility slot
                 // or the new item goes to an extra slot.
-                if (took_off != null && took_off != p.m_utilityItem) TakeOff(p, took_off);
-                else if (took_off != null && where == Wear.Extra) TakeOff(p, took_off);
+                if (wornPack != null && wornPack != p.m_utilityItem) TakeOff(p, wornPack);
+                else if (wornPack != null && where == Wear.Extra) TakeOff(p, wornPack);
                 // Native and swap equips continue in the game once any worn pack is off.
                 if (where != Wear.Extra) return true;
                 // The displaced utility leaves its extra slot before the new item is added.
@@ -618,7 +618,7 @@ namespace CyriBex.Inventory
                 // Set before Add so the later SetupEquipment already sees the explicit second
                 // slot.
                 if (explicitSecond) _explicitSecond = item;
-                Add(p, item, pack_);
+                Add(p, item, isPack);
                 // Equip effects play only for a player in the world, not in the start menu.
                 if (p.m_visEquipment && p.m_visEquipment.m_isPlayer
                     && FejdStartup.instance == null)
