@@ -304,7 +304,7 @@ namespace CyriBex.Inventory
         private static long NewGeneration()
         {
             // Save with both the sequence and this value.
-            return unchecked((long)0x1000000000000000L |
+            return unchecked(0x1000000000000000L |
                 (BitConverter.ToInt64(Guid.NewGuid().ToByteArray(), 0) & 0x0FFFFFFFFFFFFFFFL));
         }
 

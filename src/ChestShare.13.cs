@@ -298,7 +298,7 @@ namespace CyriBex.Inventory
                 var all = inv.GetAllItems().Where(i => RequestKey(i, r) == r.Key && (r.OperationVersion == 0 || ReferenceEquals(i, first))).ToList();
                 if (first != null && RequestKey(first, r) == r.Key) { all.Remove(first); all.Insert(0, first); }
                 if (all.Count == 0) return 0;
-                var limit = ChestAccess.Of(r.Purpose == (int)ChestPurpose.Use ? (int)ChestPurpose.Open : r.Purpose)?.LimitTake;
+                var limit = ChestAccess.Of(r.Purpose == ChestPurpose.Use ? ChestPurpose.Open : r.Purpose)?.LimitTake;
                 int amount = limit == null ? r.Amount : Math.Min(r.Amount, limit(inv, all[0].m_shared.m_name, r.Amount));
                 if (amount <= 0) return 0;
                 // The clone is taken before anything is removed, so the packed result still
