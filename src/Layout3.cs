@@ -514,8 +514,7 @@ namespace CyriBex.Inventory
             HeldSeen.Forget();
             // The lock and trash icons sit in the panel header, not in the action row, so lock
             // mode hiding the row does not hide them.
-            KitButton lockButton = HeaderIcon(_actions, "LockSlots", "lock", Lang.T("inventory.lock_slots", "Lock slots"), ToggleLockMode);
-            _slotLock = lockButton;
+            _slotLock = HeaderIcon(_actions, "LockSlots", "lock", Lang.T("inventory.lock_slots", "Lock slots"), ToggleLockMode);
             KitButton trash = HeaderIcon(_actions, "Trash", "trash", Lang.T("inventory.destroy_item", "Destroy item"), DestroyDragged);
             // Dropping an item on the trash icon does the same as clicking it while dragging.
             trash.gameObject.AddComponent<TrashDrop>().Drop = DestroyDragged;
