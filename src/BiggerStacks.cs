@@ -265,7 +265,7 @@ namespace CyriBex.Inventory
         {
             if (coin && !_unloading)
             {
-                return 999;
+                return CoinRules.NativeMaximum;
             }
             return key && !_unloading ? 10 : StackTableRules.Maximum(native, factor, Listed(prefab));
         }

@@ -977,7 +977,7 @@ namespace CyriBex.Inventory
                 if (pending == 0) return item.m_stack;
             }
             int maxStack = item.m_shared.m_maxStackSize;
-            if (Slots.IsCoin(item)) maxStack = Math.Min(maxStack, 999);
+            if (Slots.IsCoin(item)) maxStack = Math.Min(maxStack, CoinRules.NativeMaximum);
             while (pending > 0 &&
                 InventoryActionRules.FirstEmpty(plan.GetWidth(), plan.GetHeight(),
                     (x, y) => y == 0 || plan.GetItemAt(x, y) != null, out int cellX, out int cellY))

@@ -330,7 +330,7 @@ namespace CyriBex.Inventory
                     return 0;
             }
             amount = Mathf.Min(amount, item.m_stack);
-            if (Slots.IsCoin(item)) amount = Math.Min(amount, 999);
+            if (Slots.IsCoin(item)) amount = Math.Min(amount, CoinRules.NativeMaximum);
             if (amount <= 0 || item.m_shared.m_questItem) return 0;
             if (!CyriBex.Core.InventoryStackRules.CanSpendFromBag(from, item, amount)) return 0;
             ItemDrop.ItemData held = (contents ?? item).Clone(); held.m_stack = amount;

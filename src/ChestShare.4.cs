@@ -446,9 +446,9 @@ namespace CyriBex.Inventory
                                         Action<int> record)
         {
             // Large coin amounts are split recursively: 2500 drops as 999, 999 and 502.
-            if (Slots.IsCoin(item) && amount > 999)
+            if (Slots.IsCoin(item) && amount > CoinRules.NativeMaximum)
             {
-                while (amount > 0) { int piece = Math.Min(amount, 999); DropCounted(item, piece, at, record); amount -= piece; }
+                while (amount > 0) { int piece = Math.Min(amount, CoinRules.NativeMaximum); DropCounted(item, piece, at, record); amount -= piece; }
                 return;
             }
             var copy = item.Clone(); copy.m_stack = amount;

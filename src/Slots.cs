@@ -1804,7 +1804,7 @@ public static class Slots
             // Coin records are capped at 999 per stack here. Other multi-item records keep at
             // least their own count: a saved stack of 150 with an effective maximum of 100 is
             // allowed 150.
-            if (coin) policy.SetMaximum(record, 999);
+            if (coin) policy.SetMaximum(record, CoinRules.NativeMaximum);
             else if (record.Count > 1)
                 policy.SetMaximum(record, Math.Max(record.Count, BiggerStacks.EffectiveMaximum(item)));
             if (band)
@@ -2741,7 +2741,7 @@ public static class Slots
             __state = 0;
             if (!IsCoin(item)) return;
             var total = amount > 0 ? amount : item.m_stack;
-            amount = Math.Min(total, 999);
+            amount = Math.Min(total, CoinRules.NativeMaximum);
             __state = total - amount;
         }
 
@@ -2751,7 +2751,7 @@ public static class Slots
         {
             while (__state > 0)
             {
-                var amount = Math.Min(__state, 999);
+                var amount = Math.Min(__state, CoinRules.NativeMaximum);
                 ItemDrop.DropItem(item, amount, position, rotation);
                 __state -= amount;
             }
@@ -2773,7 +2773,7 @@ public static class Slots
             var at = to.GetItemAt(pos.x, pos.y);
             if (at != null && !IsCoin(at))
             {
-                if (item.m_stack <= 999) return true;
+                if (item.m_stack <= CoinRules.NativeMaximum) return true;
                 __result = false;
                 return false;
             }
@@ -2847,7 +2847,7 @@ public static class Slots
                 : AddCoins(__instance, item, stack, InventoryActions.PlaceRows(__instance), true);
             while (item.m_stack > 0)
             {
-                var amount = Math.Min(999, item.m_stack);
+                var amount = Math.Min(CoinRules.NativeMaximum, item.m_stack);
                 ItemDrop.DropItem(item, amount, player.transform.position + Vector3.up, Quaternion.identity);
                 item.m_stack -= amount;
             }
