@@ -274,14 +274,14 @@ namespace CyriBex.Inventory
                 if (coin) rules.SetMaximum(records[i], nativeMaximum(i));
                 if (states[i].Held)
                     rules.Claim(records[i], states[i].X, states[i].Y,
-                        coin && states[i].X == CellX(14) && states[i].Y == CellY(14, bagRows) ? 9999 : 0, null);
+                        coin && states[i].X == CellX(14) && states[i].Y == CellY(14, bagRows) ? CoinRules.Maximum : 0, null);
                 else
                 {
                     // A coin stack that lost its purse mark joins the purse cell when another row
                     // already holds the purse with the same stack identity.
                     if (plan.Mark[i] == null && coin && Canonical(states[i].Mark) == "PURSE") for (int j = 0; j < records.Count; j++)
                         if (plan.Mark[j] == "PURSE" && stackIdentity(i) == stackIdentity(j)) { plan.Mark[i] = "PURSE"; plan.X[i] = plan.X[j]; plan.Y[i] = plan.Y[j]; break; }
-                    if (plan.Mark[i] != null) rules.Claim(records[i], plan.X[i], plan.Y[i], coin && plan.Mark[i] == "PURSE" ? 9999 : 0, coin && plan.Mark[i] == "PURSE" ? stackIdentity(i) : null);
+                    if (plan.Mark[i] != null) rules.Claim(records[i], plan.X[i], plan.Y[i], coin && plan.Mark[i] == "PURSE" ? CoinRules.Maximum : 0, coin && plan.Mark[i] == "PURSE" ? stackIdentity(i) : null);
                 }
             }
             return rules;

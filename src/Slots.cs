@@ -890,8 +890,8 @@ public static class Slots
     {
         if (!AutoFillSlots || !Banded(inv) || item == null) return false;
         var purse = Purse(inv);
-        if (CoinCompatible(item, purse)) return item.m_stack <= 9999 - purse.m_stack;
-        return item.m_stack <= (IsCoin(item) ? 9999 : item.m_shared.m_maxStackSize)
+        if (CoinCompatible(item, purse)) return item.m_stack <= CoinRules.Maximum - purse.m_stack;
+        return item.m_stack <= (IsCoin(item) ? CoinRules.Maximum : item.m_shared.m_maxStackSize)
                && PocketCell(inv, item, out _);
     }
 
@@ -1059,11 +1059,11 @@ public static class Slots
         if (purse == null)
         {
             if (!PocketCell(inv, item, out cell)) return 0;
-            return 9999;
+            return CoinRules.Maximum;
         }
         if (!CoinCompatible(item, purse)) return 0;
         cell = purse.m_gridPos;
-        return Math.Max(0, 9999 - purse.m_stack);
+        return Math.Max(0, CoinRules.Maximum - purse.m_stack);
     }
 
     /// <summary>Rebuilds the key-ring item list, as the preview and ring disc consult it per frame.</summary>
@@ -1879,7 +1879,7 @@ public static class Slots
                     }
                 }
                 // Coins claimed into a slot may hold 9999; other items use the default maximum.
-                ClaimWhole(policy, candidate.Record, item, candidate.Slot, candidate.Coin ? 9999 : 0);
+                ClaimWhole(policy, candidate.Record, item, candidate.Slot, candidate.Coin ? CoinRules.Maximum : 0);
             }
             else
             {
@@ -3029,7 +3029,7 @@ public static class Slots
             var choice = SlotRules.CoinStack(_incoming != null && IsCoin(_incoming), purse != null,
                 purse != null && purse.m_shared.m_name == name && purse.m_quality == quality
                     && purse.m_worldLevel == worldLevel && CoinCompatible(_incoming, purse),
-                purse != null && purse.m_stack < 9999);
+                purse != null && purse.m_stack < CoinRules.Maximum);
             if (choice < 0)
             {
                 __result = null;
