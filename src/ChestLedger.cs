@@ -148,7 +148,7 @@ namespace CyriBex.Inventory
                     if (hasDeadline)
                     {
                         int spent = r.ReadInt32();
-                        if (spent < 0 || spent > 512 ||
+                        if (spent < 0 || spent > ChestShareRules.SpentEntries ||
                             spent > Left(r) / 24) { return false; }
                         for (int i = 0; i < spent; i++)
                         {

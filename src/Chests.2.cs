@@ -128,7 +128,7 @@ namespace CyriBex.Inventory
 
         public int MaxPerSender = int.MaxValue;
         public int MaxEntries = int.MaxValue, MaxBytes = int.MaxValue;
-        public int MaxSpentPerSender = MaxRefused, MaxSpent = 512;
+        public int MaxSpentPerSender = MaxRefused, MaxSpent = ChestShareRules.SpentEntries;
         private readonly Dictionary<System.Tuple<long, long>, ChestReply> _done = new Dictionary<System.Tuple<long, long>, ChestReply>();
         private readonly Queue<System.Tuple<long, long>> _order = new Queue<System.Tuple<long, long>>();
         public int Count { get { return _done.Count; } }
