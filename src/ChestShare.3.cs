@@ -149,7 +149,7 @@ namespace CyriBex.Inventory
             var chest = Identity(c.m_nview.GetZDO());
             request.ChestUser = chest.UserID; request.ChestObject = chest.ID;
             var bytes = copy == null ? null : Pack(copy);
-            if (System.Text.Encoding.UTF8.GetByteCount(request.Key) > 16384) throw new ArgumentException("chest item key is too large");
+            if (System.Text.Encoding.UTF8.GetByteCount(request.Key) > ChestShareRules.MaxKey) throw new ArgumentException("chest item key is too large");
             var package = Wire(request, kind == ReqKind.Put ? bytes : null);
             var owner = c.m_nview.GetZDO();
             return new Outgoing {
@@ -397,7 +397,7 @@ namespace CyriBex.Inventory
         internal static void RequestSort(Container c, InventorySortMode mode, bool quiet = false)
         {
             string value = InventoryActions.SharedSortRequest(c.GetInventory(), mode);
-            if (System.Text.Encoding.UTF8.GetByteCount(value) <= 16384) RequestEdit(c, ReqKind.Sort, value, quiet);
+            if (System.Text.Encoding.UTF8.GetByteCount(value) <= ChestShareRules.MaxKey) RequestEdit(c, ReqKind.Sort, value, quiet);
             else if (!quiet) ChestPanel.Toast(CyriBex.Core.Lang.T("inventory.chest_action_refused", "Chest action refused"));
         }
         internal static bool RequestEdit(Container c, ReqKind kind, string value, bool quiet = false, string stamp = null)
