@@ -35,7 +35,7 @@ namespace CyriBex.Inventory
         private static void OnReplyUnsafe(Container c, long sender, ZPackage pkg)
         {
             // Packets over 1048576 bytes (1 MiB) are discarded before their contents are parsed.
-            if (pkg == null || pkg.Size() > 1048576) { MwLog.Debug("chest reply packet ignored"); return; }
+            if (pkg == null || pkg.Size() > ChestShareRules.MaxPacket) { MwLog.Debug("chest reply packet ignored"); return; }
             // The network decides only the operation ID. Kind, queue time and
             // player identity come from local pending state, never the packet.
             ChestReply reply;
