@@ -35,7 +35,7 @@ namespace CyriBex.Inventory
         private static void OnReplyUnsafe(Container c, long sender, ZPackage pkg)
         {
             // Packets over 1048576 bytes (1 MiB) are discarded before their contents are parsed.
-            if (pkg == null || pkg.Size() > 1048576) { MwLog.Debug("chest reply packet ignored"); return; }
+            if (pkg == null || pkg.Size() > ChestShareRules.MaxPacket) { MwLog.Debug("chest reply packet ignored"); return; }
             // The network decides only the operation ID. Kind, queue time and
             // player identity come from local pending state, never the packet.
             ChestReply reply;
@@ -446,9 +446,9 @@ namespace CyriBex.Inventory
                                         Action<int> record)
         {
             // Large coin amounts are split recursively: 2500 drops as 999, 999 and 502.
-            if (Slots.IsCoin(item) && amount > 999)
+            if (Slots.IsCoin(item) && amount > CoinRules.NativeMaximum)
             {
-                while (amount > 0) { int piece = Math.Min(amount, 999); DropCounted(item, piece, at, record); amount -= piece; }
+                while (amount > 0) { int piece = Math.Min(amount, CoinRules.NativeMaximum); DropCounted(item, piece, at, record); amount -= piece; }
                 return;
             }
             var copy = item.Clone(); copy.m_stack = amount;

@@ -133,8 +133,8 @@ namespace CyriBex.Inventory
             if (p != _loadedPlayer) RestorePending(p);
             long id = ((long)Ids.Next() << 32) | (uint)Ids.Next();
             double deadline = Now + 2.0;
-            var item2 = item != null ? item.Clone() : null;
-            if (item2 != null) item2.m_stack = amount;
+            var copy = item != null ? item.Clone() : null;
+            if (copy != null) copy.m_stack = amount;
             var request = operation ?? new ChestRequest {
                 Key = Key(item),
                 X = item.m_gridPos.x,
@@ -148,8 +148,8 @@ namespace CyriBex.Inventory
             request.Epoch = c.m_nview.GetZDO().GetLong(EpochHash, 0);
             var chest = Identity(c.m_nview.GetZDO());
             request.ChestUser = chest.UserID; request.ChestObject = chest.ID;
-            var bytes = item2 == null ? null : Pack(item2);
-            if (System.Text.Encoding.UTF8.GetByteCount(request.Key) > 16384) throw new ArgumentException("chest item key is too large");
+            var bytes = copy == null ? null : Pack(copy);
+            if (System.Text.Encoding.UTF8.GetByteCount(request.Key) > ChestShareRules.MaxKey) throw new ArgumentException("chest item key is too large");
             var package = Wire(request, kind == ReqKind.Put ? bytes : null);
             var owner = c.m_nview.GetZDO();
             return new Outgoing {
@@ -330,7 +330,7 @@ namespace CyriBex.Inventory
                     return 0;
             }
             amount = Mathf.Min(amount, item.m_stack);
-            if (Slots.IsCoin(item)) amount = Math.Min(amount, 999);
+            if (Slots.IsCoin(item)) amount = Math.Min(amount, CoinRules.NativeMaximum);
             if (amount <= 0 || item.m_shared.m_questItem) return 0;
             if (!CyriBex.Core.InventoryStackRules.CanSpendFromBag(from, item, amount)) return 0;
             ItemDrop.ItemData held = (contents ?? item).Clone(); held.m_stack = amount;
@@ -397,7 +397,7 @@ namespace CyriBex.Inventory
         internal static void RequestSort(Container c, InventorySortMode mode, bool quiet = false)
         {
             string value = InventoryActions.SharedSortRequest(c.GetInventory(), mode);
-            if (System.Text.Encoding.UTF8.GetByteCount(value) <= 16384) RequestEdit(c, ReqKind.Sort, value, quiet);
+            if (System.Text.Encoding.UTF8.GetByteCount(value) <= ChestShareRules.MaxKey) RequestEdit(c, ReqKind.Sort, value, quiet);
             else if (!quiet) ChestPanel.Toast(CyriBex.Core.Lang.T("inventory.chest_action_refused", "Chest action refused"));
         }
         internal static bool RequestEdit(Container c, ReqKind kind, string value, bool quiet = false, string stamp = null)

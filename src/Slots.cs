@@ -609,13 +609,13 @@ public static class Slots
         // recomputes the drag amount from the item's current stack.
         if (gui != null && gui.m_dragGo != null && gui.m_dragInventory != null)
         {
-            var source = gui.m_dragInventory; var source_item = gui.m_dragItem;
+            var source = gui.m_dragInventory; var sourceItem = gui.m_dragItem;
             var current = source == inv || gui.m_currentContainer != null && gui.m_currentContainer.GetInventory() == source;
-            if (!SlotDragRules.KeepDrag(source_item != null && (source.ContainsItem(source_item)
-                || BarHold.DragOwner(source, source_item) != null), current,
-                source_item != null ? source_item.m_stack : 0))
+            if (!SlotDragRules.KeepDrag(sourceItem != null && (source.ContainsItem(sourceItem)
+                || BarHold.DragOwner(source, sourceItem) != null), current,
+                sourceItem != null ? sourceItem.m_stack : 0))
                 gui.SetupDragItem(item: null, inventory: null, amount: 0);
-            else gui.m_dragAmount = SlotDragRules.DragAmount(gui.m_dragAmount, source_item.m_stack);
+            else gui.m_dragAmount = SlotDragRules.DragAmount(gui.m_dragAmount, sourceItem.m_stack);
         }
         // The player's inventory object changed, so the change handler moves to it and a reconcile
         // is requested.
@@ -890,8 +890,8 @@ public static class Slots
     {
         if (!AutoFillSlots || !Banded(inv) || item == null) return false;
         var purse = Purse(inv);
-        if (CoinCompatible(item, purse)) return item.m_stack <= 9999 - purse.m_stack;
-        return item.m_stack <= (IsCoin(item) ? 9999 : item.m_shared.m_maxStackSize)
+        if (CoinCompatible(item, purse)) return item.m_stack <= CoinRules.Maximum - purse.m_stack;
+        return item.m_stack <= (IsCoin(item) ? CoinRules.Maximum : item.m_shared.m_maxStackSize)
                && PocketCell(inv, item, out _);
     }
 
@@ -1059,11 +1059,11 @@ public static class Slots
         if (purse == null)
         {
             if (!PocketCell(inv, item, out cell)) return 0;
-            return 9999;
+            return CoinRules.Maximum;
         }
         if (!CoinCompatible(item, purse)) return 0;
         cell = purse.m_gridPos;
-        return Math.Max(0, 9999 - purse.m_stack);
+        return Math.Max(0, CoinRules.Maximum - purse.m_stack);
     }
 
     /// <summary>Rebuilds the key-ring item list, as the preview and ring disc consult it per frame.</summary>
@@ -1804,7 +1804,7 @@ public static class Slots
             // Coin records are capped at 999 per stack here. Other multi-item records keep at
             // least their own count: a saved stack of 150 with an effective maximum of 100 is
             // allowed 150.
-            if (coin) policy.SetMaximum(record, 999);
+            if (coin) policy.SetMaximum(record, CoinRules.NativeMaximum);
             else if (record.Count > 1)
                 policy.SetMaximum(record, Math.Max(record.Count, BiggerStacks.EffectiveMaximum(item)));
             if (band)
@@ -1879,7 +1879,7 @@ public static class Slots
                     }
                 }
                 // Coins claimed into a slot may hold 9999; other items use the default maximum.
-                ClaimWhole(policy, candidate.Record, item, candidate.Slot, candidate.Coin ? 9999 : 0);
+                ClaimWhole(policy, candidate.Record, item, candidate.Slot, candidate.Coin ? CoinRules.Maximum : 0);
             }
             else
             {
@@ -2741,7 +2741,7 @@ public static class Slots
             __state = 0;
             if (!IsCoin(item)) return;
             var total = amount > 0 ? amount : item.m_stack;
-            amount = Math.Min(total, 999);
+            amount = Math.Min(total, CoinRules.NativeMaximum);
             __state = total - amount;
         }
 
@@ -2751,7 +2751,7 @@ public static class Slots
         {
             while (__state > 0)
             {
-                var amount = Math.Min(__state, 999);
+                var amount = Math.Min(__state, CoinRules.NativeMaximum);
                 ItemDrop.DropItem(item, amount, position, rotation);
                 __state -= amount;
             }
@@ -2773,7 +2773,7 @@ public static class Slots
             var at = to.GetItemAt(pos.x, pos.y);
             if (at != null && !IsCoin(at))
             {
-                if (item.m_stack <= 999) return true;
+                if (item.m_stack <= CoinRules.NativeMaximum) return true;
                 __result = false;
                 return false;
             }
@@ -2847,7 +2847,7 @@ public static class Slots
                 : AddCoins(__instance, item, stack, InventoryActions.PlaceRows(__instance), true);
             while (item.m_stack > 0)
             {
-                var amount = Math.Min(999, item.m_stack);
+                var amount = Math.Min(CoinRules.NativeMaximum, item.m_stack);
                 ItemDrop.DropItem(item, amount, player.transform.position + Vector3.up, Quaternion.identity);
                 item.m_stack -= amount;
             }
@@ -3029,7 +3029,7 @@ public static class Slots
             var choice = SlotRules.CoinStack(_incoming != null && IsCoin(_incoming), purse != null,
                 purse != null && purse.m_shared.m_name == name && purse.m_quality == quality
                     && purse.m_worldLevel == worldLevel && CoinCompatible(_incoming, purse),
-                purse != null && purse.m_stack < 9999);
+                purse != null && purse.m_stack < CoinRules.Maximum);
             if (choice < 0)
             {
                 __result = null;
