@@ -45,10 +45,10 @@ public static class UtilityRules
         return (act, act == Wear.Swap ? native : null, false);
     }
 
-    // Which utility a right-click takes off; slot is UTILITY or UTILITY 2.
+    // How an item dropped on UTILITY or UTILITY 2 is worn, and which worn item it replaces.
     public static (Wear act, T pack) Drop<T>(string slot, int count, T first, T second) where T : class
     {
-        if (slot == "UTILITY") return (first == null ? Wear.Refuse : Wear.Native, first);
+        if (slot == "UTILITY") return (first == null ? Wear.Native : Wear.Swap, first);
         // With count 1 the second slot is refused even if an item is passed.
         if (slot == "UTILITY 2" && count >= 2) return (Wear.Extra, second);
         return (Wear.Refuse, null);

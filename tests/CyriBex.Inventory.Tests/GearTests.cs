@@ -71,6 +71,9 @@ public class GearTests
         Assert.Contains("effects: TrinketBronze, BeltStrength, Wishbone, TrinketIron", after);
         // The belt's effect adds 150 to the carry limit; the four weigh 2.1.
         Assert.Contains("equipment weight 2.1, carry limit 450", after);
+        // A belt dropped on the empty utility slot is worn there.
+        var dropped = Host("tab", "give BeltStrength 1", "drag bag 0,0 bag 0,2", "lift 0,2", "slot UTILITY", "worn");
+        Assert.Contains("worn BeltStrength", dropped);
     }
 
     [Fact]
